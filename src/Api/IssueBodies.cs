@@ -29,4 +29,6 @@ public class IssueRedownloadBody
     /// Defaults to false when omitted, so the old file is kept only when asked.
     /// </summary>
     public bool KeepOld { get; set; }
+    public int? Season { get; set; }
+    public bool WholeSeason { get; set; }
 }

@@ -252,7 +252,7 @@ public class SeerrController : ControllerBase
 
         try
         {
-            var title = await new SeerrApi(settings).TitleAsync(type, nr.ToString(System.Globalization.CultureInfo.InvariantCulture), token: token).ConfigureAwait(false);
+            var title = await new SeerrApi(settings).TitleAsync(type, nr.ToString(System.Globalization.CultureInfo.InvariantCulture), false, null, token: token).ConfigureAwait(false);
             if (title == null) return new { found = false };
 
             // Bei einer Serie zählt auch, welche Staffeln Jellyfin schon vollständig hat.

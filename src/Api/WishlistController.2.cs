@@ -12,9 +12,6 @@ using Microsoft.AspNetCore.Mvc;
 namespace Jellyfin.Plugin.BetterJellyfin.Api;
 
 /// <summary>Wunschliste der Nutzer.</summary>
-[ApiController]
-[Route("BetterJellyfin/Wishlist")]
-[Authorize]
 public partial class WishlistController : ControllerBase
 {
     public WishlistController(IApplicationPaths paths, IUserManager users, ILibraryManager library, IProviderManager providers)
@@ -310,4 +307,22 @@ public partial class WishlistController : ControllerBase
     {
         return me.Admin || data.ProfileCreators.Contains(me.Id);
     }
+
+    [HttpPost("Options")]
+    [Authorize(Policy = "RequiresElevation")]
+    public ActionResult<object> SetOptions([FromBody] Jellyfin.Plugin.BetterJellyfin.Services.WishOptions body) =>
+        WishlistStore.Update(_paths, data =>
+        {
+            // A null body stores null options, which is how ResetOptions clears them.
+            // Otherwise each option list is cleaned before it is stored.
+            data.Options = body == null ? null : new WishOptions
+            {
+                Qualities = WishlistStore.CleanOptions(body.Qualities),
+                Languages = WishlistStore.CleanOptions(body.Languages),
+                Audio = WishlistStore.CleanOptions(body.Audio),
+                Video = WishlistStore.CleanOptions(body.Video),
+                MusicFormats = WishlistStore.CleanOptions(body.MusicFormats),
+            };
+            return (object)NoContent();
+        });
 }

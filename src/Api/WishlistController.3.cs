@@ -41,6 +41,9 @@ public partial class WishlistController : ControllerBase
         return (allowed.Count > 0 || own.Count > 0 ? "some" : "default", pickable, Pickable(pickable, mine) ?? standard);
     }
 
+    /// <summary>Das gewählte Profil, wenn es unter den wählbaren steht.</summary>
+    private static WishProfile? Pickable(List<WishProfile> pickable, string? id) => pickable.FirstOrDefault(p => p.Id == id);
+
     private static List<WishProfile> CleanProfiles(List<WishProfile>? list, WishOptions options, IEnumerable<string> taken)
     {
         var ids = taken.ToHashSet();
@@ -131,7 +134,7 @@ public partial class WishlistController : ControllerBase
         if (Me() is not { } me) return Unauthorized();
         Response.Headers.CacheControl = "no-store";
         var news = WishlistStore.Read(_paths).Items.Where(i => i.UserId == me.Id && i.NotifyRelease && i.Status == "available" && i.ReleaseNews)
-            .Select(i => new ValueTuple<string, string>(i.Id, i.Name)).ToList();
+            .Select(i => new ValueTuple<string, string>(i.Id, i.Title)).ToList();
         return news;
     }
 
@@ -194,7 +197,7 @@ public partial class WishlistController : ControllerBase
             // The stored rules overwrite the ones in the body, so saving profiles never changes
             // per-user profile rules. Only Access sets them.
             body.ProfileRules = data.ProfileRules;
-            return WishlistStore.Merge(_paths, body);
+            return WishlistStore.Merge(data, body);
         });
 
     [HttpPost("Access")]
@@ -248,4 +251,94 @@ public partial class WishlistController : ControllerBase
         var u = _users.GetUserById(id);
         return u == null ? null : new Caller(id.ToString("N"), u.Username, u.HasPermission(PermissionKind.IsAdministrator));
     }
+
+    // Größenschätzung für einen Wunsch: Filme gesamt, Serien je Staffel
+    [HttpGet("Match")]
+    public async Task<ActionResult<object>> Match(string id, CancellationToken token)
+    {
+        var caller = Me();
+        if (caller is null)
+        {
+            return Unauthorized();
+        }
+        var data = WishlistStore.Read(_paths);
+        // Only the wish's author or an admin may see the estimate.
+        var (_, author, admin) = Rights(data, caller);
+        if (!author && !admin)
+        {
+            return Forbid();
+        }
+        var item = data.Items.FirstOrDefault(x => x.Id == id);
+        if (item is null)
+        {
+            return NotFound();
+        }
+        var settings = SeerrStore.Read(_paths);
+        // Every case without an estimate returns this same known=false object.
+        var match = new { known = false };
+        if (!settings.Ready || !SeerrWorker.IsVideo(item) || item.Tmdb is null)
+        {
+            return match;
+        }
+        try
+        {
+            var api = new SeerrApi(settings);
+            // Staffelzahl und -laufzeiten
+            var info = await api.DetailsAsync(item.Type, item.Tmdb, token).ConfigureAwait(false);
+            if (info is null)
+            {
+                return match;
+            }
+            // Schätzung: Laufzeit × Datenrate der Qualität
+            var rate = GbPerHour(item.Quality);
+            var basis = "Geschätzt aus Laufzeit und Qualität " + (string.IsNullOrEmpty(item.Quality) ? "1080p (keine angegeben)" : item.Quality);
+            if (item.Type == "Movie")
+            {
+                var movieMinutes = info.Runtime;
+                // A film without a positive runtime gets no estimate at all. Unlike series,
+                // there is no fallback runtime.
+                if (movieMinutes is null or <= 0)
+                {
+                    return match;
+                }
+                // For example, a 120-minute film is estimated at 2 × the hourly rate.
+                return new { known = true, total = SizeText(rate * movieMinutes.Value / 60.0), parts = Array.Empty<object>(), basis };
+            }
+            // Staffel-Aufstellung aus der TMDB-Liste von Seerr (alle Staffeln mit Folgenzahl)
+            var title = await api.TitleAsync("Series", item.Tmdb, false, null, token).ConfigureAwait(false);
+            if (title is null)
+            {
+                return match;
+            }
+            // Season number 0 and below are left out, so specials never count towards the
+            // total or the parts list.
+            var seasons = title.Seasons.Where(s => s.Number > 0).ToList();
+            if (seasons.Count == 0)
+            {
+                return match;
+            }
+            // Per-episode size is rate × minutes / 60, so a 30-minute episode costs half the
+            // hourly rate. Without a runtime, 45 minutes is assumed: 0.75 × rate.
+            var perEpisode = rate * (info.Runtime is > 0 ? info.Runtime.Value : 45) / 60.0; // Fallback: 45 min
+            // The note tells the client that the episode length is assumed.
+            if (info.Runtime is null or <= 0)
+            {
+                basis += ", Folgenlänge angenommen";
+            }
+            // The total is all episodes × perEpisode. For example, seasons of 10 and 8
+            // episodes give 18 × perEpisode, and each part shows its own share.
+            return new { known = true, total = SizeText(seasons.Sum(s => s.Episodes ?? 0) * perEpisode), parts = seasons.Select(s => (object)new { s.Number, text = s.Episodes + " Folgen, " + SizeText((s.Episodes ?? 0) * perEpisode) }).ToArray(), basis };
+        }
+        catch (SeerrException)
+        {
+            // Seerr failures are reported as "no estimate" rather than as an error.
+            return match;
+        }
+    }
+}
+
+// ---- Anfragen: Review und Korrektur ----
+public class FetchBody
+{
+    public string Tmdb { get; set; }
 }

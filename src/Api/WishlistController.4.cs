@@ -85,9 +85,9 @@ public partial class WishlistController : ControllerBase
         var data = WishlistStore.Read(_paths);
         var days = data.RejectedKeepDays;
         // Read-only check first, so the store is only written when something has expired. Age
-        // counts from Updated, or from Added when Updated is missing or cannot be parsed.
+        // counts from Updated, or from Added when Updated is missing.
         if (!data.Items.Any(x => x.Status == "rejected"
-            && (ParseTime(x.Updated) ?? x.Added) < now.AddDays(-days)))
+            && (x.Updated ?? x.Added) < now.AddDays(-days)))
         {
             return;
         }
@@ -100,7 +100,7 @@ public partial class WishlistController : ControllerBase
             {
                 // Checked again on the fresh data because the store may have changed since the
                 // read above.
-                if (x.Status != "rejected" || (ParseTime(x.Updated) ?? x.Added) >= now.AddDays(-days))
+                if (x.Status != "rejected" || (x.Updated ?? x.Added) >= now.AddDays(-days))
                 {
                     return false;
                 }
@@ -126,9 +126,9 @@ public partial class WishlistController : ControllerBase
     private (bool Read, bool Write, bool Admin) Rights(WishlistData data, Caller me)
     {
         var seerr = SeerrWorker.Granted(_paths, data, me.Id);
-        var write = me.Admin || data.Editors.Contains(me.Id) || seerr.Write;
+        var write = me.Admin || data.Editors.Contains(me.Id) || seerr.CanManage;
         // Write implies read. Forwarders and readers get read only.
-        return (write || seerr.Read || data.Readers.Contains(me.Id) || data.Forwarders.Contains(me.Id), write, me.Admin);
+        return (write || seerr.CanView || data.Readers.Contains(me.Id) || data.Forwarders.Contains(me.Id), write, me.Admin);
     }
 
     private static object OptionsView(WishOptions o)

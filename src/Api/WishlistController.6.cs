@@ -9,9 +9,6 @@ using Microsoft.AspNetCore.Mvc;
 namespace Jellyfin.Plugin.BetterJellyfin.Api;
 
 /// <summary>Wunschliste und Anforderungen: jedes Konto kann wünschen; die Administratoren lesen und antworten in derselben Liste.</summary>
-[ApiController]
-[Route("BetterJellyfin/Wishlist")]
-[Authorize]
 public partial class WishlistController : ControllerBase {
     /// <summary>Setzt eine Meldung auf „in Arbeit“ und vermerkt die Notiz als Antwort des Verwalters.</summary>
     private static int MarkIssueWorking(List<WishIssue> list, string id, Caller me, string note)
@@ -204,7 +201,7 @@ public partial class WishlistController : ControllerBase {
     }
 
     private static bool OnBoard(WishItem i, Dictionary<string, BoardItem> board)
-        => i.Status == "open" && board.ContainsKey(BoardKey(i));
+        => i.Status == "open" && board.ContainsKey(Key(i));
 
     /// <summary>Offene Wünsche, die schon laden, gelten als in Bearbeitung.</summary>
     private static int MarkInProgress(WishlistData d, Dictionary<string, BoardItem> board)

@@ -74,7 +74,7 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
             // Und erst jetzt gegen die gesperrten Genres prüfen: davor kennt der Wunsch TMDB oft noch nicht,
             // und eine Serie ohne TMDB-ID fand keine Genres und rutschte am Riegel vorbei.
             var stored = WishlistStore.Read(_paths);
-            var (_, instance) = Rights(stored, me);
+            var (_, instance, _) = Rights(stored, me);
             // The genre block needs a TMDB id, which is why it runs only after the ids have been
             // completed. Users with instance rights are never blocked.
             if (!instance && stored.BlockedGenres.Count > 0 && SeerrWorker.IsVideo(item) && item.Tmdb != null && SeerrStore.Read(_paths) is { Ready: true } seerr)
@@ -126,7 +126,7 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
                 try
                 {
                     var api = new SeerrApi(seerrSettings);
-                    var title = await api.TitleAsync("Series", item.Tmdb, token: token).ConfigureAwait(false);
+                    var title = await api.TitleAsync("Series", item.Tmdb, false, null, token: token).ConfigureAwait(false);
                     if (title != null && title.Seasons.Count > 0)
                     {
                         // Remember whether specific seasons were asked for. If every one of them

@@ -454,5 +454,62 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
                 return NotFound();
             return Ok(await ReleasesOf(item, null, season, token));
         }
+
+        /// <summary>The collection box without a working Seerr: 503 with the reason.</summary>
+        private ObjectResult Unavailable(string failure)
+            => StatusCode(503, new { ok = false, message = failure ?? "Seerr ist noch nicht eingerichtet." });
+
+        /// <summary>Seerr's own API key in X-Api-Key: Seerr's side asking on its own behalf; else null.</summary>
+        private string ControlCredentials()
+        {
+            var key = Request.Headers["X-Api-Key"].ToString();
+            var stored = Services.SeerrStore.Read(_paths).ApiKey;
+            return key.Length > 0 && stored.Length > 0 && key == stored ? key : null;
+        }
+
+        /// <summary>A document of Seerr's API by a path relative to it ("../api/v1/movie/603"); as the
+        /// caller's linked Seerr account when asUser is set. Null when Seerr has none.</summary>
+        private Task<System.Text.Json.JsonElement?> Fetch(string path, Caller me, bool asUser, CancellationToken token)
+        {
+            int? seerrUser = asUser && me is not null && Services.WishlistStore.Read(_paths).SeerrAccess.TryGetValue(me.Id, out var link) && link.ById ? link.SeerrId : null;
+            return new Services.SeerrApi(Services.SeerrStore.Read(_paths)).DocumentAsync(path, seerrUser, token);
+        }
+
+        /// <summary>A film's entry in Seerr's catalogue: its collection and crew.</summary>
+        private async Task<Seerr.Film> Catalogue(string path, Caller me, bool asUser, CancellationToken token)
+            => await Fetch(path, me, asUser, token) is { } doc ? System.Text.Json.JsonSerializer.Deserialize<Seerr.Film>(doc, System.Text.Json.JsonSerializerOptions.Web) : null;
+    }
+
+    namespace Seerr
+    {
+        /// <summary>A film as Seerr's movie route gives it, as far as the collection box reads it.</summary>
+        public sealed class Film
+        {
+            public int Id { get; set; }
+            public string Title { get; set; }
+            [System.Text.Json.Serialization.JsonPropertyName("collection")]
+            public FilmCollection BelongsToCollection { get; set; }
+            public FilmCredits Credits { get; set; }
+            [System.Text.Json.Serialization.JsonIgnore]
+            public List<FilmCrew> Crew => Credits?.Crew;
+        }
+
+        public sealed class FilmCollection
+        {
+            public int Id { get; set; }
+            public string Name { get; set; }
+        }
+
+        public sealed class FilmCredits
+        {
+            public List<FilmCrew> Crew { get; set; }
+        }
+
+        public sealed class FilmCrew
+        {
+            public int Id { get; set; }
+            public string Name { get; set; }
+            public string Job { get; set; }
+        }
     }
 }

@@ -15,6 +15,9 @@ public class ArrServer
     /// <summary>Adresse des Servers.</summary>
     public string Url { get; set; } = string.Empty;
 
+    /// <summary>Nur steuernde Instanz: ihre Releases lassen sich hier nicht ersetzen.</summary>
+    public bool IsController { get; set; }
+
     /// <summary>Zugangschlüssel des Arr-Servers (Einstellungen → Allgemein).</summary>
     public string ApiKey { get; set; } = string.Empty;
 

@@ -131,6 +131,50 @@ public static partial class MultiWishRules
         return (true, peer.Id);
     }
 
+    /// <summary>Where this user may send a wish: "" is this instance (when it can download), then
+    /// the eligible peers. Without the right to choose only the own instance is left: the one the
+    /// user's shadow requests on, else this one.</summary>
+    public static List<string> Choices(MultiData d, bool selfCanDownload, string? requestOn, bool mayChoose)
+    {
+        var all = new List<string>();
+        if (selfCanDownload)
+        {
+            all.Add(string.Empty);
+        }
+
+        if (MayForwardTo(d))
+        {
+            all.AddRange(d.Instances.Where(CanTarget).Select(i => i.Id));
+        }
+
+        return mayChoose ? all : all.Where(c => c == (requestOn ?? string.Empty)).ToList();
+    }
+
+    /// <summary>The target of a new wish among the choices as (allowed, remote peer id or null for
+    /// here). No choices at all: a plain wish here. Empty request: the only choice, or here. Auto
+    /// follows the wish order (Resolve) within the choices.</summary>
+    public static (bool Allowed, string? Remote) Pick(MultiData d, List<string> choices, string? requested)
+    {
+        if (choices.Count == 0)
+        {
+            return (string.IsNullOrEmpty(requested), null);
+        }
+
+        if (string.IsNullOrEmpty(requested))
+        {
+            var only = choices.Count == 1 ? choices[0] : string.Empty;
+            return (choices.Contains(only), only.Length == 0 ? null : only);
+        }
+
+        if (requested == Auto)
+        {
+            var (own, target) = Resolve(d, Auto, choices.Contains(string.Empty));
+            return target == null || choices.Contains(target) ? (own, target) : (choices.Contains(string.Empty), null);
+        }
+
+        return choices.Contains(requested) ? (true, requested == d.InstanceId ? null : requested) : (false, null);
+    }
+
     private static string? Clip(string? text, int max)
     {
         var t = text?.Trim();

@@ -34,6 +34,19 @@ internal sealed partial class SeerrApi
 
     public SeerrApi(SeerrSettings settings) => this.settings = settings;
 
+    private static (DateTime At, string? Text) _failure;
+
+    /// <summary>Why Seerr could not be reached, for a minute after it failed; any reply clears it.</summary>
+    public static string? FailureText => DateTime.UtcNow - _failure.At < TimeSpan.FromMinutes(1) ? _failure.Text : null;
+
+    /// <summary>A document of Seerr's API by a path relative to it ("../api/v1/movie/603"); null when Seerr has none.</summary>
+    public async Task<JsonElement?> DocumentAsync(string path, int? asUser, CancellationToken token)
+    {
+        var r = await CallAsync(HttpMethod.Get, new Uri(new Uri("http://seerr/api/v1/"), path).PathAndQuery["/api/v1".Length..], null, token, asUser).ConfigureAwait(false);
+        RequireKey(r);
+        return r.Status == 200 ? r.Json : null;
+    }
+
     private async Task<Reply> CallAsync(HttpMethod method, string path, object? body, CancellationToken token, int? asUser = null)
     {
         // The configured URL is joined as is; a trailing slash in it would yield a double slash
@@ -61,6 +74,7 @@ internal sealed partial class SeerrApi
         {
             using var res = await Http.SendAsync(req, cts.Token).ConfigureAwait(false);
             var code = (int)res.StatusCode;
+            _failure = default;
             // Any 3xx counts as a wrong address, because redirects are never followed and the body
             // would be a redirect page.
             if (code is >= 300 and < 400)
@@ -99,13 +113,15 @@ internal sealed partial class SeerrApi
         }
         catch (HttpRequestException)
         {
-            throw new SeerrException("Seerr ist unter dieser Adresse nicht erreichbar.");
+            _failure = (DateTime.UtcNow, "Seerr ist unter dieser Adresse nicht erreichbar.");
+            throw new SeerrException(_failure.Text);
         }
         catch (OperationCanceledException) when (!token.IsCancellationRequested)
         {
             // Only the 15-second limit lands here; a cancel from the caller's own token passes
             // through unchanged.
-            throw new SeerrException("Seerr antwortet nicht (Zeitüberschreitung).");
+            _failure = (DateTime.UtcNow, "Seerr antwortet nicht (Zeitüberschreitung).");
+            throw new SeerrException(_failure.Text);
         }
     }
 

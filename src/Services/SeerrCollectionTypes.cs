@@ -21,4 +21,8 @@ public sealed record SeerrCollection(
     string? Overview,
     string? PosterPath,
     string? BackdropPath,
-    List<SeerrPart> Parts);
+    List<SeerrPart> Parts)
+{
+    /// <summary>For a person's filmography: the person's TMDB id; null for a collection.</summary>
+    public int? PersonId { get; init; }
+}

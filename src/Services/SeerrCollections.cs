@@ -5,6 +5,9 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using MediaBrowser.Common.Configuration;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Services;
 
@@ -187,7 +190,7 @@ public static class SeerrCollections
             + ",\"parts\":[" + string.Join(",", list.Select(p => p.GetRawText())) + "]}");
         try
         {
-            return Parse(part.RootElement, today) is { } v ? (v, embroidered) : null;
+            return Parse(part.RootElement, today) is { } v ? (v with { PersonId = personId }, embroidered) : null;
         }
         finally
         {
@@ -220,6 +223,52 @@ public static class SeerrCollections
         }
 
         Cache[key] = (DateTime.UtcNow, value);
+    }
+
+    /// <summary>A collection by its TMDB id, from the cache or built from the document that
+    /// <paramref name="fetch"/> gets for (id, language). A call with control credentials (Seerr's
+    /// own side, after a change there) always rebuilds it.</summary>
+    public static async Task<SeerrCollection?> GetAsync(IApplicationPaths paths, int id, string? credentials,
+        Func<string, string, CancellationToken, Task<JsonElement?>> fetch, CancellationToken token)
+    {
+        var key = "c:" + id.ToString(CultureInfo.InvariantCulture);
+        if (credentials is null && TryCached(key, out var cached))
+        {
+            return cached;
+        }
+
+        var doc = await fetch(id.ToString(CultureInfo.InvariantCulture), "de", token).ConfigureAwait(false);
+        var value = doc is { } d ? Parse(d, DateTime.UtcNow) : null;
+        Remember(key, value);
+        return value;
+    }
+
+    /// <summary>Collections by name: the collections of the films Seerr finds for the words (the
+    /// first ten hits), each once.</summary>
+    public static async Task<object> SearchAsync(IApplicationPaths paths, string q,
+        Func<string, string, CancellationToken, Task<JsonElement?>> fetch, CancellationToken token)
+    {
+        var api = new SeerrApi(SeerrStore.Read(paths));
+        var ids = new List<int>();
+        foreach (var hit in (await api.SearchAsync(q, "movie", 1, token).ConfigureAwait(false)).Take(10))
+        {
+            if (await api.DocumentAsync("../api/v1/movie/" + hit.Tmdb, null, token).ConfigureAwait(false) is { } movie
+                && CollectionIdOf(movie) is int id && !ids.Contains(id))
+            {
+                ids.Add(id);
+            }
+        }
+
+        var results = new List<object>();
+        foreach (var id in ids)
+        {
+            if (await GetAsync(paths, id, null, fetch, token).ConfigureAwait(false) is { } c)
+            {
+                results.Add(new { id = c.Id, name = c.Name, poster = SeerrApi.PosterUrl(c.PosterPath), parts = c.Parts.Count });
+            }
+        }
+
+        return new { results };
     }
 
     /// <summary>The member <paramref name="tmdb"/> of a cached collection, or null when the

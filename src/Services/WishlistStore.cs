@@ -191,6 +191,9 @@ public class WishlistData
 {
     public List<WishItem> Items { get; set; } = [];
 
+    /// <summary>Laufender Zähler der Wunsch-Kennungen („w42“); steigt nur.</summary>
+    public int Nextid { get; set; }
+
     /// <summary>Qualities, languages, formats etc. are administered options.</summary>
     public WishOptions? Options { get; set; }
     /// <summary>Jellyfin users that can file a wish in addition to administrators.</summary>
@@ -341,6 +344,28 @@ public static class WishlistStore
                 break;
         }
         return result;
+    }
+
+    /// <summary>
+    /// Takes the shared profiles, their rules and the default profile of the admin's body into
+    /// data; everything else stays. Nameless profiles drop out, option choices are cleaned, and a
+    /// default that names no profile is cleared. Returns the stored profiles.
+    /// </summary>
+    public static List<WishProfile> Merge(WishlistData data, WishlistData body)
+    {
+        var options = OptionsOf(data);
+        data.Profiles = (body.Profiles ?? []).Where(p => !string.IsNullOrWhiteSpace(p.Name)).Take(50).Select(p => new WishProfile
+        {
+            Id = string.IsNullOrWhiteSpace(p.Id) ? Guid.NewGuid().ToString("N") : p.Id,
+            Name = p.Name.Trim(),
+            Quality = CleanOne(p.Quality, options.Qualities),
+            Languages = CleanMany(p.Languages, options.Languages),
+            Audio = CleanMany(p.Audio, options.Audio),
+            Video = CleanMany(p.Video, options.Video),
+        }).ToList();
+        data.ProfileRules = body.ProfileRules ?? [];
+        data.DefaultProfile = data.Profiles.Any(p => p.Id == body.DefaultProfile) ? body.DefaultProfile : null;
+        return data.Profiles;
     }
 
     public static WishlistData Read(IApplicationPaths paths)
