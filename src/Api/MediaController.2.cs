@@ -61,6 +61,11 @@ public partial class MediaController
     /// </summary>
     private List<MonitorEntry> MonitorList() => _monitor ??= MediaMonitor.Read(_paths);
 
+    /// <summary>Prüft einen Eintrag (mit force auch, wenn nichts fällig ist) und sucht bei Bedarf.</summary>
+    private static Task<MonitorEntry?> MonitorRun(IApplicationPaths paths, ILibraryManager library, IUserManager users,
+        ILogger logger, CancellationToken token, string id, bool force = false)
+        => MediaMonitor.CheckAsync(paths, library, users, logger, id, force, token);
+
     /// <summary>Id des laufenden Monitor-Eintrags zu einem Titel, falls es einen gibt.</summary>
     private string? MonitorOf(string app, string instance, int? arrId)
         => arrId is null
@@ -276,21 +281,6 @@ public partial class MediaController
             }
         });
         return new { ok = true, id = added, message = "Im Release-Monitor aufgenommen, die erste Suche läuft." };
-    }
-
-    /// <summary>Nächste Suche sofort anstoßen (Admin). Neuer Versuch zählt mit.</summary>
-    [HttpPost("Monitor/{id}/Check")]
-    public async Task<ActionResult<object>> MonitorCheck([FromRoute] string id, CancellationToken token)
-    {
-        // This reads the store directly, not the cached list.
-        if (MediaMonitor.Read(_paths).All(e => e.Id != id))
-        {
-            return new { ok = false, message = "Diesen Eintrag gibt es nicht mehr." };
-        }
-        var check = await MonitorRun(_paths, _library, _users, _logger, token, id, force: true);
-        return new { ok = check.Checked != null, message = check.Checked != null
-            ? "Prüfung angestoßen."
-            : "Diese Titelart wird von Seerr nicht ausgewertet oder ihr Dienst ist nicht erreichbar." };
     }
 
     /// <summary>Beenden oder fortsetzen (Admin). Die Uhr läuft für diese Zeit nicht weiter.</summary>

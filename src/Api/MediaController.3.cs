@@ -37,7 +37,7 @@ public partial class MediaController : ControllerBase
             error = seen?.Error ?? string.Empty
         });
     }
-    private static void FeedRow(string kind, string id, string name, MediaSettings media, List<object> list)
+    private static void AddService(List<object> list, MediaSettings media, string kind, string id, string name)
     {
         // Same key scheme as Row, so status and on/off match the overview rows.
         var service = kind + ":" + id;

@@ -16,54 +16,6 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api;
 // The user's own media area — the releases tab on a title page and the download board lead here.
 public partial class MediaController : ControllerBase
 {
-    // Without the switch everything stops at once; otherwise the download clients' queues and the board's titles.
-    [HttpGet("Config")]
-    public async Task<ActionResult<object>> Config(CancellationToken token)
-    {
-        // Queue and board state change between calls, so the response must not be cached.
-        Response.Headers.CacheControl = "no-store";
-        var media = MediaStore.Read(_paths);
-        if (!media.Enabled)
-        {
-            return new { enabled = false };
-        }
-        // Awaited before Board is read, so the filter below sees whatever state this call leaves.
-        await MediaDownloads.NotesAsync(_paths, _library, token).ConfigureAwait(false);
-        // Only titles added by a listed admin are shown, matched case-insensitively.
-        var board = MediaDownloads.Board
-            .Where(item => media.Admins.Contains(item.AddedBy, StringComparer.OrdinalIgnoreCase))
-            .ToList();
-        // The download clients already set up get listed with their queue.
-        var probes = await Task.WhenAll(SabStore.Read(_paths).All()
-            .Where(settings => settings.Enabled && settings.HasAddress)
-            .ToList()
-            .Select(settings => _sab.ProbeAsync(settings, token))).ConfigureAwait(false);
-        // A blank label falls back to the client type.
-        var queues = probes
-            .Select(probed => new
-            {
-                id = probed.Settings.Id,
-                label = string.IsNullOrWhiteSpace(probed.Settings.Label) ? probed.Settings.Type : probed.Settings.Label,
-                type = probed.Settings.Type,
-                watching = probed.Settings.Watching,
-                connected = probed.Status.State == SabState.Connected,
-                queued = probed.Status.Queued.Length,
-                paused = probed.Status.Paused,
-                speed = probed.Status.Speed,
-            })
-            .ToList();
-        var titles = board
-            .OrderBy(item => item.Title, StringComparer.CurrentCultureIgnoreCase)
-            .Select(item => new
-            {
-                key = item.Key,
-                title = item.Title,
-                addedBy = item.AddedBy,
-            })
-            .ToList();
-        return new { enabled = true, queues, titles };
-    }
-
     // Release search for a title; a season number picks which one.
     [HttpGet("Releases")]
     public async Task<ActionResult<object>> Releases(string itemId, int? season, bool whole, CancellationToken token)
@@ -77,7 +29,7 @@ public partial class MediaController : ControllerBase
     }
 
     [HttpPost("Queue")]
-    [Authorize(Policy = Policies.RequiresElevation)]
+    [Authorize(Policy = "RequiresElevation")]
     public async Task<ActionResult<object>> Queue([FromBody] ReleaseBody body, CancellationToken token)
     {
         var item = MediaDownloads.Find(body.Key);
@@ -118,7 +70,7 @@ public partial class MediaController : ControllerBase
 
     // Add without a chosen release.
     [HttpPost("Add")]
-    [Authorize(Policy = Policies.RequiresLibraryAccess)]
+    [Authorize(Policy = "DefaultAuthorization")]
     public async Task<ActionResult<object>> Add(string itemId, CancellationToken token)
     {
         var item = LibraryItem(itemId);

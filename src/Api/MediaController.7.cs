@@ -130,7 +130,7 @@ public partial class MediaController
         lock (Testing) { if (!Testing.Add(key)) return new { ok = false, message = "Der Test läuft schon." }; }
         try
         {
-            var (ok, version, message, paths) = await RunTestAsync(service, id, token);
+            var (ok, version, message, paths) = await ServiceHealthAsync(id, service, token);
             // A null result means no such service entry, and nothing is stored.
             if (ok is null) return NotFound();
             // One timestamp is taken so the stored and returned times match.

@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Jellyfin.Plugin.BetterJellyfin.Model;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Services;
 
@@ -120,10 +119,10 @@ public sealed class ArrApi
         return new ArrQueueRow(
             Id: Int(r, "id") ?? 0,
             TitleId: Int(r, this.Movies ? "movieId" : this.Music ? "albumId" : "seriesId"),
-            ArtistId: this.Music ? Int(r, "artistId") : null,
+            ParentId: this.Music ? Int(r, "artistId") : null,
             Season: Int(r, "seasonNumber") ?? (episode.ValueKind == JsonValueKind.Object ? Int(episode, "seasonNumber") : null),
             Episode: episode.ValueKind == JsonValueKind.Object ? Int(episode, "episodeNumber") : null,
-            Title: Text(r, "title"),
+            Release: Text(r, "title"),
             Status: Text(r, "status"),
             TrackedStatus: Text(r, "trackedDownloadStatus"),
             TrackedState: Text(r, "trackedDownloadState"),
@@ -132,8 +131,8 @@ public sealed class ArrApi
             SizeLeft: Number(r, "sizeleft") ?? 0,
             Eta: Date(r, "estimatedCompletionTime"),
             DownloadId: Text(r, "downloadId"),
-            OwnerTitle: owner.ValueKind == JsonValueKind.Object ? Text(owner, "title") : string.Empty,
-            OwnerYear: owner.ValueKind == JsonValueKind.Object ? Int(owner, "year") : null);
+            Name: owner.ValueKind == JsonValueKind.Object ? Text(owner, "title") : string.Empty,
+            Year: owner.ValueKind == JsonValueKind.Object ? Int(owner, "year") : null);
     }
 
     /// <summary>
@@ -243,7 +242,7 @@ public sealed class ArrApi
         // HasFile needs a file for every track: 12 of 12 gives true, while 10 of 12 or 0 of 0 give
         // false. The counters go into a single season numbered 0.
         return new ArrTitle(Int(x, "id") ?? 0, Text(x, artist ? "artistName" : "title"), null,
-            monitored, HasFile: tracks > 0 && files >= tracks, Reliable: true, Date(x, "releaseDate"), null,
+            monitored, HasFile: tracks > 0 && files >= tracks, IsAvailable: true, Date(x, "releaseDate"), null,
             Int(x, "qualityProfileId") ?? 0, null, null, Seasons: new[] { new ArrSeason(0, monitored, files, tracks) });
     }
 
@@ -464,14 +463,14 @@ public sealed class ArrApi
                     : this.Music ? null
                     : Int(x, "tmdbId") is > 0 and var t ? t.ToString(CultureInfo.InvariantCulture) : null,
                 Tvdb: !this.Movies && !this.Music ? Int(x, "tvdbId") is > 0 and var v ? v.ToString(CultureInfo.InvariantCulture) : null : null,
-                MusicBrainz: this.Music ? Text(x, artist ? "foreignArtistId" : "foreignAlbumId") : null,
+                Mbid: this.Music ? Text(x, artist ? "foreignArtistId" : "foreignAlbumId") : null,
                 Poster: poster,
                 Overview: overview.Length > 280 ? string.Concat(overview.AsSpan(0, 280), " …") : overview,
                 Monitored: Flag(x, "monitored"),
                 HasFile: hasFile,
                 Status: Text(x, "status"),
-                Excluded: excluded,
-                Album: album);
+                Seasons: excluded,
+                Artist: album);
         }).Where(h => h.Title.Length > 0).ToList();
     }
 
@@ -599,11 +598,12 @@ public sealed class ArrApi
             Year: Int(m, "year"),
             Monitored: Flag(m, "monitored"),
             HasFile: Flag(m, "hasFile"),
-            Reliable: Flag(m, "isAvailable"),
-            Released: released,
-            AvailabilityKey: Text(m, "minimumAvailability"),
-            QualityProfileId: Int(m, "qualityProfileId") ?? 0,
+            IsAvailable: Flag(m, "isAvailable"),
+            ReleaseDate: released,
+            MinimumAvailability: Text(m, "minimumAvailability"),
+            ProfileId: Int(m, "qualityProfileId") ?? 0,
             Tmdb: Int(m, "tmdbId") is int tmdb ? tmdb.ToString(CultureInfo.InvariantCulture) : null,
+            Tvdb: null,
             Seasons: []);
     }
 
@@ -630,10 +630,10 @@ public sealed class ArrApi
             Year: Int(s, "year"),
             Monitored: Flag(s, "monitored"),
             HasFile: seasons.Any(x => x.Files > 0),
-            Reliable: true,
-            Released: null,
-            AvailabilityKey: null,
-            QualityProfileId: Int(s, "qualityProfileId") ?? 0,
+            IsAvailable: true,
+            ReleaseDate: null,
+            MinimumAvailability: null,
+            ProfileId: Int(s, "qualityProfileId") ?? 0,
             Tmdb: tmdb is > 0 ? tmdb.Value.ToString(CultureInfo.InvariantCulture) : null,
             Tvdb: tvdb is > 0 ? tvdb.Value.ToString(CultureInfo.InvariantCulture) : null,
             Seasons: seasons);
@@ -913,7 +913,7 @@ public sealed class ArrApi
         => this.CallAsync(HttpMethod.Delete, "queue/" + queueId + "?removeFromClient=true&blocklist=false&skipRedownload=true", null, token, 8);
 
     /// <summary>The server's episode id and (if present) the id of its file.</summary>
-    public async Task<(int EpisodeId, int? FileId)?> EpisodeAsync(int seriesId, int season, int number, CancellationToken token)
+    public async Task<(int Episode, int? File)?> EpisodeAsync(int seriesId, int season, int number, CancellationToken token)
     {
         var records = await this.CallAsync(HttpMethod.Get, "episode?seriesId=" + seriesId, null, token, 8).ConfigureAwait(false);
         // Episodes without a season or episode number never match.

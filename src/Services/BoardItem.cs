@@ -48,4 +48,7 @@ public sealed record BoardItem(
     /// handle its absence.
     /// </summary>
     public string? WishKey { get; init; }
+
+    /// <summary>Art und Server-Kennung in einem, z. B. „sonarr2".</summary>
+    public string Instance => Kind + InstanceId;
 }

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Jellyfin.Plugin.BetterJellyfin.Web.Media;
 using MediaBrowser.Common.Configuration;
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Entities.Audio;
@@ -168,7 +167,7 @@ public static class MediaReleases
             if (number is not null)
             {
                 var found = await api.EpisodeAsync(title.Id, season.Value, number.Value, token).ConfigureAwait(false);
-                return found is null ? null : new ReleaseTarget(api, title.Id, found.Value.Episode, found.Value.File, found.Value.File is { } f ? [f] : []);
+                return found is null ? null : new ReleaseTarget(api, title.Id, found.Value.Episode, null, found.Value.File is { } f ? [f] : []);
             }
 
             // Season is set only on season-wide targets. ListAsync, ReplaceAsync and GrabAsync

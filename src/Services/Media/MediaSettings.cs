@@ -86,6 +86,34 @@ public class MediaSettings
 
     /// <summary>Gets or sets the translations between Jellyfin's paths and Radarr's, Sonarr's and Lidarr's.</summary>
     public List<PathMap> Paths { get; set; } = [];
+
+    /// <summary>Gets or sets the last test of each service, keyed by service.</summary>
+    public Dictionary<string, MediaTest> Tests { get; set; } = [];
+
+    /// <summary>Adds a Prowlarr instance, or changes the one with this id; a null key keeps the stored one.</summary>
+    /// <returns>The id, or null when the id to change is not there.</returns>
+    public string? SaveProwlarr(string? id, string name, string url, string? key)
+    {
+        var server = string.IsNullOrEmpty(id) ? null : Prowlarr.FirstOrDefault(p => p.Id == id);
+        if (!string.IsNullOrEmpty(id) && server is null) return null;
+        if (server is null) Prowlarr.Add(server = new ProwlarrServer());
+        server.Name = name;
+        server.Url = url;
+        if (key is not null) server.ApiKey = key;
+        return server.Id;
+    }
+
+    /// <summary>Removes a Prowlarr instance with its switch and test.</summary>
+    /// <returns>Its name (or address), or null for an unknown id.</returns>
+    public string? RemoveProwlarr(string id)
+    {
+        var server = Prowlarr.FirstOrDefault(p => p.Id == id);
+        if (server is null) return null;
+        Prowlarr.Remove(server);
+        Off.Remove("prowlarr:" + id);
+        Tests.Remove("prowlarr:" + id);
+        return server.Name.Length > 0 ? server.Name : server.Url;
+    }
 }
 
 /// <summary>Keeps the media settings.</summary>
@@ -155,6 +183,7 @@ public static class MediaStore
             settings.Off ??= [];
             settings.Seen ??= [];
             settings.Paths ??= [];
+            settings.Tests ??= [];
             settings.Monitor ??= new MonitorDeadlines();
             return settings;
         }

@@ -105,6 +105,9 @@ public class MonitorEntry
     /// <summary>Last poll of the app for the title's facts. Left null on rows
     /// from before the field.</summary>
     public DateTime? CheckedAt { get; set; }
+
+    /// <summary>Since when the admin has ended the monitoring; null while it runs.</summary>
+    public DateTime? Hold { get; set; }
 }
 
 /// <summary>A title's facts from the app. `InJellyfin`: the app has the file
