@@ -4,20 +4,6 @@ using MediaBrowser.Common.Configuration;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Services;
 
-/// <summary>Rechte, die ein über die Anmeldung angelegtes Konto erhält.</summary>
-public class SignupRights
-{
-    public string WishMode { get; set; } = "free";
-    public bool Download { get; set; }
-    public bool LiveTv { get; set; }
-    public string WishProfile { get; set; }
-    public bool AllLibraries { get; set; } = true;
-    public List<string> Libraries { get; set; } = new();
-    public bool Transcoding { get; set; } = true;
-    public bool RemoteAccess { get; set; } = true;
-    public bool Hidden { get; set; } = true;
-}
-
 /// <summary>Fassung einer Rechtsseite mit Quelle, Format und Versionen.</summary>
 public class LegalDoc
 {
@@ -138,4 +124,26 @@ public static class SignupStore
             ? JsonSerializer.Deserialize<SignupData>(File.ReadAllText(file), Json) ?? new()
             : new();
     }
+}
+
+/// <summary>Ein Dienst, der Cookies setzt oder Daten lädt, für die Cookie-Seite und die Einwilligung.</summary>
+public class CookieService
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Provider { get; set; } = "";
+    public string Purpose { get; set; } = "";
+    public string Category { get; set; } = "functional";
+    public string Url { get; set; } = "";
+    public string Script { get; set; } = "";
+}
+
+/// <summary>Eine Zustimmung eines Kontos zu einer Fassung einer Rechtsseite.</summary>
+public class ConsentEntry
+{
+    public string UserId { get; set; } = "";
+    public string UserName { get; set; } = "";
+    public DateTime At { get; set; }
+    public string Doc { get; set; } = "";
+    public int Version { get; set; }
 }
