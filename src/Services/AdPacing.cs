@@ -37,6 +37,17 @@ public static partial class AdPacing
     }
 
     /// <summary>
+    /// Die vom Admin erlaubten Betriebsarten (Komma-Liste) in der Reihenfolge von Known; unbekannte fallen weg.
+    /// Bleibt nichts übrig, sind alle erlaubt, damit Effective immer eine erste Wahl hat.
+    /// </summary>
+    public static string[] Allowed(string? allowedCsv)
+    {
+        var given = (allowedCsv ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var allowed = Array.FindAll(Known, k => Array.IndexOf(given, k) >= 0);
+        return allowed.Length > 0 ? allowed : Known;
+    }
+
+    /// <summary>
     /// The result is the lower of wanted and max, kept within 0 to 5. Wanted 8 with max 10 gives 5.
     /// </summary>
     public static int Limit(int wanted, int max) => Math.Clamp(Math.Min(wanted, max), 0, 5);
