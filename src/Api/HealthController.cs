@@ -109,13 +109,13 @@ public class HealthController : ControllerBase
     {
         HealthStore.Update(_paths, data =>
         {
-            // Replaces the whole settings object: fields the body leaves out become null, and
+            // Replaces the whole settings object: lists the body leaves out become empty, and
             // EveryDays falls back to the DTO default of 7.
             data.Settings = new HealthSettings
             {
                 Language = body.Language,
-                Off = body.Off,
-                SkipLibraries = body.SkipLibraries,
+                Off = body.Off ?? new(),
+                SkipLibraries = body.SkipLibraries ?? new(),
                 EveryDays = body.EveryDays,
             };
             return 0;

@@ -43,8 +43,8 @@ public class VersionMergeTask : IScheduledTask
     /// <inheritdoc />
     public Task ExecuteAsync(System.IProgress<double> progress, CancellationToken cancellationToken)
     {
-        // force: true makes a manual run merge even when the MergeMovieVersions toggle is off.
-        return new VersionMerger(_library, _logger).RunAsync(progress, cancellationToken, force: true);
+        // sameLibrary: true makes a manual run merge even when the MergeMovieVersions toggle is off.
+        return new VersionMerger(_library, _logger).RunAsync(progress, cancellationToken, sameLibrary: true);
     }
 
     /// <summary>

@@ -34,6 +34,12 @@ public class VersionMerger
         _logger = logger;
     }
 
+    /// <summary>
+    /// Angeheftete Fassung einer Quelle: hinter der Kennung bzw. SxxEyy folgt " - " und der Name der Instanz.
+    /// </summary>
+    public static bool IsPinnedFile(string path) =>
+        System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileNameWithoutExtension(path), @"(\]|S\d+E\d+) - .+$");
+
     /// <summary>Anwendungspfade, aus denen der Spiegelordner bestimmt wird.</summary>
     public static MediaBrowser.Common.Configuration.IApplicationPaths? Paths { get; set; }
 
