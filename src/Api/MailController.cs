@@ -863,7 +863,7 @@ public partial class MailController : ControllerBase
         {
             _logger.LogInformation("Better-Jellyfin: E-Mail-Adresse von {User} wurde geändert", name);
             MailCenter.NotifyAddress(_paths, previous, name, "securityChange",
-                new() { ["change"] = "Die E-Mail-Adresse deines Kontos wurde geändert." }, _logger);
+                new Dictionary<string, string> { ["change"] = "Die E-Mail-Adresse deines Kontos wurde geändert." }, _logger);
         }
 
         return new { ok = true };

@@ -193,7 +193,7 @@ public static class HealthScanner
         {
             // Only "warn" findings count as important.
             var important = shown.Count(f => f.Level == "warn");
-            PushCenter.Notify(paths, "adminHealthReport", "Bibliotheken", new()
+            PushCenter.Notify(paths, "adminHealthReport", "Bibliotheken", new Dictionary<string, string>
             {
                 ["change"] = shown.Count + " Befunde in " + count + " Titeln" + (important > 0 ? ", davon " + important + " wichtig" : string.Empty)
             }, logger);
