@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Jellyfin.Data.Enums;
 using MediaBrowser.Common.Configuration;
+using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Model.Entities;
 using Microsoft.Extensions.Logging;
@@ -193,7 +194,7 @@ public static class HealthScanner
         {
             // Only "warn" findings count as important.
             var important = shown.Count(f => f.Level == "warn");
-            PushCenter.Notify(paths, "adminHealthReport", "Bibliotheken", new()
+            PushCenter.Notify(paths, "adminHealthReport", "Bibliotheken", new Dictionary<string, string>
             {
                 ["change"] = shown.Count + " Befunde in " + count + " Titeln" + (important > 0 ? ", davon " + important + " wichtig" : string.Empty)
             }, logger);
