@@ -233,9 +233,11 @@ public partial class TwoFactorGuard
                     }
                     else if (account.Method == "mail")
                     {
-                        // A mail is sent only when the posted password matches the stored one, so
-                        // an unknown caller cannot trigger mails.
-                        var known = pw == (TwoFactorPassword.Open(paths, account.Secret, out var legacy) ?? legacy);
+                        // A mail is sent only when the posted password is the account's own (the
+                        // server checks it without signing in), so an unknown caller cannot trigger mails.
+                        bool known;
+                        try { known = await users.AuthenticateUser(user.Username, pw ?? string.Empty, context.Connection.RemoteIpAddress?.ToString() ?? string.Empty, false).ConfigureAwait(false) is not null; }
+                        catch (Exception ex) when (ex is not OperationCanceledException) { known = false; }
                         if (known)
                         {
                             note = await SendMail(paths, user.Id, user.Username, logger, CancellationToken.None).ConfigureAwait(false);
