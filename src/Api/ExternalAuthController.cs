@@ -11,6 +11,7 @@ using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.Session;
 using MediaBrowser.Model.Users;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 
@@ -401,6 +402,124 @@ public class ExternalAuthController : ControllerBase
             return NotFound();
         }
         return Content(Saml.SpMetadata(SpEntityId(d), Callback(d, "saml")), "application/samlmetadata+xml; charset=utf-8");
+    }
+
+    /// <summary>
+    /// Löst den Einmalcode aus #bjsso= gegen eine Sitzung ein, nur im Browser, der die Anmeldung
+    /// begonnen hat. Mit KeepTwoFactor fragt es vorher den zweiten Faktor ab.
+    /// </summary>
+    [HttpPost("Redeem")]
+    [AllowAnonymous]
+    public async Task<ActionResult<object>> Redeem([FromBody] ExternalRedeemInput input, CancellationToken token)
+    {
+        Response.Headers.CacheControl = "no-store";
+        var d = ExternalAuthStore.Read(_paths);
+        var now = DateTime.UtcNow;
+        var peer = ClientIpResolver.Text(HttpContext) ?? "?";
+        var key = "redeem:" + peer;
+        if (ExternalAuthRuntime.Blocked(key, now))
+        {
+            return Fail("Zu viele Versuche. Bitte warte " + ExternalAuthRuntime.BlockMinutes + " Minuten.");
+        }
+        var code = input.Code?.Trim() ?? string.Empty;
+        var issued = ExternalAuthRuntime.Peek(code, Binder(), now);
+        var user = issued is null ? null : _users.GetUserById(issued.User);
+        if (issued is null || user is null)
+        {
+            ExternalAuthRuntime.Fail(key, now);
+            return Fail("Die Anmeldung ist abgelaufen. Bitte melde dich noch einmal an.");
+        }
+        // Der zweite Faktor gilt auch bei der fremden Anmeldung, wenn so eingestellt.
+        if (d.KeepTwoFactor && TwoFactorStore.Active(_paths, user.Id) is { } second)
+        {
+            if (string.IsNullOrWhiteSpace(input.TwoFactorCode))
+            {
+                var note = second.Method == "mail" ? await SendMailCodeAsync(user.Id, user.Username, token).ConfigureAwait(false) : "Bitte gib den Code aus deiner App ein.";
+                return new ObjectResult(new { ok = false, twoFactor = second.Method, error = note });
+            }
+            if (!TwoFactorCheck.Accept(_paths, user.Id, input.TwoFactorCode.Trim(), now))
+            {
+                ExternalAuthRuntime.Fail(key, now);
+                return new ObjectResult(new { ok = false, twoFactor = second.Method, error = "Der Code stimmt nicht." });
+            }
+        }
+        // Peek ließ den Code liegen; nur wer ihn jetzt entfernt, meldet an.
+        if (!ExternalAuthRuntime.Consume(code))
+        {
+            return Fail("Die Anmeldung ist abgelaufen. Bitte melde dich noch einmal an.");
+        }
+        ExternalAuthRuntime.Clear(key);
+        DropBinder();
+        var result = await _sessions.AuthenticateDirect(new AuthenticationRequest
+        {
+            UserId = user.Id,
+            Username = user.Username,
+            App = Device(input.App, "Jellyfin Web", 64),
+            AppVersion = Device(input.AppVersion, "0", 32),
+            DeviceId = Device(input.DeviceId, ExternalCrypto.Random(16), 64),
+            DeviceName = Device(input.DeviceName, issued.Provider, 64),
+            RemoteEndPoint = peer,
+        }).ConfigureAwait(false);
+        return new { ok = true, result };
+    }
+
+    /// <summary>
+    /// LDAP-Anmeldung aus dem Formular; endet wie die anderen mit einem Einmalcode für Redeem.
+    /// </summary>
+    [HttpPost("ldap/Login")]
+    [AllowAnonymous]
+    public async Task<ActionResult<object>> LdapSignIn([FromBody] ExternalLdapInput input, CancellationToken token)
+    {
+        Response.Headers.CacheControl = "no-store";
+        var d = ExternalAuthStore.Read(_paths);
+        if (!Usable(d, "ldap"))
+        {
+            return Fail("Diese Anmeldung ist nicht eingeschaltet.");
+        }
+        var now = DateTime.UtcNow;
+        var key = "ldap:" + (ClientIpResolver.Text(HttpContext) ?? "?");
+        if (ExternalAuthRuntime.Blocked(key, now))
+        {
+            return Fail("Zu viele Versuche. Bitte warte " + ExternalAuthRuntime.BlockMinutes + " Minuten.");
+        }
+        try
+        {
+            var (identity, error) = await LdapLogin.CheckAsync(d.Ldap, ExternalAuthStore.Secret(_paths, d.Ldap.BindPassword) ?? string.Empty,
+                input.Username ?? string.Empty, input.Password ?? string.Empty, token).ConfigureAwait(false);
+            if (identity is null)
+            {
+                ExternalAuthRuntime.Fail(key, now);
+                MultiAudit.Add("extauth.refused", "ldap", "ExternalAuth/ldap", "fehler", error);
+                return Fail(error);
+            }
+            ExternalAuthRuntime.Clear(key);
+            var (code, message) = await CompleteAsync(d, identity, NewBinder(d, false)).ConfigureAwait(false);
+            return code is null ? Fail(message) : new { ok = true, code };
+        }
+        catch (Exception ex) when (ex is LdapException or System.Net.Sockets.SocketException or IOException or FormatException or OperationCanceledException or System.Security.Authentication.AuthenticationException)
+        {
+            _logger.LogWarning(ex, "Better-Jellyfin: LDAP-Anmeldung fehlgeschlagen");
+            return Fail("Der LDAP-Server ist gerade nicht erreichbar.");
+        }
+    }
+
+    /// <summary>
+    /// Prüft die gespeicherten LDAP-Angaben; Username sucht, wenn angegeben, einen Benutzer.
+    /// </summary>
+    [HttpPost("Admin/LdapTest")]
+    [Authorize(Policy = "RequiresElevation")]
+    public async Task<ActionResult<object>> LdapTest([FromBody] ExternalLdapInput input, CancellationToken token)
+    {
+        var d = ExternalAuthStore.Read(_paths);
+        try
+        {
+            var message = await LdapLogin.TestAsync(d.Ldap, ExternalAuthStore.Secret(_paths, d.Ldap.BindPassword) ?? string.Empty, input.Username ?? string.Empty, token).ConfigureAwait(false);
+            return new { ok = true, message };
+        }
+        catch (Exception ex) when (ex is LdapException or System.Net.Sockets.SocketException or IOException or FormatException or OperationCanceledException or System.Security.Authentication.AuthenticationException)
+        {
+            return Fail("Keine Verbindung: " + ex.Message);
+        }
     }
 
     private async Task<string> SendMailCodeAsync(Guid id, string name, CancellationToken token)
