@@ -227,9 +227,9 @@ public class AccessController : ControllerBase
         // Library entries are only de-duplicated by exact string, not checked against existing
         // libraries.
         var libraries = (input.Libraries ?? new List<string>()).Distinct().ToList();
-        var policy = user.Policy;
+        var policy = _users.GetUserDto(user).Policy;
 
-        AccessStore.Modify(_paths, d =>
+        AccessStore.Update(_paths, d =>
         {
             if (!d.Users.TryGetValue(key, out var p))
             {
@@ -255,7 +255,7 @@ public class AccessController : ControllerBase
 
         // This runs after the profile is stored, and the reply comes from Get, so it reflects the
         // saved state.
-        await _paths.ApplyAccess(Api.AppPolicyPatcher.Apply(user.Policy, key)).ConfigureAwait(false);
+        await _paths.ApplyAccess(Api.AppPolicyPatcher.Apply(_users.GetUserDto(user).Policy, key)).ConfigureAwait(false);
         return Get(id);
     }
 
