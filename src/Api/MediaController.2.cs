@@ -259,7 +259,7 @@ public partial class MediaController
                 return null;
             }
             list.Add(entry);
-            return entry.Title;
+            return entry.Id;
         });
         if (added is null)
         {

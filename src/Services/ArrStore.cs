@@ -37,9 +37,13 @@ public static class ArrStore
             try
             {
                 // A missing file, or JSON that is literally null, gives a fresh empty set.
-                return File.Exists(file)
+                var settings = File.Exists(file)
                     ? JsonSerializer.Deserialize<ArrSettings>(File.ReadAllText(file), Json) ?? new ArrSettings()
                     : new ArrSettings();
+                // Die Schlüssel liegen verschlüsselt in der Datei; ein älterer Klartext-Schlüssel bleibt, wie er ist.
+                foreach (var s in settings.Radarr.Concat(settings.Sonarr).Concat(settings.Lidarr))
+                    s.ApiKey = MultiSecrets.Unprotect(paths, s.ApiKey) ?? s.ApiKey;
+                return settings;
             }
             catch (JsonException)
             {
@@ -61,7 +65,10 @@ public static class ArrStore
 
             // Erst wegschreiben, dann tauschen: eine halb geschriebene Datei bleibt so aus.
             var temp = file + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(settings, Json));
+            var stored = JsonSerializer.Deserialize<ArrSettings>(JsonSerializer.Serialize(settings, Json), Json)!;
+            foreach (var s in stored.Radarr.Concat(stored.Sonarr).Concat(stored.Lidarr).Where(s => s.ApiKey.Length > 0))
+                s.ApiKey = MultiSecrets.Protect(paths, s.ApiKey);
+            File.WriteAllText(temp, JsonSerializer.Serialize(stored, Json));
 
             // Der Zugangschlüssel steht in der Datei – nur der Serverdienst darf sie lesen.
             if (!OperatingSystem.IsWindows())

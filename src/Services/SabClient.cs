@@ -39,7 +39,10 @@ public static class SabStore
 
                 // A file holding the JSON literal null deserializes to null, which falls back to
                 // defaults like a missing file.
-                return JsonSerializer.Deserialize<SabSettings>(File.ReadAllText(file), Json) ?? new SabSettings();
+                var settings = JsonSerializer.Deserialize<SabSettings>(File.ReadAllText(file), Json) ?? new SabSettings();
+                // The keys are stored encrypted; an older plain key stays as it is.
+                foreach (var s in settings.All()) s.ApiKey = MultiSecrets.Unprotect(paths, s.ApiKey) ?? s.ApiKey;
+                return settings;
             }
             catch (JsonException)
             {
@@ -56,7 +59,9 @@ public static class SabStore
             // Creates the plugin folder on first save; a no-op when it already exists.
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             var tmp = file + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(settings, Json));
+            var stored = JsonSerializer.Deserialize<SabSettings>(JsonSerializer.Serialize(settings, Json), Json)!;
+            foreach (var s in stored.All().Where(s => s.ApiKey.Length > 0)) s.ApiKey = MultiSecrets.Protect(paths, s.ApiKey);
+            File.WriteAllText(tmp, JsonSerializer.Serialize(stored, Json));
             // Permissions are set on the temp file before the move, so the key is never readable
             // by others at its final path.
             if (!OperatingSystem.IsWindows())

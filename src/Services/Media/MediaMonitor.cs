@@ -498,11 +498,11 @@ public static class MediaMonitor
         CancellationToken token)
     {
         var now = DateTime.UtcNow;
-        // An active entry is checked when its search is due, when it was never checked, or when
+        // An active entry that is not held is checked when its search is due, when it was never checked, or when
         // its last check is over 30 minutes old. This way the state is refreshed between searches
         // as well.
         var due = Read(paths)
-            .Where(e => Active(e) && (
+            .Where(e => Active(e) && e.Hold == null && (
                 e.NextSearch is not { } n || n <= now ||
                 e.CheckedAt == null || now - e.CheckedAt > TimeSpan.FromMinutes(30)))
             .Select(e => e.Id).ToList();
