@@ -65,7 +65,7 @@ public partial class WishlistController : ControllerBase {
         return new {
             ok,
             message = error,
-            profiles = profiles.Select(p => (object)new { id = p.Id, label = p.Label })
+            profiles = profiles.Select(p => (object)new { id = p.Id, label = p.Name })
         };
     }
 

@@ -170,6 +170,8 @@ public class MultiShadow
     public bool Conflict { get; set; }
     public List<string> Permissions { get; set; } = new();
     public DateTime? LastSync { get; set; }
+    /// <summary>Instanz, auf der dieses Konto seine Wünsche stellt; leer = diese.</summary>
+    public string? RequestOn { get; set; }
 }
 
 /// <summary>Zusätzlich freigegebene Quelladresse einer Instanz.</summary>
