@@ -252,9 +252,9 @@ public partial class MediaController
         MediaMonitor.Move(entry, "searching", "Im Release-Monitor aufgenommen.", entry.Created);
         var added = MediaMonitor.Update(_paths, list =>
         {
-            // An entry whose Id is already stored is not added, and null makes the caller report a
-            // duplicate.
-            if (list.Any(e => e.Id == entry.Id))
+            // An entry for the same title (app, instance, id, season) is not added, and null makes
+            // the caller report a duplicate.
+            if (list.Any(e => MediaMonitor.Same(e, entry)))
             {
                 return null;
             }

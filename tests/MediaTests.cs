@@ -1,0 +1,223 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Jellyfin.Plugin.BetterJellyfin.Api;
+
+namespace Jellyfin.Plugin.BetterJellyfin.Tests;
+
+/// <summary>Media management and downloads through the example host and the Radarr, Sonarr, Lidarr,
+/// Prowlarr and SABnzbd stand-ins.</summary>
+[Collection("media")]
+public sealed class MediaTests
+{
+    private const string Base = "/BetterJellyfin/";
+
+    private static async Task<(WebApplication App, string Url)> StandInAsync(string name)
+    {
+        var (app, address) = await StandIns.StartAsync(name);
+        return (app, address.ToString().TrimEnd('/'));
+    }
+
+    private static async Task Catalog(string url, object entries)
+        => (await new HttpClient().PostAsJsonAsync(url + "/catalog", entries)).EnsureSuccessStatusCode();
+
+    private static async Task<JsonNode> Arr(string url, string key, string path, object? body = null)
+    {
+        using var client = new HttpClient();
+        client.DefaultRequestHeaders.Add("X-Api-Key", key);
+        return await (body is null ? await client.GetAsync(url + path) : await client.PostAsJsonAsync(url + path, body)).JsonAsync();
+    }
+
+    /// <summary>A switched-on center with one Radarr that knows "The Matrix" and has an indexer.</summary>
+    private static async Task<(TestHost Host, HttpClient Admin, string Radarr, string Id)> CenterAsync(WebApplication[] keep)
+    {
+        var host = await TestHost.StartAsync();
+        var admin = await host.SignInAsync();
+        var (app, radarr) = await StandInAsync("radarr");
+        keep[0] = app;
+        await Catalog(radarr, new[] { new { tmdbId = 603, title = "The Matrix", year = 1999, status = "released" } });
+        await Arr(radarr, "radarr-key", "/api/v3/indexer", new { name = "Geek", enableInteractiveSearch = true });
+        var id = (await admin.PostJsonAsync(Base + "Arr/radarr", new { Name = "Filme", Url = radarr, ApiKey = "radarr-key" }))["id"]!.GetValue<string>();
+        Assert.True((await admin.PostJsonAsync(Base + "Media/Settings", new { enabled = true }))["ok"]!.GetValue<bool>());
+        return (host, admin, radarr, id);
+    }
+
+    [Fact]
+    public async Task ArrAndSabServers_AddEditTestRemove_KeysStoredProtected()
+    {
+        await using var host = await TestHost.StartAsync();
+        var admin = await host.SignInAsync();
+        var (sonarrApp, sonarr) = await StandInAsync("sonarr");
+        var (sabApp, sab) = await StandInAsync("sabnzbd");
+        await using var _ = sonarrApp;
+        await using var __ = sabApp;
+
+        var id = (await admin.PostJsonAsync(Base + "Arr/sonarr", new { Name = "Serien", Url = sonarr + "/", ApiKey = "sonarr-key" }))["id"]!.GetValue<string>();
+        var listed = (await admin.GetJsonAsync(Base + "Arr"))["sonarr"]![0]!;
+        Assert.Equal(sonarr, listed["url"]!.GetValue<string>());
+        Assert.True(listed["hasKey"]!.GetValue<bool>());
+        var file = await File.ReadAllTextAsync(Path.Combine(host.DataPath, "plugins", "configurations", "BetterJellyfin", "arr.json"));
+        Assert.DoesNotContain("sonarr-key", file);
+        Assert.True((await admin.PostJsonAsync(Base + $"Arr/sonarr/{id}/Test"))["ok"]!.GetValue<bool>());
+
+        // An edit without a key keeps the stored one; a wrong key is named as such.
+        await admin.PostJsonAsync(Base + "Arr/sonarr", new { Id = id, Name = "TV", Url = sonarr, ApiKey = "" });
+        Assert.True((await admin.PostJsonAsync(Base + $"Arr/sonarr/{id}/Test"))["ok"]!.GetValue<bool>());
+        await admin.PostJsonAsync(Base + "Arr/sonarr", new { Id = id, Url = sonarr, ApiKey = "wrong" });
+        Assert.Contains("API-Schlüssel", (await admin.PostJsonAsync(Base + $"Arr/sonarr/{id}/Test"))["message"]!.GetValue<string>());
+        Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync(Base + $"Arr/sonarr/{id}")).StatusCode);
+        Assert.Empty((await admin.GetJsonAsync(Base + "Arr"))["sonarr"]!.AsArray());
+
+        await admin.PostJsonAsync(Base + "Sabnzbd/main", new { Url = sab, ApiKey = "sabnzbd-key" });
+        var test = await admin.PostJsonAsync(Base + "Sabnzbd/main/Test");
+        Assert.Equal("4.3.2", test["version"]!.GetValue<string>());
+        Assert.DoesNotContain("sabnzbd-key", await File.ReadAllTextAsync(Path.Combine(host.DataPath, "plugins", "configurations", "BetterJellyfin", "sabnzbd.json")));
+        await admin.DeleteAsync(Base + "Sabnzbd/main");
+        Assert.Empty((await admin.GetJsonAsync(Base + "Sabnzbd"))["servers"]!.AsArray());
+    }
+
+    [Theory]
+    [InlineData(" http://nas:7878/ ", "http://nas:7878")]
+    [InlineData("https://nas/radarr", "https://nas/radarr")]
+    [InlineData("ftp://nas", "")]
+    [InlineData("nas:7878", "")]
+    [InlineData(null, "")]
+    public void CleanUrl_AcceptsOnlyHttpAddresses(string? url, string expected)
+        => Assert.Equal(expected, ArrController.CleanUrl(url, "radarr"));
+
+    [Fact]
+    public async Task MediaManagement_SwitchSettingsServicesProwlarrAndTest()
+    {
+        var keep = new WebApplication[1];
+        var (host, admin, radarr, id) = await CenterAsync(keep);
+        await using var _ = host;
+        await using var __ = keep[0];
+        var (prowlarrApp, prowlarr) = await StandInAsync("prowlarr");
+        await using var ___ = prowlarrApp;
+        await Arr(prowlarr, "prowlarr-key", "/api/v1/indexer", new { name = "Geek", enable = true });
+        await Arr(prowlarr, "prowlarr-key", "/api/v1/applications", new { name = "Radarr" });
+
+        Assert.True((await admin.GetJsonAsync(Base + "Media/State"))["enabled"]!.GetValue<bool>());
+        var bad = await admin.PostJsonAsync(Base + "Media/Settings", new { pollOpenSeconds = 5 });
+        Assert.False(bad["ok"]!.GetValue<bool>());
+        await admin.PostJsonAsync(Base + "Media/Settings", new { pollIdleMinutes = 30 });
+        Assert.Equal(30, (await admin.GetJsonAsync(Base + "Media/Settings"))["pollIdleMinutes"]!.GetValue<int>());
+
+        var pid = (await admin.PostJsonAsync(Base + "Media/Prowlarr", new { Name = "Indexer", Url = prowlarr, ApiKey = "prowlarr-key" }))["id"]!.GetValue<string>();
+        var services = (await admin.GetJsonAsync(Base + "Media/Services"))["services"]!.AsArray();
+        Assert.Equal(new[] { "radarr:" + id, "prowlarr:" + pid }, services.Select(s => s!["key"]!.GetValue<string>()));
+        Assert.True(services.All(s => s!["configured"]!.GetValue<bool>()));
+
+        var tested = await admin.PostJsonAsync(Base + $"Media/tools/test/prowlarr/{pid}");
+        Assert.True(tested["ok"]!.GetValue<bool>(), tested.ToJsonString());
+        Assert.Contains("1 von 1 Indexern aktiv", tested["details"]![0]!.GetValue<string>());
+        tested = await admin.PostJsonAsync(Base + $"Media/tools/test/radarr/{id}");
+        Assert.Contains("Stammordner /data/movie · 50 GB frei", tested["details"]!.AsArray().Select(d => d!.GetValue<string>()));
+
+        await admin.PostJsonAsync(Base + $"Media/Services/radarr/{id}/Toggle", new { on = false });
+        services = (await admin.GetJsonAsync(Base + "Media/Services"))["services"]!.AsArray();
+        Assert.DoesNotContain(services, s => s!["kind"]!.GetValue<string>() == "radarr");
+        Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync(Base + $"Media/Prowlarr/{pid}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync(Base + $"Media/Prowlarr/{pid}")).StatusCode);
+        var log = (await admin.GetJsonAsync(Base + "Media/Activity"))["items"]!.AsArray();
+        Assert.Equal("Prowlarr entfernt", log[0]!["result"]!.GetValue<string>());
+
+        // The switch off: the monitor answers nothing but that.
+        await admin.PostJsonAsync(Base + "Media/Settings", new { enabled = false });
+        Assert.False((await admin.GetJsonAsync(Base + "Media/Monitor"))["enabled"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task ReleaseMonitor_AddHoldCheckDelete()
+    {
+        var keep = new WebApplication[1];
+        var (host, admin, radarr, id) = await CenterAsync(keep);
+        await using var _ = host;
+        await using var __ = keep[0];
+        var movie = await Arr(radarr, "radarr-key", "/api/v3/movie", new { tmdbId = 603, title = "The Matrix", year = 1999, status = "released", monitored = true });
+        var arrId = movie["id"]!.GetValue<int>();
+
+        var added = await admin.PostJsonAsync(Base + "Media/Monitor", new { App = "radarr", Id = arrId, Type = "movie", Title = "The Matrix", Year = 1999, Tmdb = "603" });
+        var entry = added["id"]!.GetValue<string>();
+        Assert.Contains("schon", (await admin.PostJsonAsync(Base + "Media/Monitor", new { App = "radarr", Id = arrId, Type = "movie", Title = "The Matrix" }))["message"]!.GetValue<string>());
+
+        // The first search (started with the entry) and the check find one acceptable release, and
+        // Radarr grabs it once.
+        Assert.True((await admin.PostJsonAsync(Base + $"Media/Monitor/{entry}/Check"))["ok"]!.GetValue<bool>());
+        Assert.Single((await Arr(radarr, "radarr-key", "/api/v3/queue"))["records"]!.AsArray());
+        Assert.Contains((await admin.GetJsonAsync(Base + "Media/Monitor"))["entries"]![0]!["state"]!.GetValue<string>(), new[] { "found", "downloading" });
+
+        await admin.PostJsonAsync(Base + $"Media/Monitor/{entry}/State", new { action = "end" });
+        var view = (await admin.GetJsonAsync(Base + "Media/Monitor"))["entries"]![0]!;
+        Assert.Null(view["nextSearch"]);
+        await admin.PostJsonAsync(Base + $"Media/Monitor/{entry}/State", new { action = "resume" });
+
+        Assert.True((await (await admin.DeleteAsync(Base + $"Media/Monitor/{entry}")).JsonAsync())["ok"]!.GetValue<bool>());
+        Assert.Empty((await admin.GetJsonAsync(Base + "Media/Monitor"))["entries"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task DownloadsBoard_QueueRowsProfilesReleasesAndTitleActions()
+    {
+        var keep = new WebApplication[1];
+        var (host, admin, radarr, id) = await CenterAsync(keep);
+        await using var _ = host;
+        await using var __ = keep[0];
+        var (sabApp, sab) = await StandInAsync("sabnzbd");
+        await using var ___ = sabApp;
+        await admin.PostJsonAsync(Base + "Sabnzbd/main", new { Url = sab, ApiKey = "sabnzbd-key" });
+        await new HttpClient().GetAsync(sab + "/api?mode=addurl&name=http://x/a.nzb&nzbname=Other&apikey=sabnzbd-key&output=json");
+        await Arr(radarr, "radarr-key", "/api/v3/movie", new { tmdbId = 603, title = "The Matrix", year = 1999, status = "released", monitored = true, addOptions = new { searchForMovie = true } });
+
+        var board = await admin.GetJsonAsync(Base + "Arr/Board");
+        var item = board["items"]!.AsArray().Single()!;
+        Assert.Equal("Wird geladen", item["Headline"]!.GetValue<string>());
+        Assert.Equal("Other", board["sab"]![0]!["Items"]![0]!["Name"]!.GetValue<string>());
+        var key = item["Key"]!.GetValue<string>();
+
+        var profiles = await admin.GetJsonAsync(Base + $"Media/Profiles/{Uri.EscapeDataString(key)}");
+        Assert.Equal(new[] { "HD-1080p", "Ultra-HD" }, profiles["profiles"]!.AsArray().Select(p => p!["name"]!.GetValue<string>()));
+        var set = await admin.PostJsonAsync(Base + "Media/downloads/profile", new { Key = key, ProfileId = 2 });
+        Assert.True(set["ok"]!.GetValue<bool>(), set.ToJsonString());
+
+        var releases = await admin.GetJsonAsync(Base + $"Media/Releases/{Uri.EscapeDataString(key)}");
+        var release = releases["releases"]![0]!;
+        var grabbed = await admin.PostJsonAsync(Base + "Media/Queue", new { Key = key, Guid = release["guid"]!.GetValue<string>(), IndexerId = release["indexerId"]!.GetValue<int>(), Title = "R" });
+        Assert.Equal("Release wird geladen: R.", grabbed["message"]!.GetValue<string>());
+
+        await admin.GetJsonAsync(Base + "Arr/Board");
+        var cancel = await admin.PostJsonAsync(Base + "Media/Titles/Act", new { Key = key, Action = "cancel" });
+        Assert.True(cancel["ok"]!.GetValue<bool>(), cancel.ToJsonString());
+        await admin.GetJsonAsync(Base + "Arr/Board");
+        var retry = await admin.PostJsonAsync(Base + "Media/Titles/Act", new { Key = key, Action = "retry" });
+        Assert.True(retry["ok"]!.GetValue<bool>(), retry.ToJsonString());
+        var history = (await Arr(radarr, "radarr-key", "/api/v3/history"))["records"]!.AsArray().Select(h => h!["eventType"]!.GetValue<string>()).ToList();
+        Assert.Contains("downloadIgnored", history);
+        Assert.Contains("downloadFailed", history);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync(Base + "Media/Titles/Act", new { Key = key, Action = "delete" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task ArrSearch_OptionsAndActions()
+    {
+        var keep = new WebApplication[1];
+        var (host, admin, radarr, id) = await CenterAsync(keep);
+        await using var _ = host;
+        await using var __ = keep[0];
+
+        var options = await admin.GetJsonAsync(Base + "Media/search/options?app=radarr&instance=" + id);
+        Assert.Equal(50, options["roots"]![0]!["freeGb"]!.GetValue<double>());
+        var add = await admin.PostJsonAsync(Base + "Media/search/act", new { Action = "add", Type = "movie", Title = "The Matrix", Tmdb = "603", ProfileId = 2, Search = false });
+        Assert.Equal("In Radarr aufgenommen, ohne Suche.", add["message"]!.GetValue<string>());
+        var movie = (await Arr(radarr, "radarr-key", "/api/v3/movie?tmdbId=603")).AsArray().Single()!;
+        Assert.Equal(2, movie["qualityProfileId"]!.GetValue<int>());
+        var arrId = movie["id"]!.GetValue<int>();
+
+        foreach (var action in new[] { "unmonitor", "monitor", "search" })
+            Assert.True((await admin.PostJsonAsync(Base + "Media/search/act", new { Action = action, Type = "movie", Id = arrId, Title = "The Matrix" }))["ok"]!.GetValue<bool>());
+        Assert.Single((await Arr(radarr, "radarr-key", "/api/v3/queue"))["records"]!.AsArray());
+        var again = await admin.PostJsonAsync(Base + "Media/search/act", new { Action = "add", Type = "movie", Title = "The Matrix", Tmdb = "603" });
+        Assert.Equal("Dieser Titel ist schon in Radarr.", again["message"]!.GetValue<string>());
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync(Base + "Media/search/act", new { Action = "add", Type = "book" })).StatusCode);
+    }
+}
