@@ -1,0 +1,26 @@
+// Stand-in of the server's IServerConfigurationManager: the server's configuration in memory.
+using MediaBrowser.Controller;
+using MediaBrowser.Model.Configuration;
+
+namespace Jellyfin.Plugin.BetterJellyfin.Host;
+
+public class ServerConfigurationManagerStandIn
+{
+    public ServerConfigurationManagerStandIn(ServerPaths paths)
+    {
+        ApplicationPaths = paths;
+        CommonApplicationPaths = paths;
+    }
+
+    public IServerApplicationPaths ApplicationPaths { get; }
+
+    public MediaBrowser.Common.Configuration.IApplicationPaths CommonApplicationPaths { get; }
+
+    public ServerConfiguration Configuration { get; } = new();
+
+    public MediaBrowser.Model.Configuration.BaseApplicationConfiguration CommonConfiguration => Configuration;
+
+    public void SaveConfiguration()
+    {
+    }
+}
