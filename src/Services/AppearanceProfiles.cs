@@ -163,7 +163,7 @@ public static class AppearanceProfiles
     /// <summary>
     /// Die Namenprüfung — null wenn der Name geht.
     /// </summary>
-    public static string? NameProblem(AppearanceData data, string name, string? exceptId)
+    public static string? NameProblem(AppearanceData data, string name, string? exceptId = null)
     {
         if (name.Length == 0)
         {
