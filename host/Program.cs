@@ -131,6 +131,14 @@ public static class HostProgram
             users.UpdatePolicyAsync(admin.Id, new UserPolicy { IsAdministrator = true, EnableAllFolders = true }).GetAwaiter().GetResult();
         }
 
+        // The items' own view of the server, as the server sets it at start.
+        MediaBrowser.Controller.Entities.BaseItem.LibraryManager = app.Services.GetRequiredService<ILibraryManager>();
+        MediaBrowser.Controller.Entities.BaseItem.ConfigurationManager = app.Services.GetRequiredService<IServerConfigurationManager>();
+        MediaBrowser.Controller.Entities.BaseItem.FileSystem = app.Services.GetRequiredService<IFileSystem>();
+        MediaBrowser.Controller.Entities.BaseItem.ProviderManager = app.Services.GetRequiredService<IProviderManager>();
+        MediaBrowser.Controller.Entities.BaseItem.MediaSourceManager = app.Services.GetRequiredService<IMediaSourceManager>();
+        MediaBrowser.Controller.Entities.BaseItem.UserDataManager = app.Services.GetRequiredService<IUserDataManager>();
+
         // 5. The plugin and its parts that the server finds by type.
         var parts = app.Services.GetRequiredService<HostParts>();
         parts.Plugin = new global::Jellyfin.Plugin.BetterJellyfin.Plugin(paths, app.Services.GetRequiredService<IXmlSerializer>());

@@ -72,6 +72,18 @@ public static class ServerRoutes
             return Results.NoContent();
         }).RequireAuthorization("RequiresElevation");
 
+        // A library scan: the folders are read again, then the post-scan tasks run.
+        app.MapPost("/Library/Refresh", async (LibraryManagerStandIn library, HostParts parts) =>
+        {
+            library.Scan();
+            foreach (var task in parts.Of<MediaBrowser.Controller.Library.ILibraryPostScanTask>())
+            {
+                await task.Run(new Progress<double>(), CancellationToken.None).ConfigureAwait(false);
+            }
+
+            return Results.NoContent();
+        }).RequireAuthorization("RequiresElevation");
+
         // The web client's files (index.html, which the plugin patches) from the data folder's web path.
         var web = app.Services.GetRequiredService<ServerPaths>().WebPath;
         app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(web), RequestPath = "/web" });
