@@ -83,7 +83,7 @@ public static class HostProgram
         s.AddSingleton<IEventManager, EventManagerStandIn>();
         s.AddSingleton<ServerConfigurationManagerStandIn>();
         s.AddSingleton(sp => StandIn<IServerConfigurationManager>.Of(sp.GetRequiredService<ServerConfigurationManagerStandIn>()));
-        s.AddSingleton<IConfigurationManager>(sp => sp.GetRequiredService<IServerConfigurationManager>());
+        s.AddSingleton<MediaBrowser.Common.Configuration.IConfigurationManager>(sp => sp.GetRequiredService<IServerConfigurationManager>());
         Add<ILibraryManager, LibraryManagerStandIn>(s);
         Add<IProviderManager, ProviderManagerStandIn>(s);
         Add<IMediaSourceManager, MediaSourceManagerStandIn>(s);
@@ -109,7 +109,6 @@ public static class HostProgram
         // 3. MVC with the plugin's controllers; JSON as the server writes it.
         s.AddControllers()
             .AddApplicationPart(pluginAssembly)
-            .AddControllersAsServices()
             .AddJsonOptions(o => o.JsonSerializerOptions.PropertyNamingPolicy = null);
 
         // 4. Authentication and the policies the controllers name.

@@ -1,6 +1,5 @@
 // The server routes that the plugin's jobs act through, in their plainest form. Any static class of the host
 // whose name ends in "Routes" and that has Map(WebApplication) is mapped at start.
-using System.Security.Authentication;
 using System.Text.Json;
 using MediaBrowser.Controller.Authentication;
 using MediaBrowser.Controller.Events;
@@ -57,7 +56,7 @@ public static class ServerRoutes
         });
 
         app.MapGet("/Plugins/{id:guid}/Configuration", (Guid id, HostParts parts) =>
-            id == parts.Plugin.Id ? Results.Json(parts.Plugin.Configuration, parts.Plugin.ConfigurationType, Json) : Results.NotFound())
+            id == parts.Plugin.Id ? Results.Json(parts.Plugin.Configuration, Json, null, null) : Results.NotFound())
             .RequireAuthorization("RequiresElevation");
 
         app.MapPost("/Plugins/{id:guid}/Configuration", async (Guid id, HttpContext ctx, HostParts parts) =>

@@ -65,12 +65,13 @@ public class FoundationTests
         Assert.False((await admin.PostJsonAsync(root, new { Name = "Falsch", From = "preset:nope" }))["ok"]!.GetValue<bool>());
 
         // Values are checked; a wrong one changes nothing.
-        Assert.False((await admin.PostJsonAsync($"{root}/{id}/Values", new { Values = new { AccentColor = "blue!" } }))["ok"]!.GetValue<bool>());
+        Assert.False((await admin.PostJsonAsync($"{root}/{id}/Values", new { Values = new Dictionary<string, string> { ["AccentColor"] = "blue!" } }))["ok"]!.GetValue<bool>());
         Assert.True((await admin.PostJsonAsync($"{root}/{id}/Activate"))["ok"]!.GetValue<bool>());
-        var saved = await admin.PostJsonAsync($"{root}/{id}/Values", new { Values = new { AccentColor = "#ABCDEF" } });
+        var saved = await admin.PostJsonAsync($"{root}/{id}/Values", new { Values = new Dictionary<string, string> { ["AccentColor"] = "#ABCDEF" } });
         Assert.True(saved["applied"]!.GetValue<bool>());
         Assert.Equal("#abcdef", (await admin.GetJsonAsync($"/Plugins/{PluginId}/Configuration"))["AccentColor"]!.GetValue<string>());
-        Assert.Equal("#abcdef", (await admin.GetJsonAsync($"{root}/{id}"))["values"]!["AccentColor"]!.GetValue<string>());
+        var got = await admin.GetJsonAsync($"{root}/{id}");
+        Assert.Equal("#abcdef", got["values"]!["AccentColor"]!.GetValue<string>());
 
         Assert.True((await admin.PostJsonAsync($"{root}/{id}/Rename", new { Name = "Nacht" }))["ok"]!.GetValue<bool>());
         var copy = await admin.PostJsonAsync($"{root}/{id}/Duplicate", new { Name = "" });

@@ -1,3 +1,5 @@
+global using Microsoft.AspNetCore.Builder;
+global using Microsoft.Extensions.DependencyInjection;
 global using Xunit;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -6,6 +8,10 @@ using System.Text.Json.Nodes;
 using Jellyfin.Plugin.BetterJellyfin.Host;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+
+// The plugin keeps its instance in a static (Plugin.Instance), as the server has one plugin per process: hosts
+// in one test process run one after the other, and a second server (Multi) runs as its own process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Jellyfin.Plugin.BetterJellyfin.Tests;
 
@@ -87,6 +93,68 @@ public sealed class TestHost : IAsyncDisposable
             catch (IOException)
             {
             }
+        }
+    }
+}
+
+/// <summary>The example host as its own process (a second server for Multi): same options as StartAsync,
+/// plus environment variables (e.g. SSL_CERT_FILE for a test CA) and --urls of its own.</summary>
+public sealed class HostProcess : IDisposable
+{
+    private readonly System.Diagnostics.Process _process;
+
+    private HostProcess(System.Diagnostics.Process process, string data, Uri address)
+    {
+        _process = process;
+        DataPath = data;
+        Address = address;
+    }
+
+    public string DataPath { get; }
+
+    public Uri Address { get; }
+
+    public static async Task<HostProcess> StartAsync(string url, IDictionary<string, string>? environment = null, params string[] extra)
+    {
+        var data = Path.Combine(Path.GetTempPath(), "bj-test-" + Guid.NewGuid().ToString("N"));
+        var info = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        info.ArgumentList.Add(typeof(HostProgram).Assembly.Location);
+        foreach (var arg in new[] { "--urls", url, "--data", data, "--admin", TestHost.AdminName, "--password", TestHost.AdminPassword }.Concat(extra))
+        {
+            info.ArgumentList.Add(arg);
+        }
+
+        foreach (var (key, value) in environment ?? new Dictionary<string, string>())
+        {
+            info.Environment[key] = value;
+        }
+
+        var process = System.Diagnostics.Process.Start(info)!;
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginErrorReadLine();
+        var started = new TaskCompletionSource();
+        process.OutputDataReceived += (_, e) =>
+        {
+            if (e.Data?.Contains("Application started", StringComparison.Ordinal) == true)
+            {
+                started.TrySetResult();
+            }
+        };
+        process.BeginOutputReadLine();
+        await started.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        return new HostProcess(process, data, new Uri(url));
+    }
+
+    public void Dispose()
+    {
+        _process.Kill(true);
+        _process.WaitForExit();
+        try
+        {
+            Directory.Delete(DataPath, true);
+        }
+        catch (IOException)
+        {
         }
     }
 }

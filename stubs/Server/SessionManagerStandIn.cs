@@ -1,6 +1,5 @@
 // Stand-in of the server's ISessionManager: sessions and their access tokens, signing in by name and
 // password or directly, revoking and logging out. Only the members the plugin and the host's routes call.
-using System.Security.Authentication;
 using Jellyfin.Database.Implementations.Entities;
 using MediaBrowser.Controller.Authentication;
 using MediaBrowser.Controller.Library;
