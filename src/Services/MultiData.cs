@@ -130,7 +130,8 @@ public class MultiInstance
 
     // Freigaben, Live-TV, Wünsche, Abgleich
     public bool Import { get; set; }
-    public List<string> Libraries { get; set; } = new();
+    /// <summary>Die Bibliotheken der Instanz, wie sie der Quelle über Peer/Libraries gemeldet werden.</summary>
+    public List<MultiLibrary> Libraries { get; set; } = new();
     public List<string> ShareOut { get; set; } = new();
     public List<string> ShareExclude { get; set; } = new();
     public List<string> ShareFeatures { get; set; } = new();
@@ -156,6 +157,13 @@ public class MultiInstance
     public List<string> UserShare { get; set; } = new();
     public bool HideUserList { get; set; }
     public List<MultiUserBlock> UserBlocks { get; set; } = new();
+}
+
+/// <summary>Eine Bibliothek einer anderen Instanz.</summary>
+public class MultiLibrary
+{
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
 }
 
 /// <summary>Lokales Konto, das ein zentraler Benutzer auf dieser Instanz hat.</summary>

@@ -79,6 +79,13 @@ public class MultiGuard
                 return;
             }
 
+            // Meldet sich ein zentraler Benutzer an, prüft die Quelle sein Passwort, bevor der Server es tut.
+            if (HttpMethods.IsPost(context.Request.Method) && full.EndsWith("/Users/AuthenticateByName", StringComparison.OrdinalIgnoreCase)
+                && MultiStore.MayHaveShadows(paths))
+            {
+                await context.RequestServices.GetRequiredService<MultiDirectoryService>().VerifyLoginAsync(context).ConfigureAwait(false);
+            }
+
             // Ordinary server paths still pass the per-user rights check before reaching the
             // server.
             var missing = await MissingRight(context, paths, auth, full).ConfigureAwait(false);

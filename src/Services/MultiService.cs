@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
-using Jellyfin.Plugin.BetterJellyfin.Controllers;
 using MediaBrowser.Common.Configuration;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
@@ -113,6 +112,30 @@ public static class MultiService
             return;
         }
         var result = await MultiClient.SendAsync(paths, data, current2, HttpMethod.Get, "/BetterJellyfin/Multi/Peer/Hello", null, token).ConfigureAwait(false);
+        Note(paths, id, result, logger);
+    }
+
+    /// <summary>Fragt eine gekoppelte Instanz nach ihrem Hallo, ohne die Domain neu aufzulösen (Health-Check).</summary>
+    /// <param name="id">Die Id der zu prüfenden Instanz.</param>
+    public static async Task PingAsync(IApplicationPaths paths, string id, Microsoft.Extensions.Logging.ILogger logger, CancellationToken token)
+    {
+        var now = DateTime.UtcNow;
+        // LastHealth is set before the call, so a slow peer is not pinged again by the next tick.
+        var data = MultiStore.Update(paths, d =>
+        {
+            var node = d.Instances.Find(i => i.Id == id);
+            if (node is not null)
+            {
+                node.LastHealth = now;
+            }
+            return d;
+        });
+        var inst = data.Instances.Find(i => i.Id == id);
+        if (inst is null || !data.Enabled || !inst.Enabled || !inst.Paired || inst.Revoked || MultiAlerts.InMaintenance(inst, now))
+        {
+            return;
+        }
+        var result = await MultiClient.SendAsync(paths, data, inst, HttpMethod.Get, "/BetterJellyfin/Multi/Peer/Hello", null, token).ConfigureAwait(false);
         Note(paths, id, result, logger);
     }
 
