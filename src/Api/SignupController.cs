@@ -101,7 +101,7 @@ public class SignupController : ControllerBase
 
         // Tasks are signed with the server-side key, so the token carries its own proof and needs
         // no per-task store.
-        var (token, task) = SignupCaptcha.Issue(SigningKey(), DateTime.UtcNow);
+        var (task, token) = SignupCaptcha.Issue(SigningKey(), DateTime.UtcNow);
         return Camel(new { token, task });
     }
 
@@ -226,6 +226,153 @@ public class SignupController : ControllerBase
         }
 
         return Camel(new { ok = true });
+    }
+
+    // Registrierung eines Besuchers: mit Schlüssel, wo verlangt; ohne Freigabe bleibt das Konto gesperrt.
+    [HttpPost("Register")]
+    [AllowAnonymous]
+    [RequestSizeLimit(MaxBody)]
+    public async Task<ActionResult> Register([FromBody] SignupRegisterInput input, CancellationToken token)
+    {
+        var now = DateTime.UtcNow;
+        var data = SignupStore.Read(_paths);
+        if (!data.Enabled)
+        {
+            return Fail("Die Registrierung ist geschlossen.");
+        }
+
+        if (!SignupLimiter.Allow("signup", Ip, 5, TimeSpan.FromMinutes(15), now))
+        {
+            return Fail("Zu viele Versuche. Bitte warte ein paar Minuten.");
+        }
+
+        // Das unsichtbare Feld füllen nur Programme aus.
+        if (!string.IsNullOrEmpty(input.Website))
+        {
+            return Fail("Die Registrierung wurde abgelehnt.");
+        }
+
+        if (CaptchaOn(data) && !await SignupCaptcha.CheckAsync(_paths, data, input.CaptchaToken, input.CaptchaAnswer, now, _logger, token).ConfigureAwait(false))
+        {
+            return Fail("Die Sicherheitsabfrage war nicht richtig. Bitte versuche es erneut.", "captcha");
+        }
+
+        var name = (input.Name ?? string.Empty).Trim();
+        var password = input.Password ?? string.Empty;
+        var email = data.EmailMode == "off" ? string.Empty : (input.Email ?? string.Empty).Trim();
+        if (!SignupRules.ValidName(name))
+        {
+            return Fail("Der Name ist ungültig.", "name");
+        }
+
+        if (_users.GetUserByName(name) is not null)
+        {
+            return Fail("Dieser Name ist schon vergeben.", "name");
+        }
+
+        var problem = password.Length < data.MinPassword || password.Length > 256
+            ? $"Das Passwort muss mindestens {data.MinPassword} Zeichen haben."
+            : PasswordRules.Check(SecurityStore.Read(_paths), password);
+        if (problem is not null)
+        {
+            return Fail(problem, "password");
+        }
+
+        if ((data.EmailMode == "required" || email.Length > 0) && !SmtpSender.ValidAddress(email))
+        {
+            return Fail("Bitte gib eine gültige E-Mail-Adresse an.", "email");
+        }
+
+        var fields = input.Fields ?? new Dictionary<string, string>();
+        if (data.Fields.FirstOrDefault(f => f.Required && string.IsNullOrWhiteSpace(fields.GetValueOrDefault(f.Id))) is { } missing)
+        {
+            return Fail("Bitte fülle „" + missing.Label + "“ aus.", "fields");
+        }
+
+        byte[]? avatar = null;
+        if (data.AvatarMode != "off" && !string.IsNullOrEmpty(input.Avatar) && (avatar = DecodeImage(input.Avatar)) is null)
+        {
+            return Fail("Das Bild muss ein PNG, JPEG oder WebP bis 2 MB sein.", "avatar");
+        }
+
+        if (data.AvatarMode == "required" && avatar is null)
+        {
+            return Fail("Bitte wähle ein Profilbild.", "avatar");
+        }
+
+        if ((data.Privacy.Published && input.PrivacyVersion != data.Privacy.Version) || (data.Terms.Published && input.TermsVersion != data.Terms.Version))
+        {
+            return Fail("Bitte stimme der aktuellen Fassung der Texte zu.", "consent");
+        }
+
+        SignupKey? used = null;
+        if (data.KeyMode != "none" && (data.KeyMode == "required" || !string.IsNullOrWhiteSpace(input.Key)))
+        {
+            used = SignupStore.Update(_paths, d => SignupKeys.Consume(d, input.Key ?? string.Empty, now));
+            if (used is null)
+            {
+                return Fail("Der Schlüssel ist ungültig oder aufgebraucht.", "key");
+            }
+        }
+
+        var rights = used?.Rights ?? data.DefaultRights;
+        var pending = used is { AutoApprove: true } ? false : data.ManualApproval;
+        User user;
+        try
+        {
+            user = await _users.CreateUserAsync(name).ConfigureAwait(false);
+        }
+        catch (ArgumentException ex)
+        {
+            Release(used);
+            return Fail(ex.Message, "name");
+        }
+
+        try
+        {
+            await _users.ChangePassword(user.Id, password).ConfigureAwait(false);
+            await ApplyRightsAsync(user, rights, pending).ConfigureAwait(false);
+            var id = user.Id.ToString("N");
+            PasswordRules.NoteChange(_paths, id, null, password, now);
+            if (email.Length > 0)
+            {
+                MailStore.Update(_paths, m => m.UserAddresses[id] = email);
+            }
+
+            if (avatar is not null)
+            {
+                await SaveAvatarAsync(_users.GetUserById(user.Id) ?? user, avatar).ConfigureAwait(false);
+            }
+
+            SignupStore.Update(_paths, d =>
+            {
+                foreach (var (n, doc) in new[] { ("privacy", d.Privacy), ("terms", d.Terms) }.Where(x => x.Item2.Published))
+                {
+                    d.Consents.Add(new ConsentEntry { UserId = id, UserName = name, At = now, Doc = n, Version = doc.Version });
+                }
+
+                if (pending)
+                {
+                    d.Requests.Add(new SignupRequest { UserId = id, Name = name, Email = email, Fields = fields, Rights = rights, Created = now, KeyLabel = used?.Label });
+                }
+
+                return 0;
+            });
+            if (!pending)
+            {
+                ApplyWish(id, rights);
+            }
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogWarning(ex, "Better-Jellyfin: Registrierung von {Name} fehlgeschlagen", name);
+            await UndoAsync(user.Id, used).ConfigureAwait(false);
+            return Fail("Das Konto ließ sich nicht anlegen.");
+        }
+
+        NotifyAdmin(name, email, pending);
+        _logger.LogInformation("Better-Jellyfin: {Name} hat sich registriert", name);
+        return Camel(new { ok = true, pending });
     }
 
     // ----------------------------------------------------- Verwaltung --------
@@ -604,7 +751,7 @@ public class SignupController : ControllerBase
         if (request.Email.Length > 0)
         {
             MailCenter.NotifyAddress(_paths, request.Email, request.Name, "registrationApproved",
-                new() { ["link"] = MailImages.LinkFor(_paths, MailStore.Read(_paths).LinkApproved) }, _logger);
+                new Dictionary<string, string> { ["link"] = MailImages.LinkFor(_paths, MailStore.Read(_paths).LinkApproved) }, _logger);
         }
 
         return Camel(new { ok = true });
@@ -636,7 +783,7 @@ public class SignupController : ControllerBase
         if (request.Email.Length > 0)
         {
             MailCenter.NotifyAddress(_paths, request.Email, request.Name, "registrationRejected",
-                new() { ["reason"] = (input.Reason ?? string.Empty).Trim() }, _logger);
+                new Dictionary<string, string> { ["reason"] = (input.Reason ?? string.Empty).Trim() }, _logger);
         }
 
         return Camel(new { ok = true });
