@@ -47,6 +47,12 @@ public static class ServerRoutes
             return Results.NoContent();
         }).RequireAuthorization();
 
+        app.MapGet("/Users/Me", (HttpContext ctx, MediaBrowser.Controller.Library.IUserManager users) =>
+        {
+            var user = users.GetUserById(Guid.Parse(ctx.User.FindFirst("Jellyfin-UserId")!.Value));
+            return user == null ? Results.NotFound() : Results.Json(users.GetUserDto(user, null), Json);
+        }).RequireAuthorization();
+
         // The plugin's page, anonymous as on the server.
         app.MapGet("/web/ConfigurationPage", (string? name, HostParts parts) =>
         {
