@@ -13,6 +13,7 @@ using MediaBrowser.Controller.Events;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.LiveTv;
 using MediaBrowser.Controller.MediaEncoding;
+using MediaBrowser.Controller.Net;
 using MediaBrowser.Controller.Plugins;
 using MediaBrowser.Controller.Providers;
 using MediaBrowser.Controller.Session;
@@ -96,6 +97,7 @@ public static class HostProgram
         Add<IListingsManager, ListingsManagerStandIn>(s);
         Add<IUserDataManager, UserDataManagerStandIn>(s);
         Add<INetworkManager, NetworkManagerStandIn>(s);
+        Add<IAuthService, AuthServiceStandIn>(s);
         s.AddSingleton<HostParts>();
         s.AddHttpClient();
 

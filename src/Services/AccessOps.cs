@@ -32,7 +32,7 @@ public static class AccessOps
 
     /// <summary>Alle Bibliotheken des Servers.</summary>
     public static IEnumerable<CollectionFolder> Libraries(ILibraryManager library)
-        => library.GetItemList(new InternalItemsQuery { IncludeItemTypes = new[] { BaseItemKind.CollectionFolder } }).OfType<CollectionFolder>();
+        => library.GetUserRootFolder().Children.OfType<CollectionFolder>();
 
     /// <summary>allow oder block; alles andere ist off.</summary>
     public static string NormalizeMode(string? mode)

@@ -20,6 +20,24 @@ public class SessionManagerStandIn
         _users = users;
     }
 
+    public event EventHandler<PlaybackProgressEventArgs>? PlaybackStart;
+
+    public event EventHandler<PlaybackStopEventArgs>? PlaybackStopped;
+
+    /// <summary>A start or stop report of the host's playback routes, raised as the server's events.</summary>
+    public void ReportPlayback(User user, MediaBrowser.Controller.Entities.BaseItem? item, long? position, bool stopped, bool done)
+    {
+        var users = new List<User> { user };
+        if (stopped)
+        {
+            PlaybackStopped?.Invoke(Self, new PlaybackStopEventArgs { Item = item, Users = users, PlaybackPositionTicks = position, PlayedToCompletion = done });
+        }
+        else
+        {
+            PlaybackStart?.Invoke(Self, new PlaybackProgressEventArgs { Item = item, Users = users, PlaybackPositionTicks = position });
+        }
+    }
+
     /// <summary>The proxy that the plugin sees; SessionInfo needs it.</summary>
     public ISessionManager Self { get; set; } = null!;
 

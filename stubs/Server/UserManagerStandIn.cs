@@ -18,11 +18,13 @@ public class UserManagerStandIn
 {
     private readonly object _gate = new();
     private readonly string _file;
+    private readonly string _pinFolder;
     private readonly List<Account> _accounts = new();
 
     public UserManagerStandIn(ServerPaths paths)
     {
         _file = Path.Combine(paths.DataPath, "users.json");
+        _pinFolder = paths.ConfigurationDirectoryPath;
         if (File.Exists(_file))
         {
             foreach (var saved in JsonSerializer.Deserialize<List<Saved>>(File.ReadAllText(_file)) ?? new())
@@ -201,6 +203,45 @@ public class UserManagerStandIn
             LastLoginDate = user.LastLoginDate,
             LastActivityDate = user.LastActivityDate,
         };
+    }
+
+    private readonly Dictionary<string, (Guid User, DateTime Expires)> _pins = new();
+
+    /// <summary>The server's PIN reset: in the local network a PIN is written to a file in the config folder.</summary>
+    public Task<ForgotPasswordResult> StartForgotPasswordProcess(string enteredUsername, bool isInNetwork)
+    {
+        var user = GetUserByName(enteredUsername);
+        if (user == null || !isInNetwork)
+        {
+            return Task.FromResult(new ForgotPasswordResult { Action = isInNetwork ? ForgotPasswordAction.ContactAdmin : ForgotPasswordAction.InNetworkRequired });
+        }
+
+        var pin = System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, 100_000_000).ToString("D8");
+        var expires = DateTime.UtcNow.AddMinutes(30);
+        var file = Path.Combine(_pinFolder, "passwordreset" + Guid.NewGuid().ToString("N") + ".json");
+        Directory.CreateDirectory(_pinFolder);
+        File.WriteAllText(file, JsonSerializer.Serialize(new { Pin = pin, UserName = user.Username, ExpirationDate = expires }));
+        lock (_gate)
+        {
+            _pins[pin] = (user.Id, expires);
+        }
+
+        return Task.FromResult(new ForgotPasswordResult { Action = ForgotPasswordAction.PinCode, PinFile = file, PinExpirationDate = expires });
+    }
+
+    public async Task<PinRedeemResult> RedeemPasswordResetPin(string pin)
+    {
+        (Guid User, DateTime Expires) found;
+        lock (_gate)
+        {
+            if (!_pins.Remove(pin, out found) || found.Expires < DateTime.UtcNow)
+            {
+                return new PinRedeemResult();
+            }
+        }
+
+        await ResetPassword(found.User).ConfigureAwait(false);
+        return new PinRedeemResult { Success = true, UsersReset = new[] { GetUserById(found.User)?.Username ?? string.Empty } };
     }
 
     /// <summary>Checks name and password as the server's default provider does; a disabled account

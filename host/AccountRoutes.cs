@@ -1,0 +1,111 @@
+// The server routes that accounts, access profiles and temporary accounts act through, in their plainest form:
+// the server's own password change, the item list and an item as a user sees them (only the libraries the
+// user's policy enables), playback info, and the playback reports that raise the session events.
+using Jellyfin.Data.Events.Users;
+using MediaBrowser.Controller.Entities;
+using MediaBrowser.Controller.Events;
+using MediaBrowser.Controller.Library;
+using MediaBrowser.Controller.Session;
+
+namespace Jellyfin.Plugin.BetterJellyfin.Host;
+
+public static class AccountRoutes
+{
+    public record PasswordBody(string? CurrentPw, string? NewPw, bool ResetPassword);
+
+    public record PlayingBody(Guid ItemId, long? PositionTicks);
+
+    public static void Map(WebApplication app)
+    {
+        app.MapPost("/Users/Password", Password).RequireAuthorization();
+        app.MapPost("/Users/{userId:guid}/Password", Password).RequireAuthorization();
+
+        app.MapGet("/Items", (HttpContext ctx, UserManagerStandIn users, LibraryManagerStandIn library, Guid? userId, Guid? parentId, string? ids, string? searchTerm, bool? recursive) =>
+        {
+            var user = users.GetUserById(userId ?? Caller(ctx));
+            if (user == null)
+            {
+                return Results.NotFound();
+            }
+
+            var query = new InternalItemsQuery { SearchTerm = searchTerm, Recursive = recursive ?? false, ParentId = parentId ?? Guid.Empty };
+            if (!string.IsNullOrEmpty(ids))
+            {
+                query.ItemIds = ids.Split(',').Select(Guid.Parse).ToArray();
+            }
+
+            var items = library.GetItemList(query).Where(i => Visible(users, library, user, i)).Select(Dto).ToList();
+            return Results.Json(new { Items = items, TotalRecordCount = items.Count }, ServerRoutes.Json);
+        }).RequireAuthorization();
+
+        app.MapGet("/Items/{id:guid}", (Guid id, HttpContext ctx, UserManagerStandIn users, LibraryManagerStandIn library) =>
+            users.GetUserById(Caller(ctx)) is { } user && library.GetItemById(id) is { } item && Visible(users, library, user, item)
+                ? Results.Json(Dto(item), ServerRoutes.Json)
+                : Results.NotFound()).RequireAuthorization();
+
+        app.MapPost("/Items/{id:guid}/PlaybackInfo", (Guid id, HttpContext ctx, UserManagerStandIn users, LibraryManagerStandIn library) =>
+            users.GetUserById(Caller(ctx)) is { } user && library.GetItemById(id) is { } item && Visible(users, library, user, item)
+                ? Results.Json(new { MediaSources = new[] { new { Id = item.Id.ToString("N"), item.Path, Protocol = "File" } }, PlaySessionId = Guid.NewGuid().ToString("N") }, ServerRoutes.Json)
+                : Results.NotFound()).RequireAuthorization();
+
+        app.MapPost("/Sessions/Playing", (PlayingBody body, HttpContext ctx, SessionManagerStandIn sessions, UserManagerStandIn users, LibraryManagerStandIn library) =>
+        {
+            sessions.ReportPlayback(users.GetUserById(Caller(ctx))!, library.GetItemById(body.ItemId), body.PositionTicks, false, false);
+            return Results.NoContent();
+        }).RequireAuthorization();
+
+        app.MapPost("/Sessions/Playing/Stopped", (PlayingBody body, HttpContext ctx, SessionManagerStandIn sessions, UserManagerStandIn users, LibraryManagerStandIn library) =>
+        {
+            var item = library.GetItemById(body.ItemId);
+            // As the server does: played to the end when the position is near the runtime (or none is known).
+            var done = item?.RunTimeTicks is not { } run || (body.PositionTicks ?? 0) >= run * 0.9;
+            sessions.ReportPlayback(users.GetUserById(Caller(ctx))!, item, body.PositionTicks, true, done);
+            return Results.NoContent();
+        }).RequireAuthorization();
+    }
+
+    private static Guid Caller(HttpContext ctx) => Guid.Parse(ctx.User.FindFirst("Jellyfin-UserId")!.Value);
+
+    /// <summary>As the server: an item is visible when its library is enabled for the user.</summary>
+    private static bool Visible(UserManagerStandIn users, LibraryManagerStandIn library, Jellyfin.Database.Implementations.Entities.User user, BaseItem item)
+    {
+        var policy = users.PolicyOf(user);
+        return policy.EnableAllFolders || library.GetCollectionFolders(item).Any(f => policy.EnabledFolders.Contains(f.Id));
+    }
+
+    private static object Dto(BaseItem item) => new { Id = item.Id.ToString("N"), item.Name, Type = item.GetBaseItemKind().ToString(), ParentId = item.ParentId.ToString("N") };
+
+    /// <summary>The server's own password change: one's own with the current password, another's as admin.</summary>
+    private static async Task<IResult> Password(HttpContext ctx, PasswordBody body, UserManagerStandIn users, IEventManager events, Guid? userId)
+    {
+        var caller = users.GetUserById(Caller(ctx))!;
+        var user = users.GetUserById(userId ?? caller.Id);
+        if (user == null)
+        {
+            return Results.NotFound();
+        }
+
+        var admin = users.PolicyOf(caller).IsAdministrator;
+        if (user.Id != caller.Id && !admin)
+        {
+            return Results.Forbid();
+        }
+
+        if (body.ResetPassword)
+        {
+            await users.ResetPassword(user.Id).ConfigureAwait(false);
+        }
+        else
+        {
+            if (!admin && !users.CheckPassword(user, body.CurrentPw))
+            {
+                return Results.Forbid();
+            }
+
+            await users.ChangePassword(user.Id, body.NewPw ?? string.Empty).ConfigureAwait(false);
+        }
+
+        await events.PublishAsync(new UserPasswordChangedEventArgs(user)).ConfigureAwait(false);
+        return Results.NoContent();
+    }
+}
