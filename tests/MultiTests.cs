@@ -1,0 +1,181 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Jellyfin.Plugin.BetterJellyfin.Services;
+using MediaBrowser.Common.Configuration;
+
+namespace Jellyfin.Plugin.BetterJellyfin.Tests;
+
+/// <summary>Multi part 1 on one host and its rules: settings, the store and secrets, the peer firewall, the directory.</summary>
+public class MultiTests
+{
+    private static readonly DateTime Now = new(2026, 12, 15, 12, 0, 0, DateTimeKind.Utc);
+
+    private static (MultiData Data, MultiInstance Peer, string Secret) Paired()
+    {
+        var peer = new MultiInstance
+        {
+            Id = "peer1", Name = "B", Domain = "localhost", Paired = true, AllowLoopback = true, Secret = "stored",
+            ResolvedIps = ["127.0.0.1"], LastDnsOk = Now, SecretExpires = Now.AddDays(1),
+        };
+        var data = new MultiData { Enabled = true, InstanceId = "self", FailLimit = 3, Instances = [peer] };
+        return (data, peer, new string('s', 64));
+    }
+
+    private static MultiPeerRequest Signed(string secret, string method = "GET", string path = "/BetterJellyfin/Multi/Peer/Hello",
+        long? time = null, string nonce = "n1", string target = "self", string? signature = null, string ip = "127.0.0.1")
+    {
+        var t = time ?? new DateTimeOffset(Now).ToUnixTimeSeconds();
+        var hash = MultiSigning.BodyHash([]);
+        return new MultiPeerRequest
+        {
+            Ip = IPAddress.Parse(ip), IpReliable = true, Sender = "peer1", Target = target, Method = method, Path = path,
+            Time = t.ToString(), Nonce = nonce, BodyHash = hash,
+            Signature = signature ?? MultiSigning.Sign(secret, method, path, string.Empty, t, nonce, "peer1", target, hash),
+        };
+    }
+
+    [Theory]
+    [InlineData("ok", 200)]
+    [InlineData("unsigned", 401)]
+    [InlineData("wrong", 401)]
+    [InlineData("stale", 401)]
+    [InlineData("target", 401)]
+    [InlineData("source", 403)]
+    [InlineData("endpoint", 403)]
+    public void FirewallRefusesUnsignedWrongStaleForeignAndUnknownCalls(string kind, int status)
+    {
+        var (data, _, secret) = Paired();
+        var request = kind switch
+        {
+            "unsigned" => Signed(secret, signature: string.Empty),
+            "wrong" => Signed(new string('x', 64)),
+            "stale" => Signed(secret, time: new DateTimeOffset(Now).ToUnixTimeSeconds() - 121),
+            "target" => Signed(secret, target: "other"),
+            "source" => Signed(secret, ip: "127.0.0.2"),
+            "endpoint" => Signed(secret, path: "/BetterJellyfin/Multi/Admin/State"),
+            _ => Signed(secret),
+        };
+        var decision = MultiFirewall.Evaluate(request, data, new MultiNonceCache(), new MultiLimiter(), Now, _ => secret);
+        Assert.Equal(status, decision.Status);
+        Assert.Equal(status == 200, decision.Allowed);
+    }
+
+    [Fact]
+    public void FirewallRefusesAReplayLocksTheAddressAfterFailuresAndLimitsTheRate()
+    {
+        var (data, _, secret) = Paired();
+        var nonces = new MultiNonceCache();
+        var limiter = new MultiLimiter();
+        Assert.True(MultiFirewall.Evaluate(Signed(secret), data, nonces, limiter, Now, _ => secret).Allowed);
+        var replay = MultiFirewall.Evaluate(Signed(secret), data, nonces, limiter, Now, _ => secret);
+        Assert.Equal("Wiederholte Anfrage", replay.Reason);
+
+        // FailLimit 3: the replay was the first failure, two wrong signatures lock the address.
+        MultiFirewall.Evaluate(Signed("bad"), data, nonces, limiter, Now, _ => secret);
+        Assert.EndsWith("(Adresse gesperrt)", MultiFirewall.Evaluate(Signed("bad"), data, nonces, limiter, Now, _ => secret).Reason);
+        Assert.Equal("Adresse gesperrt", MultiFirewall.Evaluate(Signed(secret, nonce: "n2"), data, nonces, limiter, Now, _ => secret).Reason);
+
+        data.PeerIpPerMinute = 2;
+        var fresh = new MultiLimiter();
+        var statuses = Enumerable.Range(0, 3).Select(i => MultiFirewall.Evaluate(Signed(secret, nonce: "r" + i), data, nonces, fresh, Now, _ => secret).Status).ToList();
+        Assert.Equal([200, 200, 429], statuses);
+    }
+
+    [Fact]
+    public void RotationKeepsTheOldSecretForItsGraceOnly()
+    {
+        var (data, peer, secret) = Paired();
+        peer.Secret = "new";
+        peer.PreviousSecret = "old";
+        peer.PreviousUntil = Now.AddMinutes(10);
+        string Open(string s) => s == "old" ? secret : new string('n', 64);
+        Assert.True(MultiFirewall.Evaluate(Signed(secret), data, new MultiNonceCache(), new MultiLimiter(), Now, Open).Allowed);
+        peer.PreviousUntil = Now;
+        Assert.Equal(401, MultiFirewall.Evaluate(Signed(secret), data, new MultiNonceCache(), new MultiLimiter(), Now, Open).Status);
+    }
+
+    [Fact]
+    public void StoreKeepsItsIdMarksAnUnreadableFileAndSecretsRefuseTampering()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "bj-test-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            IApplicationPaths paths = new Host.ServerPaths(root);
+            var id = MultiStore.Read(paths).InstanceId;
+            Assert.Equal(32, id.Length);
+            MultiStore.Update(paths, d => d.DisplayName = "A");
+            Assert.Equal(id, MultiStore.Read(paths).InstanceId);
+
+            var stored = MultiSecrets.Protect(paths, "geheim");
+            Assert.DoesNotContain("geheim", stored);
+            Assert.Equal("geheim", MultiSecrets.Unprotect(paths, stored));
+            Assert.Null(MultiSecrets.Unprotect(paths, stored[..^4] + "AAAA"));
+            Assert.True(MultiPassword.Verify(MultiPassword.Hash("pw-12345"), "pw-12345"));
+            Assert.False(MultiPassword.Verify(MultiPassword.Hash("pw-12345"), "pw-12346"));
+
+            var file = Path.Combine(paths.PluginConfigurationsPath, "BetterJellyfin", "multi.json");
+            File.WriteAllText(file, "{ kaputt");
+            Assert.True(MultiStore.Read(paths).Unreadable);
+            Assert.Throws<InvalidOperationException>(() => MultiStore.Update(paths, d => 0));
+            Assert.Equal("{ kaputt", File.ReadAllText(file));
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
+
+    [Fact]
+    public void CentralLoginNeedsTheRightPasswordLoginRightAndNoLockAndTheLeaseRuns()
+    {
+        var d = new MultiData { InstanceId = "self", Roles = MultiAccess.BuiltinRoles(), LeaseHours = 2 };
+        var user = new MultiCentralUser { Id = "u1", Name = "anna", PasswordHash = MultiPassword.Hash("pw-12345"), RoleIds = ["user"], Grants = [new MultiGrant { InstanceId = "peer1", AllLibraries = true }] };
+        d.Users.Add(user);
+        d.Instances.Add(new MultiInstance { Id = "peer1" });
+        var limiter = new MultiLimiter();
+        Assert.True(MultiAccess.CheckLogin(d, "peer1", "u1", "pw-12345", limiter, Now));
+        Assert.False(MultiAccess.CheckLogin(d, "peer1", "u1", "falsch", limiter, Now));
+        Assert.False(MultiAccess.CheckLogin(d, "other", "u1", "pw-12345", limiter, Now));
+        Assert.Single(MultiAccess.EntriesFor(d, "peer1"));
+        user.Locks.Add(new MultiLock { Scope = "instance", Target = "peer1" });
+        Assert.False(MultiAccess.CheckLogin(d, "peer1", "u1", "pw-12345", limiter, Now));
+        Assert.Empty(MultiAccess.EntriesFor(d, "peer1"));
+
+        Assert.True(MultiAccess.LeaseExpired(d, Now));
+        d.LastDirectoryAt = Now.AddHours(-1);
+        Assert.False(MultiAccess.LeaseExpired(d, Now));
+        Assert.True(MultiAccess.LeaseExpired(d, Now.AddHours(2)));
+    }
+
+    private static object Settings(bool enabled = true, string mode = "shared", string[]? admins = null, int failLimit = 10, string authority = "") => new
+    {
+        Enabled = enabled, Mode = mode, DisplayName = "Alpha", OwnUrl = "https://alpha.example", SyncPort = 0,
+        TrustedProxies = Array.Empty<string>(), AdminIps = admins ?? Array.Empty<string>(), DnsMinutes = 15, DnsStaleHours = 24,
+        TokenDays = 30, BlockMinutes = 5, FailLimit = failLimit, AuthorityId = authority, LeaseHours = 12,
+    };
+
+    [Fact]
+    public async Task AdminSavesSettingsAndReadsTheState()
+    {
+        await using var host = await TestHost.StartAsync();
+        var admin = await host.SignInAsync();
+        var state = await admin.GetJsonAsync("/BetterJellyfin/Multi/Admin/State");
+        Assert.False(state["Enabled"]!.GetValue<bool>());
+        Assert.Equal(32, state["InstanceId"]!.GetValue<string>().Length);
+
+        var refused = await admin.PostJsonAsync("/BetterJellyfin/Multi/Admin/Settings", Settings(mode: "nope"));
+        Assert.False(refused["ok"]!.GetValue<bool>());
+        Assert.Contains("aussperren", (await admin.PostJsonAsync("/BetterJellyfin/Multi/Admin/Settings", Settings(admins: ["10.9.9.0/24"])))["error"]!.GetValue<string>());
+        Assert.True((await admin.PostJsonAsync("/BetterJellyfin/Multi/Admin/Settings", Settings(admins: ["127.0.0.1"], failLimit: 4)))["ok"]!.GetValue<bool>());
+
+        state = await admin.GetJsonAsync("/BetterJellyfin/Multi/Admin/State");
+        Assert.True(state["Enabled"]!.GetValue<bool>());
+        Assert.Equal("Alpha", state["DisplayName"]!.GetValue<string>());
+        Assert.Equal("https://alpha.example", state["OwnUrl"]!.GetValue<string>());
+        Assert.Equal(4, state["FailLimit"]!.GetValue<int>());
+        Assert.Equal(12, state["LeaseHours"]!.GetValue<int>());
+        Assert.Equal("127.0.0.1", state["AdminIps"]![0]!.GetValue<string>());
+        Assert.Equal(HttpStatusCode.Forbidden, (await (await host.UserAsync("viewer")).Client.GetAsync("/BetterJellyfin/Multi/Admin/State")).StatusCode);
+    }
+}
