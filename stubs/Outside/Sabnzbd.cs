@@ -23,7 +23,7 @@ public sealed class Sabnzbd : IStandIn
                 switch (q["mode"].ToString())
                 {
                     case "addurl":
-                        var slot = new Slot("SABnzbd_nzo_" + Guid.NewGuid().ToString("N")[..8], q["nzbname"].Count > 0 ? q["nzbname"]! : q["name"]!, q["cat"].Count > 0 ? q["cat"]! : "*");
+                        var slot = new Slot("SABnzbd_nzo_" + Guid.NewGuid().ToString("N")[..8], q["nzbname"].Count > 0 ? q["nzbname"].ToString() : q["name"].ToString(), q["cat"].Count > 0 ? q["cat"].ToString() : "*");
                         _queue.Add(slot);
                         return Results.Json(new { status = true, nzo_ids = new[] { slot.Id } });
                     case "switch":
