@@ -1,7 +1,26 @@
-// Stand-in of the server's IProviderManager for the example host: only the members the plugin calls (none yet); any
-// other member throws NotSupportedException through StandIn<T>.
+// Stand-in of the server's IProviderManager for the example host: a queued refresh reads the item's file again
+// (runtime and streams with ffprobe) and raises ItemUpdated, as the server's refresh does. Only the members the
+// plugin calls; any other member throws NotSupportedException through StandIn<T>.
+using MediaBrowser.Controller.Entities;
+using MediaBrowser.Controller.Library;
+using MediaBrowser.Controller.Providers;
+
 namespace Jellyfin.Plugin.BetterJellyfin.Host;
 
-public class ProviderManagerStandIn
+public class ProviderManagerStandIn(LibraryManagerStandIn library)
 {
+    public void QueueRefresh(Guid itemId, MetadataRefreshOptions options, RefreshPriority priority)
+    {
+        if (library.GetItemById(itemId) is not { } item)
+        {
+            return;
+        }
+
+        if (item is Video video && File.Exists(video.Path) && !video.Path.EndsWith(".strm", StringComparison.OrdinalIgnoreCase))
+        {
+            video.RunTimeTicks = MediaSourceManagerStandIn.Probe(video.Path).Ticks;
+        }
+
+        library.UpdateItemAsync(item, item.GetParent(), ItemUpdateType.MetadataImport, CancellationToken.None).GetAwaiter().GetResult();
+    }
 }
