@@ -49,8 +49,8 @@ public class ExternalTests
         return (start.Headers.Location!.ToString(), done.Headers.Location!.ToString(), Cookie(start));
     }
 
-    private static async Task<JsonNode> RedeemAsync(HttpClient web, string done, string cookie)
-        => await (await Send(web, HttpMethod.Post, Root + "Redeem", cookie, JsonContent.Create(new { Code = Regex.Match(done, "#bjsso=(.+)$").Groups[1].Value }))).JsonAsync();
+    private static async Task<JsonNode> RedeemAsync(HttpClient web, string done, string cookie, string? second = null)
+        => await (await Send(web, HttpMethod.Post, Root + "Redeem", cookie, JsonContent.Create(new { Code = Regex.Match(done, "#bjsso=(.+)$").Groups[1].Value, TwoFactorCode = second }))).JsonAsync();
 
     // The user the host's session of a redeemed code belongs to.
     private static async Task<JsonNode> MeAsync(TestHost host, JsonNode redeemed)
@@ -108,7 +108,7 @@ public class ExternalTests
         Assert.False((await RedeemAsync(web, done, cookie))["ok"]!.GetValue<bool>());
 
         var (_, forged, _) = await FlowAsync(web, idp, "oidc", back => Regex.Replace(back, "state=[^&]+", "state=forged"));
-        Assert.Contains("#bjssoerror=", forged);
+        Assert.Contains("abgelaufen", Uri.UnescapeDataString(forged));
     }
 
     [Fact]
@@ -120,7 +120,7 @@ public class ExternalTests
         var admin = await host.SignInAsync();
         await Save(admin, new { PublicUrl = host.Address.ToString(), OAuth2 = new { Enabled = true, AuthorizeUrl = idpUrl + "/authorize", TokenUrl = idpUrl + "/token", UserInfoUrl = idpUrl + "/userinfo", ClientId = "jf", ClientSecret = "s3cret", UsernameClaim = "login" } });
         var web = Browser(host.Address);
-        Assert.Contains("#bjssoerror=", (await FlowAsync(web, idp, "oauth2")).Done);
+        Assert.Contains("noch kein Konto", Uri.UnescapeDataString((await FlowAsync(web, idp, "oauth2")).Done));
 
         var (bob, _) = await host.UserAsync("bob");
         await admin.PostJsonAsync(Root + "Admin/Links", new { Provider = "oauth2", ExternalName = "carol", UserId = bob.ToString() });
@@ -150,7 +150,7 @@ public class ExternalTests
             return (done.Headers.Location!.ToString(), form, Cookie(start));
         }
 
-        Assert.Contains("#bjssoerror=", (await Post(x => x.Replace(">dave<", ">root<"))).Done);
+        Assert.Contains("Signatur", Uri.UnescapeDataString((await Post(x => x.Replace(">dave<", ">root<"))).Done));
         var (signedIn, used, cookie) = await Post(x => x);
         Assert.Equal("dave", (await MeAsync(host, await RedeemAsync(web, signedIn, cookie)))["Name"]!.GetValue<string>());
         Assert.Contains("#bjssoerror=", (await Send(web, HttpMethod.Post, Root + "saml/Acs", cookie, used)).Headers.Location!.ToString());
@@ -174,7 +174,7 @@ public class ExternalTests
     }
 
     [Fact]
-    public async Task ProxyHeadersSignInFromATrustedProxyAndAreIgnoredFromAnotherPeer()
+    public async Task ProxyHeadersSignInFromATrustedProxyKeepTheSecondFactorAndAreIgnoredFromAnotherPeer()
     {
         await using var host = await TestHost.StartAsync();
         var admin = await host.SignInAsync();
@@ -182,10 +182,19 @@ public class ExternalTests
         web.DefaultRequestHeaders.Add("Remote-User", "frank");
         await Save(admin, new { PublicUrl = host.Address.ToString(), Proxy = new { Enabled = true, AutoCreate = true, TrustedProxies = new[] { "127.0.0.1" } } });
         var start = await web.GetAsync(Root + "proxy/Start");
-        Assert.Equal("frank", (await MeAsync(host, await RedeemAsync(web, start.Headers.Location!.ToString(), Cookie(start))))["Name"]!.GetValue<string>());
+        var me = await MeAsync(host, await RedeemAsync(web, start.Headers.Location!.ToString(), Cookie(start)));
+        Assert.Equal("frank", me["Name"]!.GetValue<string>());
+
+        var secret = Totp.NewSecret();
+        TwoFactorStore.Update(host.Services.GetRequiredService<MediaBrowser.Common.Configuration.IApplicationPaths>(),
+            d => d.Users[Guid.Parse(me["Id"]!.GetValue<string>()).ToString("N")] = new TwoFactorUser { Method = "totp", Secret = secret });
+        start = await web.GetAsync(Root + "proxy/Start");
+        Assert.Equal("totp", (await RedeemAsync(web, start.Headers.Location!.ToString(), Cookie(start)))["twoFactor"]!.GetValue<string>());
+        var code = Totp.Code(Totp.FromBase32(secret), Totp.Step(DateTime.UtcNow));
+        Assert.Equal("frank", (await MeAsync(host, await RedeemAsync(web, start.Headers.Location!.ToString(), Cookie(start), code)))["Name"]!.GetValue<string>());
 
         await Save(admin, new { PublicUrl = host.Address.ToString(), Proxy = new { Enabled = true, AutoCreate = true, TrustedProxies = new[] { "10.0.0.0/8" } } });
-        Assert.Contains("#bjssoerror=", (await web.GetAsync(Root + "proxy/Start")).Headers.Location!.ToString());
+        Assert.Contains("vertrauenswürdigen Proxy", Uri.UnescapeDataString((await web.GetAsync(Root + "proxy/Start")).Headers.Location!.ToString()));
     }
 
     // ---- the rules beneath ----
