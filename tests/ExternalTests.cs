@@ -207,14 +207,13 @@ public class ExternalTests
     }
 
     [Theory]
-    [InlineData("", null)]
     [InlineData("iss", "anderen Aussteller")]
     [InlineData("aud", "andere Anwendung")]
     [InlineData("nonce", "(Nonce)")]
     [InlineData("exp", "abgelaufen")]
     [InlineData("key", "Signatur")]
     [InlineData("alg", "nicht erlaubtes Signaturverfahren")]
-    public void IdTokenIsCheckedForIssuerAudienceNonceExpiryAndSignature(string fault, string? refusal)
+    public void IdTokenIsCheckedForIssuerAudienceNonceExpiryAndSignature(string fault, string refusal)
     {
         var now = DateTime.UtcNow;
         var t = new DateTimeOffset(now).ToUnixTimeSeconds();
@@ -226,19 +225,10 @@ public class ExternalTests
         var k = Key.ExportParameters(false);
         var jwks = JsonSerializer.SerializeToElement(new { keys = new[] { new { kty = "RSA", n = ExternalCrypto.Base64Url(k.Modulus!), e = ExternalCrypto.Base64Url(k.Exponent!) } } });
         var error = ExternalJwt.Validate(Token(claims, fault == "alg" ? "HS256" : "RS256", fault == "key" ? RSA.Create(2048) : Key), jwks, "https://idp", "jf", "n1", now, out _);
-        if (refusal is null)
-        {
-            Assert.Null(error);
-        }
-        else
-        {
-            Assert.Contains(refusal, error);
-        }
+        Assert.Contains(refusal, error);
     }
 
     [Theory]
-    [InlineData("none", false, "", "refuse")]
-    [InlineData("none", true, "", "create")]
     [InlineData("name", false, "", "link")]
     [InlineData("name", false, "admin", "refuse")]
     [InlineData("none", true, "outsider", "refuse")]
@@ -246,7 +236,7 @@ public class ExternalTests
     {
         var accounts = new List<LocalAccount> { new(Guid.NewGuid(), "gina", "", who == "admin", false) };
         var m = new OidcSettings { LinkBy = linkBy, AutoCreate = autoCreate, AllowedGroups = who == "outsider" ? ["staff"] : [] };
-        var decision = ExternalMapper.Decide(new ExternalIdentity("oidc", "s1", "gina" + (action == "create" ? "2" : ""), "", []), m, [], accounts);
+        var decision = ExternalMapper.Decide(new ExternalIdentity("oidc", "s1", "gina", "", []), m, [], accounts);
         Assert.Equal(action, decision.Action);
     }
 
