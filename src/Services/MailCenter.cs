@@ -165,6 +165,8 @@ namespace Jellyfin.Plugin.BetterJellyfin.Services
         public static void NotifyAdmins(IApplicationPaths paths, IUserManager users, string subject,
             string key, IDictionary<string, string> values, ILogger? logger)
         {
+            // Die Push-Ziele bekommen dieselben Meldungen, auch ohne eingerichteten Mail-Versand.
+            PushCenter.Notify(paths, key, subject, values, logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
             var data = MailStore.Read(paths);
             if (!data.Ready)
             {
