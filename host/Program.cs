@@ -120,6 +120,7 @@ public static class HostProgram
         });
 
         var app = builder.Build();
+        users.Events = app.Services.GetRequiredService<IEventManager>();
 
         // The first admin, as the server's first-run wizard makes it.
         var adminName = config["admin"];

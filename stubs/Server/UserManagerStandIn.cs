@@ -4,9 +4,11 @@ using System.Text.Json;
 using Jellyfin.Data;
 using Jellyfin.Data.Enums;
 using Jellyfin.Data.Events;
+using Jellyfin.Data.Events.Users;
 using Jellyfin.Database.Implementations.Entities;
 using Jellyfin.Database.Implementations.Enums;
 using MediaBrowser.Common.Extensions;
+using MediaBrowser.Controller.Events;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Model.Configuration;
 using MediaBrowser.Model.Dto;
@@ -203,21 +205,51 @@ public class UserManagerStandIn
         };
     }
 
+    /// <summary>The server's events, for the lock-out (set by the host once its services are built).</summary>
+    public IEventManager? Events { get; set; }
+
+    /// <summary>As the server: a wrong password counts; at the policy's limit (-1: 3, an admin 5; 0 never) the
+    /// account is disabled. True when it was locked out now.</summary>
+    private bool CountFailure(Account a)
+    {
+        var limit = a.Policy.LoginAttemptsBeforeLockout == -1 ? (a.Policy.IsAdministrator ? 5 : 3) : a.Policy.LoginAttemptsBeforeLockout;
+        if (++a.User.InvalidLoginAttemptCount < limit || limit <= 0)
+        {
+            return false;
+        }
+
+        a.Policy.IsDisabled = true;
+        Sync(a);
+        Save();
+        return true;
+    }
+
     /// <summary>Checks name and password as the server's default provider does; a disabled account
     /// can't sign in.</summary>
     public Task<User?> AuthenticateUser(string username, string password, string remoteEndPoint, bool isUserSession)
     {
+        User? found = null, locked = null;
         lock (_gate)
         {
             var a = _accounts.FirstOrDefault(x => string.Equals(x.User.Username, username, StringComparison.OrdinalIgnoreCase));
             if (a == null || a.Policy.IsDisabled || a.Password != (password ?? string.Empty))
             {
-                return Task.FromResult<User?>(null);
+                locked = a != null && !a.Policy.IsDisabled && CountFailure(a) ? a.User : null;
             }
-
-            a.User.LastLoginDate = DateTime.UtcNow;
-            a.User.LastActivityDate = DateTime.UtcNow;
-            return Task.FromResult<User?>(a.User);
+            else
+            {
+                found = a.User;
+                a.User.InvalidLoginAttemptCount = 0;
+                a.User.LastLoginDate = DateTime.UtcNow;
+                a.User.LastActivityDate = DateTime.UtcNow;
+            }
         }
+
+        if (locked != null)
+        {
+            Events?.Publish(new UserLockedOutEventArgs(locked));
+        }
+
+        return Task.FromResult(found);
     }
 }
