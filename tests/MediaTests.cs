@@ -84,4 +84,204 @@ public sealed class MediaTests
     [InlineData(null, "")]
     public void CleanUrl_AcceptsOnlyHttpAddresses(string? url, string expected)
         => Assert.Equal(expected, ArrController.CleanUrl(url, "radarr"));
+
+    [Fact]
+    public async Task MediaManagement_SwitchSettingsServicesProwlarrAndTest()
+    {
+        var keep = new WebApplication[1];
+        var (host, admin, radarr, id) = await CenterAsync(keep);
+        await using var _ = host;
+        await using var __ = keep[0];
+        var (prowlarrApp, prowlarr) = await StandInAsync("prowlarr");
+        await using var ___ = prowlarrApp;
+        await Arr(prowlarr, "prowlarr-key", "/api/v1/indexer", new { name = "Geek", enable = true });
+        await Arr(prowlarr, "prowlarr-key", "/api/v1/applications", new { name = "Radarr" });
+
+        Assert.True((await admin.GetJsonAsync(Base + "Media/State"))["enabled"]!.GetValue<bool>());
+        var bad = await admin.PostJsonAsync(Base + "Media/Settings", new { pollOpenSeconds = 5 });
+        Assert.False(bad["ok"]!.GetValue<bool>());
+        await admin.PostJsonAsync(Base + "Media/Settings", new { pollIdleMinutes = 30 });
+        Assert.Equal(30, (await admin.GetJsonAsync(Base + "Media/Settings"))["pollIdleMinutes"]!.GetValue<int>());
+
+        var pid = (await admin.PostJsonAsync(Base + "Media/Prowlarr", new { Name = "Indexer", Url = prowlarr, ApiKey = "prowlarr-key" }))["id"]!.GetValue<string>();
+        var services = (await admin.GetJsonAsync(Base + "Media/Services"))["services"]!.AsArray();
+        Assert.Equal(new[] { "radarr:" + id, "prowlarr:" + pid }, services.Select(s => s!["key"]!.GetValue<string>()));
+        Assert.True(services.All(s => s!["configured"]!.GetValue<bool>()));
+
+        var tested = await admin.PostJsonAsync(Base + $"Media/tools/test/prowlarr/{pid}");
+        Assert.True(tested["ok"]!.GetValue<bool>(), tested.ToJsonString());
+        Assert.Contains("1 von 1 Indexern aktiv", tested["details"]![0]!.GetValue<string>());
+        tested = await admin.PostJsonAsync(Base + $"Media/tools/test/radarr/{id}");
+        Assert.Contains("Stammordner /data/movie · 50 GB frei", tested["details"]!.AsArray().Select(d => d!.GetValue<string>()));
+
+        await admin.PostJsonAsync(Base + $"Media/Services/radarr/{id}/Toggle", new { on = false });
+        services = (await admin.GetJsonAsync(Base + "Media/Services"))["services"]!.AsArray();
+        Assert.DoesNotContain(services, s => s!["kind"]!.GetValue<string>() == "radarr");
+        Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync(Base + $"Media/Prowlarr/{pid}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync(Base + $"Media/Prowlarr/{pid}")).StatusCode);
+        var log = (await admin.GetJsonAsync(Base + "Media/Activity"))["items"]!.AsArray();
+        Assert.Equal("Prowlarr entfernt", log[0]!["result"]!.GetValue<string>());
+
+        // The switch off: the monitor answers nothing but that.
+        await admin.PostJsonAsync(Base + "Media/Settings", new { enabled = false });
+        Assert.False((await admin.GetJsonAsync(Base + "Media/Monitor"))["enabled"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task ReleaseMonitor_AddHoldCheckDelete()
+    {
+        var keep = new WebApplication[1];
+        var (host, admin, radarr, id) = await CenterAsync(keep);
+        await using var _ = host;
+        await using var __ = keep[0];
+        var movie = await Arr(radarr, "radarr-key", "/api/v3/movie", new { tmdbId = 603, title = "The Matrix", year = 1999, status = "released", monitored = true });
+        var arrId = movie["id"]!.GetValue<int>();
+
+        var added = await admin.PostJsonAsync(Base + "Media/Monitor", new { App = "radarr", Id = arrId, Type = "movie", Title = "The Matrix", Year = 1999, Tmdb = "603" });
+        var entry = added["id"]!.GetValue<string>();
+        Assert.Contains("schon", (await admin.PostJsonAsync(Base + "Media/Monitor", new { App = "radarr", Id = arrId, Type = "movie", Title = "The Matrix" }))["message"]!.GetValue<string>());
+
+        // The first search (started with the entry) and the check find one acceptable release, and
+        // Radarr grabs it once.
+        Assert.True((await admin.PostJsonAsync(Base + $"Media/Monitor/{entry}/Check"))["ok"]!.GetValue<bool>());
+        Assert.Single((await Arr(radarr, "radarr-key", "/api/v3/queue"))["records"]!.AsArray());
+        Assert.Contains((await admin.GetJsonAsync(Base + "Media/Monitor"))["entries"]![0]!["state"]!.GetValue<string>(), new[] { "found", "downloading" });
+
+        await admin.PostJsonAsync(Base + $"Media/Monitor/{entry}/State", new { action = "end" });
+        var view = (await admin.GetJsonAsync(Base + "Media/Monitor"))["entries"]![0]!;
+        Assert.Null(view["nextSearch"]);
+        await admin.PostJsonAsync(Base + $"Media/Monitor/{entry}/State", new { action = "resume" });
+
+        Assert.True((await (await admin.DeleteAsync(Base + $"Media/Monitor/{entry}")).JsonAsync())["ok"]!.GetValue<bool>());
+        Assert.Empty((await admin.GetJsonAsync(Base + "Media/Monitor"))["entries"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task DownloadsBoard_QueueRowsProfilesReleasesAndTitleActions()
+    {
+        var keep = new WebApplication[1];
+        var (host, admin, radarr, id) = await CenterAsync(keep);
+        await using var _ = host;
+        await using var __ = keep[0];
+        var (sabApp, sab) = await StandInAsync("sabnzbd");
+        await using var ___ = sabApp;
+        await admin.PostJsonAsync(Base + "Sabnzbd/main", new { Url = sab, ApiKey = "sabnzbd-key" });
+        await new HttpClient().GetAsync(sab + "/api?mode=addurl&name=http://x/a.nzb&nzbname=Other&apikey=sabnzbd-key&output=json");
+        await Arr(radarr, "radarr-key", "/api/v3/movie", new { tmdbId = 603, title = "The Matrix", year = 1999, status = "released", monitored = true, addOptions = new { searchForMovie = true } });
+
+        var board = await admin.GetJsonAsync(Base + "Arr/Board");
+        var item = board["items"]!.AsArray().Single()!;
+        Assert.Equal("Wird geladen", item["Headline"]!.GetValue<string>());
+        Assert.Equal("Other", board["sab"]![0]!["Items"]![0]!["Name"]!.GetValue<string>());
+        var key = item["Key"]!.GetValue<string>();
+
+        var profiles = await admin.GetJsonAsync(Base + $"Media/Profiles/{Uri.EscapeDataString(key)}");
+        Assert.Equal(new[] { "HD-1080p", "Ultra-HD" }, profiles["profiles"]!.AsArray().Select(p => p!["name"]!.GetValue<string>()));
+        var set = await admin.PostJsonAsync(Base + "Media/downloads/profile", new { Key = key, ProfileId = 2 });
+        Assert.True(set["ok"]!.GetValue<bool>(), set.ToJsonString());
+
+        var releases = await admin.GetJsonAsync(Base + $"Media/Releases/{Uri.EscapeDataString(key)}");
+        var release = releases["releases"]![0]!;
+        var grabbed = await admin.PostJsonAsync(Base + "Media/Queue", new { Key = key, Guid = release["guid"]!.GetValue<string>(), IndexerId = release["indexerId"]!.GetValue<int>(), Title = "R" });
+        Assert.Equal("Release wird geladen: R.", grabbed["message"]!.GetValue<string>());
+
+        // A title known only from the queue is keyed by its first row, so each action reads the board anew.
+        key = (await admin.GetJsonAsync(Base + "Arr/Board"))["items"]![0]!["Key"]!.GetValue<string>();
+        var cancel = await admin.PostJsonAsync(Base + "Media/Titles/Act", new { Key = key, Action = "cancel" });
+        Assert.True(cancel["ok"]!.GetValue<bool>(), cancel.ToJsonString());
+        key = (await admin.GetJsonAsync(Base + "Arr/Board"))["items"]![0]!["Key"]!.GetValue<string>();
+        var retry = await admin.PostJsonAsync(Base + "Media/Titles/Act", new { Key = key, Action = "retry" });
+        Assert.True(retry["ok"]!.GetValue<bool>(), retry.ToJsonString());
+        var history = (await Arr(radarr, "radarr-key", "/api/v3/history"))["records"]!.AsArray().Select(h => h!["eventType"]!.GetValue<string>()).ToList();
+        Assert.Contains("downloadIgnored", history);
+        Assert.Contains("downloadFailed", history);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync(Base + "Media/Titles/Act", new { Key = key, Action = "delete" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task ArrSearch_OptionsAndActions()
+    {
+        var keep = new WebApplication[1];
+        var (host, admin, radarr, id) = await CenterAsync(keep);
+        await using var _ = host;
+        await using var __ = keep[0];
+
+        var options = await admin.GetJsonAsync(Base + "Media/search/options?app=radarr&instance=" + id);
+        Assert.Equal(50, options["roots"]![0]!["freeGb"]!.GetValue<double>());
+        var add = await admin.PostJsonAsync(Base + "Media/search/act", new { Action = "add", Type = "movie", Title = "The Matrix", Tmdb = "603", ProfileId = 2, Search = false });
+        Assert.Equal("In Radarr aufgenommen, ohne Suche.", add["message"]!.GetValue<string>());
+        var movie = (await Arr(radarr, "radarr-key", "/api/v3/movie?tmdbId=603")).AsArray().Single()!;
+        Assert.Equal(2, movie["qualityProfileId"]!.GetValue<int>());
+        var arrId = movie["id"]!.GetValue<int>();
+
+        foreach (var action in new[] { "unmonitor", "monitor", "search" })
+            Assert.True((await admin.PostJsonAsync(Base + "Media/search/act", new { Action = action, Type = "movie", Id = arrId, Title = "The Matrix" }))["ok"]!.GetValue<bool>());
+        Assert.Single((await Arr(radarr, "radarr-key", "/api/v3/queue"))["records"]!.AsArray());
+        var again = await admin.PostJsonAsync(Base + "Media/search/act", new { Action = "add", Type = "movie", Title = "The Matrix", Tmdb = "603" });
+        Assert.Equal("Dieser Titel ist schon in Radarr.", again["message"]!.GetValue<string>());
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync(Base + "Media/search/act", new { Action = "add", Type = "book" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task MonitorTask_ChecksDueEntriesAndMailsAReleaseLongMissing()
+    {
+        using var smtp = new SmtpSink();
+        await using var host = await TestHost.StartAsync();
+        var admin = await host.SignInAsync();
+        await admin.PostJsonAsync("/BetterJellyfin/Mail/Settings", new { Host = "127.0.0.1", smtp.Port, Encryption = "none", FromAddress = "jf@example.com", AdminAddress = "boss@example.com" });
+        var (app, radarr) = await StandInAsync("radarr");
+        await using var _ = app;
+        await admin.PostJsonAsync(Base + "Arr/radarr", new { Url = radarr, ApiKey = "radarr-key" });
+        await admin.PostJsonAsync(Base + "Media/Settings", new { enabled = true });
+        var movie = await Arr(radarr, "radarr-key", "/api/v3/movie", new { tmdbId = 11, title = "Star Wars", year = 1977, status = "released", monitored = true });
+        var entry = (await admin.PostJsonAsync(Base + "Media/Monitor", new { App = "radarr", Id = movie["id"]!.GetValue<int>(), Type = "movie", Title = "Star Wars" }))["id"]!.GetValue<string>();
+
+        // The first search (no indexer: nothing found) has run; then thirty days pass without a release.
+        JsonNode? view = null;
+        for (var i = 0; i < 50 && view?["searches"]?.GetValue<int>() is not > 0; i++, await Task.Delay(100))
+            view = (await admin.GetJsonAsync(Base + "Media/Monitor"))["entries"]![0];
+        var file = Path.Combine(host.DataPath, "plugins", "configurations", "BetterJellyfin", "media-monitor.json");
+        var stored = JsonNode.Parse(await File.ReadAllTextAsync(file))!;
+        stored[0]!["since"] = DateTime.UtcNow.AddDays(-30).ToString("o");
+        stored[0]!["nextSearch"] = DateTime.UtcNow.AddMinutes(-1).ToString("o");
+        await File.WriteAllTextAsync(file, stored.ToJsonString());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PostAsync("/ScheduledTasks/Running/BetterJellyfinReleaseMonitor", null)).StatusCode);
+        Assert.Contains("Seit 30 Tagen kein Release über Radarr", await smtp.WaitAsync("boss@example.com", "Star Wars"));
+        view = (await admin.GetJsonAsync(Base + "Media/Monitor"))["entries"]![0]!;
+        Assert.Equal("longterm", view["state"]!.GetValue<string>());
+        Assert.Equal(entry, view["id"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task ItemReleases_ImportThenReplaceTheFileWithAChosenRelease()
+    {
+        var keep = new WebApplication[1];
+        var (host, admin, radarr, id) = await CenterAsync(keep);
+        await using var _ = host;
+        await using var __ = keep[0];
+        var media = Directory.CreateDirectory(Path.Combine(host.DataPath, "media", "The Matrix (1999) [tmdbid-603]")).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(media, "The Matrix (1999).mkv"), new byte[16]);
+        (await admin.PostAsync("/Library/VirtualFolders?name=Filme&collectionType=movies&refreshLibrary=true&paths=" + Uri.EscapeDataString(Path.GetDirectoryName(media)!), null)).EnsureSuccessStatusCode();
+        var itemId = host.Services.GetRequiredService<MediaBrowser.Controller.Library.ILibraryManager>()
+            .GetItemList(new MediaBrowser.Controller.Entities.InternalItemsQuery { IncludeItemTypes = [Jellyfin.Data.Enums.BaseItemKind.Movie], Recursive = true }).Single().Id.ToString("N");
+
+        // Radarr loads a release; the stuck download is imported by hand, and Radarr has the file.
+        await Arr(radarr, "radarr-key", "/api/v3/movie", new { tmdbId = 603, title = "The Matrix", year = 1999, status = "released", monitored = true, addOptions = new { searchForMovie = true } });
+        var download = (await Arr(radarr, "radarr-key", "/api/v3/queue"))["records"]![0]!["downloadId"]!.GetValue<string>();
+        var files = await admin.PostJsonAsync(Base + "Arr/Import", new { Kind = "radarr", Instance = id, DownloadId = download });
+        var path = files["files"]![0]!["path"]!.GetValue<string>();
+        Assert.Equal(1, (await admin.PostJsonAsync(Base + "Arr/Import", new { Kind = "radarr", Instance = id, DownloadId = download, Paths = new[] { path } }))["imported"]!.GetValue<int>());
+
+        // A release that only fails as "no upgrade" is offered all the same.
+        var listed = await admin.GetJsonAsync(Base + "Media/Releases?itemId=" + itemId);
+        Assert.True(listed["hasFile"]!.GetValue<bool>());
+        var release = listed["releases"]![0]!;
+        Assert.False(release["rejected"]!.GetValue<bool>());
+        var replaced = await admin.PostJsonAsync(Base + $"Media/Release/{itemId}", new { Guid = release["guid"]!.GetValue<string>(), IndexerId = release["indexerId"]!.GetValue<int>(), Title = "Neu" });
+        Assert.Equal("Neues Release wird geladen: Neu.", replaced["message"]!.GetValue<string>());
+        var history = (await Arr(radarr, "radarr-key", "/api/v3/history"))["records"]!.AsArray().Select(h => h!["eventType"]!.GetValue<string>()).ToList();
+        Assert.Equal(new[] { "movieFileDeleted", "grabbed", "downloadFolderImported" }, history.Take(3));
+        Assert.Equal("Diesen Titel gibt es auf dem Server nicht mehr.", (await admin.GetJsonAsync(Base + "Media/Releases?itemId=" + Guid.NewGuid().ToString("N")))["message"]!.GetValue<string>());
+    }
 }

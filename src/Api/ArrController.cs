@@ -72,6 +72,10 @@ public class ArrController : ControllerBase
         _library = library;
     }
 
+    /// <summary>Ein ganzer Board-Durchlauf: Seerr, die Warteschlangen aller Instanzen und SABnzbd.</summary>
+    internal static Task<BoardLoad> LoadBoardAsync(IApplicationPaths paths, ILibraryManager library, CancellationToken token)
+        => MediaDownloads.LoadBoardAsync(paths, library, token);
+
     /// <summary>Schlüssel einer offenen Meldung in <see cref="ArrSettings.Waiting"/>.</summary>
     public static string WaitKey(string kind, string instanceId, int arrId) => kind + ":" + instanceId + ":" + arrId;
 
@@ -169,5 +173,36 @@ public class ArrController : ControllerBase
         if (string.IsNullOrWhiteSpace(term)) return new { ok = true, items = new List<ArrHit>() };
         try { return new { ok = true, items = await api.LookupAsync(term.Trim(), artist, token).ConfigureAwait(false) }; }
         catch (ArrException ex) { return new { ok = false, message = ex.Message }; }
+    }
+
+    /// <summary>Ein hängender Download: die Dateien, die die Instanz sieht, und – mit Paths – deren Import.</summary>
+    [HttpPost("Import")]
+    public async Task<ActionResult<object>> Import([FromBody] ArrImportBody body, CancellationToken token)
+    {
+        if (Api(body.Kind ?? string.Empty, body.Instance ?? string.Empty) is not { } api || string.IsNullOrEmpty(body.DownloadId)) return NotFound();
+        try
+        {
+            var files = await api.ImportListAsync(body.DownloadId, string.Empty, body.ArrId, token).ConfigureAwait(false);
+            if (body.Paths is null)
+                return new { ok = true, files = files.Select(f => new { path = f.Path, name = f.Name, size = f.Size, matched = f.Matched, quality = f.Quality, rejections = f.Rejections, ready = f.Ready }) };
+            var chosen = files.Where(f => f.Ready && body.Paths.Contains(f.Path)).ToList();
+            if (chosen.Count == 0) return new { ok = false, message = "Keine der gewählten Dateien lässt sich importieren." };
+            await api.ImportAsync(chosen, body.DownloadId, body.ArrId, token).ConfigureAwait(false);
+            MediaDownloads.Invalidate();
+            return new { ok = true, imported = chosen.Count };
+        }
+        catch (ArrException ex) { return new { ok = false, message = ex.Message }; }
+    }
+
+    /// <summary>Das Download-Board: Warteschlangen von Radarr, Sonarr und Lidarr samt SABnzbd.</summary>
+    [HttpGet("Board")]
+    public async Task<ActionResult<object>> Board(CancellationToken token)
+    {
+        Response.Headers.CacheControl = "no-store";
+        // Das Board liest immer den Stand von jetzt, nicht den der Hinweise von vor einer Minute.
+        MediaDownloads.Invalidate();
+        await MediaDownloads.NotesAsync(_paths, _library, token).ConfigureAwait(false);
+        var sab = await MediaDownloads.LiveSabAsync(_paths, token).ConfigureAwait(false);
+        return new { items = MediaDownloads.Board, sab };
     }
 }

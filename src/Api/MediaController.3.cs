@@ -9,6 +9,9 @@ using Microsoft.Extensions.Logging;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Api;
 
+// Die Bodies kommen vom Web-Client: ein fehlendes Feld ist null, kein Pflichtfeld.
+#nullable disable
+
 public partial class MediaController : ControllerBase
 {
     private static readonly string[] Kinds = { "seerr", "radarr", "sonarr", "lidarr", "sabnzbd", "prowlarr" };

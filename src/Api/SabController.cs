@@ -60,6 +60,7 @@ public class SabController : ControllerBase
         if (key.Length > 0) server.ApiKey = key;
         else if (body.ClearKey) server.ApiKey = string.Empty;
         SabStore.Write(_paths, all);
+        MediaDownloads.Invalidate();
         return new { ok = true, id = server.Id };
     }
 
@@ -97,7 +98,8 @@ public class SabController : ControllerBase
         {
             var status = await SabApi.StatusAsync(server, token).ConfigureAwait(false);
             await SabApi.MoveAsync(server, body.Id, body.Direction == "top" ? 0 : Math.Max(0, status.Items.Count - 1), token).ConfigureAwait(false);
-                return new { ok = true };
+            MediaDownloads.Invalidate();
+            return new { ok = true };
         }
         catch (SabException ex) { return new { ok = false, message = ex.Message }; }
     }
