@@ -284,4 +284,24 @@ public sealed class MediaTests
         Assert.Equal(new[] { "movieFileDeleted", "grabbed", "downloadFolderImported" }, history.Take(3));
         Assert.Equal("Diesen Titel gibt es auf dem Server nicht mehr.", (await admin.GetJsonAsync(Base + "Media/Releases?itemId=" + Guid.NewGuid().ToString("N")))["message"]!.GetValue<string>());
     }
+
+    [Theory]
+    [InlineData("sonarr", "series", """[{"tvdbId":81189,"title":"Breaking Bad","year":2008,"status":"ended","episodes":[{"seasonNumber":1,"episodeNumber":1,"title":"Pilot"}]}]""")]
+    [InlineData("lidarr", "artist", """[{"foreignArtistId":"a1","artistName":"Nirvana"},{"foreignAlbumId":"b1","title":"Nevermind","artist":{"foreignArtistId":"a1","artistName":"Nirvana"}}]""")]
+    public async Task ArrSearch_AddsWithSearchInSonarrAndLidarr(string app, string type, string catalog)
+    {
+        await using var host = await TestHost.StartAsync();
+        var admin = await host.SignInAsync();
+        var (standIn, url) = await StandInAsync(app);
+        await using var _ = standIn;
+        var api = app == "lidarr" ? "/api/v1/" : "/api/v3/";
+        (await new HttpClient().PostAsync(url + "/catalog", new StringContent(catalog, System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+        await Arr(url, app + "-key", api + "indexer", new { name = "Geek" });
+        await admin.PostJsonAsync(Base + "Arr/" + app, new { Url = url, ApiKey = app + "-key" });
+        await admin.PostJsonAsync(Base + "Media/Settings", new { enabled = true });
+
+        var add = await admin.PostJsonAsync(Base + "Media/search/act", new { Action = "add", Type = type, Title = "x", Tvdb = "81189", Mbid = "a1", Search = true });
+        Assert.Equal(char.ToUpperInvariant(app[0]) + app[1..] + " aufgenommen, Suche läuft.", add["message"]!.GetValue<string>()[3..]);
+        Assert.Single((await Arr(url, app + "-key", api + "queue"))["records"]!.AsArray());
+    }
 }

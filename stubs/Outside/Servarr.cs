@@ -186,8 +186,9 @@ public abstract class Servarr
         Refresh(title);
         Event(Int(title, "id"), resource + "Added", Str(title, "title"));
         var options = title["addOptions"];
+        // An artist's searchForMissingAlbums searches its albums (Lidarr.cs), not the artist.
         if (options?["searchForMovie"]?.GetValue<bool>() == true || options?["searchForMissingEpisodes"]?.GetValue<bool>() == true
-            || options?["searchForMissingAlbums"]?.GetValue<bool>() == true || options?["searchForNewAlbum"]?.GetValue<bool>() == true)
+            || options?["searchForNewAlbum"]?.GetValue<bool>() == true)
             Search(title);
     }
 
