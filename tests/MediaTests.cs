@@ -59,6 +59,9 @@ public sealed class MediaTests
         var file = await File.ReadAllTextAsync(Path.Combine(host.DataPath, "plugins", "configurations", "BetterJellyfin", "arr.json"));
         Assert.DoesNotContain("sonarr-key", file);
         Assert.True((await admin.PostJsonAsync(Base + $"Arr/sonarr/{id}/Test"))["ok"]!.GetValue<bool>());
+        await Catalog(sonarr, new[] { new { tvdbId = 81189, title = "Breaking Bad", year = 2008 } });
+        Assert.Equal("Breaking Bad", (await admin.GetJsonAsync(Base + $"Arr/sonarr/{id}/Lookup?term=breaking"))["items"]![0]!["Title"]!.GetValue<string>());
+        Assert.Equal("warning", (await admin.GetJsonAsync(Base + $"Arr/sonarr/{id}/Health"))["items"]![0]!["Level"]!.GetValue<string>());
 
         // An edit without a key keeps the stored one; a wrong key is named as such.
         await admin.PostJsonAsync(Base + "Arr/sonarr", new { Id = id, Name = "TV", Url = sonarr, ApiKey = "" });
