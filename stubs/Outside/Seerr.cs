@@ -90,7 +90,8 @@ public sealed class Seerr : IStandIn
             return Json(new JsonObject { ["message"] = "Unauthorized" }, 401);
         }
 
-        var body = r.ContentLength > 0 ? await JsonNode.ParseAsync(r.Body) : null;
+        var text = await new StreamReader(r.Body).ReadToEndAsync();
+        var body = text.Length > 0 ? JsonNode.Parse(text) : null;
         var actor = int.TryParse(r.Headers["X-Api-User"], out var a) ? a : 1;
         var q = r.Query;
         var seg = path.Split('/');
@@ -156,9 +157,17 @@ public sealed class Seerr : IStandIn
                     {
                         return Json(new JsonObject { ["message"] = "Request for this media already exists." }, 409);
                     }
+                    // The acting account's rights decide: admin, manage or auto-approve approve at once.
+                    var perms = _users.FirstOrDefault(u => Int(u, "id") == actor) is { } who ? Int(who, "permissions") : actor == 1 ? 2 : 0;
+                    var approved = (perms & (2 | 16 | 128 | (kind == "tv" ? 512 : 256))) != 0;
+                    if (approved)
+                    {
+                        var m = Media(kind, Int(body, "mediaId"));
+                        _media[kind + ":" + Int(body, "mediaId")] = is4k ? (m.Status, 3) : (3, m.Status4k);
+                    }
                     var made = new JsonObject
                     {
-                        ["id"] = _next++, ["status"] = 1, ["type"] = kind, ["tmdbId"] = Int(body, "mediaId"), ["is4k"] = is4k,
+                        ["id"] = _next++, ["status"] = approved ? 2 : 1, ["type"] = kind, ["tmdbId"] = Int(body, "mediaId"), ["is4k"] = is4k,
                         ["serverId"] = body?["serverId"]?.DeepClone(), ["profileId"] = body?["profileId"]?.DeepClone(),
                         ["userId"] = body?["userId"] is { } u ? u.GetValue<int>() : actor, ["createdAt"] = DateTime.UtcNow.ToString("o"),
                         ["seasons"] = Arr((body?["seasons"] as JsonArray ?? new JsonArray(List(Title(kind, Int(body, "mediaId"))?["seasons"]).Select(s => (JsonNode?)Int(s, "seasonNumber")).ToArray()))

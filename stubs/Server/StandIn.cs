@@ -19,7 +19,9 @@ public class StandIn<T> : DispatchProxy
 
     protected override object? Invoke(MethodInfo? method, object?[]? args)
     {
-        var wanted = method!.GetParameters().Select(p => p.ParameterType).ToArray();
+        // A generic method is matched by its definition, as the stand-in's generic method is written.
+        var definition = method!.IsGenericMethod ? method.GetGenericMethodDefinition() : method;
+        var wanted = definition.GetParameters().Select(p => p.ParameterType).ToArray();
         var found = _target.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
             .FirstOrDefault(m => m.Name == method.Name && Same(m, method, wanted));
         if (found == null)
