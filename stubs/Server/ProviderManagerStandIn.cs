@@ -1,13 +1,31 @@
-// Stand-in of the server's IProviderManager for the example host: only the members the plugin calls; any
-// other member throws NotSupportedException through StandIn<T>.
+// Stand-in of the server's IProviderManager for the example host: a queued refresh reads the item's file again
+// (runtime and streams with ffprobe) and raises ItemUpdated, as the server's refresh does; a remote search finds
+// nothing, as the providers are not reached from here. Only the members the plugin calls; any other member throws
+// NotSupportedException through StandIn<T>.
 using MediaBrowser.Controller.Entities;
+using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.Providers;
 using MediaBrowser.Model.Providers;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Host;
 
-public class ProviderManagerStandIn
+public class ProviderManagerStandIn(LibraryManagerStandIn library)
 {
+    public void QueueRefresh(Guid itemId, MetadataRefreshOptions options, RefreshPriority priority)
+    {
+        if (library.GetItemById(itemId) is not { } item)
+        {
+            return;
+        }
+
+        if (item is Video video && File.Exists(video.Path) && !video.Path.EndsWith(".strm", StringComparison.OrdinalIgnoreCase))
+        {
+            video.RunTimeTicks = MediaSourceManagerStandIn.Probe(video.Path).Ticks;
+        }
+
+        library.UpdateItemAsync(item, item.GetParent(), ItemUpdateType.MetadataImport, CancellationToken.None).GetAwaiter().GetResult();
+    }
+
     /// <summary>The remote metadata providers (TMDb and the like) are not reached from here: none answers, so a
     /// search finds nothing, as on a server whose providers are offline.</summary>
     public Task<IEnumerable<RemoteSearchResult>> GetRemoteSearchResults<TItemType, TLookupType>(RemoteSearchQuery<TLookupType> searchInfo, CancellationToken cancellationToken)
