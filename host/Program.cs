@@ -150,6 +150,16 @@ public static class HostProgram
             parts.Parts.Add(ActivatorUtilities.CreateInstance(app.Services, type));
         }
 
+        // The server knows the port it listens on (the plugin builds loopback addresses from it).
+        app.Lifetime.ApplicationStarted.Register(() =>
+        {
+            var bound = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
+                .Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()?.Addresses
+                .Select(a => new Uri(a.Replace("*", "localhost", StringComparison.Ordinal).Replace("+", "localhost", StringComparison.Ordinal))).ToList() ?? new();
+            appHost.HttpPort = bound.FirstOrDefault(u => u.Scheme == "http")?.Port ?? appHost.HttpPort;
+            appHost.HttpsPort = bound.FirstOrDefault(u => u.Scheme == "https")?.Port ?? appHost.HttpsPort;
+        });
+
         // 6. The server's routes.
         app.UseAuthentication();
         app.UseAuthorization();

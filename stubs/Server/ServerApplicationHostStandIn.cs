@@ -9,7 +9,7 @@ public class ServerApplicationHostStandIn
 
     public int HttpPort { get; set; } = 8096;
 
-    public int HttpsPort => 8920;
+    public int HttpsPort { get; set; } = 8920;
 
     public bool ListenWithHttps => false;
 
