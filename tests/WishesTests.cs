@@ -35,10 +35,14 @@ public class WishesTests
                 new { mediaType = "movie", id = 603, title = "The Matrix", releaseDate = "1999-03-31", tagline = "Welcome", runtime = 136, genres = new[] { new { name = "Action" } },
                     collection = new { id = 2344, name = "Matrix Collection" }, credits = new { crew = new[] { new { id = 9339, name = "Lana", job = "Director" } } } },
                 new { mediaType = "movie", id = 604, title = "The Matrix Reloaded", releaseDate = "2003-05-15", runtime = 138, collection = new { id = 2344, name = "Matrix Collection" } },
+                new { mediaType = "movie", id = 605, title = "The Matrix Revolutions", releaseDate = "2003-11-05", runtime = 129, collection = new { id = 2344, name = "Matrix Collection" } },
                 new { mediaType = "tv", id = 1399, name = "Thrones", firstAirDate = "2011-04-17", seasons = new[] { new { seasonNumber = 1, episodeCount = 10, airDate = "2011-04-17" }, new { seasonNumber = 2, episodeCount = 10, airDate = "2012-04-01" } } },
             });
             await w.Stand.PostAsJsonAsync("/users", new[] { new { id = 1, displayName = "admin", jellyfinUserId = admin.Id.ToString("N"), permissions = 2 } });
-            await w.Stand.PostAsJsonAsync("/services", new { kind = "radarr", id = 0, name = "Radarr", isDefault = true, activeProfileId = 4, profiles = new[] { new { id = 4, name = "HD-1080p" } } });
+            foreach (var kind in new[] { "radarr", "sonarr" })
+            {
+                await w.Stand.PostAsJsonAsync("/services", new { kind, id = 0, name = kind == "radarr" ? "Radarr" : "Sonarr", isDefault = true, activeProfileId = 4, profiles = new[] { new { id = 4, name = "HD-1080p" } } });
+            }
             if (connect)
             {
                 Assert.Equal(HttpStatusCode.NoContent, (await w.Admin.PostAsJsonAsync(Root + "Seerr/Settings", new { Url = w.Url, ApiKey = "seerr-key", AutoSend = autoSend })).StatusCode);
@@ -134,7 +138,7 @@ public class WishesTests
         Assert.Equal("Welcome", details["tagline"]!.GetValue<string>());
         Assert.Equal("Lana", details["creators"]![0]!.GetValue<string>());
         var trending = await user.GetJsonAsync(Root + "Seerr/Trending?type=Movie");
-        Assert.Equal(2, trending.AsArray().Count);
+        Assert.Equal(3, trending.AsArray().Count);
 
         var wish = await Wish(user, new { Type = "Movie", Title = "The Matrix", Tmdb = "603" });
         var sent = await w.Admin.PostJsonAsync(Root + "Seerr/Send/" + wish["Id"]!.GetValue<string>());
@@ -143,5 +147,97 @@ public class WishesTests
         Assert.True(live["found"]!.GetValue<bool>(), live.ToJsonString());
         Assert.NotNull(live["state"]);
         Assert.Equal("processing", live["state"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task UserMakesAWishThatIsCheckedStoredMailedAndSentThenNotedAndWithdrawn()
+    {
+        using var smtp = new SmtpSink();
+        await using var w = await World.StartAsync(autoSend: true);
+        await w.Admin.PostJsonAsync(Root + "Mail/Settings", new { Host = "127.0.0.1", smtp.Port, Encryption = "none", FromAddress = "jf@example.com", AdminAddress = "boss@example.com" });
+        Assert.Equal(HttpStatusCode.NoContent, (await w.Admin.PostAsJsonAsync(Root + "Wishlist/Access", new { QuotaMovies = 1, QuotaDays = 7, BlockedGenres = new[] { "Action" }, ForwardOwn = true, CollectionsOn = true })).StatusCode);
+        var anna = await w.MemberAsync("anna", 2, 32);
+
+        var blocked = await anna.PostAsJsonAsync(Root + "Wishlist/Seerr", new { Type = "Movie", Title = "The Matrix", Tmdb = "603" });
+        Assert.Contains("Action", await blocked.Content.ReadAsStringAsync());
+        var wish = await Wish(anna, new { Type = "Movie", Title = "The Matrix Reloaded", Year = 2003, Tmdb = "604" });
+        var id = wish["Id"]!.GetValue<string>();
+        Assert.Equal("w1", id);
+        Assert.Contains("The Matrix Reloaded (2003)", await smtp.WaitAsync("boss@example.com"));
+        // Sent on its own, as anna, who may ask but not approve: it waits in the request server.
+        var sent = await Until(() => Requests(w), r => r.Count == 1);
+        Assert.Equal(1, sent[0]!["status"]!.GetValue<int>());
+        Assert.Equal(2, sent[0]!["requestedBy"]!["id"]!.GetValue<int>());
+        var quota = await anna.PostAsJsonAsync(Root + "Wishlist/Seerr", new { Type = "Movie", Title = "Metropolis" });
+        Assert.Contains("Kontingent", await quota.Content.ReadAsStringAsync());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await anna.PostAsJsonAsync($"{Root}Wishlist/{id}/Note", new { Note = "bitte mit Untertiteln" })).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await anna.PostAsync($"{Root}Wishlist/{id}/NotifyRelease?on=true", null)).StatusCode);
+        Assert.Empty((await anna.GetJsonAsync(Root + "Wishlist/ReleaseNews")).AsArray());
+        Assert.Equal(HttpStatusCode.NoContent, (await anna.PostAsJsonAsync(Root + "Wishlist/AutoDownload", new { On = true })).StatusCode);
+        var stored = WishlistStore.Read(w.Host.Services.GetRequiredService<MediaBrowser.Common.Configuration.IApplicationPaths>());
+        Assert.Equal("bitte mit Untertiteln", stored.Items.Single().Note);
+        Assert.True(stored.Items.Single().NotifyRelease);
+        Assert.Single(stored.AutoDownload);
+
+        // The admin's options and shared profiles; the user picks from them.
+        await w.Admin.PostJsonAsync(Root + "Wishlist/Options", new { Qualities = new[] { new { Key = "1080p", Label = "Full HD" } } });
+        var profiles = await w.Admin.PostJsonAsync(Root + "Wishlist/Profiles", new { Profiles = new[] { new { Id = "hd", Name = "HD", Quality = "1080p" }, new { Id = "x", Name = " ", Quality = "8k" } }, DefaultProfile = "hd" });
+        Assert.Equal("1080p", profiles.AsArray().Single()!["Quality"]!.GetValue<string>());
+        var mine = await anna.GetJsonAsync(Root + "Wishlist/MyProfiles");
+        Assert.Equal("HD", mine["shared"]![0]!["name"]!.GetValue<string>());
+        Assert.Equal("Full HD", mine["options"]!["qualities"]![0]!["label"]!.GetValue<string>());
+        Assert.Equal(HttpStatusCode.Forbidden, (await anna.PostAsJsonAsync(Root + "Wishlist/Options", new { })).StatusCode);
+
+        // Withdrawn: the request still waiting in the request server goes too.
+        Assert.Equal(HttpStatusCode.NoContent, (await anna.DeleteAsync($"{Root}Wishlist/{id}")).StatusCode);
+        Assert.Empty(await Until(() => Requests(w), r => r.Count == 0));
+    }
+
+    [Fact]
+    public async Task EditorsAndOwnersWorkThroughTheRequestsAndSyncPullsTheServerSide()
+    {
+        await using var w = await World.StartAsync();
+        var bob = await w.MemberAsync("bob", 2, 32);
+        var (_, carl) = await w.Host.UserAsync("carl");
+        string Id(JsonNode n) => n["Id"]!.GetValue<string>();
+        async Task<bool> Ok(HttpClient c, string path) => (await c.PostJsonAsync(Root + path))["ok"]!.GetValue<bool>();
+
+        // The owner confirms: sent as bob, it waits; the editor approves, a retry is refused, then it is deleted.
+        var matrix = Id(await Wish(bob, new { Type = "Movie", Title = "The Matrix", Tmdb = "603" }));
+        Assert.True(await Ok(bob, "Seerr/Confirm/" + matrix));
+        Assert.Equal(1, (await Requests(w))[0]!["status"]!.GetValue<int>());
+        Assert.True(await Ok(w.Admin, "Seerr/Request/" + matrix + "/approve"));
+        Assert.Equal(2, (await Requests(w))[0]!["status"]!.GetValue<int>());
+        Assert.False(await Ok(w.Admin, "Seerr/Request/" + matrix + "/retry"));
+        Assert.True((await (await w.Admin.DeleteAsync(Root + "Seerr/Request/" + matrix)).JsonAsync())["ok"]!.GetValue<bool>());
+        Assert.Empty(await Requests(w));
+
+        // carl is not linked: he forwards his wish for approval and takes it back; the editor sends it.
+        var reloaded = Id(await Wish(carl, new { Type = "Movie", Title = "The Matrix Reloaded", Tmdb = "604" }));
+        Assert.False(await Ok(carl, "Seerr/Confirm/" + reloaded));
+        Assert.True(await Ok(carl, "Seerr/Forward/" + reloaded));
+        Assert.True(await Ok(carl, "Seerr/Forward/" + reloaded + "/Undo"));
+        Assert.True(await Ok(w.Admin, "Seerr/Send/" + reloaded));
+        Assert.Equal(HttpStatusCode.Forbidden, (await carl.PostAsync(Root + "Seerr/Send/" + reloaded, null)).StatusCode);
+
+        // All open wishes at once; a decline of a waiting one.
+        Id(await Wish(carl, new { Type = "Series", Title = "Thrones", Tmdb = "1399" }));
+        var open = await w.Admin.PostJsonAsync(Root + "Seerr/SendOpen");
+        Assert.True(open["created"]!.GetValue<int>() == 1, open.ToJsonString());
+        Assert.Equal(2, (await Requests(w)).Count);
+
+        // A request made in the request server itself comes over as bob's wish; states are pulled.
+        var direct = new HttpRequestMessage(HttpMethod.Post, "/api/v1/request") { Content = JsonContent.Create(new { mediaType = "movie", mediaId = 605, is4k = false }) };
+        direct.Headers.Add("X-Api-Key", "seerr-key");
+        direct.Headers.Add("X-Api-User", "2");
+        (await w.Stand.SendAsync(direct)).EnsureSuccessStatusCode();
+        await w.Stand.PostAsJsonAsync("/available", new { mediaType = "movie", id = 604 });
+        var sync = await w.Admin.PostJsonAsync(Root + "Seerr/Sync");
+        Assert.True(sync["ok"]!.GetValue<bool>(), sync.ToJsonString());
+        Assert.Equal(1, sync["imported"]!.GetValue<int>());
+        var items = WishlistStore.Read(w.Host.Services.GetRequiredService<MediaBrowser.Common.Configuration.IApplicationPaths>()).Items;
+        Assert.Contains(items, i => i.Tmdb == "605" && i.UserName == "bob" && i.SeerrState == "pending");
+        Assert.Equal("available", items.Single(i => i.Tmdb == "604").SeerrState);
     }
 }

@@ -374,8 +374,9 @@ public class SeerrController : ControllerBase
     /// </summary>
     /// <param name="id">Die Nummer des Wunsches.</param>
     /// <param name="action">„approve“, „decline“ oder „retry“.</param>
-    [HttpPost("Request/{id}/{action}")]
-    public async Task<ActionResult<object>> Act([FromRoute] string id, [FromRoute] string action, CancellationToken token = default)
+    // "action" is a reserved route name, so the route calls it "verb".
+    [HttpPost("Request/{id}/{verb}")]
+    public async Task<ActionResult<object>> Act([FromRoute] string id, [FromRoute(Name = "verb")] string action, CancellationToken token = default)
     {
         var editor = Editor();
         if (editor == null) return Forbid();

@@ -218,12 +218,18 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
                     return Ok(new { added, wish = duplicate });
                 }
 
-                added = true;
+                // The list, the quota and the per-collection cap decide; users with instance
+                // rights have no quota.
+                var made = AddWish(data, me, item, instance, out added);
+                if (!added)
+                {
+                    return made;
+                }
+
                 data.Nextid++;
                 // Ids come from a running counter that only goes up. With Nextid at 41, the new
                 // wish gets "w42".
                 item.Id = $"w{data.Nextid}";
-                data.Items.Add(item);
                 return Ok(new { added, wish = item });
             });
 
