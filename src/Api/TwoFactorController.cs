@@ -18,7 +18,7 @@ public class TwoFactorSettingsInput
     /// <summary>
     /// Gets or sets the require mode.
     /// </summary>
-    public string Require { get; set; }
+    public string? Require { get; set; }
 
     /// <summary>
     /// Gets or sets a value indicating whether to allow app-based 2FA.
@@ -33,7 +33,7 @@ public class TwoFactorSettingsInput
     /// <summary>
     /// Gets or sets the issuer name for TOTP.
     /// </summary>
-    public string Issuer { get; set; }
+    public string? Issuer { get; set; }
 }
 
 /// <summary>
@@ -44,10 +44,10 @@ public class TwoFactorInput
     /// <summary>
     /// Gets or sets the password for verification.
     /// </summary>
-    public string Password { get; set; }
+    public string? Password { get; set; }
 
     /// <summary>
     /// Gets or sets the 2FA code.
     /// </summary>
-    public string Code { get; set; }
+    public string? Code { get; set; }
 }
