@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Jellyfin.Data.Events.Users;
 using Jellyfin.Plugin.BetterJellyfin.Services;
 using MediaBrowser.Common.Configuration;
 using MediaBrowser.Controller.Events;
@@ -231,6 +230,7 @@ public class MailTests
         var (id, _) = await host.UserAsync("bert");
         await admin.PostJsonAsync(R + "Users/" + id.ToString("N"), new { Email = "bert@example.com" });
         await admin.PostJsonAsync(R + "LoginAlert", new { RememberDays = 30, IgnoreLocal = false, AlsoNewDevice = true });
+        await admin.PostJsonAsync(R + "LoginAlert/Forget");
         await host.SignInAsync("bert", "user-pw", "device-bert");
         Assert.Contains("Die Adresse war für dein Konto bisher nicht bekannt.", await smtp.WaitAsync("bert@example.com", "Neue Anmeldung"));
         Assert.Contains("IP-Adresse: 127.0.0.1", await smtp.WaitAsync("boss@example.com", "Neue Anmeldung von bert"));
@@ -277,15 +277,14 @@ public class MailTests
         var admin = await ReadyAsync(host, smtp);
         var (id, _) = await host.UserAsync("carl");
         await admin.PostJsonAsync(R + "Users/" + id.ToString("N"), new { Email = "carl@example.com" });
-        var users = host.Services.GetRequiredService<IUserManager>();
         var events = host.Services.GetRequiredService<IEventManager>();
 
-        await events.PublishAsync(new UserPasswordChangedEventArgs(users.GetUserById(id)!));
+        (await admin.PostAsJsonAsync($"/Users/{id:N}/Password", new { NewPw = "neu-pw" })).EnsureSuccessStatusCode();
         Assert.Contains("Dein Passwort wurde geändert.", await smtp.WaitAsync("carl@example.com"));
 
         for (var i = 0; i < 3; i++)
         {
-            await host.Anonymous().PostAsJsonAsync("/Users/AuthenticateByName", new { Username = "carl", Pw = "falsch" });
+            Assert.Equal(HttpStatusCode.Unauthorized, (await host.Anonymous().PostAsJsonAsync("/Users/AuthenticateByName", new { Username = "carl", Pw = "falsch" })).StatusCode);
         }
 
         Assert.Contains("gesperrt", await smtp.WaitAsync("carl@example.com", "fehlgeschlagenen Anmeldungen"));

@@ -99,7 +99,7 @@ public class SessionManagerStandIn
         return new AuthenticationResult
         {
             User = _users.GetUserDto(user, request.RemoteEndPoint),
-            SessionInfo = new SessionInfoDto { Id = session.Id, UserId = user.Id, UserName = user.Username, Client = session.Client, DeviceId = session.DeviceId, DeviceName = session.DeviceName },
+            SessionInfo = new SessionInfoDto { Id = session.Id, UserId = user.Id, UserName = user.Username, Client = session.Client, DeviceId = session.DeviceId, DeviceName = session.DeviceName, RemoteEndPoint = session.RemoteEndPoint },
             AccessToken = token,
             ServerId = HostState.ServerId,
         };
