@@ -339,4 +339,67 @@ public class MailTests
         var (_, user) = await host.UserAsync("dora");
         Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync($"/BetterJellyfin/Push/{ids["gotify"]}/Test", null)).StatusCode);
     }
+
+    [Theory]
+    [InlineData("shop", "Kiosk", null)]
+    [InlineData("mein shop", "x", "darf nur")]
+    [InlineData("Link", "x", "füllt der Server selbst")]
+    [InlineData("accent", "#12345g", "#7c3aed")]
+    [InlineData("accent", "#a1b2c3", null)]
+    [InlineData("background", "file:///etc/passwd", "http")]
+    public void CustomPlaceholdersAreChecked(string name, string value, string? error)
+    {
+        var found = MailTemplates.CheckPlaceholder(name, value);
+        if (error is null)
+        {
+            Assert.Null(found);
+        }
+        else
+        {
+            Assert.Contains(error, found);
+        }
+    }
+
+    [Fact]
+    public void TemplatesRenderKnownValuesHtmlEncodedAndTheLinkParagraphBecomesAButton()
+    {
+        var values = new Dictionary<string, string> { ["user"] = "<b>", ["logo"] = "<img>" };
+        Assert.Equal("Hi <b> {{rest}}", MailTemplates.Render("Hi {{ user }} {{rest}}", values));
+        Assert.Equal("&lt;b&gt; <img>", MailTemplates.RenderHtml("{{user}} {{logo}}", values));
+        var html = MailTemplates.DefaultHtml(MailTemplates.Info("passwordReset")!);
+        Assert.Contains("<a href=\"{{link}}\"", html);
+        Assert.Contains("Passwort zurücksetzen</a>", html);
+        Assert.Equal("Titel\n\nLink (https://x.example)", MailTemplates.ToPlain("<h1>Titel</h1>\n<p><a href=\"https://x.example\">Link</a></p><script>x</script>"));
+    }
+
+    [Fact]
+    public async Task StartTlsIsRequiredWhenChosenAndADisabledTemplateIsNotSent()
+    {
+        using var smtp = new SmtpSink();
+        await using var host = await TestHost.StartAsync();
+        var admin = await ReadyAsync(host, smtp);
+        await admin.PostJsonAsync(R + "Templates/securityChange", new { Enabled = false, Subject = "aus", Body = "aus" });
+        var paths = Paths(host);
+        Assert.Null(await MailCenter.SendTemplateAsync(paths, "securityChange", "x@example.com", new Dictionary<string, string>(), null, false, default));
+        Assert.Equal("Unbekannte Vorlage.", await MailCenter.SendTemplateAsync(paths, "gibtsnicht", "x@example.com", new Dictionary<string, string>(), null, true, default));
+        Assert.Empty(MailStore.Read(paths).Log);
+
+        await admin.PostJsonAsync(R + "Settings", new { Host = "127.0.0.1", smtp.Port, Encryption = "starttls", FromAddress = "jf@example.com" });
+        var sent = await admin.PostJsonAsync(R + "Test", new { To = "me@example.com" });
+        Assert.Equal("Der Server bietet kein STARTTLS an.", sent["error"]!.GetValue<string>());
+        Assert.False(MailStore.Read(paths).Log[0].Ok);
+        Assert.Empty(smtp.Mails);
+    }
+
+    [Fact]
+    public void PushMessagesNameTheEventAndTargetsChooseTheirEvents()
+    {
+        var (title, body) = PushCenter.Compose(PushCenter.StorageLow, "D:", new Dictionary<string, string> { ["free"] = "8 %", ["user"] = "x", ["change"] = "fast voll" });
+        Assert.Equal("💾 Speicher fast voll", title);
+        Assert.Equal("D:\nfast voll\nfree: 8 %", body);
+        Assert.True(PushCenter.Wants(new PushChannel(), "adminTaskFailed"));
+        Assert.False(PushCenter.Wants(new PushChannel { Events = ["adminStorageLow"] }, "adminTaskFailed"));
+        Assert.False(PushCenter.Wants(new PushChannel { Enabled = false }, "adminTaskFailed"));
+        Assert.Null(PushCenter.Build(new PushChannel { Kind = "gotify", Url = "http://127.0.0.1/" }, "k", "t", "b"));
+    }
 }
