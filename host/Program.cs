@@ -15,6 +15,7 @@ using MediaBrowser.Controller.LiveTv;
 using MediaBrowser.Controller.MediaEncoding;
 using MediaBrowser.Controller.Plugins;
 using MediaBrowser.Controller.Providers;
+using MediaBrowser.Controller.Net;
 using MediaBrowser.Controller.Session;
 using MediaBrowser.Common.Plugins;
 using MediaBrowser.Common.Updates;
@@ -96,8 +97,10 @@ public static class HostProgram
         Add<IListingsManager, ListingsManagerStandIn>(s);
         Add<IUserDataManager, UserDataManagerStandIn>(s);
         Add<INetworkManager, NetworkManagerStandIn>(s);
+        Add<IAuthService, AuthServiceStandIn>(s);
         s.AddSingleton<HostParts>();
         s.AddHttpClient();
+        s.AddHttpContextAccessor();
 
         // 2. The plugin's own registrations.
         var pluginAssembly = typeof(global::Jellyfin.Plugin.BetterJellyfin.Plugin).Assembly;

@@ -20,6 +20,11 @@ public class ServerConfigurationManagerStandIn
 
     public MediaBrowser.Model.Configuration.BaseApplicationConfiguration CommonConfiguration => Configuration;
 
+    /// <summary>The named configurations the plugin reads ("network").</summary>
+    public MediaBrowser.Common.Net.NetworkConfiguration Network { get; } = new();
+
+    public object GetConfiguration(string key) => key == "network" ? Network : throw new ArgumentException("Unknown configuration " + key);
+
     public void SaveConfiguration()
     {
     }
