@@ -1,6 +1,6 @@
-// Stand-in of the server's IAuthService: authenticates a request by its token as the server does (the token's
-// session, its user and device). Only Authenticate, which the plugin calls.
-using Jellyfin.Database.Implementations.Entities;
+// Stand-in of the server's IAuthService: who a request is, from the token the host's sign-in gave out
+// (the same token lookup as the host's authentication). Only the member the plugin calls.
+using System.Security.Authentication;
 using MediaBrowser.Controller.Net;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Host;
@@ -16,18 +16,25 @@ public class AuthServiceStandIn
         _users = users;
     }
 
+    /// <summary>Without a token the request is anonymous; an unknown token is refused, as on the server.</summary>
     public Task<AuthorizationInfo> Authenticate(HttpRequest request)
     {
         var token = HostAuth.Token(request);
-        var session = token == null ? null : _sessions.ByToken(token);
-        User? user = session == null ? null : _users.GetUserById(session.UserId);
+        if (token == null)
+        {
+            return Task.FromResult(new AuthorizationInfo { IsAuthenticated = false });
+        }
+
+        var session = _sessions.ByToken(token) ?? throw new AuthenticationException("Invalid token.");
+        var user = _users.GetUserById(session.UserId);
         return Task.FromResult(new AuthorizationInfo
         {
-            Token = token ?? string.Empty,
-            User = user!,
-            DeviceId = session?.DeviceId ?? HostAuth.Part(request, "DeviceId") ?? string.Empty,
-            Device = session?.DeviceName ?? HostAuth.Part(request, "Device") ?? string.Empty,
-            Client = session?.Client ?? HostAuth.Part(request, "Client") ?? string.Empty,
+            User = user,
+            DeviceId = session.DeviceId,
+            Device = session.DeviceName,
+            Client = session.Client,
+            Version = session.ApplicationVersion,
+            Token = token,
             IsAuthenticated = user != null,
         });
     }
