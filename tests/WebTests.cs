@@ -8,6 +8,7 @@ using Jellyfin.Plugin.BetterJellyfin.Services;
 using MediaBrowser.Common.Configuration;
 using MediaBrowser.Model.Configuration;
 using MediaBrowser.Model.Entities;
+using Microsoft.Extensions.Hosting;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Tests;
 
