@@ -13,7 +13,7 @@ public static class AccountRoutes
 {
     public record PasswordBody(string? CurrentPw, string? NewPw, bool ResetPassword);
 
-    public record PlayingBody(Guid ItemId, long? PositionTicks);
+    public record PlayingBody(Guid ItemId, long? PositionTicks, string? PlayMethod = null);
 
     public static void Map(WebApplication app)
     {
@@ -50,7 +50,16 @@ public static class AccountRoutes
 
         app.MapPost("/Sessions/Playing", (PlayingBody body, HttpContext ctx, SessionManagerStandIn sessions, UserManagerStandIn users, LibraryManagerStandIn library) =>
         {
-            sessions.ReportPlayback(users.GetUserById(Caller(ctx))!, library.GetItemById(body.ItemId), body.PositionTicks, false, false);
+            var item = library.GetItemById(body.ItemId);
+            sessions.ReportPlayback(users.GetUserById(Caller(ctx))!, item, body.PositionTicks, false, false);
+            // The caller's session shows what it plays and how.
+            if (item != null && sessions.ByToken(HostAuth.Token(ctx.Request)!) is { } session)
+            {
+                session.NowPlayingItem = new MediaBrowser.Model.Dto.BaseItemDto { Id = item.Id, Name = item.Name, RunTimeTicks = item.RunTimeTicks };
+                session.PlayState = new MediaBrowser.Model.Session.PlayerStateInfo { PositionTicks = body.PositionTicks, PlayMethod = Enum.TryParse<MediaBrowser.Model.Session.PlayMethod>(body.PlayMethod, out var method) ? method : null };
+                session.LastActivityDate = DateTime.UtcNow;
+            }
+
             return Results.NoContent();
         }).RequireAuthorization();
 

@@ -1,5 +1,5 @@
 // The server routes of the web client's side, in their plainest form: the web client's index.html, the sessions
-// (list, commands, playback reports, the transcoding report of a stream), an item's intros, and uninstalling
+// (list, commands, the transcoding report of a stream), an item's intros, and uninstalling
 // the plugin.
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Library;
@@ -11,8 +11,6 @@ namespace Jellyfin.Plugin.BetterJellyfin.Host;
 
 public static class WebRoutes
 {
-    public record PlayingBody(Guid ItemId, long? PositionTicks, bool IsPaused, PlayMethod? PlayMethod);
-
     public static void Map(WebApplication app)
     {
         // The web client the server ships: its index.html, which the plugin patches at start.
@@ -31,22 +29,6 @@ public static class WebRoutes
         // session's device; here a known session takes them.
         app.MapPost("/Sessions/{id}/{**command}", (string id, ISessionManager sessions) =>
             sessions.Sessions.Any(s => s.Id == id) ? Results.NoContent() : Results.NotFound()).RequireAuthorization();
-
-        // Playback start and progress reports of the caller's session.
-        app.MapPost("/Sessions/Playing", (HttpContext ctx, PlayingBody body, SessionManagerStandIn sessions, ILibraryManager library) =>
-        {
-            var session = sessions.ByToken(HostAuth.Token(ctx.Request)!);
-            var item = library.GetItemById(body.ItemId);
-            if (session == null || item == null)
-            {
-                return Results.BadRequest();
-            }
-
-            session.NowPlayingItem = new BaseItemDto { Id = item.Id, Name = item.Name, RunTimeTicks = item.RunTimeTicks, SeriesName = (item as MediaBrowser.Controller.Entities.TV.Episode)?.SeriesName };
-            session.PlayState = new PlayerStateInfo { PositionTicks = body.PositionTicks, IsPaused = body.IsPaused, PlayMethod = body.PlayMethod };
-            session.LastActivityDate = DateTime.UtcNow;
-            return Results.NoContent();
-        }).RequireAuthorization();
 
         // A transcoded stream: the server starts the encoder with the reasons the client's URL names and reports
         // them on the device's session. The encoder itself is not part of the host.
