@@ -100,6 +100,7 @@ public static class HostProgram
         Add<IAuthService, AuthServiceStandIn>(s);
         s.AddSingleton<HostParts>();
         s.AddHttpClient();
+        s.AddHttpContextAccessor();
 
         // 2. The plugin's own registrations.
         var pluginAssembly = typeof(global::Jellyfin.Plugin.BetterJellyfin.Plugin).Assembly;
