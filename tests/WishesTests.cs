@@ -240,4 +240,94 @@ public class WishesTests
         Assert.Contains(items, i => i.Tmdb == "605" && i.UserName == "bob" && i.SeerrState == "pending");
         Assert.Equal("available", items.Single(i => i.Tmdb == "604").SeerrState);
     }
+
+    /// <summary>A movie library on the host holding "The Matrix" (a .strm file, TMDb 603 from its folder); its item id.</summary>
+    private static async Task<string> MatrixAsync(World w)
+    {
+        var media = Path.Combine(w.Host.DataPath, "media");
+        Directory.CreateDirectory(Path.Combine(media, "The Matrix (1999) [tmdbid-603]"));
+        File.WriteAllText(Path.Combine(media, "The Matrix (1999) [tmdbid-603]", "The Matrix (1999).strm"), "http://127.0.0.1/matrix.mkv");
+        await AdminTests.Library(w.Admin, "Filme", "movies", media);
+        return w.Host.Services.GetRequiredService<LibraryManagerStandIn>().GetItemList(new MediaBrowser.Controller.Entities.InternalItemsQuery { Name = "The Matrix" }).Single().Id.ToString("N");
+    }
+
+    [Fact]
+    public async Task UserReportsAProblemAdminsArePushedAndARepairIsFetched()
+    {
+        var (receiver, push) = await StandIns.StartAsync("push");
+        await using var _ = receiver;
+        var (radarrApp, radarr) = await StandIns.StartAsync("radarr");
+        await using var __ = radarrApp;
+        await using var w = await World.StartAsync(connect: false);
+        var item = await MatrixAsync(w);
+        await w.Admin.PostJsonAsync(Root + "Push", new { Kind = "webhook", Name = "Hook", Url = push + "hook", Events = new[] { "adminIssueReported" } });
+        var (_, user) = await w.Host.UserAsync("anna");
+
+        var sent = await user.PostJsonAsync(Root + "Wishlist/Issues", new { ItemId = item, Kind = "audio", Message = "Kein Ton" });
+        Assert.StartsWith("Gemeldet", sent["message"]!.GetValue<string>());
+        Assert.StartsWith("Du hattest", (await user.PostJsonAsync(Root + "Wishlist/Issues", new { ItemId = item, Kind = "audio", Message = "immer noch" }))["message"]!.GetValue<string>());
+        Assert.False((await user.PostJsonAsync(Root + "Wishlist/Issues", new { ItemId = Guid.NewGuid().ToString("N"), Kind = "audio" }))["ok"]!.GetValue<bool>());
+        var got = await Until(async () => (await new HttpClient { BaseAddress = push }.GetFromJsonAsync<JsonArray>("/received"))!, r => r.Count > 0);
+        Assert.Contains("Kein Ton", JsonNode.Parse(got.Single()!["body"]!.GetValue<string>())!["message"]!.GetValue<string>());
+
+        var issue = (await w.Admin.GetJsonAsync(Root + "Wishlist/Issues"))["items"]![0]!;
+        var id = issue["id"]!.GetValue<string>();
+        Assert.Equal("anna", issue["userName"]!.GetValue<string>());
+        Assert.Null((await user.GetJsonAsync(Root + "Wishlist/Issues"))["items"]![0]!["userName"]);
+        Assert.True((await w.Admin.PostJsonAsync($"{Root}Wishlist/Issues/{id}/Message", new { Text = "Schaue ich mir an" }))["ok"]!.GetValue<bool>());
+        Assert.False((await user.PostJsonAsync($"{Root}Wishlist/Issues/{id}/Status", new { Status = "fixed" }))["ok"]!.GetValue<bool>());
+        Assert.True((await w.Admin.PostJsonAsync($"{Root}Wishlist/Issues/{id}/Status", new { Status = "working" }))["ok"]!.GetValue<bool>());
+        var messages = (await user.GetJsonAsync(Root + "Wishlist/Issues"))["items"]![0]!["messages"]!.AsArray();
+        Assert.True(messages.Last()!["fromAdmin"]!.GetValue<bool>());
+
+        // The repair: Radarr does not have the film yet; it is added, its releases listed and one fetched.
+        await new HttpClient().PostAsJsonAsync(radarr + "catalog", new[] { new { tmdbId = 603, title = "The Matrix", year = 1999, status = "released" } });
+        var indexer = new HttpRequestMessage(HttpMethod.Post, radarr + "api/v3/indexer") { Content = JsonContent.Create(new { name = "Geek", enableInteractiveSearch = true }) };
+        indexer.Headers.Add("X-Api-Key", "radarr-key");
+        (await new HttpClient().SendAsync(indexer)).EnsureSuccessStatusCode();
+        Assert.False((await w.Admin.GetJsonAsync(Root + "Wishlist/Replace/Available"))["movies"]!.GetValue<bool>());
+        await w.Admin.PostJsonAsync(Root + "Arr/radarr", new { Name = "Filme", Url = radarr.ToString().TrimEnd('/'), ApiKey = "radarr-key" });
+        Assert.True((await w.Admin.GetJsonAsync(Root + "Wishlist/Replace/Available"))["movies"]!.GetValue<bool>());
+        Assert.True((await w.Admin.GetJsonAsync($"{Root}Wishlist/Issues/{id}/Releases"))["canAdd"]!.GetValue<bool>());
+        Assert.True((await w.Admin.PostJsonAsync($"{Root}Wishlist/Add?itemId={item}"))["ok"]!.GetValue<bool>());
+        var releases = await w.Admin.GetJsonAsync($"{Root}Wishlist/Releases?itemId={item}");
+        var release = releases["releases"]![0]!;
+        var fetched = await w.Admin.PostJsonAsync($"{Root}Wishlist/IssueRedownload?itemId={item}", new { Guid = release["guid"]!.GetValue<string>(), IndexerId = release["indexerId"]!.GetValue<int>(), Title = release["title"]!.GetValue<string>() });
+        Assert.True(fetched["ok"]!.GetValue<bool>(), fetched.ToJsonString());
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync($"{Root}Wishlist/Releases?itemId={item}")).StatusCode);
+
+        Assert.False((await (await user.DeleteAsync($"{Root}Wishlist/Issues/{Guid.NewGuid():N}")).JsonAsync())["ok"]!.GetValue<bool>());
+        Assert.True((await (await user.DeleteAsync($"{Root}Wishlist/Issues/{id}")).JsonAsync())["ok"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task TheCollectionBoxShowsTheSeriesOfAFilmAndFindsCollectionsByName()
+    {
+        await using var w = await World.StartAsync();
+        var item = await MatrixAsync(w);
+        var (_, user) = await w.Host.UserAsync("anna");
+        var box = await user.GetJsonAsync($"{Root}Wishlist/Collection?itemId={item}&tmdb=603");
+        Assert.Equal("Matrix Collection", box["name"]!.GetValue<string>());
+        Assert.Equal(3, box["total"]!.GetValue<int>());
+        Assert.Equal(1, box["have"]!.GetValue<int>());
+        Assert.True(box["parts"]!.AsArray().Single(p => p!["tmdb"]!.GetValue<string>() == "603")!["current"]!.GetValue<bool>());
+        Assert.Equal(HttpStatusCode.NotFound, (await user.GetAsync($"{Root}Wishlist/Collection?itemId={item}&tmdb=1")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await user.GetAsync($"{Root}Wishlist/Collection?itemId={item}")).StatusCode);
+
+        // The box is kept a while; a refresh drops it and the next look sees what changed.
+        await w.Stand.PostAsJsonAsync("/catalog", new[] { new { mediaType = "movie", id = 624860, title = "The Matrix Resurrections", releaseDate = "2021-12-16", collection = new { id = 2344, name = "Matrix Collection" } } });
+        Assert.Equal(3, (await user.GetJsonAsync($"{Root}Wishlist/Collection?collection=2344"))["total"]!.GetValue<int>());
+        Assert.Equal(HttpStatusCode.NoContent, (await user.PostAsync($"{Root}Wishlist/Collection/2344/Refresh", null)).StatusCode);
+        Assert.Equal(4, (await user.GetJsonAsync($"{Root}Wishlist/Collection?collection=2344"))["total"]!.GetValue<int>());
+        Assert.Equal(HttpStatusCode.NoContent, (await user.PostAsync($"{Root}Wishlist/Person/9339/Refresh", null)).StatusCode);
+
+        var found = await user.GetJsonAsync($"{Root}Wishlist/Collections/Search?q=matrix");
+        Assert.Equal("Matrix Collection", found["results"]!.AsArray().Single()!["name"]!.GetValue<string>());
+        Assert.Empty((await user.GetJsonAsync($"{Root}Wishlist/Collections/Search?q=%20"))["results"]!.AsArray());
+
+        // Without a working request server the box says why.
+        await w.Seerr.StopAsync();
+        Assert.Equal(HttpStatusCode.NotFound, (await user.GetAsync($"{Root}Wishlist/Collection?collection=99")).StatusCode);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await user.GetAsync($"{Root}Wishlist/Collection?collection=2344")).StatusCode);
+    }
 }

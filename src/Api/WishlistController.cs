@@ -41,8 +41,8 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
         /// the ones asked for, told apart.</summary>
         [HttpGet("Collection")]
         public async Task<ActionResult<object>> Collection(
-            [FromQuery] string itemId,
-            [FromQuery] string tmdb,
+            [FromQuery] string? itemId,
+            [FromQuery] string? tmdb,
             [FromQuery] int? collection,
             CancellationToken token = default)
         {
@@ -93,7 +93,7 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
         /// <summary>Collections by name.</summary>
         [HttpGet("Collections/Search")]
         public async Task<ActionResult<object>> SearchCollections(
-            [FromQuery] string q,
+            [FromQuery] string? q,
             CancellationToken token = default)
         {
             if (!Services.SeerrStore.Read(_paths).Ready || !string.IsNullOrWhiteSpace(Services.SeerrApi.FailureText))
@@ -468,11 +468,19 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
         }
 
         /// <summary>A document of Seerr's API by a path relative to it ("../api/v1/movie/603"); as the
-        /// caller's linked Seerr account when asUser is set. Null when Seerr has none.</summary>
-        private Task<System.Text.Json.JsonElement?> Fetch(string path, Caller me, bool asUser, CancellationToken token)
+        /// caller's linked Seerr account when asUser is set. Null when Seerr has none or fails (the
+        /// failure is then Seerr's FailureText for a while).</summary>
+        private async Task<System.Text.Json.JsonElement?> Fetch(string path, Caller me, bool asUser, CancellationToken token)
         {
             int? seerrUser = asUser && me is not null && Services.WishlistStore.Read(_paths).SeerrAccess.TryGetValue(me.Id, out var link) && link.ById ? link.SeerrId : null;
-            return new Services.SeerrApi(Services.SeerrStore.Read(_paths)).DocumentAsync(path, seerrUser, token);
+            try
+            {
+                return await new Services.SeerrApi(Services.SeerrStore.Read(_paths)).DocumentAsync(path, seerrUser, token).ConfigureAwait(false);
+            }
+            catch (Services.SeerrException)
+            {
+                return null;
+            }
         }
 
         /// <summary>A film's entry in Seerr's catalogue: its collection and crew.</summary>

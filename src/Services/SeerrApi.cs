@@ -42,7 +42,7 @@ internal sealed partial class SeerrApi
     /// <summary>A document of Seerr's API by a path relative to it ("../api/v1/movie/603"); null when Seerr has none.</summary>
     public async Task<JsonElement?> DocumentAsync(string path, int? asUser, CancellationToken token)
     {
-        var r = await CallAsync(HttpMethod.Get, new Uri(new Uri("http://seerr/api/v1/"), path).PathAndQuery["/api/v1".Length..], null, token, asUser).ConfigureAwait(false);
+        var r = await CallAsync(HttpMethod.Get, new Uri(new Uri("http://seerr/api/v1"), path).PathAndQuery["/api/v1".Length..], null, token, asUser).ConfigureAwait(false);
         RequireKey(r);
         return r.Status == 200 ? r.Json : null;
     }
