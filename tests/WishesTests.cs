@@ -330,4 +330,97 @@ public class WishesTests
         Assert.Equal(HttpStatusCode.NotFound, (await user.GetAsync($"{Root}Wishlist/Collection?collection=99")).StatusCode);
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await user.GetAsync($"{Root}Wishlist/Collection?collection=2344")).StatusCode);
     }
+
+    private static MediaBrowser.Common.Configuration.IApplicationPaths Paths(World w) => w.Host.Services.GetRequiredService<MediaBrowser.Common.Configuration.IApplicationPaths>();
+
+    [Fact]
+    public async Task AWishedTitleArrivingInTheLibraryIsMarkedDoneAndTheUserMailed()
+    {
+        using var smtp = new SmtpSink();
+        await using var w = await World.StartAsync(connect: false);
+        await w.Admin.PostJsonAsync(Root + "Mail/Settings", new { Host = "127.0.0.1", smtp.Port, Encryption = "none", FromAddress = "jf@example.com" });
+        var (_, anna) = await w.Host.UserAsync("anna");
+        await anna.PostJsonAsync(Root + "Mail/MyAddress", new { Email = "anna@example.com" });
+        await Wish(anna, new { Type = "Movie", Title = "The Matrix", Tmdb = "603" });
+        Assert.Equal(0, WishDone.Sweep(Paths(w), w.Host.Services.GetRequiredService<MediaBrowser.Controller.Library.ILibraryManager>()));
+
+        // The library scan brings the film; the watcher's sweep (two minutes after the last change) marks the wish.
+        await MatrixAsync(w);
+        Assert.Equal(1, WishDone.Sweep(Paths(w), w.Host.Services.GetRequiredService<MediaBrowser.Controller.Library.ILibraryManager>()));
+        var wish = WishlistStore.Read(Paths(w)).Items.Single();
+        Assert.Equal("done", wish.Status);
+        Assert.Equal("Automatisch", wish.HandledBy);
+        Assert.Contains("The Matrix", await smtp.WaitAsync("anna@example.com"));
+    }
+
+    [Fact]
+    public async Task ReleaseFactsFromRadarrSetTheReleaseNewsAndSendTheWish()
+    {
+        var (radarrApp, radarr) = await StandIns.StartAsync("radarr");
+        await using var _ = radarrApp;
+        await using var w = await World.StartAsync(autoSend: true);
+        var revolutions = new { tmdbId = 605, title = "The Matrix Revolutions", year = 2003, status = "announced", digitalRelease = DateTime.UtcNow.AddDays(30).ToString("o") };
+        await new HttpClient().PostAsJsonAsync(radarr + "catalog", new[] { revolutions });
+        await w.Admin.PostJsonAsync(Root + "Arr/radarr", new { Name = "Filme", Url = radarr.ToString().TrimEnd('/'), ApiKey = "radarr-key" });
+        var anna = await w.MemberAsync("anna", 2, 32);
+
+        // Not out yet: the wish waits and is not sent.
+        var id = (await Wish(anna, new { Type = "Movie", Title = "The Matrix Revolutions", Tmdb = "605" }))["Id"]!.GetValue<string>();
+        await anna.PostAsync($"{Root}Wishlist/{id}/NotifyRelease?on=true", null);
+        Assert.Equal("waiting", WishlistStore.Read(Paths(w)).Items.Single().ReleaseState);
+        Assert.False((await w.Admin.PostJsonAsync(Root + "Seerr/Send/" + id))["ok"]!.GetValue<bool>());
+        var library = w.Host.Services.GetRequiredService<MediaBrowser.Controller.Library.ILibraryManager>();
+        Assert.Equal(0, await WishRelease.SweepAsync(Paths(w), library, CancellationToken.None));
+
+        // Radarr now has it and calls it released: the watcher's sweep tells anna and sends the wish.
+        var add = new HttpRequestMessage(HttpMethod.Post, radarr + "api/v3/movie") { Content = JsonContent.Create(revolutions with { status = "released" }) };
+        add.Headers.Add("X-Api-Key", "radarr-key");
+        (await new HttpClient().SendAsync(add)).EnsureSuccessStatusCode();
+        Assert.Equal(1, await WishRelease.SweepAsync(Paths(w), library, CancellationToken.None));
+        Assert.Single((await anna.GetJsonAsync(Root + "Wishlist/ReleaseNews")).AsArray());
+        Assert.Equal(605, (await Until(() => Requests(w), r => r.Count == 1)).Single()!["media"]!["tmdbId"]!.GetValue<int>());
+        await anna.PostAsync(Root + "Wishlist/ReleaseNews/Seen", null);
+        Assert.Empty((await anna.GetJsonAsync(Root + "Wishlist/ReleaseNews")).AsArray());
+    }
+
+    [Theory]
+    [InlineData(true, true, null, null, true, null)]
+    [InlineData(true, true, null, "auto", true, "b")]
+    [InlineData(true, true, null, "b", true, "b")]
+    [InlineData(true, true, null, "c", false, null)]
+    [InlineData(false, true, null, "b", false, null)]
+    [InlineData(false, false, "b", null, true, "b")]
+    [InlineData(true, false, null, "b", false, null)]
+    [InlineData(false, false, null, null, true, null)]
+    public void AWishGoesWhereTheUserMaySendIt(bool mayChoose, bool peers, string? requestOn, string? requested, bool allowed, string? remote)
+    {
+        var peer = new MultiInstance { Id = "b", Name = "B", Paired = true, Enabled = true, Status = "online", Features = ["wishlist", "downloads"] };
+        var data = new MultiData { Enabled = true, InstanceId = "a", Instances = peers || requestOn != null ? [peer] : [], WishOrder = ["b", "a"] };
+        var choices = MultiWishRules.Choices(data, peers || mayChoose, requestOn, mayChoose);
+        Assert.Equal((allowed, remote), MultiWishRules.Pick(data, choices, requested));
+    }
+
+    [Theory]
+    [InlineData("released", -5, true, "available")]
+    [InlineData("announced", 5, false, "waiting")]
+    [InlineData("announced", -5, false, "released")]
+    [InlineData("announced", null, false, "unknown")]
+    public void ReleaseStateFollowsTheConfirmationThenTheEarliestHomeReleaseDate(string status, int? days, bool confirmed, string state)
+    {
+        var now = new DateTime(2026, 12, 15, 12, 0, 0, DateTimeKind.Utc);
+        Assert.Equal(state, WishRelease.Evaluate(new ReleaseFacts(status, null, days is null ? null : now.AddDays(days.Value), now.AddDays(40) is var p && days is null ? null : p, confirmed, "Radarr"), now));
+    }
+
+    [Theory]
+    [InlineData("1080p", 1920, 800, null, true)]
+    [InlineData("1080p", 1280, 720, null, false)]
+    [InlineData("4k", 3840, 1600, null, true)]
+    [InlineData("4khdr", 3840, 2160, null, false)]
+    [InlineData("4khdr", 3840, 2160, "smpte2084", true)]
+    [InlineData("8k", 7680, 4320, "smpte2084", false)]
+    public void AnArrivedVersionFitsTheWishedQuality(string quality, int width, int height, string? transfer, bool fits)
+    {
+        var video = new MediaBrowser.Model.Entities.MediaStream { Type = MediaBrowser.Model.Entities.MediaStreamType.Video, Width = width, Height = height, ColorTransfer = transfer, BitDepth = 10 };
+        Assert.Equal(fits, WishDone.Fits(new WishItem { Quality = quality }, new MediaBrowser.Model.Dto.MediaSourceInfo { MediaStreams = [video] }));
+    }
 }

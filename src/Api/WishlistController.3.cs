@@ -133,8 +133,10 @@ public partial class WishlistController : ControllerBase
     {
         if (Me() is not { } me) return Unauthorized();
         Response.Headers.CacheControl = "no-store";
-        var news = WishlistStore.Read(_paths).Items.Where(i => i.UserId == me.Id && i.NotifyRelease && i.Status == "available" && i.ReleaseNews)
-            .Select(i => new ValueTuple<string, string>(i.Id, i.Title)).ToList();
+        // "available" is the release state (the wish's status never is); a tuple's fields would not
+        // reach the client, so each entry is written with names.
+        var news = WishlistStore.Read(_paths).Items.Where(i => i.UserId == me.Id && i.NotifyRelease && i.ReleaseState == "available" && i.ReleaseNews)
+            .Select(i => new { id = i.Id, title = i.Title }).ToList();
         return news;
     }
 
