@@ -87,6 +87,34 @@ public class WebTests
         Assert.Equal(HttpStatusCode.OK, (await browser.GetAsync("/BetterJellyfin/Ping")).StatusCode);
     }
 
+    [Fact]
+    public async Task WebRoutesServeTheImagesThePalettesAndTheUsersSettings()
+    {
+        await using var host = await TestHost.StartAsync();
+        var browser = new HttpClient { BaseAddress = host.Address };
+        var logo = await browser.GetAsync("/BetterJellyfin/Image/Logo");
+        Assert.Equal("image/svg+xml", logo.Content.Headers.ContentType!.MediaType);
+        Assert.Contains("#9b5de5", await logo.Content.ReadAsStringAsync());
+        Assert.Equal("image/png", (await browser.GetAsync("/BetterJellyfin/Image/MailLogo")).Content.Headers.ContentType!.MediaType);
+        Assert.Equal(HttpStatusCode.NotFound, (await browser.GetAsync("/BetterJellyfin/Image/Background")).StatusCode);
+
+        var admin = await host.SignInAsync();
+        await ConfigureAsync(admin, c => c["BackgroundImageData"] = "data:image/jpeg;base64,/9j/4AAQ");
+        var background = await browser.GetAsync("/BetterJellyfin/Image/Background");
+        Assert.Equal("image/jpeg", background.Content.Headers.ContentType!.MediaType);
+        Assert.Equal(Convert.FromBase64String("/9j/4AAQ"), await background.Content.ReadAsByteArrayAsync());
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await browser.GetAsync("/BetterJellyfin/ThemePresets")).StatusCode);
+        var presets = (await admin.GetJsonAsync("/BetterJellyfin/ThemePresets")).AsArray();
+        Assert.Equal("#9b5de5", presets.Single(p => p!["name"]!.GetValue<string>() == "Lila")!["colors"]!["AccentColor"]!.GetValue<string>());
+
+        await admin.PostJsonAsync("/BetterJellyfin/UserSettings", new { cinema = new { bjCinema = "2" } });
+        await admin.PostJsonAsync("/BetterJellyfin/UserSettings", new { remoteControl = new { mode = "none" } });
+        var settings = await admin.GetJsonAsync("/BetterJellyfin/UserSettings");
+        Assert.Equal("2", settings["cinema"]!["bjCinema"]!.GetValue<string>());
+        Assert.Equal("none", settings["remoteControl"]!["mode"]!.GetValue<string>());
+    }
+
     [Fact(Skip = Registrator)]
     public async Task UnknownPageGetsThe404PageInTheColoursAndAnApiCallThePlain404()
     {
