@@ -147,6 +147,8 @@ public class WishesTests
         Assert.True(live["found"]!.GetValue<bool>(), live.ToJsonString());
         Assert.NotNull(live["state"]);
         Assert.Equal("processing", live["state"]!.GetValue<string>());
+        var size = await user.GetJsonAsync(Root + "Wishlist/Match?id=" + wish["Id"]!.GetValue<string>());
+        Assert.Equal("ca. 7,9 GB", size["total"]!.GetValue<string>());
     }
 
     [Fact]

@@ -265,7 +265,8 @@ public partial class WishlistController : ControllerBase
         }
         var data = WishlistStore.Read(_paths);
         // Only the wish's author or an admin may see the estimate.
-        var (_, author, admin) = Rights(data, caller);
+        var (_, _, admin) = Rights(data, caller);
+        var author = data.Items.Any(x => x.Id == id && x.UserId == caller.Id);
         if (!author && !admin)
         {
             return Forbid();
