@@ -197,7 +197,7 @@ public class WishesTests
     }
 
     [Fact]
-    public async Task EditorsAndOwnersWorkThroughTheRequestsAndSyncPullsTheServerSide()
+    public async Task EditorsAndOwnersWorkThroughTheRequestsAndSyncPullsTheServerSideAndWatchlists()
     {
         await using var w = await World.StartAsync();
         var bob = await w.MemberAsync("bob", 2, 32);
@@ -235,11 +235,16 @@ public class WishesTests
         direct.Headers.Add("X-Api-User", "2");
         (await w.Stand.SendAsync(direct)).EnsureSuccessStatusCode();
         await w.Stand.PostAsJsonAsync("/available", new { mediaType = "movie", id = 604 });
+        var watch = new HttpRequestMessage(HttpMethod.Post, "/api/v1/watchlist") { Content = JsonContent.Create(new { tmdbId = 1399, mediaType = "tv", title = "Thrones" }) };
+        watch.Headers.Add("X-Api-Key", "seerr-key");
+        watch.Headers.Add("X-Api-User", "2");
+        (await w.Stand.SendAsync(watch)).EnsureSuccessStatusCode();
         var sync = await w.Admin.PostJsonAsync(Root + "Seerr/Sync");
         Assert.True(sync["ok"]!.GetValue<bool>(), sync.ToJsonString());
-        Assert.Equal(1, sync["imported"]!.GetValue<int>());
+        Assert.Equal(2, sync["imported"]!.GetValue<int>());
         var items = WishlistStore.Read(w.Host.Services.GetRequiredService<MediaBrowser.Common.Configuration.IApplicationPaths>()).Items;
         Assert.Contains(items, i => i.Tmdb == "605" && i.UserName == "bob" && i.SeerrState == "pending");
+        Assert.Contains(items, i => i.Tmdb == "1399" && i.UserName == "bob");
         Assert.Equal("available", items.Single(i => i.Tmdb == "604").SeerrState);
     }
 
