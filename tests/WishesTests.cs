@@ -157,11 +157,14 @@ public class WishesTests
         using var smtp = new SmtpSink();
         await using var w = await World.StartAsync(autoSend: true);
         await w.Admin.PostJsonAsync(Root + "Mail/Settings", new { Host = "127.0.0.1", smtp.Port, Encryption = "none", FromAddress = "jf@example.com", AdminAddress = "boss@example.com" });
-        Assert.Equal(HttpStatusCode.NoContent, (await w.Admin.PostAsJsonAsync(Root + "Wishlist/Access", new { QuotaMovies = 1, QuotaDays = 7, BlockedGenres = new[] { "Action" }, ForwardOwn = true, CollectionsOn = true })).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await w.Admin.PostAsJsonAsync(Root + "Wishlist/Access", new { QuotaMovies = 1, QuotaDays = 7, BlockedGenres = new[] { "Action" }, ForwardOwn = true, CollectionsOn = true, CollectionUsersOnly = true })).StatusCode);
         var anna = await w.MemberAsync("anna", 2, 32);
+        await w.Stand.PostAsJsonAsync("/catalog", new[] { new { mediaType = "tv", id = 2000, name = "Morgen", seasons = new[] { new { seasonNumber = 1, episodeCount = 8, airDate = "2099-01-01" } } } });
+        async Task<string> Refused(object wish) => await (await anna.PostAsJsonAsync(Root + "Wishlist/Seerr", wish)).Content.ReadAsStringAsync();
+        Assert.Contains("noch nicht erschienen", await Refused(new { Type = "Series", Title = "Morgen", Tmdb = "2000" }));
+        Assert.Contains("Filmreihen", await Refused(new { Type = "Movie", Title = "The Matrix Reloaded", Tmdb = "604", Collection = 2344 }));
 
-        var blocked = await anna.PostAsJsonAsync(Root + "Wishlist/Seerr", new { Type = "Movie", Title = "The Matrix", Tmdb = "603" });
-        Assert.Contains("Action", await blocked.Content.ReadAsStringAsync());
+        Assert.Contains("Action", await Refused(new { Type = "Movie", Title = "The Matrix", Tmdb = "603" }));
         var wish = await Wish(anna, new { Type = "Movie", Title = "The Matrix Reloaded", Year = 2003, Tmdb = "604" });
         var id = wish["Id"]!.GetValue<string>();
         Assert.Equal("w1", id);
@@ -170,8 +173,7 @@ public class WishesTests
         var sent = await Until(() => Requests(w), r => r.Count == 1);
         Assert.Equal(1, sent[0]!["status"]!.GetValue<int>());
         Assert.Equal(2, sent[0]!["requestedBy"]!["id"]!.GetValue<int>());
-        var quota = await anna.PostAsJsonAsync(Root + "Wishlist/Seerr", new { Type = "Movie", Title = "Metropolis" });
-        Assert.Contains("Kontingent", await quota.Content.ReadAsStringAsync());
+        Assert.Contains("Kontingent", await Refused(new { Type = "Movie", Title = "Metropolis" }));
 
         Assert.Equal(HttpStatusCode.NoContent, (await anna.PostAsJsonAsync($"{Root}Wishlist/{id}/Note", new { Note = "bitte mit Untertiteln" })).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await anna.PostAsync($"{Root}Wishlist/{id}/NotifyRelease?on=true", null)).StatusCode);

@@ -164,6 +164,7 @@ namespace Jellyfin.Plugin.BetterJellyfin.Services
         private static string? Text(JsonElement e, string name)
             => e.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String && value.GetString() is { Length: > 0 } s ? s : null;
     }
+
     /// <summary>Ein Treffer aus MusicBrainz: Album (Release-Gruppe) oder Künstler.</summary>
     public sealed record MusicHit(string Mbid, string Title, string? Artist, int? Year, string? Image, string? Kind)
     {
