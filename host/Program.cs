@@ -96,6 +96,7 @@ public static class HostProgram
         Add<IListingsManager, ListingsManagerStandIn>(s);
         Add<IUserDataManager, UserDataManagerStandIn>(s);
         Add<INetworkManager, NetworkManagerStandIn>(s);
+        Add<MediaBrowser.Controller.Net.IAuthService, AuthServiceStandIn>(s);
         s.AddSingleton<HostParts>();
         s.AddHttpClient();
 

@@ -178,4 +178,45 @@ public class MultiTests
         Assert.Equal("127.0.0.1", state["AdminIps"]![0]!.GetValue<string>());
         Assert.Equal(HttpStatusCode.Forbidden, (await (await host.UserAsync("viewer")).Client.GetAsync("/BetterJellyfin/Multi/Admin/State")).StatusCode);
     }
+
+    // MultiDirectoryService is registered by PluginServiceRegistrator, which is not in the build yet.
+    [Fact(Skip = "PluginServiceRegistrator is not in the build yet")]
+    public async Task AuthorityKeepsUsersRolesGroupsAndLocks()
+    {
+        await using var host = await TestHost.StartAsync();
+        var admin = await host.SignInAsync();
+        await admin.PostJsonAsync("/BetterJellyfin/Multi/Admin/Settings", Settings());
+        const string root = "/BetterJellyfin/Multi/Admin/";
+
+        var role = await admin.PostJsonAsync(root + "Roles", new { Name = "Gäste", Permissions = new[] { MultiAccess.Login, MultiAccess.Browse } });
+        Assert.True(role["success"]!.GetValue<bool>());
+        var group = await admin.PostJsonAsync(root + "Groups", new { Name = "Familie" });
+        Assert.True(group["success"]!.GetValue<bool>());
+        var dir = await admin.GetJsonAsync(root + "Directory");
+        Assert.True(dir["isAuthority"]!.GetValue<bool>());
+        var roleId = dir["roles"]!.AsArray().First(r => r!["name"]!.GetValue<string>() == "Gäste")!["id"]!.GetValue<string>();
+        var groupId = dir["groups"]!.AsArray().Single()!["id"]!.GetValue<string>();
+        Assert.Contains(dir["roles"]!.AsArray(), r => r!["id"]!.GetValue<string>() == MultiAccess.BasicId && r["builtin"]!.GetValue<bool>());
+
+        var user = new { Name = "anna", Password = "Sehr-geheim-123", Email = "anna@example.org", RoleIds = new[] { roleId }, GroupIds = new[] { groupId } };
+        Assert.True((await admin.PostJsonAsync(root + "Users", user))["success"]!.GetValue<bool>());
+        Assert.False((await admin.PostJsonAsync(root + "Users", user))["success"]!.GetValue<bool>());
+        var id = (await admin.GetJsonAsync(root + "Directory"))["users"]![0]!["id"]!.GetValue<string>();
+
+        Assert.True((await admin.PostJsonAsync(root + "Users/" + id, user with { Email = "a@example.org" }))["success"]!.GetValue<bool>());
+        Assert.True((await admin.PostJsonAsync(root + "Users/" + id + "/Lock", new { Scope = "global", Reason = "Test" }))["success"]!.GetValue<bool>());
+        var listed = (await admin.GetJsonAsync(root + "Directory"))["users"]![0]!;
+        Assert.Equal("a@example.org", listed["email"]!.GetValue<string>());
+        Assert.True(listed["access"]![0]!["locked"]!.GetValue<bool>());
+        var lockId = listed["locks"]![0]!["Id"]!.GetValue<string>();
+        Assert.True((await admin.PostJsonAsync(root + "Users/" + id + "/Unlock/" + lockId))["success"]!.GetValue<bool>());
+
+        Assert.True((await (await admin.DeleteAsync(root + "Roles/" + roleId)).JsonAsync())["success"]!.GetValue<bool>());
+        Assert.True((await (await admin.DeleteAsync(root + "Groups/" + groupId)).JsonAsync())["success"]!.GetValue<bool>());
+        Assert.True((await (await admin.DeleteAsync(root + "Users/" + id)).JsonAsync())["success"]!.GetValue<bool>());
+        dir = await admin.GetJsonAsync(root + "Directory");
+        Assert.Empty(dir["users"]!.AsArray());
+        Assert.Empty(dir["groups"]!.AsArray());
+        Assert.True(dir["version"]!.GetValue<long>() >= 8);
+    }
 }

@@ -5,10 +5,10 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api;
 public class MultiGrantInput
 {
     /// <summary>
-    /// The null! initializer only silences nullable warnings; if a request omits this property,
-    /// deserialization leaves it null, so consumers must check it themselves.
+    /// If a request omits this property, deserialization leaves it null, so consumers must check it
+    /// themselves.
     /// </summary>
-    public string InstanceId { get; set; } = null!;
+    public string? InstanceId { get; set; }
     /// <summary>
     /// Deny, AllLibraries and the library lists are independent flags, so any combination can
     /// arrive together.
@@ -25,14 +25,14 @@ public class MultiGrantInput
 
 public class MultiLockInput
 {
-    public string Scope { get; set; } = null!;
-    public string Target { get; set; } = null!;
+    public string? Scope { get; set; }
+    public string? Target { get; set; }
     public string? Reason { get; set; }
 }
 
 public class MultiCentralUserInput
 {
-    public string Name { get; set; } = null!;
+    public string? Name { get; set; }
     public string? Password { get; set; }
     public string? Email { get; set; }
     public bool Disabled { get; set; } = false;
@@ -44,14 +44,14 @@ public class MultiCentralUserInput
 
 public class MultiRoleInput
 {
-    public string Name { get; set; } = null!;
+    public string? Name { get; set; }
     public List<string>? Permissions { get; set; }
     public List<string>? Instances { get; set; }
 }
 
 public class MultiGroupInput
 {
-    public string Name { get; set; } = null!;
+    public string? Name { get; set; }
     public List<string>? RoleIds { get; set; }
     public List<MultiGrantInput>? Grants { get; set; }
     public List<string>? Instances { get; set; }

@@ -315,8 +315,10 @@ public class MultiDirectoryService
         await _users.ChangePassword(local.Id, accepted ? password : Convert.ToHexString(RandomNumberGenerator.GetBytes(32))).ConfigureAwait(false);
     }
 
+    /// <summary>Like the server's binding, the field name is matched without regard to case.</summary>
     private static string Field(JsonElement root, string name) =>
-        root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
+        root.ValueKind == JsonValueKind.Object
+            && root.EnumerateObject().FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value is { ValueKind: JsonValueKind.String } v
             ? v.GetString() ?? string.Empty
             : string.Empty;
 }
