@@ -13,6 +13,7 @@ using MediaBrowser.Controller.Events;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.LiveTv;
 using MediaBrowser.Controller.MediaEncoding;
+using MediaBrowser.Controller.Net;
 using MediaBrowser.Controller.Plugins;
 using MediaBrowser.Controller.Providers;
 using MediaBrowser.Controller.Session;
@@ -96,7 +97,7 @@ public static class HostProgram
         Add<IListingsManager, ListingsManagerStandIn>(s);
         Add<IUserDataManager, UserDataManagerStandIn>(s);
         Add<INetworkManager, NetworkManagerStandIn>(s);
-        Add<MediaBrowser.Controller.Net.IAuthService, AuthServiceStandIn>(s);
+        Add<IAuthService, AuthServiceStandIn>(s);
         s.AddSingleton<HostParts>();
         s.AddHttpClient();
 
@@ -121,6 +122,7 @@ public static class HostProgram
         });
 
         var app = builder.Build();
+        users.Events = app.Services.GetRequiredService<IEventManager>();
 
         // The first admin, as the server's first-run wizard makes it.
         var adminName = config["admin"];

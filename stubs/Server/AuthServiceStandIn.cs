@@ -1,6 +1,6 @@
-// Stand-in of the server's IAuthService for the example host: Authenticate reads the request's token as the
-// host's sign-in does (HostAuth) and answers who sent it; any other member throws NotSupportedException
-// through StandIn<T>.
+// Stand-in of the server's IAuthService: who a request is, from the token the host's sign-in gave out
+// (the same token lookup as the host's authentication). Only the member the plugin calls.
+using System.Security.Authentication;
 using MediaBrowser.Controller.Net;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Host;
@@ -16,20 +16,26 @@ public class AuthServiceStandIn
         _users = users;
     }
 
+    /// <summary>Without a token the request is anonymous; an unknown token is refused, as on the server.</summary>
     public Task<AuthorizationInfo> Authenticate(HttpRequest request)
     {
         var token = HostAuth.Token(request);
-        var session = token == null ? null : _sessions.ByToken(token);
-        var user = session == null ? null : _users.GetUserById(session.UserId);
+        if (token == null)
+        {
+            return Task.FromResult(new AuthorizationInfo { IsAuthenticated = false });
+        }
+
+        var session = _sessions.ByToken(token) ?? throw new AuthenticationException("Invalid token.");
+        var user = _users.GetUserById(session.UserId);
         return Task.FromResult(new AuthorizationInfo
         {
-            Token = token,
             User = user,
+            DeviceId = session.DeviceId,
+            Device = session.DeviceName,
+            Client = session.Client,
+            Version = session.ApplicationVersion,
+            Token = token,
             IsAuthenticated = user != null,
-            DeviceId = session?.DeviceId ?? string.Empty,
-            Device = session?.DeviceName ?? string.Empty,
-            Client = session?.Client ?? string.Empty,
-            Version = session?.ApplicationVersion ?? string.Empty,
         });
     }
 }

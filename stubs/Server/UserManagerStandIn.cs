@@ -4,9 +4,11 @@ using System.Text.Json;
 using Jellyfin.Data;
 using Jellyfin.Data.Enums;
 using Jellyfin.Data.Events;
+using Jellyfin.Data.Events.Users;
 using Jellyfin.Database.Implementations.Entities;
 using Jellyfin.Database.Implementations.Enums;
 using MediaBrowser.Common.Extensions;
+using MediaBrowser.Controller.Events;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Model.Configuration;
 using MediaBrowser.Model.Dto;
@@ -18,11 +20,13 @@ public class UserManagerStandIn
 {
     private readonly object _gate = new();
     private readonly string _file;
+    private readonly string _pinFolder;
     private readonly List<Account> _accounts = new();
 
     public UserManagerStandIn(ServerPaths paths)
     {
         _file = Path.Combine(paths.DataPath, "users.json");
+        _pinFolder = paths.ConfigurationDirectoryPath;
         if (File.Exists(_file))
         {
             foreach (var saved in JsonSerializer.Deserialize<List<Saved>>(File.ReadAllText(_file)) ?? new())
@@ -203,21 +207,90 @@ public class UserManagerStandIn
         };
     }
 
+    /// <summary>The server's events, for the lock-out (set by the host once its services are built).</summary>
+    public IEventManager? Events { get; set; }
+
+    /// <summary>As the server: a wrong password counts; at the policy's limit (-1: 3, an admin 5; 0 never) the
+    /// account is disabled. True when it was locked out now.</summary>
+    private bool CountFailure(Account a)
+    {
+        var limit = a.Policy.LoginAttemptsBeforeLockout == -1 ? (a.Policy.IsAdministrator ? 5 : 3) : a.Policy.LoginAttemptsBeforeLockout;
+        if (++a.User.InvalidLoginAttemptCount < limit || limit <= 0)
+        {
+            return false;
+        }
+
+        a.Policy.IsDisabled = true;
+        Sync(a);
+        Save();
+        return true;
+    }
+
+    private readonly Dictionary<string, (Guid User, DateTime Expires)> _pins = new();
+
+    /// <summary>The server's PIN reset: in the local network a PIN is written to a file in the config folder.</summary>
+    public Task<ForgotPasswordResult> StartForgotPasswordProcess(string enteredUsername, bool isInNetwork)
+    {
+        var user = GetUserByName(enteredUsername);
+        if (user == null || !isInNetwork)
+        {
+            return Task.FromResult(new ForgotPasswordResult { Action = isInNetwork ? ForgotPasswordAction.ContactAdmin : ForgotPasswordAction.InNetworkRequired });
+        }
+
+        var pin = System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, 100_000_000).ToString("D8");
+        var expires = DateTime.UtcNow.AddMinutes(30);
+        var file = Path.Combine(_pinFolder, "passwordreset" + Guid.NewGuid().ToString("N") + ".json");
+        Directory.CreateDirectory(_pinFolder);
+        File.WriteAllText(file, JsonSerializer.Serialize(new { Pin = pin, UserName = user.Username, ExpirationDate = expires }));
+        lock (_gate)
+        {
+            _pins[pin] = (user.Id, expires);
+        }
+
+        return Task.FromResult(new ForgotPasswordResult { Action = ForgotPasswordAction.PinCode, PinFile = file, PinExpirationDate = expires });
+    }
+
+    public async Task<PinRedeemResult> RedeemPasswordResetPin(string pin)
+    {
+        (Guid User, DateTime Expires) found;
+        lock (_gate)
+        {
+            if (!_pins.Remove(pin, out found) || found.Expires < DateTime.UtcNow)
+            {
+                return new PinRedeemResult();
+            }
+        }
+
+        await ResetPassword(found.User).ConfigureAwait(false);
+        return new PinRedeemResult { Success = true, UsersReset = new[] { GetUserById(found.User)?.Username ?? string.Empty } };
+    }
+
     /// <summary>Checks name and password as the server's default provider does; a disabled account
     /// can't sign in.</summary>
     public Task<User?> AuthenticateUser(string username, string password, string remoteEndPoint, bool isUserSession)
     {
+        User? found = null, locked = null;
         lock (_gate)
         {
             var a = _accounts.FirstOrDefault(x => string.Equals(x.User.Username, username, StringComparison.OrdinalIgnoreCase));
             if (a == null || a.Policy.IsDisabled || a.Password != (password ?? string.Empty))
             {
-                return Task.FromResult<User?>(null);
+                locked = a != null && !a.Policy.IsDisabled && CountFailure(a) ? a.User : null;
             }
-
-            a.User.LastLoginDate = DateTime.UtcNow;
-            a.User.LastActivityDate = DateTime.UtcNow;
-            return Task.FromResult<User?>(a.User);
+            else
+            {
+                found = a.User;
+                a.User.InvalidLoginAttemptCount = 0;
+                a.User.LastLoginDate = DateTime.UtcNow;
+                a.User.LastActivityDate = DateTime.UtcNow;
+            }
         }
+
+        if (locked != null)
+        {
+            Events?.Publish(new UserLockedOutEventArgs(locked));
+        }
+
+        return Task.FromResult(found);
     }
 }
