@@ -148,6 +148,39 @@ public class MultiTests
         Assert.True(MultiAccess.LeaseExpired(d, Now.AddHours(2)));
     }
 
+    [Fact]
+    public void AnOutageIsReportedOnceAfterItsMinutesAndTheReturnOnce()
+    {
+        var inst = new MultiInstance { Status = "offline", AlertMinutes = 10, LastError = "weg" };
+        Assert.Null(MultiAlerts.Decide(inst, Now));
+        Assert.Null(MultiAlerts.Decide(inst, Now.AddMinutes(9)));
+        Assert.EndsWith("weg", MultiAlerts.Decide(inst, Now.AddMinutes(10)));
+        Assert.Null(MultiAlerts.Decide(inst, Now.AddMinutes(30)));
+        inst.Status = "online";
+        Assert.Equal("Die Instanz ist wieder erreichbar.", MultiAlerts.Decide(inst, Now.AddMinutes(31)));
+        Assert.Null(MultiAlerts.Decide(inst, Now.AddMinutes(32)));
+    }
+
+    [Fact]
+    public async Task TheCheckResolvesAPeerAndMarksItOfflineWhenItDoesNotAnswer()
+    {
+        await using var host = await TestHost.StartAsync();
+        var paths = host.Services.GetRequiredService<IApplicationPaths>();
+        var admin = await host.SignInAsync();
+        await admin.PostJsonAsync("/BetterJellyfin/Multi/Admin/Settings", Settings());
+        MultiStore.Update(paths, d =>
+        {
+            d.Instances.Add(new MultiInstance { Id = "peer1", Name = "B", Domain = "localhost", Port = 1, Paired = true, AllowLoopback = true, Secret = MultiSecrets.Protect(paths, new string('s', 64)) });
+            return 0;
+        });
+        await MultiService.CheckAsync(paths, "peer1", Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance, CancellationToken.None);
+        var peer = MultiStore.Read(paths).Instances.Single();
+        Assert.Contains("127.0.0.1", peer.ResolvedIps);
+        Assert.NotNull(peer.LastCheck);
+        Assert.Equal("offline", peer.Status);
+        Assert.Equal("Die Gegenseite ist nicht erreichbar.", peer.LastError);
+    }
+
     private static object Settings(bool enabled = true, string mode = "shared", string[]? admins = null, int failLimit = 10, string authority = "") => new
     {
         Enabled = enabled, Mode = mode, DisplayName = "Alpha", OwnUrl = "https://alpha.example", SyncPort = 0,

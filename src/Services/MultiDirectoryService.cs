@@ -169,6 +169,12 @@ public class MultiDirectoryService
                     MultiAudit.Add("directory.created", entry.Name, "Peer/Directory", "ok", entry.CentralId);
                 }
 
+                // A renamed central user keeps the account, under the new name unless that is taken.
+                if (!string.Equals(local.Username, entry.Name, StringComparison.Ordinal) && (_users.GetUserByName(entry.Name) is not { } other || other.Id == local.Id))
+                {
+                    await _users.RenameUser(local.Id, local.Username, entry.Name).ConfigureAwait(false);
+                }
+
                 var policy = _users.GetUserDto(local).Policy;
                 policy.IsDisabled = false;
                 policy.IsAdministrator = entry.Permissions.Contains(MultiAccess.AdminFull);
