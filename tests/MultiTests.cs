@@ -252,4 +252,31 @@ public class MultiTests
         Assert.Empty(dir["groups"]!.AsArray());
         Assert.True(dir["version"]!.GetValue<long>() >= 8);
     }
+
+    // MultiDirectoryService is registered by PluginServiceRegistrator, which is not in the build yet.
+    [Fact(Skip = "PluginServiceRegistrator is not in the build yet")]
+    public async Task AFollowerWithoutAPushForLeaseHoursLocksCentralUsersOut()
+    {
+        await using var host = await TestHost.StartAsync();
+        var paths = host.Services.GetRequiredService<IApplicationPaths>();
+        var (id, _) = await host.UserAsync("anna", "anna-pw");
+        MultiStore.Update(paths, d =>
+        {
+            d.Enabled = true;
+            d.AuthorityId = "auth";
+            d.LeaseHours = 12;
+            d.LastDirectoryAt = DateTime.UtcNow.AddHours(-11);
+            d.Instances.Add(new MultiInstance { Id = "auth", Paired = true });
+            d.Shadows.Add(new MultiShadow { LocalId = id.ToString("N"), CentralId = "c1", Name = "anna", Allowed = true });
+            return 0;
+        });
+        var directory = host.Services.GetRequiredService<MultiDirectoryService>();
+        await directory.EnforceLeaseAsync();
+        await host.SignInAsync("anna", "anna-pw", "d2");
+
+        MultiStore.Update(paths, d => d.LastDirectoryAt = DateTime.UtcNow.AddHours(-13));
+        await directory.EnforceLeaseAsync();
+        Assert.False(MultiStore.Read(paths).Shadows.Single().Allowed);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Anonymous().PostAsJsonAsync("/Users/AuthenticateByName", new { Username = "anna", Pw = "anna-pw" })).StatusCode);
+    }
 }
