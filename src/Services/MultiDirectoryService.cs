@@ -169,6 +169,12 @@ public class MultiDirectoryService
                     MultiAudit.Add("directory.created", entry.Name, "Peer/Directory", "ok", entry.CentralId);
                 }
 
+                // A renamed central user keeps the account, under the new name unless that is taken.
+                if (!string.Equals(local.Username, entry.Name, StringComparison.Ordinal) && (_users.GetUserByName(entry.Name) is not { } other || other.Id == local.Id))
+                {
+                    await _users.RenameUser(local.Id, local.Username, entry.Name).ConfigureAwait(false);
+                }
+
                 var policy = _users.GetUserDto(local).Policy;
                 policy.IsDisabled = false;
                 policy.IsAdministrator = entry.Permissions.Contains(MultiAccess.AdminFull);
@@ -315,8 +321,10 @@ public class MultiDirectoryService
         await _users.ChangePassword(local.Id, accepted ? password : Convert.ToHexString(RandomNumberGenerator.GetBytes(32))).ConfigureAwait(false);
     }
 
+    /// <summary>Like the server's binding, the field name is matched without regard to case.</summary>
     private static string Field(JsonElement root, string name) =>
-        root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
+        root.ValueKind == JsonValueKind.Object
+            && root.EnumerateObject().FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value is { ValueKind: JsonValueKind.String } v
             ? v.GetString() ?? string.Empty
             : string.Empty;
 }
