@@ -27,7 +27,7 @@ public class MultiCatalogController : ControllerBase
     /// <summary>Die anfragende, gekoppelte Instanz; null heißt Ablehnung.</summary>
     private MultiInstance? Asker(MultiData d)
     {
-        if (d.Mode == "backbone" || HttpContext.Items[MultiGuard.PeerKey] is not string id) return null;
+        if (d.Mode == "backbone" || HttpContext.Items["bj.multi.peer"] is not string id) return null;
         var i = d.Instances.Find(x => x.Id == id);
         return i != null && i.Paired && !i.Revoked && i.Enabled ? i : null;
     }

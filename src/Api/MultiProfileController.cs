@@ -101,7 +101,7 @@ public class MultiProfileController : ControllerBase
 
     [HttpGet("Admin/Stats")]
     [Authorize(Policy = "RequiresElevation")]
-    public ActionResult<object> Stats() => _profiles.Stats(includeErrors: true);
+    public ActionResult<object> Stats() => _profiles.Stats(names: true);
 
     [HttpGet("Admin/Profile/{id}")]
     [Authorize(Policy = "RequiresElevation")]

@@ -510,6 +510,35 @@ public sealed partial class MultiStreamService
         }
     }
 
+    /// <summary>Misst eine Probe von höchstens 8 MiB eines gespiegelten Titels der Instanz: Wartezeit bis zur
+    /// ersten Antwort und Durchsatz.</summary>
+    private async Task<object> MeasureAsync(MultiData data, MultiInstance inst, string itemId, CancellationToken token)
+    {
+        const int Sample = 8 * 1024 * 1024;
+        var started = Stopwatch.GetTimestamp();
+        using var upstream = await MultiClient.OpenStreamAsync(
+            _paths, data, inst, HttpMethod.Get, MediaPath + itemId, "bytes=0-" + (Sample - 1), token).ConfigureAwait(false);
+        if (upstream is null || !Usable((int)upstream.StatusCode))
+        {
+            return new { ok = false, msg = "Die Gegenseite liefert das Medium nicht." };
+        }
+
+        var firstByte = Stopwatch.GetElapsedTime(started).TotalMilliseconds;
+        long bytes = 0;
+        await using (var from = await upstream.Content.ReadAsStreamAsync(token).ConfigureAwait(false))
+        {
+            var chunk = new byte[81920];
+            int read;
+            while (bytes < Sample && (read = await from.ReadAsync(chunk, token).ConfigureAwait(false)) > 0)
+            {
+                bytes += read;
+            }
+        }
+
+        var seconds = Math.Max(Stopwatch.GetElapsedTime(started).TotalSeconds, 0.001);
+        return new { ok = true, ms = (int)firstByte, bytes, mbps = Math.Round(bytes * 8 / seconds / 1_000_000, 1) };
+    }
+
     private async Task Forward(HttpContext context, HttpResponseMessage upstream, MultiInstance inst, CancellationToken token)
     {
         context.Response.StatusCode = (int)upstream.StatusCode;
