@@ -360,7 +360,7 @@ public sealed partial class MultiSyncService
                 var result = _engine.Merge(e, now);
                 // A conflict is audited even when the merge keeps the local value.
                 if (result.Conflict) MultiAudit.Add("sync.conflict", sender.Domain, "Peer/Sync", "ok", e.Area);
-                if (result.Outcome == MultiSyncOutcome.Rejected)
+                if (result.Outcome == MultiSyncOutcome.Invalid)
                 {
                     rejected++;
                 }
