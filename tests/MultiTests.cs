@@ -148,6 +148,39 @@ public class MultiTests
         Assert.True(MultiAccess.LeaseExpired(d, Now.AddHours(2)));
     }
 
+    [Fact]
+    public void AnOutageIsReportedOnceAfterItsMinutesAndTheReturnOnce()
+    {
+        var inst = new MultiInstance { Status = "offline", AlertMinutes = 10, LastError = "weg" };
+        Assert.Null(MultiAlerts.Decide(inst, Now));
+        Assert.Null(MultiAlerts.Decide(inst, Now.AddMinutes(9)));
+        Assert.EndsWith("weg", MultiAlerts.Decide(inst, Now.AddMinutes(10)));
+        Assert.Null(MultiAlerts.Decide(inst, Now.AddMinutes(30)));
+        inst.Status = "online";
+        Assert.Equal("Die Instanz ist wieder erreichbar.", MultiAlerts.Decide(inst, Now.AddMinutes(31)));
+        Assert.Null(MultiAlerts.Decide(inst, Now.AddMinutes(32)));
+    }
+
+    [Fact]
+    public async Task TheCheckResolvesAPeerAndMarksItOfflineWhenItDoesNotAnswer()
+    {
+        await using var host = await TestHost.StartAsync();
+        var paths = host.Services.GetRequiredService<IApplicationPaths>();
+        var admin = await host.SignInAsync();
+        await admin.PostJsonAsync("/BetterJellyfin/Multi/Admin/Settings", Settings());
+        MultiStore.Update(paths, d =>
+        {
+            d.Instances.Add(new MultiInstance { Id = "peer1", Name = "B", Domain = "localhost", Port = 1, Paired = true, AllowLoopback = true, Secret = MultiSecrets.Protect(paths, new string('s', 64)) });
+            return 0;
+        });
+        await MultiService.CheckAsync(paths, "peer1", Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance, CancellationToken.None);
+        var peer = MultiStore.Read(paths).Instances.Single();
+        Assert.Contains("127.0.0.1", peer.ResolvedIps);
+        Assert.NotNull(peer.LastCheck);
+        Assert.Equal("offline", peer.Status);
+        Assert.Equal("Die Gegenseite ist nicht erreichbar.", peer.LastError);
+    }
+
     private static object Settings(bool enabled = true, string mode = "shared", string[]? admins = null, int failLimit = 10, string authority = "") => new
     {
         Enabled = enabled, Mode = mode, DisplayName = "Alpha", OwnUrl = "https://alpha.example", SyncPort = 0,
@@ -177,5 +210,73 @@ public class MultiTests
         Assert.Equal(12, state["LeaseHours"]!.GetValue<int>());
         Assert.Equal("127.0.0.1", state["AdminIps"]![0]!.GetValue<string>());
         Assert.Equal(HttpStatusCode.Forbidden, (await (await host.UserAsync("viewer")).Client.GetAsync("/BetterJellyfin/Multi/Admin/State")).StatusCode);
+    }
+
+    // MultiDirectoryService is registered by PluginServiceRegistrator, which is not in the build yet.
+    [Fact(Skip = "PluginServiceRegistrator is not in the build yet")]
+    public async Task AuthorityKeepsUsersRolesGroupsAndLocks()
+    {
+        await using var host = await TestHost.StartAsync();
+        var admin = await host.SignInAsync();
+        await admin.PostJsonAsync("/BetterJellyfin/Multi/Admin/Settings", Settings());
+        const string root = "/BetterJellyfin/Multi/Admin/";
+
+        var role = await admin.PostJsonAsync(root + "Roles", new { Name = "Gäste", Permissions = new[] { MultiAccess.Login, MultiAccess.Browse } });
+        Assert.True(role["success"]!.GetValue<bool>());
+        var group = await admin.PostJsonAsync(root + "Groups", new { Name = "Familie" });
+        Assert.True(group["success"]!.GetValue<bool>());
+        var dir = await admin.GetJsonAsync(root + "Directory");
+        Assert.True(dir["isAuthority"]!.GetValue<bool>());
+        var roleId = dir["roles"]!.AsArray().First(r => r!["name"]!.GetValue<string>() == "Gäste")!["id"]!.GetValue<string>();
+        var groupId = dir["groups"]!.AsArray().Single()!["id"]!.GetValue<string>();
+        Assert.Contains(dir["roles"]!.AsArray(), r => r!["id"]!.GetValue<string>() == MultiAccess.BasicId && r["builtin"]!.GetValue<bool>());
+
+        var user = new { Name = "anna", Password = "Sehr-geheim-123", Email = "anna@example.org", RoleIds = new[] { roleId }, GroupIds = new[] { groupId } };
+        Assert.True((await admin.PostJsonAsync(root + "Users", user))["success"]!.GetValue<bool>());
+        Assert.False((await admin.PostJsonAsync(root + "Users", user))["success"]!.GetValue<bool>());
+        var id = (await admin.GetJsonAsync(root + "Directory"))["users"]![0]!["id"]!.GetValue<string>();
+
+        Assert.True((await admin.PostJsonAsync(root + "Users/" + id, user with { Email = "a@example.org" }))["success"]!.GetValue<bool>());
+        Assert.True((await admin.PostJsonAsync(root + "Users/" + id + "/Lock", new { Scope = "global", Reason = "Test" }))["success"]!.GetValue<bool>());
+        var listed = (await admin.GetJsonAsync(root + "Directory"))["users"]![0]!;
+        Assert.Equal("a@example.org", listed["email"]!.GetValue<string>());
+        Assert.True(listed["access"]![0]!["locked"]!.GetValue<bool>());
+        var lockId = listed["locks"]![0]!["Id"]!.GetValue<string>();
+        Assert.True((await admin.PostJsonAsync(root + "Users/" + id + "/Unlock/" + lockId))["success"]!.GetValue<bool>());
+
+        Assert.True((await (await admin.DeleteAsync(root + "Roles/" + roleId)).JsonAsync())["success"]!.GetValue<bool>());
+        Assert.True((await (await admin.DeleteAsync(root + "Groups/" + groupId)).JsonAsync())["success"]!.GetValue<bool>());
+        Assert.True((await (await admin.DeleteAsync(root + "Users/" + id)).JsonAsync())["success"]!.GetValue<bool>());
+        dir = await admin.GetJsonAsync(root + "Directory");
+        Assert.Empty(dir["users"]!.AsArray());
+        Assert.Empty(dir["groups"]!.AsArray());
+        Assert.True(dir["version"]!.GetValue<long>() >= 8);
+    }
+
+    // MultiDirectoryService is registered by PluginServiceRegistrator, which is not in the build yet.
+    [Fact(Skip = "PluginServiceRegistrator is not in the build yet")]
+    public async Task AFollowerWithoutAPushForLeaseHoursLocksCentralUsersOut()
+    {
+        await using var host = await TestHost.StartAsync();
+        var paths = host.Services.GetRequiredService<IApplicationPaths>();
+        var (id, _) = await host.UserAsync("anna", "anna-pw");
+        MultiStore.Update(paths, d =>
+        {
+            d.Enabled = true;
+            d.AuthorityId = "auth";
+            d.LeaseHours = 12;
+            d.LastDirectoryAt = DateTime.UtcNow.AddHours(-11);
+            d.Instances.Add(new MultiInstance { Id = "auth", Paired = true });
+            d.Shadows.Add(new MultiShadow { LocalId = id.ToString("N"), CentralId = "c1", Name = "anna", Allowed = true });
+            return 0;
+        });
+        var directory = host.Services.GetRequiredService<MultiDirectoryService>();
+        await directory.EnforceLeaseAsync();
+        await host.SignInAsync("anna", "anna-pw", "d2");
+
+        MultiStore.Update(paths, d => d.LastDirectoryAt = DateTime.UtcNow.AddHours(-13));
+        await directory.EnforceLeaseAsync();
+        Assert.False(MultiStore.Read(paths).Shadows.Single().Allowed);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Anonymous().PostAsJsonAsync("/Users/AuthenticateByName", new { Username = "anna", Pw = "anna-pw" })).StatusCode);
     }
 }
