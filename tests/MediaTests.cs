@@ -195,6 +195,8 @@ public sealed class MediaTests
         key = (await admin.GetJsonAsync(Base + "Arr/Board"))["items"]![0]!["Key"]!.GetValue<string>();
         var retry = await admin.PostJsonAsync(Base + "Media/Titles/Act", new { Key = key, Action = "retry" });
         Assert.True(retry["ok"]!.GetValue<bool>(), retry.ToJsonString());
+        key = (await admin.GetJsonAsync(Base + "Arr/Board"))["items"]![0]!["Key"]!.GetValue<string>();
+        Assert.Equal("Radarr sucht automatisch.", (await admin.PostJsonAsync(Base + "Media/Titles/Act", new { Key = key, Action = "search" }))["message"]!.GetValue<string>());
         var history = (await Arr(radarr, "radarr-key", "/api/v3/history"))["records"]!.AsArray().Select(h => h!["eventType"]!.GetValue<string>()).ToList();
         Assert.Contains("downloadIgnored", history);
         Assert.Contains("downloadFailed", history);
@@ -269,8 +271,14 @@ public sealed class MediaTests
         var itemId = host.Services.GetRequiredService<MediaBrowser.Controller.Library.ILibraryManager>()
             .GetItemList(new MediaBrowser.Controller.Entities.InternalItemsQuery { IncludeItemTypes = [Jellyfin.Data.Enums.BaseItemKind.Movie], Recursive = true }).Single().Id.ToString("N");
 
+        // Radarr does not know the film yet: it can be added from the item, without a download.
+        Assert.True((await admin.GetJsonAsync(Base + "Media/Releases?itemId=" + itemId))["canAdd"]!.GetValue<bool>());
+        var added = await admin.PostJsonAsync(Base + "Media/Add?itemId=" + itemId);
+        Assert.Equal("The Matrix ist jetzt in Radarr. Es wurde nichts heruntergeladen.", added["message"]!.GetValue<string>());
+
         // Radarr loads a release; the stuck download is imported by hand, and Radarr has the file.
-        await Arr(radarr, "radarr-key", "/api/v3/movie", new { tmdbId = 603, title = "The Matrix", year = 1999, status = "released", monitored = true, addOptions = new { searchForMovie = true } });
+        var movieId = (await Arr(radarr, "radarr-key", "/api/v3/movie?tmdbId=603"))[0]!["id"]!.GetValue<int>();
+        await Arr(radarr, "radarr-key", "/api/v3/command", new { name = "MoviesSearch", movieIds = new[] { movieId } });
         var download = (await Arr(radarr, "radarr-key", "/api/v3/queue"))["records"]![0]!["downloadId"]!.GetValue<string>();
         var files = await admin.PostJsonAsync(Base + "Arr/Import", new { Kind = "radarr", Instance = id, DownloadId = download });
         var path = files["files"]![0]!["path"]!.GetValue<string>();

@@ -70,7 +70,7 @@ public partial class MediaController : ControllerBase
 
     // Add without a chosen release.
     [HttpPost("Add")]
-    [Authorize(Policy = "DefaultAuthorization")]
+    [Authorize]
     public async Task<ActionResult<object>> Add(string itemId, CancellationToken token)
     {
         var item = LibraryItem(itemId);
