@@ -432,4 +432,31 @@ public class WishesTests
         var video = new MediaBrowser.Model.Entities.MediaStream { Type = MediaBrowser.Model.Entities.MediaStreamType.Video, Width = width, Height = height, ColorTransfer = transfer, BitDepth = 10 };
         Assert.Equal(fits, WishDone.Fits(new WishItem { Quality = quality }, new MediaBrowser.Model.Dto.MediaSourceInfo { MediaStreams = [video] }));
     }
+
+    [Fact]
+    public async Task AWishForAPeerWaitsForTheTickAndIsRetriedLaterWhileThePeerIsAway()
+    {
+        await using var w = await World.StartAsync(connect: false);
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        MultiStore.Update(Paths(w), d =>
+        {
+            d.Enabled = true;
+            d.InstanceId = "a";
+            d.Instances.Add(new MultiInstance { Id = "b", Name = "B", Domain = "localhost", Port = port, Paired = true, AllowLoopback = true, Status = "online", Features = ["wishlist", "downloads"], ResolvedIps = ["127.0.0.1"], LastDnsOk = DateTime.UtcNow });
+            return 0;
+        });
+        var (_, anna) = await w.Host.UserAsync("anna");
+        await Wish(anna, new { Type = "Movie", Title = "The Matrix", Tmdb = "603", TargetInstance = "b" });
+        Assert.Contains("darfst du nicht", await (await anna.PostAsJsonAsync(Root + "Wishlist/Seerr", new { Type = "Movie", Title = "Heat", TargetInstance = "c" })).Content.ReadAsStringAsync());
+
+        await ActivatorUtilities.CreateInstance<MultiWishService>(w.Host.Services).TickAsync(CancellationToken.None);
+        var wish = WishlistStore.Read(Paths(w)).Items.Single();
+        Assert.Equal("b", wish.TargetInstance);
+        Assert.Null(wish.RemoteId);
+        Assert.Equal(1, wish.ForwardTries);
+        Assert.InRange(wish.ForwardAfter!.Value, DateTime.UtcNow.AddMinutes(4), DateTime.UtcNow.AddMinutes(6));
+    }
 }
