@@ -473,6 +473,20 @@ public class MultiUsersController(MediaBrowser.Common.Configuration.IApplication
     }
 
     /// <summary>Profilbild eines eigenen Kontos für den Peer — als Daten, damit er es selbst weiterreichen kann.</summary>
+    /// <summary>Die eigenen Konten für den Peer, soweit er sie sehen darf, und was er an ihnen auslösen darf.</summary>
+    [HttpGet("Peer/Users")]
+    [AllowAnonymous]
+    public ActionResult<object> PeerUsers()
+    {
+        var d = MultiStore.Read(paths);
+        var inst = d.Instances.Find(i => i.Id == Peer());
+        if (!MultiUserRules.May(inst, "view"))
+        {
+            return StatusCode(StatusCodes.Status403Forbidden);
+        }
+        return new MultiRemoteUsers { Users = LocalUsers(d), Allowed = inst!.UserShare };
+    }
+
     [HttpGet("Peer/UserImage/{id}")]
     [AllowAnonymous]
     public ActionResult<object> PeerUserImage([FromRoute] string id)

@@ -235,6 +235,37 @@ public static class MultiLiveTv
             m => ImageUrl(baseUrl, instance, secret, m.Groups[1].Value));
     }
 
+    /// <summary>Die Bildkennungen (bjimg://…) eines Programms, jede einmal.</summary>
+    public static List<string> ImageIds(string xml)
+    {
+        return Regex.Matches(xml, "bjimg://([0-9a-f]{32})").Select(m => m.Groups[1].Value)
+            .Distinct(StringComparer.Ordinal).ToList();
+    }
+
+    /// <summary>Die Dateiendung eines Bildtyps; SVG und Unbekanntes ergeben null.</summary>
+    public static string? ImageExtension(string? mimeType)
+    {
+        return (mimeType ?? string.Empty).ToLowerInvariant() switch
+        {
+            "image/jpeg" or "image/jpg" => ".jpg",
+            "image/png" => ".png",
+            "image/webp" => ".webp",
+            "image/gif" => ".gif",
+            _ => null,
+        };
+    }
+
+    /// <summary>Wie oben, aber abgelegte Bilder zeigen auf ihre Datei hier.</summary>
+    public static string LocalizeImages(string xml, string baseUrl, string instance, string secret, IReadOnlyDictionary<string, string> stored)
+    {
+        return Regex.Replace(
+            xml,
+            "bjimg://([0-9a-f]{32})",
+            m => stored.TryGetValue(m.Groups[1].Value, out var file)
+                ? System.Security.SecurityElement.Escape(file)
+                : ImageUrl(baseUrl, instance, secret, m.Groups[1].Value));
+    }
+
     private static string SafeImage(string image)
     {
         var value = (image ?? string.Empty).Trim();

@@ -738,6 +738,60 @@ public sealed partial class MultiLiveTvService
         }
     }
 
+    /// <summary>Holt die Sender der Gegenstelle, legt Senderliste und Tuner an und übernimmt ihr Programm.</summary>
+    private async Task Fetch(MultiData data, MultiInstance inst, CancellationToken token)
+    {
+        var name = inst.Label.Length > 0 ? inst.Label : inst.Name;
+        var result = await MultiClient.SendAsync(_paths, data, inst, HttpMethod.Get, "/BetterJellyfin/Multi/Peer/LiveChannels", null, token).ConfigureAwait(false);
+        if (!result.Ok)
+        {
+            Note(inst.Id, null, result.Error, null);
+            return;
+        }
+
+        List<MultiLiveChannel> channels;
+        try
+        {
+            channels = MultiLiveTv.Clean(JsonSerializer.Deserialize<List<MultiLiveChannel>>(result.Body, Json) ?? []);
+        }
+        catch (JsonException)
+        {
+            Note(inst.Id, null, "Die Gegenseite schickt keine lesbare Senderliste.", null);
+            return;
+        }
+
+        // Ausgeschlossene Sender dieser Seite kommen gar nicht erst in die Liste.
+        channels = channels.Where(c => !inst.ImportIgnore.Contains(MultiLiveTv.Token(c.Id))).ToList();
+        var key = MultiSecrets.Unprotect(_paths, MultiStore.Update(_paths, d => EnsureStreamKey(d))) ?? string.Empty;
+        var network = _config.GetConfiguration<MediaBrowser.Common.Net.NetworkConfiguration>("network");
+        var baseUrl = MultiMapping.LocalBase(network.InternalHttpPort, network.BaseUrl);
+        Directory.CreateDirectory(Path.GetDirectoryName(FileOf(inst.Id, ".json"))!);
+        await File.WriteAllTextAsync(FileOf(inst.Id, ".json"), JsonSerializer.Serialize(channels, Json), token).ConfigureAwait(false);
+        await File.WriteAllTextAsync(FileOf(inst.Id, ".m3u"), MultiLiveTv.Playlist(channels, name, baseUrl, inst.Id, MultiLiveTv.Secret(key, inst.Id)), new UTF8Encoding(false), token).ConfigureAwait(false);
+
+        var tuner = inst.LiveTunerId;
+        if (tuner.Length == 0 || !_config.GetConfiguration<LiveTvOptions>("livetv").TunerHosts.Any(t => t.Id == tuner))
+        {
+            var saved = await _tuners.SaveTunerHost(new TunerHostInfo
+            {
+                Type = "m3u",
+                Url = FileOf(inst.Id, ".m3u"),
+                FriendlyName = name,
+                Source = "BetterJellyfin",
+                AllowStreamSharing = true,
+            }, true).ConfigureAwait(false);
+            tuner = saved.Id;
+            MultiAudit.Add("livetv.tuner", inst.Domain, "Peer/LiveChannels", "ok", $"Tuner für {name} angelegt, {channels.Count} Sender");
+        }
+
+        Note(inst.Id, tuner, string.Empty, channels.Count);
+        var count = await FetchGuide(data, inst, tuner, name, baseUrl, key, token).ConfigureAwait(false);
+        if (count is null)
+        {
+            Note(inst.Id, tuner, "Das Programm der Gegenseite ließ sich nicht übernehmen.", channels.Count);
+        }
+    }
+
     private async Task Remove(MultiInstance inst)
     {
         if (inst.LiveTunerId.Length > 0)
