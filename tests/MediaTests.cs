@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Jellyfin.Plugin.BetterJellyfin.Api;
+using Jellyfin.Plugin.BetterJellyfin.Services;
+using Jellyfin.Plugin.BetterJellyfin.Services.Media;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Tests;
 
@@ -314,5 +316,40 @@ public sealed class MediaTests
         var add = await admin.PostJsonAsync(Base + "Media/search/act", new { Action = "add", Type = type, Title = "x", Tvdb = "81189", Mbid = "a1", Search = true });
         Assert.Equal(char.ToUpperInvariant(app[0]) + app[1..] + " aufgenommen, Suche läuft.", add["message"]!.GetValue<string>()[3..]);
         Assert.Single((await Arr(url, app + "-key", api + "queue"))["records"]!.AsArray());
+    }
+
+    [Theory]
+    [InlineData(60, 5, 3, 7, 14, null)]
+    [InlineData(5, 5, 3, 7, 14, "Die Abfrage bei offener Seite muss zwischen 10 und 600 Sekunden liegen.")]
+    [InlineData(60, 0, 3, 7, 14, "Die Abfrage im Hintergrund muss zwischen 1 und 120 Minuten liegen.")]
+    [InlineData(60, 5, 0, 7, 14, "Eine Frist des Release-Monitors liegt außerhalb der erlaubten Werte.")]
+    [InlineData(60, 5, 3, 20, 14, "Die Fristen müssen aufeinander folgen: Status ≤ Warnung ≤ langfristig nicht verfügbar.")]
+    public void SettingsCheck_BoundsAndOrderOfTheDeadlines(int open, int idle, int status, int warn, int longDays, string? expected)
+        => Assert.Equal(expected, MediaStore.Check(open, idle, new MonitorDeadlines { StatusDays = status, WarnDays = warn, LongDays = longDays }));
+
+    [Theory]
+    [InlineData(2, null, "notfound", null)]
+    [InlineData(5, null, "watching", null)]
+    [InlineData(8, null, "watching", "warn")]
+    [InlineData(30, null, "longterm", "long")]
+    [InlineData(30, 2, "found", null)]
+    public void MonitorAfterSearch_StateAndNoticeByDaysWithoutRelease(int days, int? found, string state, string? notice)
+    {
+        var now = DateTime.UtcNow;
+        var entry = new MonitorEntry { Since = now.AddDays(-days), State = "searching" };
+        Assert.Equal(notice, MediaMonitor.AfterSearch(entry, found, new MonitorDeadlines(), now, "Radarr"));
+        Assert.Equal(state, entry.State);
+        Assert.Equal(state == "longterm" ? now.AddDays(7) : now.AddHours(24), entry.NextSearch);
+    }
+
+    [Theory]
+    [InlineData(new[] { "Existing file meets cutoff" }, false, 0)]
+    [InlineData(new[] { "Existing file meets cutoff", "Size too large" }, true, 1)]
+    [InlineData(new[] { "Not English" }, true, 1)]
+    public void ReleaseUnblock_LiftsOnlyUpgradeRejections(string[] rejections, bool rejected, int left)
+    {
+        var release = MediaReleases.Unblock(new ArrRelease("g", 1, "t", "i", 1, "q", [], true, rejections, 1, null, "usenet", 0));
+        Assert.Equal(rejected, release.Rejected);
+        Assert.Equal(left, release.Rejections.Count);
     }
 }
