@@ -77,6 +77,12 @@ public sealed class MediaTests
         var test = await admin.PostJsonAsync(Base + "Sabnzbd/main/Test");
         Assert.Equal("4.3.2", test["version"]!.GetValue<string>());
         Assert.DoesNotContain("sabnzbd-key", await File.ReadAllTextAsync(Path.Combine(host.DataPath, "plugins", "configurations", "BetterJellyfin", "sabnzbd.json")));
+        using var http = new HttpClient();
+        foreach (var name in new[] { "A", "B" })
+            await http.GetAsync(sab + $"/api?mode=addurl&name=http://x/{name}.nzb&nzbname={name}&apikey=sabnzbd-key&output=json");
+        var last = (await http.GetFromJsonAsync<JsonNode>(sab + "/api?mode=queue&apikey=sabnzbd-key&output=json"))!["queue"]!["slots"]![1]!["nzo_id"]!.GetValue<string>();
+        Assert.True((await admin.PostJsonAsync(Base + "Sabnzbd/Move", new { Instance = "main", Id = last, Direction = "top" }))["ok"]!.GetValue<bool>());
+        Assert.Equal("B", (await http.GetFromJsonAsync<JsonNode>(sab + "/api?mode=queue&apikey=sabnzbd-key&output=json"))!["queue"]!["slots"]![0]!["filename"]!.GetValue<string>());
         await admin.DeleteAsync(Base + "Sabnzbd/main");
         Assert.Empty((await admin.GetJsonAsync(Base + "Sabnzbd"))["servers"]!.AsArray());
     }
