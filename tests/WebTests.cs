@@ -16,7 +16,6 @@ namespace Jellyfin.Plugin.BetterJellyfin.Tests;
 /// guard, cinema intros, admin overview, uninstall.</summary>
 public class WebTests
 {
-    private const string Registrator = "The startup filters and hosted services come in with PluginServiceRegistrator.cs, not in the build yet";
     private const string ConfigUrl = "/Plugins/3cbe5e20-14dd-497b-b1d7-a705ea032093/Configuration";
 
     /// <summary>Signs in as an app (not the web client) on its own device.</summary>
@@ -56,7 +55,7 @@ public class WebTests
     private static Guid ItemOf(TestHost host, string root, string file)
         => host.Services.GetRequiredService<LibraryManagerStandIn>().FindByPath(Path.Combine(root, file), false)!.Id;
 
-    [Fact(Skip = Registrator)]
+    [Fact]
     public async Task ScriptTagGoesInOnceAndTheBrowserGetsClientJsAndStyleCss()
     {
         var data = Path.Combine(Path.GetTempPath(), "bj-test-" + Guid.NewGuid().ToString("N"));
@@ -115,7 +114,7 @@ public class WebTests
         Assert.Equal("none", settings["remoteControl"]!["mode"]!.GetValue<string>());
     }
 
-    [Fact(Skip = Registrator)]
+    [Fact]
     public async Task UnknownPageGetsThe404PageInTheColoursAndAnApiCallThePlain404()
     {
         await using var host = await TestHost.StartAsync();
@@ -135,7 +134,7 @@ public class WebTests
         Assert.DoesNotContain("Seite nicht gefunden", await api.Content.ReadAsStringAsync());
     }
 
-    [Fact(Skip = Registrator)]
+    [Fact]
     public async Task ClientAddressComesFromTheHeadersOnlyBehindATrustedProxy()
     {
         await using var host = await TestHost.StartAsync();
@@ -166,7 +165,7 @@ public class WebTests
         }
     }
 
-    [Fact(Skip = Registrator)]
+    [Fact]
     public async Task RemoteControlFollowsOwnershipAndTheUsersRule()
     {
         await using var host = await TestHost.StartAsync();
@@ -238,7 +237,7 @@ public class WebTests
         return mount;
     }
 
-    [Fact(Skip = Registrator)]
+    [Fact]
     public async Task AdminOverviewShowsWishesIssuesPlaybackAndStorageAndTheWatcherPushesLowStorage()
     {
         await using var host = await TestHost.StartAsync();
@@ -281,7 +280,7 @@ public class WebTests
         Assert.Contains("Filme (" + mount + ")", received.Single()!["body"]!.GetValue<string>());
     }
 
-    [Fact(Skip = Registrator)]
+    [Fact]
     public async Task UninstallRemovesTheTagTheMirrorLibraryAndThePluginsData()
     {
         await using var host = await TestHost.StartAsync();
