@@ -1,0 +1,69 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Jellyfin.Plugin.BetterJellyfin.Services;
+
+namespace Jellyfin.Plugin.BetterJellyfin.Tests;
+
+/// <summary>Multi, part 2: B shares a library with A; A's catalog run mirrors B's titles.</summary>
+public class MultiCatalogTests : IClassFixture<PairedHosts>
+{
+    private readonly PairedHosts _hosts;
+
+    public MultiCatalogTests(PairedHosts hosts) => _hosts = hosts;
+
+    private static async Task<string> LibraryAsync(HttpClient admin, string name, string path)
+    {
+        (await admin.PostAsync($"/Library/VirtualFolders?name={name}&collectionType=movies&paths={Uri.EscapeDataString(path)}&refreshLibrary=true", null)).EnsureSuccessStatusCode();
+        var merged = await admin.GetJsonAsync("/BetterJellyfin/Multi/Admin/Merged");
+        return merged["local"]!.AsArray().Single(l => l!["name"]!.GetValue<string>() == name)!["id"]!.GetValue<string>();
+    }
+
+    [Fact]
+    public async Task ASharedLibraryIsMirroredScannedAndWithdrawn()
+    {
+        var media = Path.Combine(_hosts.B.DataPath, "media");
+        Directory.CreateDirectory(Path.Combine(media, "Film (2020)"));
+        File.WriteAllBytes(Path.Combine(media, "Film (2020)", "Film (2020).mkv"), new byte[2048]);
+        File.WriteAllText(Path.Combine(media, "Film (2020)", "Film (2020).nfo"), "<movie><title>Film</title><year>2020</year><uniqueid type=\"imdb\">tt0000042</uniqueid></movie>");
+        var library = await LibraryAsync(_hosts.AdminB, "Filme", media);
+
+        // A takes B's catalog, B shares the library with A.
+        Assert.True((await _hosts.AdminA.PostJsonAsync($"/BetterJellyfin/Multi/Admin/Instances/{_hosts.IdB}/Share", new { Import = true }))["ok"]!.GetValue<bool>());
+        Assert.True((await _hosts.AdminB.PostJsonAsync($"/BetterJellyfin/Multi/Admin/Instances/{_hosts.IdA}/Share", new { Import = false, ShareOut = new[] { library } }))["ok"]!.GetValue<bool>());
+        Assert.True((await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Media/Multi/Sync"))["ok"]!.GetValue<bool>());
+
+        var mirror = Path.Combine(_hosts.A.DataPath, "data", "betterjellyfin-shared", "Movies");
+        var strm = Directory.GetFiles(mirror, "*.strm", SearchOption.AllDirectories).Single();
+        Assert.Contains("Film (2020) [imdbid-tt0000042]", strm);
+        Assert.Contains("/BetterJellyfin/Multi/Stream/", File.ReadAllText(strm));
+        Assert.Contains("<uniqueid type=\"imdb\" default=\"true\">tt0000042</uniqueid>", File.ReadAllText(Path.ChangeExtension(strm, ".nfo")));
+
+        // A's library on the mirror folder shows the title after a scan.
+        await LibraryAsync(_hosts.AdminA, "Geteilt", mirror);
+        var items = await _hosts.AdminA.GetJsonAsync("/Items?recursive=true&includeItemTypes=Movie");
+        Assert.Contains(items["Items"]!.AsArray(), i => i!["Name"]!.GetValue<string>() == "Film");
+
+        // B stops sharing: the next run removes the files.
+        Assert.True((await _hosts.AdminB.PostJsonAsync($"/BetterJellyfin/Multi/Admin/Instances/{_hosts.IdA}/Share", new { Import = false, ShareOut = Array.Empty<string>() }))["ok"]!.GetValue<bool>());
+        Assert.True((await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Media/Multi/Sync"))["ok"]!.GetValue<bool>());
+        Assert.False(Directory.Exists(mirror) && Directory.GetFiles(mirror, "*.strm", SearchOption.AllDirectories).Length > 0);
+    }
+
+    [Fact]
+    public void ThePlanPrefersTheOwnCopyAndPinsEachSource()
+    {
+        var movie = new MultiCatalogItem { Id = "a1", Type = "movie", Title = "Film", Year = 2020, Imdb = "tt0000042" };
+        var other = new MultiCatalogItem { Id = "b1", Type = "movie", Title = "Film", Year = 2020, Tmdb = "99", Imdb = "tt0000042" };
+        var plan = MultiMapping.Build(new HashSet<string>(), [("a", new[] { movie }), ("b", new[] { other })], "http://127.0.0.1:8096", k => k + ".x");
+        Assert.Single(plan.Entries);
+        Assert.Equal(2, plan.Entries[0].Sources.Count);
+        Assert.Equal(1, plan.RemoteDuplicates);
+        // Two sources: a plain file plus one pinned version each.
+        Assert.Equal(3, plan.Files.Keys.Count(f => f.EndsWith(".strm", StringComparison.Ordinal)));
+
+        var own = MultiMapping.Build(new HashSet<string> { "movie/imdb:tt0000042" }, [("a", new[] { movie })], "http://127.0.0.1:8096");
+        Assert.True(own.Entries[0].Local);
+        Assert.DoesNotContain(own.Files.Keys, f => f == "Movies/Film (2020) [imdbid-tt0000042]/Film (2020) [imdbid-tt0000042].strm");
+    }
+}
