@@ -157,6 +157,8 @@ public class MultiInstance
     public List<string> UserShare { get; set; } = new();
     public bool HideUserList { get; set; }
     public List<MultiUserBlock> UserBlocks { get; set; } = new();
+    /// <summary>Die Sperren, die diese Instanz für Benutzer hier auf ihre Inhalte gesetzt hat (Peer/Blocks).</summary>
+    public List<MultiUserBlock> ReceivedBlocks { get; set; } = new();
 }
 
 /// <summary>Eine Bibliothek einer anderen Instanz.</summary>

@@ -31,11 +31,17 @@ public class MultiUserBlock
 /// <summary>Ein gesperrter Titel.</summary>
 public class MultiBlockedTitle
 {
+    /// <summary>Die Kennung des Titels auf der sperrenden Instanz.</summary>
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
 }
 
 /// <summary>Ein gesperrter Sender.</summary>
 public class MultiBlockedChannel
 {
+    /// <summary>Die Kennung des Senders auf der sperrenden Instanz.</summary>
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
 }
 
 /// <summary>Ein Sender, den eine Instanz teilt.</summary>
