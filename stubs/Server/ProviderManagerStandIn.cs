@@ -1,9 +1,11 @@
 // Stand-in of the server's IProviderManager for the example host: a queued refresh reads the item's file again
-// (runtime and streams with ffprobe) and raises ItemUpdated, as the server's refresh does. Only the members the
-// plugin calls; any other member throws NotSupportedException through StandIn<T>.
+// (runtime and streams with ffprobe) and raises ItemUpdated, as the server's refresh does; a remote search finds
+// nothing, as the providers are not reached from here. Only the members the plugin calls; any other member throws
+// NotSupportedException through StandIn<T>.
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.Providers;
+using MediaBrowser.Model.Providers;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Host;
 
@@ -23,4 +25,11 @@ public class ProviderManagerStandIn(LibraryManagerStandIn library)
 
         library.UpdateItemAsync(item, item.GetParent(), ItemUpdateType.MetadataImport, CancellationToken.None).GetAwaiter().GetResult();
     }
+
+    /// <summary>The remote metadata providers (TMDb and the like) are not reached from here: none answers, so a
+    /// search finds nothing, as on a server whose providers are offline.</summary>
+    public Task<IEnumerable<RemoteSearchResult>> GetRemoteSearchResults<TItemType, TLookupType>(RemoteSearchQuery<TLookupType> searchInfo, CancellationToken cancellationToken)
+        where TItemType : BaseItem, new()
+        where TLookupType : ItemLookupInfo
+        => Task.FromResult(Enumerable.Empty<RemoteSearchResult>());
 }
