@@ -157,11 +157,14 @@ public class WishesTests
         using var smtp = new SmtpSink();
         await using var w = await World.StartAsync(autoSend: true);
         await w.Admin.PostJsonAsync(Root + "Mail/Settings", new { Host = "127.0.0.1", smtp.Port, Encryption = "none", FromAddress = "jf@example.com", AdminAddress = "boss@example.com" });
-        Assert.Equal(HttpStatusCode.NoContent, (await w.Admin.PostAsJsonAsync(Root + "Wishlist/Access", new { QuotaMovies = 1, QuotaDays = 7, BlockedGenres = new[] { "Action" }, ForwardOwn = true, CollectionsOn = true })).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await w.Admin.PostAsJsonAsync(Root + "Wishlist/Access", new { QuotaMovies = 1, QuotaDays = 7, BlockedGenres = new[] { "Action" }, ForwardOwn = true, CollectionsOn = true, CollectionUsersOnly = true })).StatusCode);
         var anna = await w.MemberAsync("anna", 2, 32);
+        await w.Stand.PostAsJsonAsync("/catalog", new[] { new { mediaType = "tv", id = 2000, name = "Morgen", seasons = new[] { new { seasonNumber = 1, episodeCount = 8, airDate = "2099-01-01" } } } });
+        async Task<string> Refused(object wish) => await (await anna.PostAsJsonAsync(Root + "Wishlist/Seerr", wish)).Content.ReadAsStringAsync();
+        Assert.Contains("noch nicht erschienen", await Refused(new { Type = "Series", Title = "Morgen", Tmdb = "2000" }));
+        Assert.Contains("Filmreihen", await Refused(new { Type = "Movie", Title = "The Matrix Reloaded", Tmdb = "604", Collection = 2344 }));
 
-        var blocked = await anna.PostAsJsonAsync(Root + "Wishlist/Seerr", new { Type = "Movie", Title = "The Matrix", Tmdb = "603" });
-        Assert.Contains("Action", await blocked.Content.ReadAsStringAsync());
+        Assert.Contains("Action", await Refused(new { Type = "Movie", Title = "The Matrix", Tmdb = "603" }));
         var wish = await Wish(anna, new { Type = "Movie", Title = "The Matrix Reloaded", Year = 2003, Tmdb = "604" });
         var id = wish["Id"]!.GetValue<string>();
         Assert.Equal("w1", id);
@@ -170,8 +173,7 @@ public class WishesTests
         var sent = await Until(() => Requests(w), r => r.Count == 1);
         Assert.Equal(1, sent[0]!["status"]!.GetValue<int>());
         Assert.Equal(2, sent[0]!["requestedBy"]!["id"]!.GetValue<int>());
-        var quota = await anna.PostAsJsonAsync(Root + "Wishlist/Seerr", new { Type = "Movie", Title = "Metropolis" });
-        Assert.Contains("Kontingent", await quota.Content.ReadAsStringAsync());
+        Assert.Contains("Kontingent", await Refused(new { Type = "Movie", Title = "Metropolis" }));
 
         Assert.Equal(HttpStatusCode.NoContent, (await anna.PostAsJsonAsync($"{Root}Wishlist/{id}/Note", new { Note = "bitte mit Untertiteln" })).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await anna.PostAsync($"{Root}Wishlist/{id}/NotifyRelease?on=true", null)).StatusCode);
@@ -197,7 +199,7 @@ public class WishesTests
     }
 
     [Fact]
-    public async Task EditorsAndOwnersWorkThroughTheRequestsAndSyncPullsTheServerSide()
+    public async Task EditorsAndOwnersWorkThroughTheRequestsAndSyncPullsTheServerSideAndWatchlists()
     {
         await using var w = await World.StartAsync();
         var bob = await w.MemberAsync("bob", 2, 32);
@@ -235,11 +237,16 @@ public class WishesTests
         direct.Headers.Add("X-Api-User", "2");
         (await w.Stand.SendAsync(direct)).EnsureSuccessStatusCode();
         await w.Stand.PostAsJsonAsync("/available", new { mediaType = "movie", id = 604 });
+        var watch = new HttpRequestMessage(HttpMethod.Post, "/api/v1/watchlist") { Content = JsonContent.Create(new { tmdbId = 1399, mediaType = "tv", title = "Thrones" }) };
+        watch.Headers.Add("X-Api-Key", "seerr-key");
+        watch.Headers.Add("X-Api-User", "2");
+        (await w.Stand.SendAsync(watch)).EnsureSuccessStatusCode();
         var sync = await w.Admin.PostJsonAsync(Root + "Seerr/Sync");
         Assert.True(sync["ok"]!.GetValue<bool>(), sync.ToJsonString());
-        Assert.Equal(1, sync["imported"]!.GetValue<int>());
+        Assert.Equal(2, sync["imported"]!.GetValue<int>());
         var items = WishlistStore.Read(w.Host.Services.GetRequiredService<MediaBrowser.Common.Configuration.IApplicationPaths>()).Items;
         Assert.Contains(items, i => i.Tmdb == "605" && i.UserName == "bob" && i.SeerrState == "pending");
+        Assert.Contains(items, i => i.Tmdb == "1399" && i.UserName == "bob");
         Assert.Equal("available", items.Single(i => i.Tmdb == "604").SeerrState);
     }
 
