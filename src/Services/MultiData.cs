@@ -157,7 +157,7 @@ public class MultiInstance
     public List<string> UserShare { get; set; } = new();
     public bool HideUserList { get; set; }
     public List<MultiUserBlock> UserBlocks { get; set; } = new();
-    /// <summary>Die Sperren, die diese Instanz für Benutzer hier auf ihre Inhalte gesetzt hat (Peer/Blocks).</summary>
+    /// <summary>Was diese Instanz für Konten hier gesperrt hat (über Peer/Blocks empfangen).</summary>
     public List<MultiUserBlock> ReceivedBlocks { get; set; } = new();
 }
 
