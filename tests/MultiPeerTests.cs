@@ -139,14 +139,12 @@ public sealed class PairedHosts : IAsyncLifetime
 
 public class MultiPeerTests : IClassFixture<PairedHosts>
 {
-    // MultiGuard (MultiFirewall.2.cs) and MultiDirectoryService are registered by PluginServiceRegistrator, which is not in the build yet.
-    private const string Waits = "PluginServiceRegistrator is not in the build yet";
     private const string Admin = "/BetterJellyfin/Multi/Admin/";
     private readonly PairedHosts _hosts;
 
     public MultiPeerTests(PairedHosts hosts) => _hosts = hosts;
 
-    [Fact(Skip = Waits)]
+    [Fact]
     public async Task PairedHostsSeeEachOtherOnlineAndRotateTheSecret()
     {
         var a = _hosts.AdminA;
@@ -170,7 +168,7 @@ public class MultiPeerTests : IClassFixture<PairedHosts>
         Assert.Contains("token.rotated", audit);
     }
 
-    [Fact(Skip = Waits)]
+    [Fact]
     public async Task CodesIpRulesRevokeAndDelete()
     {
         var a = _hosts.AdminA;
@@ -199,7 +197,7 @@ public class MultiPeerTests : IClassFixture<PairedHosts>
         Assert.DoesNotContain((await a.GetJsonAsync(Admin + "State"))["Instances"]!.AsArray(), i => i!["Id"]!.GetValue<string>() == id);
     }
 
-    [Fact(Skip = Waits)]
+    [Fact]
     public async Task PeerCallsWithoutAValidSignatureAndFailedAdminSignInsLockTheAddress()
     {
         var b = _hosts.AdminB;
@@ -232,7 +230,7 @@ public class MultiPeerTests : IClassFixture<PairedHosts>
         Assert.Contains("admin.blocked", types);
     }
 
-    [Fact(Skip = Waits)]
+    [Fact]
     public async Task TheAuthorityPushesItsDirectoryAndChecksCentralPasswords()
     {
         var a = _hosts.AdminA;
