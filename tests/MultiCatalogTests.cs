@@ -42,7 +42,20 @@ public class MultiCatalogTests : IClassFixture<PairedHosts>
         // A's library on the mirror folder shows the title after a scan.
         await LibraryAsync(_hosts.AdminA, "Geteilt", mirror);
         var items = await _hosts.AdminA.GetJsonAsync("/Items?recursive=true&includeItemTypes=Movie");
-        Assert.Contains(items["Items"]!.AsArray(), i => i!["Name"]!.GetValue<string>() == "Film");
+        var film = items["Items"]!.AsArray().Single(i => i!["Name"]!.GetValue<string>() == "Film")!;
+
+        // Playing it: the playback info grants the stream, which A takes from B's file by ranges.
+        var token = File.ReadAllText(strm).Trim().Split('/')[^1];
+        Assert.Equal(HttpStatusCode.Forbidden, (await _hosts.AdminA.GetAsync("/BetterJellyfin/Multi/Stream/" + token)).StatusCode);
+        (await _hosts.AdminA.PostAsync($"/Items/{film["Id"]!.GetValue<string>()}/PlaybackInfo", null)).EnsureSuccessStatusCode();
+        var ranged = new HttpRequestMessage(HttpMethod.Get, "/BetterJellyfin/Multi/Stream/" + token);
+        ranged.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(0, 99);
+        var stream = await _hosts.AdminA.SendAsync(ranged);
+        Assert.Equal(HttpStatusCode.PartialContent, stream.StatusCode);
+        Assert.Equal(100, (await stream.Content.ReadAsByteArrayAsync()).Length);
+        var history = await _hosts.AdminB.GetJsonAsync("/BetterJellyfin/Multi/Admin/AllUsers/History?instanceId=" + _hosts.IdA);
+        Assert.Equal("Film", history[0]!["Title"]!.GetValue<string>());
+        Assert.Equal(HttpStatusCode.NotFound, (await _hosts.AdminA.GetAsync("/BetterJellyfin/Multi/Stream/" + token[..^1] + (token[^1] == '0' ? '1' : '0'))).StatusCode);
 
         // B stops sharing: the next run removes the files.
         Assert.True((await _hosts.AdminB.PostJsonAsync($"/BetterJellyfin/Multi/Admin/Instances/{_hosts.IdA}/Share", new { Import = false, ShareOut = Array.Empty<string>() }))["ok"]!.GetValue<bool>());
