@@ -53,6 +53,11 @@ public class MultiCatalogTests : IClassFixture<PairedHosts>
         var stream = await _hosts.AdminA.SendAsync(ranged);
         Assert.Equal(HttpStatusCode.PartialContent, stream.StatusCode);
         Assert.Equal(100, (await stream.Content.ReadAsByteArrayAsync()).Length);
+        // Signed-in users see where the title comes from; the admin measures the peer's stream.
+        var labels = await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/OriginLabels");
+        Assert.Equal("Beta", labels["items"]![film["Id"]!.GetValue<string>().Replace("-", string.Empty)]!.GetValue<string>());
+        var measured = await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/StreamTest/" + _hosts.IdB);
+        Assert.Equal(2048, measured["bytes"]!.GetValue<long>());
         var history = await _hosts.AdminB.GetJsonAsync("/BetterJellyfin/Multi/Admin/AllUsers/History?instanceId=" + _hosts.IdA);
         Assert.Equal("Film", history[0]!["Title"]!.GetValue<string>());
         Assert.Equal(HttpStatusCode.NotFound, (await _hosts.AdminA.GetAsync("/BetterJellyfin/Multi/Stream/" + token[..^1] + (token[^1] == '0' ? '1' : '0'))).StatusCode);
@@ -61,6 +66,24 @@ public class MultiCatalogTests : IClassFixture<PairedHosts>
         Assert.True((await _hosts.AdminB.PostJsonAsync($"/BetterJellyfin/Multi/Admin/Instances/{_hosts.IdA}/Share", new { Import = false, ShareOut = Array.Empty<string>() }))["ok"]!.GetValue<bool>());
         Assert.True((await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Media/Multi/Sync"))["ok"]!.GetValue<bool>());
         Assert.False(Directory.Exists(mirror) && Directory.GetFiles(mirror, "*.strm", SearchOption.AllDirectories).Length > 0);
+    }
+
+    [Fact]
+    public async Task MergedLibrariesAreOfferedJoinedAndLeftAndStatsComeWhenShared()
+    {
+        var created = await _hosts.AdminB.PostJsonAsync("/BetterJellyfin/Multi/Admin/Merged", new { Name = "Gemeinsam", Type = "movies" });
+        Assert.True(created["ok"]!.GetValue<bool>());
+        var offer = (await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/Merged"))["offers"]!.AsArray().Single()!;
+        Assert.Equal("Gemeinsam", offer["name"]!.GetValue<string>());
+        var joined = await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Multi/Admin/Merged/Join", new { Id = offer["id"]!.GetValue<string>(), Name = "Gemeinsam", Type = "movies", Owner = _hosts.IdB });
+        Assert.True(joined["ok"]!.GetValue<bool>(), joined.ToJsonString());
+        Assert.Single((await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/Merged"))["joined"]!.AsArray());
+        Assert.True((await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Multi/Admin/Merged/Leave/" + offer["id"]!.GetValue<string>()))["ok"]!.GetValue<bool>());
+        Assert.Empty((await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/Merged"))["joined"]!.AsArray());
+
+        // B's figures reach A only while B shares its stats.
+        Assert.Null((await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/Profile/" + _hosts.IdB))["profile"]);
+        Assert.NotNull((await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/Stats"))["Volumes"]);
     }
 
     [Fact]
