@@ -1,5 +1,5 @@
-// The server's routes for libraries and scheduled tasks, in their plainest form: add a library (as the
-// dashboard does) and run a scheduled task by its key (awaited, so the caller sees it done).
+// The server's routes for libraries, scheduled tasks and accounts, in their plainest form: add a library (as the
+// dashboard does), run a scheduled task by its key (awaited, so the caller sees it done), make an account.
 using MediaBrowser.Model.Configuration;
 using MediaBrowser.Model.Entities;
 using MediaBrowser.Model.Tasks;
@@ -8,8 +8,17 @@ namespace Jellyfin.Plugin.BetterJellyfin.Host;
 
 public static class AdminRoutes
 {
+    public record NewUser(string Name, string? Password);
+
     public static void Map(WebApplication app)
     {
+        app.MapPost("/Users/New", async (NewUser body, UserManagerStandIn users) =>
+        {
+            var user = await users.CreateUserAsync(body.Name).ConfigureAwait(false);
+            await users.ChangePassword(user.Id, body.Password ?? string.Empty).ConfigureAwait(false);
+            return Results.Json(new { Id = user.Id.ToString("N"), Name = user.Username }, ServerRoutes.Json);
+        }).RequireAuthorization("RequiresElevation");
+
         app.MapPost("/Library/VirtualFolders", async (string name, CollectionTypeOptions? collectionType, [Microsoft.AspNetCore.Mvc.FromQuery] string[] paths, bool? refreshLibrary, LibraryManagerStandIn library) =>
         {
             var options = new LibraryOptions { PathInfos = paths.Select(p => new MediaPathInfo(p)).ToArray() };

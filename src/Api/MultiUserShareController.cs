@@ -14,7 +14,7 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api;
 /// <summary>
 /// Welche Aktionen ein Nutzer einer verbundenen Instanz teilt und ob die Nutzerliste verborgen bleibt.
 /// </summary>
-public class MultiUserShareInput { public List<string> Actions { get; set; } public bool? HideUserList { get; set; } }
+public class MultiUserShareInput { public List<string>? Actions { get; set; } public bool? HideUserList { get; set; } }
 
 /// <summary>Was ein Nutzer einer verbundenen Instanz zu sehen bekommt.</summary>
 public class MultiUserBlockInput
@@ -23,15 +23,15 @@ public class MultiUserBlockInput
     /// None of these properties has a default. Strings and lists are null when omitted from the
     /// JSON, so callers must handle null.
     /// </summary>
-    public string InstanceId { get; set; }
-    public string UserId { get; set; }
-    public string Name { get; set; }
+    public string? InstanceId { get; set; }
+    public string? UserId { get; set; }
+    public string? Name { get; set; }
     public bool Blocked { get; set; }
     /// <summary>Ausgesparte Bibliotheken.</summary>
-    public List<string> Libraries { get; set; }
+    public List<string>? Libraries { get; set; }
     /// <summary>Gesperrte Titel.</summary>
-    public List<MultiBlockedTitle> Titles { get; set; }
-    public List<MultiBlockedChannel> Channels { get; set; }
+    public List<MultiBlockedTitle>? Titles { get; set; }
+    public List<MultiBlockedChannel>? Channels { get; set; }
     /// <summary>
     /// Blocked and LiveAll are false when omitted, so leaving them out never blocks anything.
     /// </summary>
@@ -41,7 +41,7 @@ public class MultiUserBlockInput
 /// <summary>Was ein Nutzer einer verbundenen Instanz tun darf.</summary>
 public class MultiUserActionInput
 {
-    public string InstanceId { get; set; }
-    public string UserId { get; set; }
-    public string Action { get; set; }
+    public string? InstanceId { get; set; }
+    public string? UserId { get; set; }
+    public string? Action { get; set; }
 }

@@ -15,19 +15,19 @@ public class MultiWishForward
     /// </summary>
     public string Type { get; set; } = "Movie";
     public string Title { get; set; } = string.Empty;
-    public string Imdb { get; set; }
-    public string Tmdb { get; set; }
-    public string Tvdb { get; set; }
-    public string Mbid { get; set; }
-    public string Artist { get; set; }
-    public string Poster { get; set; }
-    public string Overview { get; set; }
-    public string Note { get; set; }
+    public string? Imdb { get; set; }
+    public string? Tmdb { get; set; }
+    public string? Tvdb { get; set; }
+    public string? Mbid { get; set; }
+    public string? Artist { get; set; }
+    public string? Poster { get; set; }
+    public string? Overview { get; set; }
+    public string? Note { get; set; }
     public List<string> Languages { get; set; } = new();
     public List<string> Audio { get; set; } = new();
     public List<string> Video { get; set; } = new();
     public List<string> MusicFormats { get; set; } = new();
-    public string Quality { get; set; }
+    public string? Quality { get; set; }
     public bool Upgrade { get; set; }
     public bool AddSeasons { get; set; }
     /// <summary>
