@@ -212,8 +212,7 @@ public class MultiTests
         Assert.Equal(HttpStatusCode.Forbidden, (await (await host.UserAsync("viewer")).Client.GetAsync("/BetterJellyfin/Multi/Admin/State")).StatusCode);
     }
 
-    // MultiDirectoryService is registered by PluginServiceRegistrator, which is not in the build yet.
-    [Fact(Skip = "PluginServiceRegistrator is not in the build yet")]
+    [Fact]
     public async Task AuthorityKeepsUsersRolesGroupsAndLocks()
     {
         await using var host = await TestHost.StartAsync();
@@ -253,8 +252,7 @@ public class MultiTests
         Assert.True(dir["version"]!.GetValue<long>() >= 8);
     }
 
-    // MultiDirectoryService is registered by PluginServiceRegistrator, which is not in the build yet.
-    [Fact(Skip = "PluginServiceRegistrator is not in the build yet")]
+    [Fact]
     public async Task AFollowerWithoutAPushForLeaseHoursLocksCentralUsersOut()
     {
         await using var host = await TestHost.StartAsync();
@@ -278,5 +276,36 @@ public class MultiTests
         await directory.EnforceLeaseAsync();
         Assert.False(MultiStore.Read(paths).Shadows.Single().Allowed);
         Assert.Equal(HttpStatusCode.Unauthorized, (await host.Anonymous().PostAsJsonAsync("/Users/AuthenticateByName", new { Username = "anna", Pw = "anna-pw" })).StatusCode);
+    }
+    [Fact]
+    public async Task TheWatchersMinuteChecksDuePeersAndReportsAnOutageOnce()
+    {
+        await using var host = await TestHost.StartAsync();
+        var paths = host.Services.GetRequiredService<IApplicationPaths>();
+        var admin = await host.SignInAsync();
+        await admin.PostJsonAsync("/BetterJellyfin/Multi/Admin/Settings", Settings());
+        MultiStore.Update(paths, d =>
+        {
+            d.Instances.Add(new MultiInstance
+            {
+                Id = "peer1", Name = "B", Domain = "localhost", Port = 1, Paired = true, AllowLoopback = true, AlertMinutes = 10,
+                Secret = MultiSecrets.Protect(paths, new string('s', 64)), Status = "offline", OfflineSince = DateTime.UtcNow.AddMinutes(-20),
+            });
+            return 0;
+        });
+        var watcher = host.Services.GetServices<Microsoft.Extensions.Hosting.IHostedService>().OfType<MultiWatcher>().Single();
+        var minute = typeof(MultiWatcher).GetMethod("RunAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        await (Task)minute.Invoke(watcher, null)!;
+        var peer = MultiStore.Read(paths).Instances.Single();
+        Assert.Equal("offline", peer.Status);
+        Assert.True(peer.OutageMailed);
+
+        // Due again (its check is older than DnsMinutes): still offline, no second notice.
+        MultiStore.Update(paths, d => d.Instances[0].LastCheck = DateTime.UtcNow.AddHours(-1));
+        await (Task)minute.Invoke(watcher, null)!;
+        Assert.True(MultiStore.Read(paths).Instances.Single().LastCheck > DateTime.UtcNow.AddMinutes(-1));
+        var audit = await admin.GetJsonAsync("/BetterJellyfin/Multi/Admin/Audit");
+        Assert.Single(audit.AsArray(), e => e!["Type"]!.GetValue<string>() == "instance.alert");
+        Assert.Contains(audit.AsArray(), e => e!["Type"]!.GetValue<string>() == "startup.check");
     }
 }
