@@ -1,6 +1,7 @@
 // The server routes that accounts, access profiles and temporary accounts act through, in their plainest form:
 // the server's own password change, the item list and an item as a user sees them (only the libraries the
-// user's policy enables), playback info, and the playback reports that raise the session events.
+// user's policy enables), playback info, the playback reports that raise the session events and save the user's
+// data for the item, and that data.
 using Jellyfin.Data.Events.Users;
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Events;
@@ -63,14 +64,31 @@ public static class AccountRoutes
             return Results.NoContent();
         }).RequireAuthorization();
 
-        app.MapPost("/Sessions/Playing/Stopped", (PlayingBody body, HttpContext ctx, SessionManagerStandIn sessions, UserManagerStandIn users, LibraryManagerStandIn library) =>
+        app.MapPost("/Sessions/Playing/Stopped", (PlayingBody body, HttpContext ctx, SessionManagerStandIn sessions, UserManagerStandIn users, LibraryManagerStandIn library, UserDataManagerStandIn userData) =>
         {
             var item = library.GetItemById(body.ItemId);
             // As the server does: played to the end when the position is near the runtime (or none is known).
             var done = item?.RunTimeTicks is not { } run || (body.PositionTicks ?? 0) >= run * 0.9;
-            sessions.ReportPlayback(users.GetUserById(Caller(ctx))!, item, body.PositionTicks, true, done);
+            var user = users.GetUserById(Caller(ctx))!;
+            sessions.ReportPlayback(user, item, body.PositionTicks, true, done);
+            // The user's data for the item: the position to resume from, or played.
+            if (item != null)
+            {
+                var data = userData.GetUserData(user, item);
+                data.PlaybackPositionTicks = done ? 0 : body.PositionTicks ?? 0;
+                data.Played |= done;
+                data.PlayCount += done ? 1 : 0;
+                data.LastPlayedDate = DateTime.UtcNow;
+                userData.SaveUserData(user, item, data, MediaBrowser.Model.Entities.UserDataSaveReason.PlaybackFinished, CancellationToken.None);
+            }
+
             return Results.NoContent();
         }).RequireAuthorization();
+
+        app.MapGet("/UserItems/{id:guid}/UserData", (Guid id, Guid? userId, HttpContext ctx, UserManagerStandIn users, LibraryManagerStandIn library, UserDataManagerStandIn userData) =>
+            users.GetUserById(userId ?? Caller(ctx)) is { } user && library.GetItemById(id) is { } item
+                ? Results.Json(userData.GetUserData(user, item), ServerRoutes.Json)
+                : Results.NotFound()).RequireAuthorization();
     }
 
     private static Guid Caller(HttpContext ctx) => Guid.Parse(ctx.User.FindFirst("Jellyfin-UserId")!.Value);

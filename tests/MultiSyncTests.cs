@@ -65,13 +65,13 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         var features = (await _hosts.AdminA.PostJsonAsync(Admin + "Instances/" + _hosts.IdB + "/Test"))["instance"]!["Features"]!.AsArray().Select(f => f!.GetValue<string>());
         Assert.Equal(["wishlist", "downloads"], features);
 
-        var wish = (await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Wishlist/Seerr", new { Type = "Movie", Title = "Heat", Year = 1995, Tmdb = "949", TargetInstance = _hosts.IdB }))["wish"]!;
+        var wish = (await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Wishlist/Seerr", new { Type = "Movie", Title = "Ronin", Year = 1998, Tmdb = "8195", TargetInstance = _hosts.IdB }))["wish"]!;
         var id = wish["Id"]!.GetValue<string>();
         // A changed note nudges the round: the wish goes to B with its note.
         Assert.Equal(HttpStatusCode.NoContent, (await _hosts.AdminA.PostAsJsonAsync($"/BetterJellyfin/Wishlist/{id}/Note", new { Note = "In 4K" })).StatusCode);
         var pathsB = new ServerPaths(_hosts.B.DataPath);
         var arrived = await Until(() => Task.FromResult(WishlistStore.Read(pathsB).Items.Find(w => w.OriginWishId == id)), w => w != null);
-        Assert.Equal(("Heat", "In 4K", "admin (Alpha)", "949"), (arrived!.Title, arrived.Note, arrived.UserName, arrived.Tmdb));
+        Assert.Equal(("Ronin", "In 4K", "admin (Alpha)", "8195"), (arrived!.Title, arrived.Note, arrived.UserName, arrived.Tmdb));
 
         // B's admin finishes it; A's next round takes the status and reply back.
         WishlistStore.Update(pathsB, d => (d.Items.Find(w => w.Id == arrived.Id)!.Status, d.Items.Find(w => w.Id == arrived.Id)!.Reply) = ("done", "Ist da"));
@@ -107,5 +107,50 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         var received = MultiStore.Read(new ServerPaths(_hosts.B.DataPath)).Instances.Single(i => i.Id == _hosts.IdA).ReceivedBlocks.Single();
         Assert.Equal((bobId, true), (received.Id, received.LiveAll));
         Assert.True(MultiUserRules.LiveBlocked(MultiStore.Read(new ServerPaths(_hosts.B.DataPath)), _hosts.IdA, Guid.NewGuid().ToString("N"), bobId));
+    }
+
+    [Fact]
+    public async Task PlayedStateAndPositionReachTheSameTitleForTheMappedUserOnThePeer()
+    {
+        var central = Guid.NewGuid().ToString("N");
+        var found = new List<(string User, string Item)>();
+        foreach (var (host, admin, port) in new[] { (_hosts.A, _hosts.AdminA, _hosts.PortA), (_hosts.B, _hosts.AdminB, _hosts.PortB) })
+        {
+            var media = Path.Combine(host.DataPath, "sync");
+            AdminTests.Video(media, "Heat (1995) [tmdbid-949]/Heat.mkv");
+            (await admin.PostAsync($"/Library/VirtualFolders?name=Sync&collectionType=movies&refreshLibrary=true&paths={Uri.EscapeDataString(media)}", null)).EnsureSuccessStatusCode();
+            var user = (await admin.PostJsonAsync("/Users/New", new { Name = "cara", Password = "cara-pw" }))["Id"]!.GetValue<string>();
+            // The same central user has an account on each side (as a directory push leaves it).
+            MultiStore.Update(new ServerPaths(host.DataPath), d => { d.Shadows.Add(new MultiShadow { LocalId = user, CentralId = central, Name = "cara", Allowed = true, Permissions = [MultiAccess.ProgressSync] }); return 0; });
+            var items = await admin.GetJsonAsync("/Items?recursive=true");
+            found.Add((user, items["Items"]!.AsArray().Single(i => i!["Name"]!.GetValue<string>() == "Heat" && i["Type"]!.GetValue<string>() == "Movie")!["Id"]!.GetValue<string>()));
+        }
+
+        Assert.True((await _hosts.AdminA.PostJsonAsync(Admin + "Sync/Instances/" + _hosts.IdB, new Dictionary<string, string> { ["progress"] = "out" }))["ok"]!.GetValue<bool>());
+        Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "Sync/Instances/" + _hosts.IdA, new Dictionary<string, string> { ["progress"] = "in" }))["ok"]!.GetValue<bool>());
+        var cara = await _hosts.SignInAsync("https://127.0.0.1:" + _hosts.PortA, "cara", "cara-pw");
+        var onB = $"/UserItems/{found[1].Item}/UserData?userId={found[1].User}";
+        foreach (var (position, played) in new[] { (5_000_000L, false), (20_000_000L, true) })
+        {
+            (await cara.PostAsJsonAsync("/Sessions/Playing/Stopped", new { ItemId = Guid.Parse(found[0].Item), PositionTicks = position })).EnsureSuccessStatusCode();
+            await _hosts.AdminA.PostJsonAsync(Admin + "Sync/Run");
+            var data = await _hosts.AdminB.GetJsonAsync(onB);
+            Assert.Equal((played ? 0 : position, played), (data["PlaybackPositionTicks"]!.GetValue<long>(), data["Played"]!.GetValue<bool>()));
+        }
+
+        var state = await _hosts.AdminA.GetJsonAsync(Admin + "Sync");
+        Assert.Equal(0, state["queues"]!.AsArray().Single(q => q!["id"]!.GetValue<string>() == _hosts.IdB)!["waiting"]!.GetValue<int>());
+    }
+
+    [Fact]
+    public void ARecordIsAppliedOnceAndAnOlderOneNotAtAll()
+    {
+        var engine = new MultiSyncEngine(new MultiSyncData());
+        var now = DateTime.UtcNow;
+        MultiSyncEvent Event(DateTime at) => new() { UserId = new string('a', 32), Keys = ["movie/tmdb:949"], Area = "progress", Position = 5, Origin = new string('b', 32), UpdatedAt = at };
+        Assert.Equal(MultiSyncOutcome.Applied, engine.Merge(Event(now), now).Outcome);
+        Assert.Equal(MultiSyncOutcome.Duplicate, engine.Merge(Event(now), now).Outcome);
+        Assert.Equal(MultiSyncOutcome.Stale, engine.Merge(Event(now.AddMinutes(-1)), now).Outcome);
+        Assert.Equal(MultiSyncOutcome.Invalid, engine.Merge(Event(now.AddDays(1)), now).Outcome);
     }
 }
