@@ -3,19 +3,10 @@ using MediaBrowser.Model.Users;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Api;
 
-/// <summary>Rechnet das gespeicherte Zugriffsprofil eines Kontos in seine Bibliotheksfreigaben um.</summary>
+/// <summary>Nennt die Freigaben eines Kontos, die ApplyAccess nach seinem gespeicherten Zugriffsprofil umrechnet.</summary>
 public static class AppPolicyPatcher
 {
-    public static AccessPolicyChange Apply(UserPolicy policy, string key)
-    {
-        if (AccessWatcher.Library is { } library && AccessWatcher.Paths is { } paths
-            && AccessStore.Read(paths).Users.TryGetValue(key, out var p))
-        {
-            AccessOps.Patch(library, policy, p);
-        }
-
-        return new AccessPolicyChange(key, policy);
-    }
+    public static AccessPolicyChange Apply(UserPolicy policy, string key) => new(key, policy);
 }
 
 /// <summary>Regeln für lokale Konten.</summary>

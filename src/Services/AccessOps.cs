@@ -137,11 +137,21 @@ public sealed record AccessPolicyChange(string Key, UserPolicy Policy);
 
 public static class AccessPathsExtensions
 {
-    /// <summary>Schreibt die Freigaben über die Verwaltung der Konten zurück.</summary>
+    /// <summary>Rechnet das gespeicherte Profil in die Freigaben um und schreibt sie über die Verwaltung der Konten zurück.</summary>
     public static Task ApplyAccess(this IApplicationPaths paths, AccessPolicyChange change)
-        => AccessWatcher.Users is { } users && Guid.TryParse(change.Key, out var id)
-            ? users.UpdatePolicyAsync(id, change.Policy)
-            : Task.CompletedTask;
+    {
+        if (!AccessWatcher.Running.TryGetValue(paths, out var watcher) || !Guid.TryParse(change.Key, out var id))
+        {
+            return Task.CompletedTask;
+        }
+
+        if (AccessStore.Read(paths).Users.TryGetValue(change.Key, out var p))
+        {
+            AccessOps.Patch(watcher.Library, change.Policy, p);
+        }
+
+        return watcher.Users.UpdatePolicyAsync(id, change.Policy);
+    }
 }
 
 public class AccessStartupFilter : IStartupFilter
@@ -273,14 +283,16 @@ public partial class AccessGuard
 /// </summary>
 public sealed class AccessWatcher : BackgroundService
 {
-    // Für das Zurückschreiben aus der Verwaltung (AppPolicyPatcher, ApplyAccess).
-    internal static IUserManager? Users;
-    internal static ILibraryManager? Library;
-    internal static IApplicationPaths? Paths;
+    // Für das Zurückschreiben aus der Verwaltung (ApplyAccess), je Datenordner.
+    internal static readonly System.Runtime.CompilerServices.ConditionalWeakTable<IApplicationPaths, AccessWatcher> Running = new();
     private readonly IApplicationPaths _paths;
     private readonly IUserManager _users;
     private readonly ILibraryManager _library;
     private readonly ILogger<AccessWatcher> _logger;
+
+    internal IUserManager Users => _users;
+
+    internal ILibraryManager Library => _library;
 
     public AccessWatcher(IApplicationPaths paths, IUserManager users, ILibraryManager library, ILogger<AccessWatcher> logger)
     {
@@ -288,9 +300,7 @@ public sealed class AccessWatcher : BackgroundService
         _users = users;
         _library = library;
         _logger = logger;
-        Users = users;
-        Library = library;
-        Paths = paths;
+        Running.AddOrUpdate(paths, this);
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
