@@ -221,7 +221,7 @@ public class MailTests
         Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync(R + "AddressNotices")).StatusCode);
     }
 
-    [Fact(Skip = "The event consumers come in with PluginServiceRegistrator.cs, not in the build yet")]
+    [Fact]
     public async Task SignInFromAnUnknownAddressMailsUserAndAdminsAndForgetClears()
     {
         using var smtp = new SmtpSink();
@@ -269,7 +269,7 @@ public class MailTests
         Assert.False(MailStore.NoteDevice(data, "u", "d"));
     }
 
-    [Fact(Skip = "The event consumers come in with PluginServiceRegistrator.cs, not in the build yet")]
+    [Fact]
     public async Task PasswordChangeLockOutAndFailedTaskAreMailed()
     {
         using var smtp = new SmtpSink();
