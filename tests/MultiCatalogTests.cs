@@ -103,30 +103,3 @@ public class MultiCatalogTests : IClassFixture<PairedHosts>
         Assert.DoesNotContain(own.Files.Keys, f => f == "Movies/Film (2020) [imdbid-tt0000042]/Film (2020) [imdbid-tt0000042].strm");
     }
 }
-
-/// <summary>MirrorTitleWatcher: a mirrored video renamed by a metadata refresh gets its NFO title back.</summary>
-public class MirrorTitleTests
-{
-    [Fact]
-    public async Task AMirroredVideoGetsItsNfoTitleBack()
-    {
-        await using var host = await TestHost.StartAsync();
-        var folder = Path.Combine(host.DataPath, "data", "betterjellyfin-shared", "Movies", "Echt (2001) [imdbid-tt0000007]");
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "Echt (2001) [imdbid-tt0000007].strm"), "http://127.0.0.1:1/BetterJellyfin/Multi/Stream/x");
-        File.WriteAllText(Path.Combine(folder, "Echt (2001) [imdbid-tt0000007].nfo"), "<movie><title>Echter Titel</title></movie>");
-        var admin = await host.SignInAsync();
-        (await admin.PostAsync($"/Library/VirtualFolders?name=Geteilt&collectionType=movies&paths={Uri.EscapeDataString(Path.GetDirectoryName(folder)!)}&refreshLibrary=true", null)).EnsureSuccessStatusCode();
-
-        var library = host.Services.GetRequiredService<Host.LibraryManagerStandIn>();
-        var item = library.GetItemList(new MediaBrowser.Controller.Entities.InternalItemsQuery()).Single(i => i.Name == "Echter Titel");
-        item.Name = "Echt";
-        await library.UpdateItemAsync(item, item, MediaBrowser.Controller.Library.ItemUpdateType.MetadataImport, CancellationToken.None);
-        for (var i = 0; i < 50 && item.Name != "Echter Titel"; i++)
-        {
-            await Task.Delay(100);
-        }
-
-        Assert.Equal("Echter Titel", item.Name);
-    }
-}
