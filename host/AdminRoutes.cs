@@ -1,5 +1,6 @@
 // The server's routes for libraries, scheduled tasks and accounts, in their plainest form: add a library (as the
-// dashboard does), run a scheduled task by its key (awaited, so the caller sees it done), make an account.
+// dashboard does), add a live TV tuner, run a scheduled task by its key (awaited, so the caller sees it done), make
+// an account.
 using MediaBrowser.Model.Configuration;
 using MediaBrowser.Model.Entities;
 using MediaBrowser.Model.Tasks;
@@ -25,6 +26,9 @@ public static class AdminRoutes
             await library.AddVirtualFolder(name, collectionType, options, refreshLibrary ?? false).ConfigureAwait(false);
             return Results.NoContent();
         }).RequireAuthorization("RequiresElevation");
+
+        app.MapPost("/LiveTv/TunerHosts", async (MediaBrowser.Model.LiveTv.TunerHostInfo body, TunerHostManagerStandIn tuners) =>
+            Results.Json(await tuners.SaveTunerHost(body, true).ConfigureAwait(false), ServerRoutes.Json)).RequireAuthorization("RequiresElevation");
 
         app.MapPost("/ScheduledTasks/Running/{key}", async (string key, HostParts parts) =>
         {

@@ -153,4 +153,39 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         Assert.Equal(MultiSyncOutcome.Stale, engine.Merge(Event(now.AddMinutes(-1)), now).Outcome);
         Assert.Equal(MultiSyncOutcome.Invalid, engine.Merge(Event(now.AddDays(1)), now).Outcome);
     }
+
+    [Fact]
+    public async Task APeersSharedChannelsAreImportedAsTunerAndGuideAndPlayThroughItsStream()
+    {
+        // B has an M3U tuner with two channels; it shares its live TV with A, channel "Zwei" excepted.
+        var tv = Directory.CreateDirectory(Path.Combine(_hosts.B.DataPath, "tv")).FullName;
+        var eins = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+        File.WriteAllBytes(Path.Combine(tv, "eins.ts"), eins);
+        File.WriteAllBytes(Path.Combine(tv, "zwei.ts"), new byte[100]);
+        File.WriteAllText(Path.Combine(tv, "b.m3u"), $"#EXTM3U\n#EXTINF:-1 tvg-chno=\"1\",Eins\n{tv}/eins.ts\n#EXTINF:-1 tvg-chno=\"2\",Zwei\n{tv}/zwei.ts\n");
+        await _hosts.AdminB.PostJsonAsync("/LiveTv/TunerHosts", new { Type = "m3u", Url = Path.Combine(tv, "b.m3u") });
+        var channels = (await _hosts.AdminB.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "TvChannel").ToDictionary(i => i!["Name"]!.GetValue<string>(), i => i!["Id"]!.GetValue<string>());
+        Assert.True((await _hosts.AdminB.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Share", new { ShareLiveTv = true }))["ok"]!.GetValue<bool>());
+        await _hosts.AdminB.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Exclude", new { Side = "out", Tokens = new[] { MultiLiveTv.Token(channels["Zwei"]) } });
+
+        // A imports B's live TV; deciding a request of B re-reads the TV peers.
+        Assert.True((await _hosts.AdminA.PostJsonAsync($"{Admin}Instances/{_hosts.IdB}/Share", new { ImportLiveTv = true }))["ok"]!.GetValue<bool>());
+        Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "ShareRequests/Send/" + _hosts.IdA, new { Kind = "stats" }))["ok"]!.GetValue<bool>());
+        var request = (await _hosts.AdminA.GetJsonAsync(Admin + "ShareRequests"))["incoming"]!.AsArray().Single()!["id"]!.GetValue<string>();
+        await _hosts.AdminA.PostJsonAsync($"{Admin}ShareRequests/Decide/{_hosts.IdB}/{request}", new { Approve = false });
+        var multi = MultiStore.Read(new ServerPaths(_hosts.A.DataPath)).Instances.Single(i => i.Id == _hosts.IdB);
+        Assert.Equal((1, string.Empty, true, true), (multi.LiveCount, multi.LiveError, multi.LiveTunerId.Length > 0, multi.LiveGuideId.Length > 0));
+        var names = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "TvChannel").Select(i => i!["Name"]!.GetValue<string>());
+        Assert.Equal(["Eins"], names);
+
+        // The imported channel plays from B through A's live stream address.
+        var playlist = Directory.GetFiles(Path.Combine(_hosts.A.DataPath, "plugins", "configurations", "BetterJellyfin"), "livetv-*.m3u").Single();
+        var url = new Uri(File.ReadAllLines(playlist).Single(l => l.StartsWith("http", StringComparison.Ordinal)));
+        // A live stream has no end: the first bytes are read, then the client goes.
+        using var live = await _hosts.AdminA.GetAsync(url.PathAndQuery, HttpCompletionOption.ResponseHeadersRead);
+        var got = new byte[eins.Length];
+        await (await live.Content.ReadAsStreamAsync()).ReadExactlyAsync(got);
+        Assert.Equal(eins, got);
+    }
 }
+

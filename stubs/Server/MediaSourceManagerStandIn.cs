@@ -1,7 +1,8 @@
 // Stand-in of the server's IMediaSourceManager for the example host: an item's streams as the server reads
 // them, with ffprobe (Debian's ffmpeg), from its file and from the audio files beside it whose names start
 // with the video's name ("Film.Title.deu.mka": title and language from the name). Only the members the plugin
-// calls; any other member throws NotSupportedException through StandIn<T>.
+// calls; any other member throws NotSupportedException through StandIn<T>. A live channel's source is its
+// stream address; opening it gives a live stream read from that file.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
@@ -19,6 +20,37 @@ public class MediaSourceManagerStandIn(LibraryManagerStandIn library)
 {
     private static readonly string[] AudioFiles = [".mka", ".m4a", ".aac", ".ac3", ".eac3", ".dts", ".flac", ".mp3", ".opus", ".ogg", ".wav"];
     private static readonly ConcurrentDictionary<string, (DateTime Written, long? Ticks, List<MediaStream> Streams)> Probed = new();
+
+    private readonly ConcurrentDictionary<string, string> _live = new();
+
+    /// <summary>A channel's one source: its stream address, opened before playing.</summary>
+    public Task<IReadOnlyList<MediaSourceInfo>> GetPlaybackMediaSources(BaseItem item, User? user, bool allowMediaProbe, bool enablePathSubstitution, CancellationToken cancellationToken)
+        => Task.FromResult<IReadOnlyList<MediaSourceInfo>>(item is MediaBrowser.Controller.LiveTv.LiveTvChannel channel
+            ? [new MediaSourceInfo { Id = channel.Id.ToString("N"), Path = channel.Path, RequiresOpening = true, OpenToken = channel.Id.ToString("N"), IsInfiniteStream = true }]
+            : GetStaticMediaSources(item, enablePathSubstitution, user));
+
+    /// <summary>Opens a channel's stream (here: its file) under a new live stream id.</summary>
+    public Task<MediaBrowser.Model.MediaInfo.LiveStreamResponse> OpenLiveStream(MediaBrowser.Model.MediaInfo.LiveStreamRequest request, CancellationToken cancellationToken)
+    {
+        var channel = library.GetItemById(Guid.Parse(request.OpenToken)) ?? throw new ArgumentException("No such channel");
+        var id = Guid.NewGuid().ToString("N");
+        _live[id] = channel.Path;
+        return Task.FromResult(new MediaBrowser.Model.MediaInfo.LiveStreamResponse(new MediaSourceInfo { Id = channel.Id.ToString("N"), Path = channel.Path, LiveStreamId = id }));
+    }
+
+    public ILiveStream GetLiveStreamInfo(string id) => StandIn<ILiveStream>.Of(new LiveFile(_live[id]));
+
+    public Task CloseLiveStream(string id)
+    {
+        _live.TryRemove(id, out _);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>An open live stream read from its file.</summary>
+    public sealed class LiveFile(string path)
+    {
+        public Stream GetStream() => File.OpenRead(path);
+    }
 
     public IReadOnlyList<MediaStream> GetMediaStreams(Guid itemId)
         => library.GetItemById(itemId) is { Path: { } path } item && item is Video && File.Exists(path) ? Streams(path) : [];

@@ -20,10 +20,17 @@ public class ServerConfigurationManagerStandIn
 
     public MediaBrowser.Model.Configuration.BaseApplicationConfiguration CommonConfiguration => Configuration;
 
-    /// <summary>The named configurations the plugin reads ("network").</summary>
+    /// <summary>The named configurations the plugin reads ("network", "livetv").</summary>
     public MediaBrowser.Common.Net.NetworkConfiguration Network { get; } = new();
 
-    public object GetConfiguration(string key) => key == "network" ? Network : throw new ArgumentException("Unknown configuration " + key);
+    public MediaBrowser.Model.LiveTv.LiveTvOptions LiveTv { get; } = new();
+
+    public object GetConfiguration(string key) => key switch
+    {
+        "network" => Network,
+        "livetv" => LiveTv,
+        _ => throw new ArgumentException("Unknown configuration " + key),
+    };
 
     public void SaveConfiguration()
     {

@@ -1,7 +1,11 @@
-// Stand-in of the server's ITaskManager for the example host: only the members the plugin calls (none yet); any
-// other member throws NotSupportedException through StandIn<T>.
+// Stand-in of the server's ITaskManager for the example host: the host keeps no task workers of its own (the
+// plugin's scheduled tasks run through POST /ScheduledTasks/Running/{key}), so the list is empty. Only the members
+// the plugin calls; any other member throws NotSupportedException through StandIn<T>.
+using MediaBrowser.Model.Tasks;
+
 namespace Jellyfin.Plugin.BetterJellyfin.Host;
 
 public class TaskManagerStandIn
 {
+    public IScheduledTaskWorker[] ScheduledTasks { get; } = [];
 }
