@@ -44,9 +44,9 @@ public static class AccountRoutes
                 ? Results.Json(Dto(item), ServerRoutes.Json)
                 : Results.NotFound()).RequireAuthorization();
 
-        app.MapPost("/Items/{id:guid}/PlaybackInfo", (Guid id, HttpContext ctx, UserManagerStandIn users, LibraryManagerStandIn library) =>
+        app.MapPost("/Items/{id:guid}/PlaybackInfo", (Guid id, HttpContext ctx, UserManagerStandIn users, LibraryManagerStandIn library, IMediaSourceManager media) =>
             users.GetUserById(Caller(ctx)) is { } user && library.GetItemById(id) is { } item && Visible(users, library, user, item)
-                ? Results.Json(new { MediaSources = new[] { new { Id = item.Id.ToString("N"), item.Path, Protocol = "File" } }, PlaySessionId = Guid.NewGuid().ToString("N") }, ServerRoutes.Json)
+                ? Results.Json(new { MediaSources = new[] { new { Id = item.Id.ToString("N"), item.Path, Protocol = "File", MediaStreams = media.GetMediaStreams(item.Id) } }, PlaySessionId = Guid.NewGuid().ToString("N") }, ServerRoutes.Json)
                 : Results.NotFound()).RequireAuthorization();
 
         app.MapPost("/Sessions/Playing", (PlayingBody body, HttpContext ctx, SessionManagerStandIn sessions, UserManagerStandIn users, LibraryManagerStandIn library) =>

@@ -141,6 +141,7 @@ public static class HostProgram
         MediaBrowser.Controller.Entities.BaseItem.ProviderManager = app.Services.GetRequiredService<IProviderManager>();
         MediaBrowser.Controller.Entities.BaseItem.MediaSourceManager = app.Services.GetRequiredService<IMediaSourceManager>();
         MediaBrowser.Controller.Entities.BaseItem.UserDataManager = app.Services.GetRequiredService<IUserDataManager>();
+        MediaBrowser.Controller.Entities.BaseItem.Logger = app.Services.GetRequiredService<ILogger<MediaBrowser.Controller.Entities.BaseItem>>();
 
         // 5. The plugin and its parts that the server finds by type.
         var parts = app.Services.GetRequiredService<HostParts>();

@@ -24,7 +24,12 @@ public class MultiCatalogTests : IClassFixture<PairedHosts>
     {
         var media = Path.Combine(_hosts.B.DataPath, "media");
         Directory.CreateDirectory(Path.Combine(media, "Film (2020)"));
-        File.WriteAllBytes(Path.Combine(media, "Film (2020)", "Film (2020).mkv"), new byte[2048]);
+        var file = Path.Combine(media, "Film (2020)", "Film (2020).mkv");
+        using (var ffmpeg = System.Diagnostics.Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "testsrc=duration=1:size=64x64:rate=5", "-c:v", "mpeg4", file])!)
+        {
+            await ffmpeg.WaitForExitAsync();
+        }
+
         File.WriteAllText(Path.Combine(media, "Film (2020)", "Film (2020).nfo"), "<movie><title>Film</title><year>2020</year><uniqueid type=\"imdb\">tt0000042</uniqueid></movie>");
         var library = await LibraryAsync(_hosts.AdminB, "Filme", media);
 
@@ -57,10 +62,20 @@ public class MultiCatalogTests : IClassFixture<PairedHosts>
         var labels = await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/OriginLabels");
         Assert.Equal("Beta", labels["items"]![film["Id"]!.GetValue<string>().Replace("-", string.Empty)]!.GetValue<string>());
         var measured = await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/StreamTest/" + _hosts.IdB);
-        Assert.Equal(2048, measured["bytes"]!.GetValue<long>());
+        Assert.Equal(new FileInfo(file).Length, measured["bytes"]!.GetValue<long>());
         var history = await _hosts.AdminB.GetJsonAsync("/BetterJellyfin/Multi/Admin/AllUsers/History?instanceId=" + _hosts.IdA);
         Assert.Equal("Film", history[0]!["Title"]!.GetValue<string>());
         Assert.Equal(HttpStatusCode.NotFound, (await _hosts.AdminA.GetAsync("/BetterJellyfin/Multi/Stream/" + token[..^1] + (token[^1] == '0' ? '1' : '0'))).StatusCode);
+
+        // MultiProbeWatcher (first round two minutes after start) gives the mirrored item B's streams.
+        JsonNode? streams = null;
+        for (var i = 0; i < 90 && (streams is null || streams.AsArray().Count == 0); i++)
+        {
+            await Task.Delay(2000);
+            streams = (await (await _hosts.AdminA.PostAsync($"/Items/{film["Id"]!.GetValue<string>()}/PlaybackInfo", null)).JsonAsync())["MediaSources"]![0]!["MediaStreams"];
+        }
+
+        Assert.Contains(streams!.AsArray(), s => s!["Codec"]!.GetValue<string>() == "mpeg4");
 
         // B stops sharing: the next run removes the files.
         Assert.True((await _hosts.AdminB.PostJsonAsync($"/BetterJellyfin/Multi/Admin/Instances/{_hosts.IdA}/Share", new { Import = false, ShareOut = Array.Empty<string>() }))["ok"]!.GetValue<bool>());

@@ -109,7 +109,8 @@ public sealed class PairedHosts : IAsyncLifetime
         PortB = FreePort();
         var environment = new Dictionary<string, string> { ["SSL_CERT_FILE"] = caFile };
         string[] kestrel = ["--Kestrel:Certificates:Default:Path", pfx, "--Kestrel:Certificates:Default:Password", "pw"];
-        A = await HostProcess.StartAsync("https://localhost:" + PortA, environment, kestrel);
+        // A also listens on loopback HTTP, as the server does, for the stream addresses of its mirror.
+        A = await HostProcess.StartAsync("https://localhost:" + PortA, environment, [.. kestrel, "--urls", $"https://localhost:{PortA};http://127.0.0.1:{FreePort()}"]);
         B = await HostProcess.StartAsync("https://localhost:" + PortB, environment, kestrel);
         AdminA = await SignInAsync("https://127.0.0.1:" + PortA);
         AdminB = await SignInAsync("https://127.0.0.1:" + PortB);

@@ -52,8 +52,16 @@ public class MediaSourceManagerStandIn(LibraryManagerStandIn library)
         public Stream GetStream() => File.OpenRead(path);
     }
 
+    public MediaBrowser.Model.MediaInfo.MediaProtocol GetPathProtocol(string path)
+        => path.Contains("://", StringComparison.Ordinal) ? MediaBrowser.Model.MediaInfo.MediaProtocol.Http : MediaBrowser.Model.MediaInfo.MediaProtocol.File;
+
+    /// <summary>The streams of .strm items, as a refresh with remote probing read them from their address.</summary>
+    public static ConcurrentDictionary<Guid, List<MediaStream>> Remote { get; } = new();
+
     public IReadOnlyList<MediaStream> GetMediaStreams(Guid itemId)
-        => library.GetItemById(itemId) is { Path: { } path } item && item is Video && File.Exists(path) ? Streams(path) : [];
+        => library.GetItemById(itemId) is { Path: { } path } item && item is Video && File.Exists(path)
+            ? path.EndsWith(".strm", StringComparison.OrdinalIgnoreCase) ? Remote.GetValueOrDefault(itemId) ?? [] : Streams(path)
+            : [];
 
     public IReadOnlyList<MediaStream> GetMediaStreams(MediaStreamQuery query)
         => GetMediaStreams(query.ItemId).Where(s => (query.Index is not { } i || s.Index == i) && (query.Type is not { } t || s.Type == t)).ToList();
@@ -130,7 +138,11 @@ public class MediaSourceManagerStandIn(LibraryManagerStandIn library)
         long? ticks = json.RootElement.TryGetProperty("format", out var format) && format.TryGetProperty("duration", out var duration)
             && double.TryParse(duration.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds)
             ? (long)(seconds * TimeSpan.TicksPerSecond) : null;
-        Probed[file] = (written, ticks, streams);
+        if (File.Exists(file))
+        {
+            Probed[file] = (written, ticks, streams);
+        }
+
         return (ticks, streams.Select(Copy).ToList());
     }
 

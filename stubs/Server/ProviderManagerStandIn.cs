@@ -26,6 +26,31 @@ public class ProviderManagerStandIn(LibraryManagerStandIn library)
         library.UpdateItemAsync(item, item.GetParent(), ItemUpdateType.MetadataImport, CancellationToken.None).GetAwaiter().GetResult();
     }
 
+    /// <summary>A refresh of one item: a .strm video with remote probing has the address it names read with
+    /// ffprobe, another video its file; then ItemUpdated is raised.</summary>
+    public async Task<ItemUpdateType> RefreshSingleItem(BaseItem item, MetadataRefreshOptions options, CancellationToken cancellationToken)
+    {
+        if (item is Video video && File.Exists(video.Path))
+        {
+            if (video.Path.EndsWith(".strm", StringComparison.OrdinalIgnoreCase))
+            {
+                if (options.EnableRemoteContentProbe)
+                {
+                    var (ticks, streams) = MediaSourceManagerStandIn.Probe(File.ReadAllText(video.Path).Trim());
+                    MediaSourceManagerStandIn.Remote[video.Id] = streams;
+                    video.RunTimeTicks = ticks ?? video.RunTimeTicks;
+                }
+            }
+            else
+            {
+                video.RunTimeTicks = MediaSourceManagerStandIn.Probe(video.Path).Ticks;
+            }
+        }
+
+        await library.UpdateItemAsync(item, item.GetParent(), ItemUpdateType.MetadataImport, cancellationToken).ConfigureAwait(false);
+        return ItemUpdateType.MetadataImport;
+    }
+
     /// <summary>The remote metadata providers (TMDb and the like) are not reached from here: none answers, so a
     /// search finds nothing, as on a server whose providers are offline.</summary>
     public Task<IEnumerable<RemoteSearchResult>> GetRemoteSearchResults<TItemType, TLookupType>(RemoteSearchQuery<TLookupType> searchInfo, CancellationToken cancellationToken)
