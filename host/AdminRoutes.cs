@@ -1,6 +1,6 @@
-// The server's routes for libraries, scheduled tasks and accounts, in their plainest form: add a library (as the
-// dashboard does), add a live TV tuner, run a scheduled task by its key (awaited, so the caller sees it done), make
-// an account.
+// The server's routes for libraries, live TV, scheduled tasks and accounts, in their plainest form: add a library
+// (as the dashboard does), add a live TV tuner and a listings provider, run a scheduled task by its key (awaited,
+// so the caller sees it done), make an account.
 using MediaBrowser.Model.Configuration;
 using MediaBrowser.Model.Entities;
 using MediaBrowser.Model.Tasks;
@@ -29,6 +29,9 @@ public static class AdminRoutes
 
         app.MapPost("/LiveTv/TunerHosts", async (MediaBrowser.Model.LiveTv.TunerHostInfo body, TunerHostManagerStandIn tuners) =>
             Results.Json(await tuners.SaveTunerHost(body, true).ConfigureAwait(false), ServerRoutes.Json)).RequireAuthorization("RequiresElevation");
+
+        app.MapPost("/LiveTv/ListingProviders", async (MediaBrowser.Model.LiveTv.ListingsProviderInfo body, ListingsManagerStandIn listings) =>
+            Results.Json(await listings.SaveListingProvider(body, false, false).ConfigureAwait(false), ServerRoutes.Json)).RequireAuthorization("RequiresElevation");
 
         app.MapPost("/ScheduledTasks/Running/{key}", async (string key, HostParts parts) =>
         {

@@ -157,13 +157,17 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
     [Fact]
     public async Task APeersSharedChannelsAreImportedAsTunerAndGuideAndPlayThroughItsStream()
     {
-        // B has an M3U tuner with two channels; it shares its live TV with A, channel "Zwei" excepted.
+        // B has an M3U tuner with two channels and their guide; it shares its live TV with A, channel "Zwei" excepted.
         var tv = Directory.CreateDirectory(Path.Combine(_hosts.B.DataPath, "tv")).FullName;
         var eins = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
         File.WriteAllBytes(Path.Combine(tv, "eins.ts"), eins);
         File.WriteAllBytes(Path.Combine(tv, "zwei.ts"), new byte[100]);
         File.WriteAllText(Path.Combine(tv, "b.m3u"), $"#EXTM3U\n#EXTINF:-1 tvg-chno=\"1\",Eins\n{tv}/eins.ts\n#EXTINF:-1 tvg-chno=\"2\",Zwei\n{tv}/zwei.ts\n");
         await _hosts.AdminB.PostJsonAsync("/LiveTv/TunerHosts", new { Type = "m3u", Url = Path.Combine(tv, "b.m3u") });
+        var now = DateTime.UtcNow;
+        string At(int hours) => now.AddHours(hours).ToString("yyyyMMddHHmmss +0000", System.Globalization.CultureInfo.InvariantCulture);
+        File.WriteAllText(Path.Combine(tv, "guide.xml"), $"<tv><programme start=\"{At(-1)}\" stop=\"{At(1)}\" channel=\"1\"><title>Nachrichten</title></programme><programme start=\"{At(1)}\" stop=\"{At(2)}\" channel=\"1\"><title>Wetter</title></programme><programme start=\"{At(0)}\" stop=\"{At(1)}\" channel=\"2\"><title>Sport</title></programme></tv>");
+        await _hosts.AdminB.PostJsonAsync("/LiveTv/ListingProviders", new { Type = "xmltv", Path = Path.Combine(tv, "guide.xml") });
         var channels = (await _hosts.AdminB.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "TvChannel").ToDictionary(i => i!["Name"]!.GetValue<string>(), i => i!["Id"]!.GetValue<string>());
         Assert.True((await _hosts.AdminB.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Share", new { ShareLiveTv = true }))["ok"]!.GetValue<bool>());
         await _hosts.AdminB.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Exclude", new { Side = "out", Tokens = new[] { MultiLiveTv.Token(channels["Zwei"]) } });
@@ -174,7 +178,7 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         var request = (await _hosts.AdminA.GetJsonAsync(Admin + "ShareRequests"))["incoming"]!.AsArray().Single()!["id"]!.GetValue<string>();
         await _hosts.AdminA.PostJsonAsync($"{Admin}ShareRequests/Decide/{_hosts.IdB}/{request}", new { Approve = false });
         var multi = MultiStore.Read(new ServerPaths(_hosts.A.DataPath)).Instances.Single(i => i.Id == _hosts.IdB);
-        Assert.Equal((1, string.Empty, true, true), (multi.LiveCount, multi.LiveError, multi.LiveTunerId.Length > 0, multi.LiveGuideId.Length > 0));
+        Assert.Equal((1, 2, string.Empty, true, true), (multi.LiveCount, multi.LiveGuideCount, multi.LiveError, multi.LiveTunerId.Length > 0, multi.LiveGuideId.Length > 0));
         var names = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "TvChannel").Select(i => i!["Name"]!.GetValue<string>());
         Assert.Equal(["Eins"], names);
 

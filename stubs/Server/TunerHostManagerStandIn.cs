@@ -59,6 +59,6 @@ public partial class TunerHostManagerStandIn(ServerConfigurationManagerStandIn c
         }
     }
 
-    [GeneratedRegex(@"^#EXTINF:[^,]*?(?:tvg-chno=""([^""]*)"")?[^,]*,(.*)$")]
+    [GeneratedRegex(@"^#EXTINF:[^,]*?(?:tvg-chno=""([^""]*)""[^,]*)?,(.*)$")]
     private static partial Regex Extinf();
 }
