@@ -179,8 +179,8 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         await _hosts.AdminA.PostJsonAsync($"{Admin}ShareRequests/Decide/{_hosts.IdB}/{request}", new { Approve = false });
         var multi = MultiStore.Read(new ServerPaths(_hosts.A.DataPath)).Instances.Single(i => i.Id == _hosts.IdB);
         Assert.Equal((1, 2, string.Empty, true, true), (multi.LiveCount, multi.LiveGuideCount, multi.LiveError, multi.LiveTunerId.Length > 0, multi.LiveGuideId.Length > 0));
-        var names = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "TvChannel").Select(i => i!["Name"]!.GetValue<string>());
-        Assert.Equal(["Eins"], names);
+        var imported = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "TvChannel").ToList();
+        Assert.Equal(["Eins"], imported.Select(i => i!["Name"]!.GetValue<string>()));
 
         // The imported channel plays from B through A's live stream address.
         var playlist = Directory.GetFiles(Path.Combine(_hosts.A.DataPath, "plugins", "configurations", "BetterJellyfin"), "livetv-*.m3u").Single();
@@ -190,6 +190,14 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         var got = new byte[eins.Length];
         await (await live.Content.ReadAsStreamAsync()).ReadExactlyAsync(got);
         Assert.Equal(eins, got);
+
+        // B blocks A's user from its channels: the block goes to A, which keeps her from the channel.
+        var dora = (await _hosts.AdminA.PostJsonAsync("/Users/New", new { Name = "dora", Password = "dora-pw" }))["Id"]!.GetValue<string>();
+        var doraA = await _hosts.SignInAsync("https://127.0.0.1:" + _hosts.PortA, "dora", "dora-pw");
+        var info = $"/Items/{imported[0]!["Id"]!.GetValue<string>()}/PlaybackInfo";
+        Assert.Equal(HttpStatusCode.OK, (await doraA.PostAsync(info, null)).StatusCode);
+        Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "AllUsers/Block", new { InstanceId = _hosts.IdA, UserId = dora, Name = "dora", Blocked = true, LiveAll = true }))["delivered"]!.GetValue<bool>());
+        Assert.Equal(HttpStatusCode.Forbidden, (await doraA.PostAsync(info, null)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await _hosts.AdminA.PostAsync(info, null)).StatusCode);
     }
 }
-
