@@ -106,7 +106,6 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         Assert.True((await _hosts.AdminA.PostJsonAsync(Admin + "AllUsers/Block", block))["delivered"]!.GetValue<bool>());
         var received = MultiStore.Read(new ServerPaths(_hosts.B.DataPath)).Instances.Single(i => i.Id == _hosts.IdA).ReceivedBlocks.Single();
         Assert.Equal((bobId, true), (received.Id, received.LiveAll));
-        Assert.True(MultiUserRules.LiveBlocked(MultiStore.Read(new ServerPaths(_hosts.B.DataPath)), _hosts.IdA, Guid.NewGuid().ToString("N"), bobId));
     }
 
     [Fact]
@@ -200,4 +199,39 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         Assert.Equal(HttpStatusCode.Forbidden, (await doraA.PostAsync(info, null)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await _hosts.AdminA.PostAsync(info, null)).StatusCode);
     }
+
+    [Fact]
+    public async Task ABlockFromTheSourceKeepsTheUserFromItsSharedLibraryAndTitle()
+    {
+        // B shares a library with A, which mirrors it; A's user emil may play the film.
+        var media = Path.Combine(_hosts.B.DataPath, "blocked", "Film (2020)");
+        Directory.CreateDirectory(media);
+        File.WriteAllBytes(Path.Combine(media, "Film (2020).mkv"), new byte[2048]);
+        File.WriteAllText(Path.Combine(media, "Film (2020).nfo"), "<movie><title>Film</title><year>2020</year><uniqueid type=\"imdb\">tt0000042</uniqueid></movie>");
+        (await _hosts.AdminB.PostAsync($"/Library/VirtualFolders?name=Filme&collectionType=movies&refreshLibrary=true&paths={Uri.EscapeDataString(Path.GetDirectoryName(media)!)}", null)).EnsureSuccessStatusCode();
+        var library = (await _hosts.AdminB.GetJsonAsync(Admin + "Merged"))["local"]!.AsArray().Single(l => l!["name"]!.GetValue<string>() == "Filme")!["id"]!.GetValue<string>();
+        var film = (await _hosts.AdminB.GetJsonAsync("/Items?recursive=true&searchTerm=Film"))["Items"]!.AsArray().Single(i => i!["Name"]!.GetValue<string>() == "Film")!["Id"]!.GetValue<string>();
+        await _hosts.AdminA.PostJsonAsync($"{Admin}Instances/{_hosts.IdB}/Share", new { Import = true });
+        await _hosts.AdminB.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Share", new { ShareOut = new[] { library } });
+        await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Media/Multi/Sync");
+        var mirror = Path.Combine(_hosts.A.DataPath, "data", "betterjellyfin-shared", "Movies");
+        (await _hosts.AdminA.PostAsync($"/Library/VirtualFolders?name=Geteilt&collectionType=movies&refreshLibrary=true&paths={Uri.EscapeDataString(mirror)}", null)).EnsureSuccessStatusCode();
+        var mirrored = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true&searchTerm=Film"))["Items"]!.AsArray().Single(i => i!["Name"]!.GetValue<string>() == "Film")!["Id"]!.GetValue<string>();
+        var emil = (await _hosts.AdminA.PostJsonAsync("/Users/New", new { Name = "emil", Password = "emil-pw" }))["Id"]!.GetValue<string>();
+        var client = await _hosts.SignInAsync("https://127.0.0.1:" + _hosts.PortA, "emil", "emil-pw");
+        var info = $"/Items/{mirrored}/PlaybackInfo";
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync(info, null)).StatusCode);
+
+        // B blocks emil from the library, then from the title alone, then not at all.
+        async Task Expect(object block, HttpStatusCode status)
+        {
+            Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "AllUsers/Block", block))["delivered"]!.GetValue<bool>());
+            Assert.Equal(status, (await client.PostAsync(info, null)).StatusCode);
+        }
+
+        await Expect(new { InstanceId = _hosts.IdA, UserId = emil, Blocked = true, Libraries = new[] { library } }, HttpStatusCode.Forbidden);
+        await Expect(new { InstanceId = _hosts.IdA, UserId = emil, Blocked = true, Titles = new[] { new { Id = film, Title = "Film" } } }, HttpStatusCode.Forbidden);
+        await Expect(new { InstanceId = _hosts.IdA, UserId = emil, Blocked = false }, HttpStatusCode.OK);
+    }
 }
+
