@@ -221,6 +221,14 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         var client = await _hosts.SignInAsync("https://127.0.0.1:" + _hosts.PortA, "emil", "emil-pw");
         var info = $"/Items/{mirrored}/PlaybackInfo";
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync(info, null)).StatusCode);
+        var token = File.ReadAllText(Directory.GetFiles(mirror, "*.strm", SearchOption.AllDirectories).Single()).Trim().Split('/')[^1];
+        var ranged = new HttpRequestMessage(HttpMethod.Get, "/BetterJellyfin/Multi/Stream/" + token) { Headers = { Range = new System.Net.Http.Headers.RangeHeaderValue(0, 99) } };
+        Assert.Equal(HttpStatusCode.PartialContent, (await client.SendAsync(ranged)).StatusCode);
+
+        // B's all-users view shows what emil took, and finds the title to block.
+        var seen = (await _hosts.AdminB.GetJsonAsync(Admin + "AllUsers/History"))!.AsArray().Single()!;
+        Assert.Equal((_hosts.IdA, "Film", "emil"), (seen["instance"]!.GetValue<string>(), seen["Title"]!.GetValue<string>(), seen["Name"]!.GetValue<string>()));
+        Assert.Contains("Film", (await _hosts.AdminB.GetJsonAsync(Admin + "AllUsers/Titles?q=Fil")).ToJsonString());
 
         // B blocks emil from the library, then from the title alone, then not at all.
         async Task Expect(object block, HttpStatusCode status)
