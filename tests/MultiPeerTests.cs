@@ -236,15 +236,20 @@ public class MultiPeerTests : IClassFixture<PairedHosts>
         var a = _hosts.AdminA;
         var b = _hosts.AdminB;
         var addressB = "https://127.0.0.1:" + _hosts.PortB;
-        Assert.True((await b.PostJsonAsync(Admin + "Settings", PairedHosts.Settings("Beta", _hosts.PortB, failLimit: 3, authority: _hosts.IdA)))["ok"]!.GetValue<bool>());
-        Assert.Contains("anderen Instanz", (await b.PostJsonAsync(Admin + "Roles", new { Name = "Lokal" }))["error"]!.GetValue<string>());
-
         var anna = new { Name = "anna", Password = "Sehr-geheim-123", Email = "anna@example.org", RoleIds = new[] { "user" },
             Grants = new[] { new { InstanceId = _hosts.IdB, AllLibraries = true } } };
+        Assert.True((await b.PostJsonAsync(Admin + "Settings", PairedHosts.Settings("Beta", _hosts.PortB, failLimit: 3)))["ok"]!.GetValue<bool>());
         Assert.True((await a.PostJsonAsync(Admin + "Users", anna))["success"]!.GetValue<bool>());
         Assert.True((await a.PostJsonAsync(Admin + "Directory/Push"))["success"]!.GetValue<bool>());
+        JsonNode OnA(JsonNode dir) => dir["instances"]!.AsArray().Single(i => i!["id"]!.GetValue<string>() == _hosts.IdB)!;
+
+        // B takes a directory only from the instance it follows.
+        Assert.Contains("403", OnA(await a.GetJsonAsync(Admin + "Directory"))["error"]!.GetValue<string>());
+        Assert.True((await b.PostJsonAsync(Admin + "Settings", PairedHosts.Settings("Beta", _hosts.PortB, failLimit: 3, authority: _hosts.IdA)))["ok"]!.GetValue<bool>());
+        Assert.Contains("anderen Instanz", (await b.PostJsonAsync(Admin + "Roles", new { Name = "Lokal" }))["error"]!.GetValue<string>());
+        Assert.True((await a.PostJsonAsync(Admin + "Directory/Push"))["success"]!.GetValue<bool>());
         var dir = await a.GetJsonAsync(Admin + "Directory");
-        var onA = dir["instances"]!.AsArray().Single(i => i!["id"]!.GetValue<string>() == _hosts.IdB)!;
+        var onA = OnA(dir);
         Assert.Equal(string.Empty, onA["error"]!.GetValue<string>());
         Assert.NotNull(onA["lastPush"]);
         Assert.NotNull(onA["libraries"]);

@@ -210,6 +210,8 @@ public class MultiTests
         Assert.Equal(12, state["LeaseHours"]!.GetValue<int>());
         Assert.Equal("127.0.0.1", state["AdminIps"]![0]!.GetValue<string>());
         Assert.Equal(HttpStatusCode.Forbidden, (await (await host.UserAsync("viewer")).Client.GetAsync("/BetterJellyfin/Multi/Admin/State")).StatusCode);
+        // The refusal counted as a failed admin sign-in of 127.0.0.1 in this process; unblocking forgets it.
+        await admin.PostJsonAsync("/BetterJellyfin/Multi/Admin/Unblock", new { Ip = "127.0.0.1" });
     }
 
     [Fact]
