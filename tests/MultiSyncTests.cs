@@ -106,7 +106,6 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         Assert.True((await _hosts.AdminA.PostJsonAsync(Admin + "AllUsers/Block", block))["delivered"]!.GetValue<bool>());
         var received = MultiStore.Read(new ServerPaths(_hosts.B.DataPath)).Instances.Single(i => i.Id == _hosts.IdA).ReceivedBlocks.Single();
         Assert.Equal((bobId, true), (received.Id, received.LiveAll));
-        Assert.True(MultiUserRules.LiveBlocked(MultiStore.Read(new ServerPaths(_hosts.B.DataPath)), _hosts.IdA, Guid.NewGuid().ToString("N"), bobId));
     }
 
     [Fact]
@@ -179,8 +178,8 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         await _hosts.AdminA.PostJsonAsync($"{Admin}ShareRequests/Decide/{_hosts.IdB}/{request}", new { Approve = false });
         var multi = MultiStore.Read(new ServerPaths(_hosts.A.DataPath)).Instances.Single(i => i.Id == _hosts.IdB);
         Assert.Equal((1, 2, string.Empty, true, true), (multi.LiveCount, multi.LiveGuideCount, multi.LiveError, multi.LiveTunerId.Length > 0, multi.LiveGuideId.Length > 0));
-        var names = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "TvChannel").Select(i => i!["Name"]!.GetValue<string>());
-        Assert.Equal(["Eins"], names);
+        var imported = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "TvChannel").ToList();
+        Assert.Equal(["Eins"], imported.Select(i => i!["Name"]!.GetValue<string>()));
 
         // The imported channel plays from B through A's live stream address.
         var playlist = Directory.GetFiles(Path.Combine(_hosts.A.DataPath, "plugins", "configurations", "BetterJellyfin"), "livetv-*.m3u").Single();
@@ -190,6 +189,57 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         var got = new byte[eins.Length];
         await (await live.Content.ReadAsStreamAsync()).ReadExactlyAsync(got);
         Assert.Equal(eins, got);
+
+        // B blocks A's user from its channels: the block goes to A, which keeps her from the channel.
+        var dora = (await _hosts.AdminA.PostJsonAsync("/Users/New", new { Name = "dora", Password = "dora-pw" }))["Id"]!.GetValue<string>();
+        var doraA = await _hosts.SignInAsync("https://127.0.0.1:" + _hosts.PortA, "dora", "dora-pw");
+        var info = $"/Items/{imported[0]!["Id"]!.GetValue<string>()}/PlaybackInfo";
+        Assert.Equal(HttpStatusCode.OK, (await doraA.PostAsync(info, null)).StatusCode);
+        Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "AllUsers/Block", new { InstanceId = _hosts.IdA, UserId = dora, Name = "dora", Blocked = true, LiveAll = true }))["delivered"]!.GetValue<bool>());
+        Assert.Equal(HttpStatusCode.Forbidden, (await doraA.PostAsync(info, null)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await _hosts.AdminA.PostAsync(info, null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task ABlockFromTheSourceKeepsTheUserFromItsSharedLibraryAndTitle()
+    {
+        // B shares a library with A, which mirrors it; A's user emil may play the film.
+        var media = Path.Combine(_hosts.B.DataPath, "blocked", "Film (2020)");
+        Directory.CreateDirectory(media);
+        File.WriteAllBytes(Path.Combine(media, "Film (2020).mkv"), new byte[2048]);
+        File.WriteAllText(Path.Combine(media, "Film (2020).nfo"), "<movie><title>Film</title><year>2020</year><uniqueid type=\"imdb\">tt0000042</uniqueid></movie>");
+        (await _hosts.AdminB.PostAsync($"/Library/VirtualFolders?name=Filme&collectionType=movies&refreshLibrary=true&paths={Uri.EscapeDataString(Path.GetDirectoryName(media)!)}", null)).EnsureSuccessStatusCode();
+        var library = (await _hosts.AdminB.GetJsonAsync(Admin + "Merged"))["local"]!.AsArray().Single(l => l!["name"]!.GetValue<string>() == "Filme")!["id"]!.GetValue<string>();
+        var film = (await _hosts.AdminB.GetJsonAsync("/Items?recursive=true&searchTerm=Film"))["Items"]!.AsArray().Single(i => i!["Name"]!.GetValue<string>() == "Film")!["Id"]!.GetValue<string>();
+        await _hosts.AdminA.PostJsonAsync($"{Admin}Instances/{_hosts.IdB}/Share", new { Import = true });
+        await _hosts.AdminB.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Share", new { ShareOut = new[] { library } });
+        await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Media/Multi/Sync");
+        var mirror = Path.Combine(_hosts.A.DataPath, "data", "betterjellyfin-shared", "Movies");
+        (await _hosts.AdminA.PostAsync($"/Library/VirtualFolders?name=Geteilt&collectionType=movies&refreshLibrary=true&paths={Uri.EscapeDataString(mirror)}", null)).EnsureSuccessStatusCode();
+        var mirrored = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true&searchTerm=Film"))["Items"]!.AsArray().Single(i => i!["Name"]!.GetValue<string>() == "Film")!["Id"]!.GetValue<string>();
+        var emil = (await _hosts.AdminA.PostJsonAsync("/Users/New", new { Name = "emil", Password = "emil-pw" }))["Id"]!.GetValue<string>();
+        var client = await _hosts.SignInAsync("https://127.0.0.1:" + _hosts.PortA, "emil", "emil-pw");
+        var info = $"/Items/{mirrored}/PlaybackInfo";
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync(info, null)).StatusCode);
+        var token = File.ReadAllText(Directory.GetFiles(mirror, "*.strm", SearchOption.AllDirectories).Single()).Trim().Split('/')[^1];
+        var ranged = new HttpRequestMessage(HttpMethod.Get, "/BetterJellyfin/Multi/Stream/" + token) { Headers = { Range = new System.Net.Http.Headers.RangeHeaderValue(0, 99) } };
+        Assert.Equal(HttpStatusCode.PartialContent, (await client.SendAsync(ranged)).StatusCode);
+
+        // B's all-users view shows what emil took, and finds the title to block.
+        var seen = (await _hosts.AdminB.GetJsonAsync(Admin + "AllUsers/History"))!.AsArray().Single()!;
+        Assert.Equal((_hosts.IdA, "Film", "emil"), (seen["instance"]!.GetValue<string>(), seen["Title"]!.GetValue<string>(), seen["Name"]!.GetValue<string>()));
+        Assert.Contains("Film", (await _hosts.AdminB.GetJsonAsync(Admin + "AllUsers/Titles?q=Fil")).ToJsonString());
+
+        // B blocks emil from the library, then from the title alone, then not at all.
+        async Task Expect(object block, HttpStatusCode status)
+        {
+            Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "AllUsers/Block", block))["delivered"]!.GetValue<bool>());
+            Assert.Equal(status, (await client.PostAsync(info, null)).StatusCode);
+        }
+
+        await Expect(new { InstanceId = _hosts.IdA, UserId = emil, Blocked = true, Libraries = new[] { library } }, HttpStatusCode.Forbidden);
+        await Expect(new { InstanceId = _hosts.IdA, UserId = emil, Blocked = true, Titles = new[] { new { Id = film, Title = "Film" } } }, HttpStatusCode.Forbidden);
+        await Expect(new { InstanceId = _hosts.IdA, UserId = emil, Blocked = false }, HttpStatusCode.OK);
     }
 }
 
