@@ -1,6 +1,6 @@
 // The server's routes for libraries, live TV, scheduled tasks and accounts, in their plainest form: add a library
 // (as the dashboard does), add a live TV tuner and a listings provider, run a scheduled task by its key (awaited,
-// so the caller sees it done), make an account.
+// so the caller sees it done), make an account and give it a profile image.
 using MediaBrowser.Model.Configuration;
 using MediaBrowser.Model.Entities;
 using MediaBrowser.Model.Tasks;
@@ -24,6 +24,21 @@ public static class AdminRoutes
         {
             var options = new LibraryOptions { PathInfos = paths.Select(p => new MediaPathInfo(p)).ToArray() };
             await library.AddVirtualFolder(name, collectionType, options, refreshLibrary ?? false).ConfigureAwait(false);
+            return Results.NoContent();
+        }).RequireAuthorization("RequiresElevation");
+
+        // As the server: the image comes base64-encoded in the body and becomes the account's profile image.
+        app.MapPost("/UserImage", async (Guid userId, HttpContext ctx, UserManagerStandIn users, ServerPaths paths) =>
+        {
+            if (users.GetUserById(userId) is not { } user)
+            {
+                return Results.NotFound();
+            }
+
+            var file = Path.Combine(paths.DataPath, "users", userId.ToString("N"), "profile" + MediaBrowser.Model.Net.MimeTypes.ToExtension(ctx.Request.ContentType ?? "image/png"));
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            await File.WriteAllBytesAsync(file, Convert.FromBase64String(await new StreamReader(ctx.Request.Body).ReadToEndAsync().ConfigureAwait(false))).ConfigureAwait(false);
+            user.ProfileImage = new Jellyfin.Database.Implementations.Entities.ImageInfo(file) { LastModified = DateTime.UtcNow };
             return Results.NoContent();
         }).RequireAuthorization("RequiresElevation");
 

@@ -87,6 +87,10 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
     {
         var bob = await _hosts.AdminB.PostJsonAsync("/Users/New", new { Name = "bob", Password = "bob-pw" });
         var bobId = bob["Id"]!.GetValue<string>();
+        byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3];
+        var image = new StringContent(Convert.ToBase64String(png));
+        image.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/png");
+        (await _hosts.AdminB.PostAsync("/UserImage?userId=" + bobId, image)).EnsureSuccessStatusCode();
         Assert.Single((await _hosts.AdminA.GetJsonAsync(Admin + "AllUsers"))["problems"]!.AsArray());
         Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "AllUsers/Share/" + _hosts.IdA, new { Actions = new[] { "view", "lock", "unlock" } }))["ok"]!.GetValue<bool>());
 
@@ -94,6 +98,8 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         var row = all["central"]!.AsArray().Single(u => u!["name"]!.GetValue<string>() == "bob")!;
         Assert.Equal(_hosts.IdB, row["instance"]!.GetValue<string>());
         Assert.Equal(["lock", "unlock"], row["actions"]!.AsArray().Select(a => a!.GetValue<string>()));
+        Assert.NotEmpty(row["image"]!.GetValue<string>());
+        Assert.Equal(png, await _hosts.AdminA.GetByteArrayAsync($"{Admin}AllUsers/Image/{_hosts.IdB}/{bobId}"));
 
         var addressB = "https://127.0.0.1:" + _hosts.PortB;
         Assert.True((await _hosts.AdminA.PostJsonAsync(Admin + "AllUsers/Action", new { InstanceId = _hosts.IdB, UserId = bobId, Action = "lock" }))["ok"]!.GetValue<bool>());
