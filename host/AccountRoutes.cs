@@ -1,7 +1,7 @@
 // The server routes that accounts, access profiles and temporary accounts act through, in their plainest form:
 // the server's own password change, the item list and an item as a user sees them (only the libraries the
 // user's policy enables), playback info, the playback reports that raise the session events and save the user's
-// data for the item, and that data.
+// data for the item, a favourite, and that data.
 using Jellyfin.Data.Events.Users;
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Events;
@@ -83,6 +83,20 @@ public static class AccountRoutes
             }
 
             return Results.NoContent();
+        }).RequireAuthorization();
+
+        // As the server: marking a favourite saves the user's data with the rating reason.
+        app.MapPost("/UserFavoriteItems/{id:guid}", (Guid id, HttpContext ctx, UserManagerStandIn users, LibraryManagerStandIn library, UserDataManagerStandIn userData) =>
+        {
+            if (users.GetUserById(Caller(ctx)) is not { } user || library.GetItemById(id) is not { } item)
+            {
+                return Results.NotFound();
+            }
+
+            var data = userData.GetUserData(user, item);
+            data.IsFavorite = true;
+            userData.SaveUserData(user, item, data, MediaBrowser.Model.Entities.UserDataSaveReason.UpdateUserRating, CancellationToken.None);
+            return Results.Json(data, ServerRoutes.Json);
         }).RequireAuthorization();
 
         app.MapGet("/UserItems/{id:guid}/UserData", (Guid id, Guid? userId, HttpContext ctx, UserManagerStandIn users, LibraryManagerStandIn library, UserDataManagerStandIn userData) =>

@@ -126,13 +126,13 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
             (await admin.PostAsync($"/Library/VirtualFolders?name=Sync&collectionType=movies&refreshLibrary=true&paths={Uri.EscapeDataString(media)}", null)).EnsureSuccessStatusCode();
             var user = (await admin.PostJsonAsync("/Users/New", new { Name = "cara", Password = "cara-pw" }))["Id"]!.GetValue<string>();
             // The same central user has an account on each side (as a directory push leaves it).
-            MultiStore.Update(new ServerPaths(host.DataPath), d => { d.Shadows.Add(new MultiShadow { LocalId = user, CentralId = central, Name = "cara", Allowed = true, Permissions = [MultiAccess.ProgressSync] }); return 0; });
+            MultiStore.Update(new ServerPaths(host.DataPath), d => { d.Shadows.Add(new MultiShadow { LocalId = user, CentralId = central, Name = "cara", Allowed = true, Permissions = [MultiAccess.ProgressSync, MultiAccess.RightOfArea("favorites")] }); return 0; });
             var items = await admin.GetJsonAsync("/Items?recursive=true");
             found.Add((user, items["Items"]!.AsArray().Single(i => i!["Name"]!.GetValue<string>() == "Heat" && i["Type"]!.GetValue<string>() == "Movie")!["Id"]!.GetValue<string>()));
         }
 
-        Assert.True((await _hosts.AdminA.PostJsonAsync(Admin + "Sync/Instances/" + _hosts.IdB, new Dictionary<string, string> { ["progress"] = "out" }))["ok"]!.GetValue<bool>());
-        Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "Sync/Instances/" + _hosts.IdA, new Dictionary<string, string> { ["progress"] = "in" }))["ok"]!.GetValue<bool>());
+        Assert.True((await _hosts.AdminA.PostJsonAsync(Admin + "Sync/Instances/" + _hosts.IdB, new Dictionary<string, string> { ["progress"] = "out", ["favorites"] = "out" }))["ok"]!.GetValue<bool>());
+        Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "Sync/Instances/" + _hosts.IdA, new Dictionary<string, string> { ["progress"] = "in", ["favorites"] = "in" }))["ok"]!.GetValue<bool>());
         var cara = await _hosts.SignInAsync("https://127.0.0.1:" + _hosts.PortA, "cara", "cara-pw");
         var onB = $"/UserItems/{found[1].Item}/UserData?userId={found[1].User}";
         foreach (var (position, played) in new[] { (5_000_000L, false), (20_000_000L, true) })
@@ -143,6 +143,15 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
             Assert.Equal((played ? 0 : position, played), (data["PlaybackPositionTicks"]!.GetValue<long>(), data["Played"]!.GetValue<bool>()));
         }
 
+        (await cara.PostAsync($"/UserFavoriteItems/{found[0].Item}", null)).EnsureSuccessStatusCode();
+        await _hosts.AdminA.PostJsonAsync(Admin + "Sync/Run");
+        Assert.True((await _hosts.AdminB.GetJsonAsync(onB))["IsFavorite"]!.GetValue<bool>());
+
+        // B only takes in: what cara does there stays on B.
+        var caraB = await _hosts.SignInAsync("https://127.0.0.1:" + _hosts.PortB, "cara", "cara-pw");
+        (await caraB.PostAsJsonAsync("/Sessions/Playing/Stopped", new { ItemId = Guid.Parse(found[1].Item), PositionTicks = 7_000_000L })).EnsureSuccessStatusCode();
+        await _hosts.AdminB.PostJsonAsync(Admin + "Sync/Run");
+        Assert.Equal(0, (await _hosts.AdminA.GetJsonAsync($"/UserItems/{found[0].Item}/UserData?userId={found[0].User}"))["PlaybackPositionTicks"]!.GetValue<long>());
         var state = await _hosts.AdminA.GetJsonAsync(Admin + "Sync");
         Assert.Equal(0, state["queues"]!.AsArray().Single(q => q!["id"]!.GetValue<string>() == _hosts.IdB)!["waiting"]!.GetValue<int>());
     }
