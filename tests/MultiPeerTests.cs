@@ -239,6 +239,7 @@ public class MultiPeerTests : IClassFixture<PairedHosts>
         var anna = new { Name = "anna", Password = "Sehr-geheim-123", Email = "anna@example.org", RoleIds = new[] { "user" },
             Grants = new[] { new { InstanceId = _hosts.IdB, AllLibraries = true } } };
         Assert.True((await b.PostJsonAsync(Admin + "Settings", PairedHosts.Settings("Beta", _hosts.PortB, failLimit: 3)))["ok"]!.GetValue<bool>());
+        (await b.PostAsync("/Library/VirtualFolders?name=Filme&collectionType=movies&paths=" + Uri.EscapeDataString(_hosts.B.DataPath), null)).EnsureSuccessStatusCode();
         Assert.True((await a.PostJsonAsync(Admin + "Users", anna))["success"]!.GetValue<bool>());
         Assert.True((await a.PostJsonAsync(Admin + "Directory/Push"))["success"]!.GetValue<bool>());
         JsonNode OnA(JsonNode dir) => dir["instances"]!.AsArray().Single(i => i!["id"]!.GetValue<string>() == _hosts.IdB)!;
@@ -252,7 +253,7 @@ public class MultiPeerTests : IClassFixture<PairedHosts>
         var onA = OnA(dir);
         Assert.Equal(string.Empty, onA["error"]!.GetValue<string>());
         Assert.NotNull(onA["lastPush"]);
-        Assert.NotNull(onA["libraries"]);
+        Assert.Equal("Filme", onA["libraries"]![0]!["name"]!.GetValue<string>());
 
         // anna signs in on B with the password that A checks; a wrong one is refused.
         Assert.Equal(HttpStatusCode.Unauthorized, (await _hosts.Client(addressB).PostAsJsonAsync("/Users/AuthenticateByName", new { Username = "anna", Pw = "falsch-123" })).StatusCode);

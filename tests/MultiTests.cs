@@ -282,9 +282,11 @@ public class MultiTests
     [Fact]
     public async Task TheWatchersMinuteChecksDuePeersAndReportsAnOutageOnce()
     {
+        using var smtp = new SmtpSink();
         await using var host = await TestHost.StartAsync();
         var paths = host.Services.GetRequiredService<IApplicationPaths>();
         var admin = await host.SignInAsync();
+        await admin.PostJsonAsync("/BetterJellyfin/Mail/Settings", new { Host = "127.0.0.1", smtp.Port, Encryption = "none", FromAddress = "jf@example.com", AdminAddress = "boss@example.com", ServerName = "Kino" });
         await admin.PostJsonAsync("/BetterJellyfin/Multi/Admin/Settings", Settings());
         MultiStore.Update(paths, d =>
         {
@@ -309,5 +311,8 @@ public class MultiTests
         var audit = await admin.GetJsonAsync("/BetterJellyfin/Multi/Admin/Audit");
         Assert.Single(audit.AsArray(), e => e!["Type"]!.GetValue<string>() == "instance.alert");
         Assert.Contains(audit.AsArray(), e => e!["Type"]!.GetValue<string>() == "startup.check");
+        Assert.Contains("nicht erreichbar", await smtp.WaitAsync("boss@example.com"));
+        await Task.Delay(500);
+        Assert.Single(smtp.Mails);
     }
 }
