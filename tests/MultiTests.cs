@@ -303,6 +303,9 @@ public class MultiTests
         var peer = MultiStore.Read(paths).Instances.Single();
         Assert.Equal("offline", peer.Status);
         Assert.True(peer.OutageMailed);
+        // The health ping (every HealthSeconds) asks the peer's Hello without a new DNS lookup.
+        await (Task)typeof(MultiWatcher).GetMethod("HealthAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(watcher, null)!;
+        Assert.NotNull(MultiStore.Read(paths).Instances.Single().LastHealth);
 
         // Due again (its check is older than DnsMinutes): still offline, no second notice.
         MultiStore.Update(paths, d => d.Instances[0].LastCheck = DateTime.UtcNow.AddHours(-1));
