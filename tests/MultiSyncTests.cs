@@ -199,6 +199,9 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         // The imported channel plays from B through A's live stream address.
         var playlist = Directory.GetFiles(Path.Combine(_hosts.A.DataPath, "plugins", "configurations", "BetterJellyfin"), "livetv-*.m3u").Single();
         var url = new Uri(File.ReadAllLines(playlist).Single(l => l.StartsWith("http", StringComparison.Ordinal)));
+        var head = await _hosts.AdminA.SendAsync(new HttpRequestMessage(HttpMethod.Head, url.PathAndQuery));
+        Assert.Equal((HttpStatusCode.OK, "video/mp2t"), (head.StatusCode, head.Content.Headers.ContentType?.MediaType));
+
         // A live stream has no end: the first bytes are read, then the client goes.
         using var live = await _hosts.AdminA.GetAsync(url.PathAndQuery, HttpCompletionOption.ResponseHeadersRead);
         var got = new byte[eins.Length];

@@ -49,6 +49,7 @@ public static class MultiFirewall
         new("GET", "/BetterJellyfin/Multi/Peer/LiveGuide", true),
         new("GET", "/BetterJellyfin/Multi/Peer/LiveImage", true, IdSuffix: true),
         new("GET", "/BetterJellyfin/Multi/Peer/LiveStream", true, IdSuffix: true),
+        new("HEAD", "/BetterJellyfin/Multi/Peer/LiveStream", true, IdSuffix: true),
         new("GET", "/BetterJellyfin/Multi/Peer/Media", true, IdSuffix: true),
         new("HEAD", "/BetterJellyfin/Multi/Peer/Media", true, IdSuffix: true),
     ];
