@@ -282,9 +282,11 @@ public class MultiTests
     [Fact]
     public async Task TheWatchersMinuteChecksDuePeersAndReportsAnOutageOnce()
     {
+        using var smtp = new SmtpSink();
         await using var host = await TestHost.StartAsync();
         var paths = host.Services.GetRequiredService<IApplicationPaths>();
         var admin = await host.SignInAsync();
+        await admin.PostJsonAsync("/BetterJellyfin/Mail/Settings", new { Host = "127.0.0.1", smtp.Port, Encryption = "none", FromAddress = "jf@example.com", AdminAddress = "boss@example.com", ServerName = "Kino" });
         await admin.PostJsonAsync("/BetterJellyfin/Multi/Admin/Settings", Settings());
         MultiStore.Update(paths, d =>
         {
@@ -301,6 +303,9 @@ public class MultiTests
         var peer = MultiStore.Read(paths).Instances.Single();
         Assert.Equal("offline", peer.Status);
         Assert.True(peer.OutageMailed);
+        // The health ping (every HealthSeconds) asks the peer's Hello without a new DNS lookup.
+        await (Task)typeof(MultiWatcher).GetMethod("HealthAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(watcher, null)!;
+        Assert.NotNull(MultiStore.Read(paths).Instances.Single().LastHealth);
 
         // Due again (its check is older than DnsMinutes): still offline, no second notice.
         MultiStore.Update(paths, d => d.Instances[0].LastCheck = DateTime.UtcNow.AddHours(-1));
@@ -309,5 +314,8 @@ public class MultiTests
         var audit = await admin.GetJsonAsync("/BetterJellyfin/Multi/Admin/Audit");
         Assert.Single(audit.AsArray(), e => e!["Type"]!.GetValue<string>() == "instance.alert");
         Assert.Contains(audit.AsArray(), e => e!["Type"]!.GetValue<string>() == "startup.check");
+        Assert.Contains("nicht erreichbar", await smtp.WaitAsync("boss@example.com"));
+        await Task.Delay(500);
+        Assert.Single(smtp.Mails);
     }
 }
