@@ -102,6 +102,20 @@ public class MultiCatalogTests : IClassFixture<PairedHosts>
     }
 
     [Fact]
+    public async Task TheMediaPageListsThePeersAndTheStatusIsPolled()
+    {
+        Assert.True((await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Media/Settings", new { enabled = true }))["ok"]!.GetValue<bool>());
+        var page = await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Media/Multi");
+        Assert.Contains(page["instances"]!.AsArray(), i => i!["id"]!.GetValue<string>() == _hosts.IdB && i["paired"]!.GetValue<bool>());
+        // B keeps its figures to itself until it shares them.
+        var stats = await _hosts.AdminA.GetJsonAsync($"/BetterJellyfin/Media/Multi/{_hosts.IdB}/Stats");
+        Assert.Equal("Diese Instanz gibt ihre Kennzahlen nicht frei.", stats["message"]!.GetValue<string>());
+        var status = await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/OriginStatus");
+        Assert.True(status["enabled"]!.GetValue<bool>());
+        Assert.Equal(60, status["every"]!.GetValue<int>());
+    }
+
+    [Fact]
     public void ThePlanPrefersTheOwnCopyAndPinsEachSource()
     {
         var movie = new MultiCatalogItem { Id = "a1", Type = "movie", Title = "Film", Year = 2020, Imdb = "tt0000042" };

@@ -7,6 +7,8 @@ public class ServerApplicationHostStandIn
 
     public bool CoreStartupHasCompleted => true;
 
+    public string ApplicationVersionString => "12.1.0";
+
     public int HttpPort { get; set; } = 8096;
 
     public int HttpsPort { get; set; } = 8920;
