@@ -98,6 +98,9 @@ public class MultiCatalogTests : IClassFixture<PairedHosts>
 
         // B's figures reach A only while B shares its stats.
         Assert.Null((await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/Profile/" + _hosts.IdB))["profile"]);
+        // The pull keeps B's logo (its default icon in B's colours), which anyone may fetch from A.
+        var logo = await _hosts.Client(_hosts.A.Address.ToString()).GetAsync("/BetterJellyfin/InstanceLogo/" + _hosts.IdB);
+        Assert.Contains("#9b5de5", await logo.Content.ReadAsStringAsync());
         Assert.NotNull((await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/Stats"))["Volumes"]);
     }
 
@@ -110,6 +113,9 @@ public class MultiCatalogTests : IClassFixture<PairedHosts>
         // B keeps its figures to itself until it shares them.
         var stats = await _hosts.AdminA.GetJsonAsync($"/BetterJellyfin/Media/Multi/{_hosts.IdB}/Stats");
         Assert.Equal("Diese Instanz gibt ihre Kennzahlen nicht frei.", stats["message"]!.GetValue<string>());
+        var own = await LibraryAsync(_hosts.AdminA, "Eigene", Directory.CreateDirectory(Path.Combine(_hosts.A.DataPath, "own")).FullName);
+        Assert.True((await _hosts.AdminA.PostJsonAsync($"/BetterJellyfin/Media/Library/{own}/Scan"))["ok"]!.GetValue<bool>());
+        Assert.False((await _hosts.AdminA.PostJsonAsync($"/BetterJellyfin/Media/Library/{Guid.NewGuid():N}/Scan"))["ok"]!.GetValue<bool>());
         var status = await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/OriginStatus");
         Assert.True(status["enabled"]!.GetValue<bool>());
         Assert.Equal(60, status["every"]!.GetValue<int>());
