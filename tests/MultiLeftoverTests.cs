@@ -1,0 +1,77 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Jellyfin.Plugin.BetterJellyfin.Host;
+using Jellyfin.Plugin.BetterJellyfin.Services;
+
+namespace Jellyfin.Plugin.BetterJellyfin.Tests;
+
+/// <summary>Peer routes of the paired hosts that no plugin path calls in the tests elsewhere: B answers a call signed as A.</summary>
+public class MultiLeftoverTests : IClassFixture<PairedHosts>
+{
+    private const string Admin = "/BetterJellyfin/Multi/Admin/";
+    private readonly PairedHosts _hosts;
+
+    public MultiLeftoverTests(PairedHosts hosts) => _hosts = hosts;
+
+    /// <summary>A GET to B signed as A's MultiClient signs it, with A's pair secret from A's data folder.</summary>
+    private Task<HttpResponseMessage> AsAAsync(string path)
+    {
+        var paths = new ServerPaths(_hosts.A.DataPath);
+        var data = MultiStore.Read(paths);
+        var b = data.Instances.Single(i => i.Id == _hosts.IdB);
+        var (key, time, nonce) = (b.InviteId.Length > 0 ? b.InviteId : data.InstanceId, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Guid.NewGuid().ToString("N"));
+        var signature = MultiSigning.Sign(MultiSecrets.Unprotect(paths, b.Secret)!, "GET", path, string.Empty, time, nonce, key, b.Id, MultiSigning.BodyHash(null));
+        var request = new HttpRequestMessage(HttpMethod.Get, path);
+        foreach (var (name, value) in new[] { ("Instance", key), ("Target", b.Id), ("Time", time.ToString()), ("Nonce", nonce), ("Signature", signature) })
+        {
+            request.Headers.Add("X-BJ-" + name, value);
+        }
+
+        return _hosts.Client("https://127.0.0.1:" + _hosts.PortB).SendAsync(request);
+    }
+
+    [Fact]
+    public async Task AWishForwardedToThePeerIsListedThereForItsSender()
+    {
+        var (radarrApp, radarr) = await StandIns.StartAsync("radarr");
+        await using var _ = radarrApp;
+        await _hosts.AdminB.PostJsonAsync("/BetterJellyfin/Arr/radarr", new { Name = "Filme", Url = radarr.ToString().TrimEnd('/'), ApiKey = "radarr-key" });
+        foreach (var target in new[] { "wishlist", "downloads" })
+        {
+            Assert.True((await _hosts.AdminA.PostJsonAsync(Admin + "ShareRequests/Send/" + _hosts.IdB, new { Kind = "feature", Target = target }))["ok"]!.GetValue<bool>());
+            var request = (await _hosts.AdminB.GetJsonAsync(Admin + "ShareRequests"))["incoming"]!.AsArray().Last()!["id"]!.GetValue<string>();
+            Assert.True((await _hosts.AdminB.PostJsonAsync($"{Admin}ShareRequests/Decide/{_hosts.IdA}/{request}", new { Approve = true }))["ok"]!.GetValue<bool>());
+        }
+
+        await _hosts.AdminA.PostJsonAsync(Admin + "Instances/" + _hosts.IdB + "/Test");
+        var id = (await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Wishlist/Seerr", new { Type = "Movie", Title = "Ronin", Year = 1998, Tmdb = "8195", TargetInstance = _hosts.IdB }))["wish"]!["Id"]!.GetValue<string>();
+        await _hosts.AdminA.PostAsJsonAsync($"/BetterJellyfin/Wishlist/{id}/Note", new { Note = "In 4K" });
+
+        JsonNode? wishes = null;
+        for (var i = 0; i < 100 && wishes is not JsonArray { Count: > 0 }; i++, await Task.Delay(100))
+        {
+            wishes = JsonNode.Parse(await (await AsAAsync("/BetterJellyfin/Multi/Peer/Wishes")).Content.ReadAsStringAsync());
+        }
+
+        var row = wishes!.AsArray().Single()!;
+        Assert.Equal(("Movie", "Ronin", "open"), (row["Type"]!.GetValue<string>(), row["Title"]!.GetValue<string>(), row["Status"]!.GetValue<string>()));
+    }
+
+    [Fact]
+    public async Task TheProfileListsTheImageOfASharedLibraryAndThePeerGetsIt()
+    {
+        var media = Directory.CreateDirectory(Path.Combine(_hosts.B.DataPath, "bilder")).FullName;
+        byte[] jpg = [0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3];
+        File.WriteAllBytes(Path.Combine(media, "folder.jpg"), jpg);
+        (await _hosts.AdminB.PostAsync($"/Library/VirtualFolders?name=Bilder&collectionType=movies&refreshLibrary=true&paths={Uri.EscapeDataString(media)}", null)).EnsureSuccessStatusCode();
+        var library = (await _hosts.AdminB.GetJsonAsync(Admin + "Merged"))["local"]!.AsArray().Single(l => l!["name"]!.GetValue<string>() == "Bilder")!["id"]!.GetValue<string>();
+        var image = "/BetterJellyfin/Multi/Peer/LibraryImage/" + library;
+        Assert.Equal(HttpStatusCode.NotFound, (await AsAAsync(image)).StatusCode);
+
+        await _hosts.AdminB.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Share", new { ShareOut = new[] { library } });
+        var profile = JsonNode.Parse(await (await AsAAsync("/BetterJellyfin/Multi/Peer/Profile")).Content.ReadAsStringAsync())!;
+        Assert.Equal(library, profile["Images"]!.AsArray().Single()!["Id"]!.GetValue<string>());
+        Assert.Equal(jpg, await (await AsAAsync(image)).Content.ReadAsByteArrayAsync());
+    }
+}
