@@ -74,4 +74,37 @@ public class MultiLeftoverTests : IClassFixture<PairedHosts>
         Assert.Equal(library, profile["Images"]!.AsArray().Single()!["Id"]!.GetValue<string>());
         Assert.Equal(jpg, await (await AsAAsync(image)).Content.ReadAsByteArrayAsync());
     }
+
+    [Fact]
+    public async Task ASeriesEpisodeFromTwoPeersOffersBothAsSources()
+    {
+        // A third host, Gamma, pairs with A; B and Gamma each share the same episode.
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static;
+        var dir = (string)typeof(PairedHosts).GetField("_dir", flags)!.GetValue(_hosts)!;
+        var port = (int)typeof(PairedHosts).GetMethod("FreePort", flags)!.Invoke(null, null)!;
+        using var c = await HostProcess.StartAsync("https://localhost:" + port, new Dictionary<string, string> { ["SSL_CERT_FILE"] = Path.Combine(dir, "ca.pem") }, "--Kestrel:Certificates:Default:Path", Path.Combine(dir, "localhost.pfx"), "--Kestrel:Certificates:Default:Password", "pw");
+        var adminC = await _hosts.SignInAsync("https://127.0.0.1:" + port);
+        await adminC.PostJsonAsync(Admin + "Settings", PairedHosts.Settings("Gamma", port));
+        var idC = (await adminC.GetJsonAsync(Admin + "State"))["InstanceId"]!.GetValue<string>();
+        var code = (await _hosts.AdminA.PostJsonAsync(Admin + "Instances", new { Name = "Gamma", Url = "https://localhost:" + port, AllowLoopback = true, TrustDnsIps = true }))["code"]!.GetValue<string>();
+        Assert.True((await adminC.PostJsonAsync(Admin + "Instances/Import", new { Code = code, AllowLoopback = true }))["ok"]!.GetValue<bool>());
+        foreach (var (host, admin, id) in new[] { (_hosts.B, _hosts.AdminB, _hosts.IdB), (c, adminC, idC) })
+        {
+            var media = Path.Combine(host.DataPath, "serien");
+            AdminTests.Video(media, "Show (2020)/Season 01/Show S01E01.mkv");
+            File.WriteAllText(Path.Combine(media, "Show (2020)", "tvshow.nfo"), "<tvshow><title>Show</title><year>2020</year><uniqueid type=\"tvdb\">4711</uniqueid></tvshow>");
+            (await admin.PostAsync($"/Library/VirtualFolders?name=Serien&collectionType=tvshows&refreshLibrary=true&paths={Uri.EscapeDataString(media)}", null)).EnsureSuccessStatusCode();
+            var library = (await admin.GetJsonAsync(Admin + "Merged"))["local"]!.AsArray().Single(l => l!["name"]!.GetValue<string>() == "Serien")!["id"]!.GetValue<string>();
+            await admin.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Share", new { ShareOut = new[] { library } });
+            await _hosts.AdminA.PostJsonAsync($"{Admin}Instances/{id}/Share", new { Import = true });
+        }
+
+        // A mirrors the episode with a version pinned to each source and scans the mirror.
+        Assert.True((await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Media/Multi/Sync"))["ok"]!.GetValue<bool>());
+        var mirror = Path.Combine(_hosts.A.DataPath, "data", "betterjellyfin-shared", "Shows");
+        (await _hosts.AdminA.PostAsync($"/Library/VirtualFolders?name=Geteilt&collectionType=tvshows&refreshLibrary=true&paths={Uri.EscapeDataString(mirror)}", null)).EnsureSuccessStatusCode();
+        var series = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Single(i => i!["Type"]!.GetValue<string>() == "Series")!["Id"]!.GetValue<string>();
+        var sources = await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/SeriesSources/" + series);
+        Assert.Equal("{\"choices\":true,\"local\":false,\"instances\":[\"Beta\",\"Gamma\"],\"episodes\":1}", sources.ToJsonString());
+    }
 }
