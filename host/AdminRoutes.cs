@@ -1,6 +1,7 @@
 // The server's routes for libraries, live TV, scheduled tasks and accounts, in their plainest form: add a library
 // (as the dashboard does), add a live TV tuner and a listings provider, run a scheduled task by its key (awaited,
-// so the caller sees it done), make an account and give it a profile image.
+// so the caller sees it done; its end is published as the server's task worker does), make an account and give it
+// a profile image.
 using MediaBrowser.Model.Configuration;
 using MediaBrowser.Model.Entities;
 using MediaBrowser.Model.Tasks;
@@ -48,14 +49,25 @@ public static class AdminRoutes
         app.MapPost("/LiveTv/ListingProviders", async (MediaBrowser.Model.LiveTv.ListingsProviderInfo body, ListingsManagerStandIn listings) =>
             Results.Json(await listings.SaveListingProvider(body, false, false).ConfigureAwait(false), ServerRoutes.Json)).RequireAuthorization("RequiresElevation");
 
-        app.MapPost("/ScheduledTasks/Running/{key}", async (string key, HostParts parts) =>
+        app.MapPost("/ScheduledTasks/Running/{key}", async (string key, HostParts parts, MediaBrowser.Controller.Events.IEventManager events) =>
         {
             if (parts.Of<IScheduledTask>().FirstOrDefault(t => t.Key == key) is not { } task)
             {
                 return Results.NotFound();
             }
 
-            await task.ExecuteAsync(new Progress<double>(), CancellationToken.None).ConfigureAwait(false);
+            var result = new TaskResult { Key = task.Key, Name = task.Name, StartTimeUtc = DateTime.UtcNow, Status = TaskCompletionStatus.Completed };
+            try
+            {
+                await task.ExecuteAsync(new Progress<double>(), CancellationToken.None).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                (result.Status, result.ErrorMessage) = (TaskCompletionStatus.Failed, e.Message);
+            }
+
+            result.EndTimeUtc = DateTime.UtcNow;
+            await events.PublishAsync(new TaskCompletionEventArgs(StandIn<IScheduledTaskWorker>.Of(new TaskWorker(task)), result)).ConfigureAwait(false);
             return Results.NoContent();
         }).RequireAuthorization("RequiresElevation");
     }

@@ -7,9 +7,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Jellyfin.Plugin.BetterJellyfin.Services;
 using MediaBrowser.Common.Configuration;
-using MediaBrowser.Controller.Events;
 using MediaBrowser.Controller.Library;
-using MediaBrowser.Model.Tasks;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Tests;
 
@@ -270,14 +268,13 @@ public class MailTests
     }
 
     [Fact]
-    public async Task PasswordChangeLockOutAndFailedTaskAreMailed()
+    public async Task PasswordChangeAndLockOutAreMailed()
     {
         using var smtp = new SmtpSink();
         await using var host = await TestHost.StartAsync();
         var admin = await ReadyAsync(host, smtp);
         var (id, _) = await host.UserAsync("carl");
         await admin.PostJsonAsync(R + "Users/" + id.ToString("N"), new { Email = "carl@example.com" });
-        var events = host.Services.GetRequiredService<IEventManager>();
 
         (await admin.PostAsJsonAsync($"/Users/{id:N}/Password", new { NewPw = "neu-pw" })).EnsureSuccessStatusCode();
         Assert.Contains("Dein Passwort wurde geändert.", await smtp.WaitAsync("carl@example.com"));
@@ -289,9 +286,35 @@ public class MailTests
 
         Assert.Contains("gesperrt", await smtp.WaitAsync("carl@example.com", "fehlgeschlagenen Anmeldungen"));
         Assert.Contains("Konto carl wurde gesperrt", await smtp.WaitAsync("boss@example.com", "gesperrt"));
+    }
 
-        await events.PublishAsync(new TaskCompletionEventArgs(null!, new TaskResult { Name = "Bibliothek", Status = TaskCompletionStatus.Failed, ErrorMessage = "Platte voll" }));
-        Assert.Contains("Platte voll", await smtp.WaitAsync("boss@example.com", "Aufgabe Bibliothek fehlgeschlagen"));
+    [Fact]
+    public async Task AFailedTaskRunIsMailedAndPushedAndASuccessfulOneSendsNothing()
+    {
+        using var smtp = new SmtpSink();
+        var (receiver, address) = await StandIns.StartAsync("push");
+        await using var _ = receiver;
+        await using var host = await TestHost.StartAsync();
+        var admin = await ReadyAsync(host, smtp);
+        await admin.PostJsonAsync("/BetterJellyfin/Push", new { Kind = "ntfy", Url = address + "ntfy/kino", Events = new[] { "adminTaskFailed" } });
+        await AdminTests.Configure(admin, c => { c["CinemaYouTubeDownload"] = true; c["CinemaYtDlpPath"] = AdminTests.YtDlp(); });
+        (await admin.PostAsync("/ScheduledTasks/Running/BetterJellyfinMergeVersions", null)).EnsureSuccessStatusCode();
+
+        // The trailer folder is taken by a file: the download of the sound trailers fails.
+        var folder = Path.Combine(host.DataPath, "data", "BetterJellyfin", "Trailers");
+        Directory.CreateDirectory(Path.GetDirectoryName(folder)!);
+        File.WriteAllText(folder, "kein Ordner");
+        (await admin.PostAsync("/ScheduledTasks/Running/BetterJellyfinTrailerDownload", null)).EnsureSuccessStatusCode();
+        Assert.Contains(folder, await smtp.WaitAsync("boss@example.com", "Aufgabe Kino-Trailer von YouTube laden fehlgeschlagen"));
+        var http = new HttpClient { BaseAddress = address };
+        JsonArray got = new();
+        for (var i = 0; i < 50 && got.Count == 0; i++, await Task.Delay(100))
+        {
+            got = (await http.GetFromJsonAsync<JsonArray>("/received"))!;
+        }
+
+        Assert.Contains("Kino-Trailer von YouTube laden", got.Single()!["body"]!.GetValue<string>());
+        Assert.Single(smtp.Mails);
     }
 
     [Fact]
