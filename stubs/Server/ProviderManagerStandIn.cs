@@ -1,7 +1,7 @@
 // Stand-in of the server's IProviderManager for the example host: a queued refresh reads the item's file again
-// (runtime and streams with ffprobe) and raises ItemUpdated, as the server's refresh does; a remote search finds
-// nothing, as the providers are not reached from here. Only the members the plugin calls; any other member throws
-// NotSupportedException through StandIn<T>.
+// (runtime and streams with ffprobe) and raises ItemUpdated, as the server's refresh does; an image is written to
+// its path; a remote search finds nothing, as the providers are not reached from here. Only the members the plugin
+// calls; any other member throws NotSupportedException through StandIn<T>.
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.Providers;
@@ -49,6 +49,14 @@ public class ProviderManagerStandIn(LibraryManagerStandIn library)
 
         await library.UpdateItemAsync(item, item.GetParent(), ItemUpdateType.MetadataImport, cancellationToken).ConfigureAwait(false);
         return ItemUpdateType.MetadataImport;
+    }
+
+    /// <summary>Writes the image to the path, its folder made first, as the server's image saver does.</summary>
+    public async Task SaveImage(Stream source, string mimeType, string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        await using var file = File.Create(path);
+        await source.CopyToAsync(file).ConfigureAwait(false);
     }
 
     /// <summary>The remote metadata providers (TMDb and the like) are not reached from here: none answers, so a
