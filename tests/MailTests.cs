@@ -318,7 +318,7 @@ public class MailTests
     }
 
     [Fact]
-    public async Task PushTargetsAreSavedTestedNotifiedOnceAndDeleted()
+    public async Task PushTargetsAreSavedListedTestedNotifiedOnceAndDeleted()
     {
         var (receiver, address) = await StandIns.StartAsync("push");
         await using var _ = receiver;
@@ -337,6 +337,12 @@ public class MailTests
 
         var renamed = await admin.PostJsonAsync("/BetterJellyfin/Push", new { Id = ids["webhook"], Kind = "webhook", Name = "Hook 2", Url = "http://127.0.0.1/…", Events = new[] { "adminTaskFailed" } });
         Assert.Equal("Hook 2", renamed["name"]!.GetValue<string>());
+        // The list shows the four targets, the discord and webhook addresses masked, with the kinds and events to choose.
+        var listed = await admin.GetJsonAsync("/BetterJellyfin/Push");
+        Assert.Equal(4, listed["targets"]!.AsArray().Count);
+        Assert.All(listed["targets"]!.AsArray().Where(t => t!["kind"]!.GetValue<string>() is "discord" or "webhook"), t => Assert.Equal("http://127.0.0.1/…", t!["url"]!.GetValue<string>()));
+        Assert.Equal(PushCenter.Kinds, listed["kinds"]!.AsArray().Select(k => k!.GetValue<string>()));
+        Assert.Contains(listed["events"]!.AsArray(), e => e!["Key"]!.GetValue<string>() == "adminTaskFailed");
         Assert.True((await admin.PostJsonAsync($"/BetterJellyfin/Push/{ids["gotify"]}/Test"))["ok"]!.GetValue<bool>());
 
         var paths = Paths(host);
@@ -361,6 +367,7 @@ public class MailTests
         Assert.DoesNotContain(PushStore.Read(paths), c => c.Kind == "discord");
         var (_, user) = await host.UserAsync("dora");
         Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync($"/BetterJellyfin/Push/{ids["gotify"]}/Test", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/BetterJellyfin/Push")).StatusCode);
     }
 
     [Theory]

@@ -37,6 +37,11 @@ public class PushController : ControllerBase
         chatId = c.ChatId, events = c.Events, lastSent = c.LastSent, lastError = c.LastError,
     };
 
+    /// <summary>Listet die gespeicherten Ziele (Adressen verdeckt) mit den wählbaren Diensten und Ereignissen.</summary>
+    [HttpGet]
+    public ActionResult<object> List()
+        => new { targets = Services.PushStore.Read(_paths).Select(View), kinds = Services.PushCenter.Kinds, events = Services.PushCenter.Events };
+
     /// <summary>Legt ein Ziel an oder ändert es.</summary>
     [HttpPost]
     public ActionResult<object> Save([FromBody] PushChannelBody body)
