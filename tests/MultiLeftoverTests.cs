@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
-using Jellyfin.Plugin.BetterJellyfin.Host;
-using Jellyfin.Plugin.BetterJellyfin.Services;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Tests;
 
@@ -13,23 +11,6 @@ public class MultiLeftoverTests : IClassFixture<PairedHosts>
     private readonly PairedHosts _hosts;
 
     public MultiLeftoverTests(PairedHosts hosts) => _hosts = hosts;
-
-    /// <summary>A GET to B signed as A's MultiClient signs it, with A's pair secret from A's data folder.</summary>
-    private Task<HttpResponseMessage> AsAAsync(string path)
-    {
-        var paths = new ServerPaths(_hosts.A.DataPath);
-        var data = MultiStore.Read(paths);
-        var b = data.Instances.Single(i => i.Id == _hosts.IdB);
-        var (key, time, nonce) = (b.InviteId.Length > 0 ? b.InviteId : data.InstanceId, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Guid.NewGuid().ToString("N"));
-        var signature = MultiSigning.Sign(MultiSecrets.Unprotect(paths, b.Secret)!, "GET", path, string.Empty, time, nonce, key, b.Id, MultiSigning.BodyHash(null));
-        var request = new HttpRequestMessage(HttpMethod.Get, path);
-        foreach (var (name, value) in new[] { ("Instance", key), ("Target", b.Id), ("Time", time.ToString()), ("Nonce", nonce), ("Signature", signature) })
-        {
-            request.Headers.Add("X-BJ-" + name, value);
-        }
-
-        return _hosts.Client("https://127.0.0.1:" + _hosts.PortB).SendAsync(request);
-    }
 
     [Fact]
     public async Task AWishForwardedToThePeerIsListedThereForItsSender()
@@ -51,7 +32,7 @@ public class MultiLeftoverTests : IClassFixture<PairedHosts>
         JsonNode? wishes = null;
         for (var i = 0; i < 100 && wishes is not JsonArray { Count: > 0 }; i++, await Task.Delay(100))
         {
-            wishes = JsonNode.Parse(await (await AsAAsync("/BetterJellyfin/Multi/Peer/Wishes")).Content.ReadAsStringAsync());
+            wishes = JsonNode.Parse(await (await _hosts.AsAAsync("/BetterJellyfin/Multi/Peer/Wishes")).Content.ReadAsStringAsync());
         }
 
         var row = wishes!.AsArray().Single()!;
@@ -67,18 +48,18 @@ public class MultiLeftoverTests : IClassFixture<PairedHosts>
         (await _hosts.AdminB.PostAsync($"/Library/VirtualFolders?name=Bilder&collectionType=movies&refreshLibrary=true&paths={Uri.EscapeDataString(media)}", null)).EnsureSuccessStatusCode();
         var library = (await _hosts.AdminB.GetJsonAsync(Admin + "Merged"))["local"]!.AsArray().Single(l => l!["name"]!.GetValue<string>() == "Bilder")!["id"]!.GetValue<string>();
         var image = "/BetterJellyfin/Multi/Peer/LibraryImage/" + library;
-        Assert.Equal(HttpStatusCode.NotFound, (await AsAAsync(image)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await _hosts.AsAAsync(image)).StatusCode);
 
         await _hosts.AdminB.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Share", new { ShareOut = new[] { library } });
-        var profile = JsonNode.Parse(await (await AsAAsync("/BetterJellyfin/Multi/Peer/Profile")).Content.ReadAsStringAsync())!;
+        var profile = JsonNode.Parse(await (await _hosts.AsAAsync("/BetterJellyfin/Multi/Peer/Profile")).Content.ReadAsStringAsync())!;
         Assert.Equal(library, profile["Images"]!.AsArray().Single()!["Id"]!.GetValue<string>());
-        Assert.Equal(jpg, await (await AsAAsync(image)).Content.ReadAsByteArrayAsync());
+        Assert.Equal(jpg, await (await _hosts.AsAAsync(image)).Content.ReadAsByteArrayAsync());
     }
 
     [Fact]
-    public async Task ASeriesEpisodeFromTwoPeersOffersBothAsSources()
+    public async Task ASeriesEpisodeFromTwoPeersOffersBothAsSourcesAndIsPartialWhenOneIsDown()
     {
-        // A third host, Gamma, pairs with A; B and Gamma each share the same episode.
+        // A third host, Gamma, pairs with A; B and Gamma each share the same episode, Gamma a second one too.
         var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static;
         var dir = (string)typeof(PairedHosts).GetField("_dir", flags)!.GetValue(_hosts)!;
         var port = (int)typeof(PairedHosts).GetMethod("FreePort", flags)!.Invoke(null, null)!;
@@ -92,6 +73,11 @@ public class MultiLeftoverTests : IClassFixture<PairedHosts>
         {
             var media = Path.Combine(host.DataPath, "serien");
             AdminTests.Video(media, "Show (2020)/Season 01/Show S01E01.mkv");
+            if (host == c)
+            {
+                AdminTests.Video(media, "Show (2020)/Season 01/Show S01E02.mkv");
+            }
+
             File.WriteAllText(Path.Combine(media, "Show (2020)", "tvshow.nfo"), "<tvshow><title>Show</title><year>2020</year><uniqueid type=\"tvdb\">4711</uniqueid></tvshow>");
             (await admin.PostAsync($"/Library/VirtualFolders?name=Serien&collectionType=tvshows&refreshLibrary=true&paths={Uri.EscapeDataString(media)}", null)).EnsureSuccessStatusCode();
             var library = (await admin.GetJsonAsync(Admin + "Merged"))["local"]!.AsArray().Single(l => l!["name"]!.GetValue<string>() == "Serien")!["id"]!.GetValue<string>();
@@ -106,5 +92,17 @@ public class MultiLeftoverTests : IClassFixture<PairedHosts>
         var series = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Single(i => i!["Type"]!.GetValue<string>() == "Series")!["Id"]!.GetValue<string>();
         var sources = await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/SeriesSources/" + series);
         Assert.Equal("{\"choices\":true,\"local\":false,\"instances\":[\"Beta\",\"Gamma\"],\"episodes\":1}", sources.ToJsonString());
+
+        // Gamma stops: the episode only it offers is offline, the one Beta offers too is partial.
+        c.Dispose();
+        foreach (var id in new[] { _hosts.IdB, idC })
+        {
+            await _hosts.AdminA.PostJsonAsync(Admin + "Instances/" + id + "/Test");
+        }
+
+        var episodes = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "Episode").ToDictionary(i => i!["Name"]!.GetValue<string>(), i => i!["Id"]!.GetValue<string>());
+        var status = await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/OriginStatus");
+        Assert.Equal(("Gamma", "Gamma"), (status["offline"]![episodes["Show S01E02"]]!.GetValue<string>(), status["partial"]![episodes["Show S01E01"]]!.GetValue<string>()));
+        Assert.Null(status["offline"]![episodes["Show S01E01"]]);
     }
 }

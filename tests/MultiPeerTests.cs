@@ -4,6 +4,8 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
+using Jellyfin.Plugin.BetterJellyfin.Host;
+using Jellyfin.Plugin.BetterJellyfin.Services;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Tests;
 
@@ -124,6 +126,23 @@ public sealed class PairedHosts : IAsyncLifetime
         Assert.True(made["ok"]!.GetValue<bool>(), made.ToJsonString());
         var imported = await AdminB.PostJsonAsync("/BetterJellyfin/Multi/Admin/Instances/Import", new { Code = made["code"]!.GetValue<string>(), AllowLoopback = true });
         Assert.True(imported["ok"]!.GetValue<bool>(), imported.ToJsonString());
+    }
+
+    /// <summary>A GET to B signed as A's MultiClient signs it, with A's pair secret from A's data folder.</summary>
+    public Task<HttpResponseMessage> AsAAsync(string path)
+    {
+        var paths = new ServerPaths(A.DataPath);
+        var data = MultiStore.Read(paths);
+        var b = data.Instances.Single(i => i.Id == IdB);
+        var (key, time, nonce) = (b.InviteId.Length > 0 ? b.InviteId : data.InstanceId, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Guid.NewGuid().ToString("N"));
+        var signature = MultiSigning.Sign(MultiSecrets.Unprotect(paths, b.Secret)!, "GET", path, string.Empty, time, nonce, key, b.Id, MultiSigning.BodyHash(null));
+        var request = new HttpRequestMessage(HttpMethod.Get, path);
+        foreach (var (name, value) in new[] { ("Instance", key), ("Target", b.Id), ("Time", time.ToString()), ("Nonce", nonce), ("Signature", signature) })
+        {
+            request.Headers.Add("X-BJ-" + name, value);
+        }
+
+        return Client("https://127.0.0.1:" + PortB).SendAsync(request);
     }
 
     public static JsonNode Instance(JsonNode state, string id) => state["Instances"]!.AsArray().Single(i => i!["Id"]!.GetValue<string>() == id)!;

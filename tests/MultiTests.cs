@@ -35,6 +35,17 @@ public class MultiTests
         };
     }
 
+    [Fact]
+    public void ATitleIsOfflineOnlyWhenAllItsVersionsAreDown()
+    {
+        // The plain file "t" carries its first source's tag; that source down, its version on B still plays: partial.
+        var state = MultiOffline.Compute(
+            [new("t", "Movie", "bj-origin-c"), new("tb", "Movie", "bj-origin-b", "t"), new("tc", "Movie", "bj-origin-c", "t"), new("u", "Movie", "bj-origin-c")],
+            new Dictionary<string, string> { ["bj-origin-c"] = "Gamma" });
+        Assert.Equal(["tc", "u"], state.Offline.Keys.Order());
+        Assert.Equal("Gamma", state.Partial["t"]);
+    }
+
     [Theory]
     [InlineData("ok", 200)]
     [InlineData("unsigned", 401)]

@@ -74,9 +74,9 @@ namespace Jellyfin.Plugin.BetterJellyfin.Services
             {
                 var e = g.ToList();
                 var names = e.Select(i => Down(i)).OfType<string>().Distinct(StringComparer.Ordinal).ToList();
-                // Each unreachable version is marked on its own id as well, whatever the group
-                // result.
-                foreach (var i in e) if (Down(i) is { } n) Carrier[i.Id] = n;
+                // Each unreachable alternate version is marked on its own id as well, whatever the
+                // group result; the primary's id is the group's key and gets the group result.
+                foreach (var i in e) if (Down(i) is { } n && i.Id != g.Key) Carrier[i.Id] = n;
                 var all = e.All(m => Down(m) is not null);
                 downBy[g.Key] = (all, names);
                 // Full mark only when every version is down. Versions from nodes "A" and "B" give
@@ -140,6 +140,8 @@ namespace Jellyfin.Plugin.BetterJellyfin.Services
                 IncludeItemTypes = [BaseItemKind.Movie, BaseItemKind.Episode],
                 Recursive = true,
                 IsVirtualItem = false,
+                // Alternate versions too: a title with one reachable version gets only a partial mark.
+                IncludeAlternateVersions = true,
             };
             var computed = Compute(library.GetItemList(q)
                 .Select(i => new MultiOfflineItem(
