@@ -171,16 +171,19 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
     [Fact]
     public async Task APeersSharedChannelsAreImportedAsTunerAndGuideAndPlayThroughItsStream()
     {
-        // B has an M3U tuner with two channels and their guide; it shares its live TV with A, channel "Zwei" excepted.
+        // B has an M3U tuner with two channels, their logos and their guide; it shares its live TV with A, channel "Zwei" excepted.
         var tv = Directory.CreateDirectory(Path.Combine(_hosts.B.DataPath, "tv")).FullName;
         var eins = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
         File.WriteAllBytes(Path.Combine(tv, "eins.ts"), eins);
         File.WriteAllBytes(Path.Combine(tv, "zwei.ts"), new byte[100]);
-        File.WriteAllText(Path.Combine(tv, "b.m3u"), $"#EXTM3U\n#EXTINF:-1 tvg-chno=\"1\",Eins\n{tv}/eins.ts\n#EXTINF:-1 tvg-chno=\"2\",Zwei\n{tv}/zwei.ts\n");
+        byte[] logo = [0x89, 0x50, 0x4E, 0x47, 1], news = [0x89, 0x50, 0x4E, 0x47, 2];
+        File.WriteAllBytes(Path.Combine(tv, "logo.png"), logo);
+        File.WriteAllBytes(Path.Combine(tv, "news.png"), news);
+        File.WriteAllText(Path.Combine(tv, "b.m3u"), $"#EXTM3U\n#EXTINF:-1 tvg-chno=\"1\" tvg-logo=\"{tv}/logo.png\",Eins\n{tv}/eins.ts\n#EXTINF:-1 tvg-chno=\"2\" tvg-logo=\"{tv}/logo.png\",Zwei\n{tv}/zwei.ts\n");
         await _hosts.AdminB.PostJsonAsync("/LiveTv/TunerHosts", new { Type = "m3u", Url = Path.Combine(tv, "b.m3u") });
         var now = DateTime.UtcNow;
         string At(int hours) => now.AddHours(hours).ToString("yyyyMMddHHmmss +0000", System.Globalization.CultureInfo.InvariantCulture);
-        File.WriteAllText(Path.Combine(tv, "guide.xml"), $"<tv><programme start=\"{At(-1)}\" stop=\"{At(1)}\" channel=\"1\"><title>Nachrichten</title></programme><programme start=\"{At(1)}\" stop=\"{At(2)}\" channel=\"1\"><title>Wetter</title></programme><programme start=\"{At(0)}\" stop=\"{At(1)}\" channel=\"2\"><title>Sport</title></programme></tv>");
+        File.WriteAllText(Path.Combine(tv, "guide.xml"), $"<tv><programme start=\"{At(-1)}\" stop=\"{At(1)}\" channel=\"1\"><title>Nachrichten</title><icon src=\"{tv}/news.png\" /></programme><programme start=\"{At(1)}\" stop=\"{At(2)}\" channel=\"1\"><title>Wetter</title></programme><programme start=\"{At(0)}\" stop=\"{At(1)}\" channel=\"2\"><title>Sport</title></programme></tv>");
         await _hosts.AdminB.PostJsonAsync("/LiveTv/ListingProviders", new { Type = "xmltv", Path = Path.Combine(tv, "guide.xml") });
         var channels = (await _hosts.AdminB.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "TvChannel").ToDictionary(i => i!["Name"]!.GetValue<string>(), i => i!["Id"]!.GetValue<string>());
         Assert.True((await _hosts.AdminB.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Share", new { ShareLiveTv = true }))["ok"]!.GetValue<bool>());
@@ -195,6 +198,11 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         Assert.Equal((1, 2, string.Empty, true, true), (multi.LiveCount, multi.LiveGuideCount, multi.LiveError, multi.LiveTunerId.Length > 0, multi.LiveGuideId.Length > 0));
         var imported = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "TvChannel").ToList();
         Assert.Equal(["Eins"], imported.Select(i => i!["Name"]!.GetValue<string>()));
+
+        // A's guide names the channel's logo and the programme's image, fetched from B's Peer/LiveImage; B refuses the unshared channel's logo.
+        var guide = File.ReadAllText(Directory.GetFiles(Path.Combine(_hosts.A.DataPath, "plugins", "configurations", "BetterJellyfin"), "livetv-*.xml").Single());
+        Assert.Equal([logo, news], System.Text.RegularExpressions.Regex.Matches(guide, "<icon src=\"([^\"]+)\"").Select(m => File.ReadAllBytes(m.Groups[1].Value)));
+        Assert.Equal(HttpStatusCode.NotFound, (await _hosts.AsAAsync("/BetterJellyfin/Multi/Peer/LiveImage/" + channels["Zwei"])).StatusCode);
 
         // The imported channel plays from B through A's live stream address.
         var playlist = Directory.GetFiles(Path.Combine(_hosts.A.DataPath, "plugins", "configurations", "BetterJellyfin"), "livetv-*.m3u").Single();

@@ -1,7 +1,7 @@
 // Stand-in of the server's IListingsManager for the example host: listing providers kept in the "livetv"
 // configuration; an XMLTV provider's programmes become programme items of the channels whose number (or id) the
-// programme names, as the server's guide refresh makes them. Only the members the plugin calls; any other member
-// throws NotSupportedException through StandIn<T>.
+// programme names (its <icon src> as the primary image), as the server's guide refresh makes them. Only the members
+// the plugin calls; any other member throws NotSupportedException through StandIn<T>.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -34,6 +34,8 @@ public class ListingsManagerStandIn(ServerConfigurationManagerStandIn config, Li
                             ChannelId = channel.Id,
                             StartDate = start,
                             EndDate = Time((string)programme.Attribute("stop")!),
+                            ImageInfos = programme.Elements("icon").Select(i => (string?)i.Attribute("src")).OfType<string>().Take(1)
+                                .Select(src => new MediaBrowser.Controller.Entities.ItemImageInfo { Path = src, Type = MediaBrowser.Model.Entities.ImageType.Primary }).ToArray(),
                         },
                         null);
                 }

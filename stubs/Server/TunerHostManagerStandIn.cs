@@ -1,12 +1,14 @@
 // Stand-in of the server's ITunerHostManager for the example host: tuners kept in the "livetv" configuration; an
 // M3U tuner's channels become channel items in the library, as the server's guide refresh makes them (name and
-// number from #EXTINF, the stream address as the channel's path). Only the members the plugin calls; any other
-// member throws NotSupportedException through StandIn<T>.
+// number from #EXTINF, its tvg-logo as the channel's primary image, the stream address as the channel's path). Only
+// the members the plugin calls; any other member throws NotSupportedException through StandIn<T>.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using MediaBrowser.Common.Extensions;
+using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.LiveTv;
+using MediaBrowser.Model.Entities;
 using MediaBrowser.Model.LiveTv;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Host;
@@ -35,6 +37,7 @@ public partial class TunerHostManagerStandIn(ServerConfigurationManagerStandIn c
                     ExternalId = prefix + "_" + i,
                     Path = url,
                     ChannelType = MediaBrowser.Model.LiveTv.ChannelType.TV,
+                    ImageInfos = Logo().Match(lines[i]) is { Success: true } logo ? [new ItemImageInfo { Path = logo.Groups[1].Value, Type = ImageType.Primary }] : [],
                 };
                 library.CreateItem(channel, null);
                 _channels.TryAdd(info.Id, new());
@@ -61,4 +64,7 @@ public partial class TunerHostManagerStandIn(ServerConfigurationManagerStandIn c
 
     [GeneratedRegex(@"^#EXTINF:[^,]*?(?:tvg-chno=""([^""]*)""[^,]*)?,(.*)$")]
     private static partial Regex Extinf();
+
+    [GeneratedRegex(@"tvg-logo=""([^""]+)""")]
+    private static partial Regex Logo();
 }
