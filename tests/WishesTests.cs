@@ -152,6 +152,25 @@ public class WishesTests
     }
 
     [Fact]
+    public async Task EachUserListsHerOwnWishesAndTheAdminAllWithTheCurrentNames()
+    {
+        await using var w = await World.StartAsync(connect: false);
+        var (_, anna) = await w.Host.UserAsync("anna");
+        var (bobId, bob) = await w.Host.UserAsync("bob");
+        await Wish(anna, new { Type = "Movie", Title = "The Matrix", Tmdb = "603" });
+        await Wish(bob, new { Type = "Movie", Title = "Heat" });
+        await Wish(anna, new { Type = "Series", Title = "Thrones", Tmdb = "1399" });
+        await w.Host.Services.GetRequiredService<UserManagerStandIn>().RenameUser(bobId, "bob", "robert");
+
+        var mine = await anna.GetJsonAsync(Root + "Wishlist");
+        Assert.False(mine["canEdit"]!.GetValue<bool>());
+        Assert.Equal(["Thrones", "The Matrix"], mine["items"]!.AsArray().Select(i => i!["title"]!.GetValue<string>()));
+        var all = await w.Admin.GetJsonAsync(Root + "Wishlist");
+        Assert.True(all["canEdit"]!.GetValue<bool>());
+        Assert.Equal(["anna", "robert", "anna"], all["items"]!.AsArray().Select(i => i!["userName"]!.GetValue<string>()));
+    }
+
+    [Fact]
     public async Task UserMakesAWishThatIsCheckedStoredMailedAndSentThenNotedAndWithdrawn()
     {
         using var smtp = new SmtpSink();

@@ -85,8 +85,9 @@ public partial class WishlistController : ControllerBase
         var data = WishlistStore.Read(_paths);
         var days = data.RejectedKeepDays;
         // Read-only check first, so the store is only written when something has expired. Age
-        // counts from Updated, or from Added when Updated is missing.
-        if (!data.Items.Any(x => x.Status == "rejected"
+        // counts from Updated, or from Added when Updated is missing. A period of zero (the
+        // default) or less turns deletion off.
+        if (days <= 0 || !data.Items.Any(x => x.Status == "rejected"
             && (x.Updated ?? x.Added) < now.AddDays(-days)))
         {
             return;

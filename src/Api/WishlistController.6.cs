@@ -279,4 +279,27 @@ public partial class WishlistController : ControllerBase {
         overview = h.Overview,
         inLibrary = FindMusic(_library, type, h.Id, h.Title, h.Artist),
     };
+
+    /// <summary>Die eigenen Wünsche, mit Leserechten alle, neueste zuerst, mit den aktuellen Kontonamen.</summary>
+    [HttpGet]
+    public ActionResult<object> Get() {
+        Caller? me = Me();
+        if (me is null) {
+            return Unauthorized();
+        }
+        PurgeRejected();
+        WishlistData data = WishlistStore.Read(_paths);
+        (bool read, bool edit, _) = Rights(data, me);
+        // Ids and Seerr's states are filled in in the background; the answer is built from the data as read.
+        BackfillLater(data, i => i.Imdb is null || i.Tmdb is null || i.Poster is null);
+        List<(string Id, string Name)> users = UserList();
+        SeerrWorker.KickSync(_paths, users, InLibrary);
+        Dictionary<string, string> names = users.ToDictionary(u => u.Id, u => u.Name);
+        Response.Headers.CacheControl = "no-cache";
+        return new {
+            canEdit = edit,
+            options = OptionsView(WishlistStore.OptionsOf(data)),
+            items = data.Items.Where(i => VisibleTo(i, me, read)).OrderByDescending(i => i.Added).Select(i => NamedView(i, names, edit)).ToList(),
+        };
+    }
 }
