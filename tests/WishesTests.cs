@@ -171,6 +171,29 @@ public class WishesTests
     }
 
     [Fact]
+    public async Task SearchFindsTitlesByNameAndYearOrByImdbIdWithTheirLibraryAndRequestState()
+    {
+        await using var w = await World.StartAsync();
+        var item = await MatrixAsync(w);
+        File.WriteAllText(Path.Combine(w.Host.DataPath, "remote-catalog.json"), System.Text.Json.JsonSerializer.Serialize(new object[]
+        {
+            new { Type = "Movie", Name = "The Matrix", Year = 1999, ProviderIds = new { Tmdb = "603", Imdb = "tt0133093" }, ImageUrl = "https://image.tmdb.org/t/p/original/m.jpg" },
+            new { Type = "Movie", Name = "The Matrix Reloaded", Year = 2003, ProviderIds = new { Tmdb = "604", Imdb = "tt0234215" } },
+            new { Type = "Series", Name = "Thrones", Year = 2011, ProviderIds = new { Tmdb = "1399", Imdb = "tt0944947", Tvdb = "121361" } },
+        }));
+        await w.Stand.PostAsJsonAsync("/available", new { mediaType = "movie", id = 603 });
+        var (_, anna) = await w.Host.UserAsync("anna");
+
+        var film = (await anna.GetJsonAsync(Root + "Wishlist/Search?term=The%20Matrix%201999&type=Movie")).AsArray().Single()!;
+        Assert.Equal(("603", "tt0133093", item, "available"), (film["tmdb"]!.GetValue<string>(), film["imdb"]!.GetValue<string>(), film["inLibrary"]!.GetValue<string>(), film["seerrState"]!.GetValue<string>()));
+        Assert.Equal("https://image.tmdb.org/t/p/w342/m.jpg", film["poster"]!.GetValue<string>());
+        var show = (await anna.GetJsonAsync(Root + "Wishlist/Search?term=tt0944947&type=Series")).AsArray().Single()!;
+        Assert.Equal(("Thrones", "1399", "121361"), (show["title"]!.GetValue<string>(), show["tmdb"]!.GetValue<string>(), show["tvdb"]!.GetValue<string>()));
+        Assert.Null(show["inLibrary"]);
+        Assert.Empty((await anna.GetJsonAsync(Root + "Wishlist/Search?term=T&type=Movie")).AsArray());
+    }
+
+    [Fact]
     public async Task UserMakesAWishThatIsCheckedStoredMailedAndSentThenNotedAndWithdrawn()
     {
         using var smtp = new SmtpSink();

@@ -1,5 +1,9 @@
+using System.Globalization;
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Entities.Audio;
+using MediaBrowser.Controller.Entities.Movies;
+using MediaBrowser.Controller.Entities.TV;
+using MediaBrowser.Controller.Providers;
 using MediaBrowser.Model.Providers;
 using Jellyfin.Plugin.BetterJellyfin.Services;
 using Jellyfin.Plugin.BetterJellyfin.Services.Media;
@@ -301,5 +305,57 @@ public partial class WishlistController : ControllerBase {
             options = OptionsView(WishlistStore.OptionsOf(data)),
             items = data.Items.Where(i => VisibleTo(i, me, read)).OrderByDescending(i => i.Added).Select(i => NamedView(i, names, edit)).ToList(),
         };
+    }
+
+    /// <summary>Suche: Filme und Serien über die Anbieter des Servers, Künstler und Alben über MusicBrainz.</summary>
+    [HttpGet("Search")]
+    public async Task<ActionResult<object>> Search([FromQuery] string? term, [FromQuery] string? type, [FromQuery] int page, CancellationToken token) {
+        term = (term ?? string.Empty).Trim();
+        // Terms outside 2 to 200 characters return an empty list without asking anyone.
+        if (term.Length is < 2 or > 200) {
+            return Array.Empty<object>();
+        }
+        bool artist = string.Equals(type, "Artist", StringComparison.OrdinalIgnoreCase);
+        if (artist || string.Equals(type, "Album", StringComparison.OrdinalIgnoreCase)) {
+            // Music results have just one page.
+            if (page > 1) {
+                return Array.Empty<object>();
+            }
+            return (await MusicBrainzSearch.SearchAsync(term, artist, token).ConfigureAwait(false)).Select(h => MusicView(h, artist ? "Artist" : "Album")).ToList();
+        }
+        bool series = string.Equals(type, "Series", StringComparison.OrdinalIgnoreCase);
+        Dictionary<string, string> ids = new(StringComparer.OrdinalIgnoreCase);
+        string name = term;
+        int? year = null;
+        var imdb = ImdbRe().Match(term);
+        // With an IMDb id the search goes by id alone; otherwise a trailing year filters ("Blade Runner 2049").
+        if (imdb.Success) {
+            ids["Imdb"] = imdb.Value.ToLowerInvariant();
+            name = string.Empty;
+        } else if (YearRe().Match(term) is { Success: true } ym) {
+            year = int.Parse(ym.Groups[1].Value, CultureInfo.InvariantCulture);
+            name = term[..ym.Index].Trim();
+        }
+        // Later pages come from Seerr's search, capped at page 50.
+        if (page > 1) {
+            return await MoreHitsAsync(name, year, series, Math.Min(page, 50), token).ConfigureAwait(false);
+        }
+        IEnumerable<RemoteSearchResult> results;
+        try {
+            results = series
+                ? await _providers.GetRemoteSearchResults<Series, SeriesInfo>(new RemoteSearchQuery<SeriesInfo> {
+                    SearchInfo = new SeriesInfo { Name = name, Year = year, ProviderIds = ids }, IncludeDisabledProviders = true }, token).ConfigureAwait(false)
+                : await _providers.GetRemoteSearchResults<Movie, MovieInfo>(new RemoteSearchQuery<MovieInfo> {
+                    SearchInfo = new MovieInfo { Name = name, Year = year, ProviderIds = ids }, IncludeDisabledProviders = true }, token).ConfigureAwait(false);
+        } catch (HttpRequestException) {
+            // Only unreachable providers map to 502; other exceptions propagate.
+            return StatusCode(502, "Metadaten-Anbieter nicht erreichbar");
+        }
+        // At most 20 hits, each completed once, while Seerr is asked for the states of the term.
+        List<RemoteSearchResult> list = results.Take(20).ToList();
+        Task<Dictionary<string, string>> lookup = SeerrWorker.LookupAsync(_paths, name, token);
+        Ids[] complete = await Task.WhenAll(list.Select(r => ResultIdsAsync(series, r, token))).ConfigureAwait(false);
+        Dictionary<string, string> states = await lookup.ConfigureAwait(false);
+        return list.Select((r, k) => SearchView(series, r, complete[k], states)).ToList();
     }
 }
