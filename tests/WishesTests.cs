@@ -194,6 +194,25 @@ public class WishesTests
     }
 
     [Fact]
+    public async Task TheAdminDeclinesOneWishAndFinishesAnotherAndTheUserSeesBoth()
+    {
+        await using var w = await World.StartAsync(autoSend: true);
+        var anna = await w.MemberAsync("anna", 2, 32);
+        var matrix = (await Wish(anna, new { Type = "Movie", Title = "The Matrix", Tmdb = "603" }))["Id"]!.GetValue<string>();
+        var heat = (await Wish(anna, new { Type = "Movie", Title = "Heat" }))["Id"]!.GetValue<string>();
+        await Until(() => Task.FromResult(WishlistStore.Read(Paths(w)).Items.Single(i => i.Id == matrix)), i => i.SeerrState == "pending");
+        Assert.Equal(HttpStatusCode.Forbidden, (await anna.PostAsJsonAsync($"{Root}Wishlist/{heat}/Status", new { Status = "done" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await w.Admin.PostAsJsonAsync($"{Root}Wishlist/{heat}/Status", new { Status = "weg" })).StatusCode);
+
+        await w.Admin.PostJsonAsync($"{Root}Wishlist/{matrix}/Status", new { Status = "rejected", Reply = "Läuft bald im Kino" });
+        await w.Admin.PostJsonAsync($"{Root}Wishlist/{heat}/Status", new { Status = "done" });
+        Assert.Equal(3, (await Until(() => Requests(w), r => r[0]!["status"]!.GetValue<int>() == 3))[0]!["status"]!.GetValue<int>());
+        var items = (await anna.GetJsonAsync(Root + "Wishlist"))["items"]!.AsArray();
+        Assert.Equal([("done", null, "admin"), ("rejected", "Läuft bald im Kino", "admin")],
+            items.Select(i => (i!["status"]!.GetValue<string>(), i["reply"]?.GetValue<string>(), i["handledBy"]!.GetValue<string>())));
+    }
+
+    [Fact]
     public async Task UserMakesAWishThatIsCheckedStoredMailedAndSentThenNotedAndWithdrawn()
     {
         using var smtp = new SmtpSink();

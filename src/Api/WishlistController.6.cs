@@ -358,4 +358,22 @@ public partial class WishlistController : ControllerBase {
         Dictionary<string, string> states = await lookup.ConfigureAwait(false);
         return list.Select((r, k) => SearchView(series, r, complete[k], states)).ToList();
     }
+
+    /// <summary>Setzt den Status eines Wunsches; eine abgelehnte offene Anfrage lehnt Seerr danach ab.</summary>
+    [HttpPost("{id}/Status")]
+    public ActionResult<object> Status([FromRoute] string id, [FromBody] WishItem body) {
+        Caller? me = Me();
+        if (me is null) {
+            return Unauthorized();
+        }
+        if (!WishlistStore.Statuses.Contains(body.Status)) {
+            return BadRequest();
+        }
+        int? decline = null;
+        ActionResult<object> result = WishlistStore.Update(_paths, data => SetStatus(data, me, id, body, out decline));
+        if (decline is int request) {
+            SeerrWorker.DeclineLater(_paths, request, me.Name);
+        }
+        return result;
+    }
 }
