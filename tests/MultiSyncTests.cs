@@ -73,12 +73,16 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         var arrived = await Until(() => Task.FromResult(WishlistStore.Read(pathsB).Items.Find(w => w.OriginWishId == id)), w => w != null);
         Assert.Equal(("Ronin", "In 4K", "admin (Alpha)", "8195"), (arrived!.Title, arrived.Note, arrived.UserName, arrived.Tmdb));
 
-        // B's admin finishes it; A's next round takes the status and reply back.
-        WishlistStore.Update(pathsB, d => (d.Items.Find(w => w.Id == arrived.Id)!.Status, d.Items.Find(w => w.Id == arrived.Id)!.Reply) = ("done", "Ist da"));
-        await _hosts.AdminA.PostAsJsonAsync($"/BetterJellyfin/Wishlist/{id}/Note", new { Note = "Danke" });
+        // B's admin finishes it; A's message nudges A's next round, which carries the message to B's list and
+        // takes the status and reply back.
+        await _hosts.AdminB.PostJsonAsync($"/BetterJellyfin/Wishlist/{arrived.Id}/Status", new { Status = "done", Reply = "Ist da" });
+        await _hosts.AdminA.PostJsonAsync($"/BetterJellyfin/Wishlist/{id}/Message", new { Text = "Danke dir" });
         var pathsA = new ServerPaths(_hosts.A.DataPath);
         var back = await Until(() => Task.FromResult(WishlistStore.Read(pathsA).Items.Single(w => w.Id == id)), w => w.Status == "done");
         Assert.Equal(("done", "Ist da", id), (back.Status, back.Reply, back.RemoteId));
+        var onB = await Until(async () => (await _hosts.AdminB.GetJsonAsync("/BetterJellyfin/Wishlist"))["items"]!.AsArray().Single(i => i!["id"]!.GetValue<string>() == arrived.Id)!["messages"]!.AsArray(), m => m.Count > 0);
+        Assert.Equal(("admin", "Danke dir"), (onB.Single()!["author"]!.GetValue<string>(), onB.Single()!["text"]!.GetValue<string>()));
+        await _hosts.AdminA.PostAsJsonAsync($"/BetterJellyfin/Wishlist/{id}/Note", new { Note = "Danke" });
         Assert.Equal("Danke", (await Until(() => Task.FromResult(WishlistStore.Read(pathsB).Items.Single(w => w.Id == arrived.Id)), w => w.Note == "Danke")).Note);
     }
 

@@ -213,6 +213,23 @@ public class WishesTests
     }
 
     [Fact]
+    public async Task TheOwnerAndTheAdminWriteMessagesOnAWish()
+    {
+        await using var w = await World.StartAsync(connect: false);
+        var (_, anna) = await w.Host.UserAsync("anna");
+        var (_, bob) = await w.Host.UserAsync("bob");
+        var id = (await Wish(anna, new { Type = "Movie", Title = "Heat" }))["Id"]!.GetValue<string>();
+        await anna.PostJsonAsync($"{Root}Wishlist/{id}/Message", new { Text = "Gern in 4K" });
+        await w.Admin.PostJsonAsync($"{Root}Wishlist/{id}/Message", new { Text = "Kommt nächste Woche" });
+        Assert.Equal(HttpStatusCode.Forbidden, (await bob.PostAsJsonAsync($"{Root}Wishlist/{id}/Message", new { Text = "Ich auch" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await anna.PostAsJsonAsync($"{Root}Wishlist/{id}/Message", new { Text = " " })).StatusCode);
+
+        var messages = (await anna.GetJsonAsync(Root + "Wishlist"))["items"]![0]!["messages"]!.AsArray();
+        Assert.Equal([("anna", false, "Gern in 4K"), ("admin", true, "Kommt nächste Woche")],
+            messages.Select(m => (m!["author"]!.GetValue<string>(), m["fromAdmin"]!.GetValue<bool>(), m["text"]!.GetValue<string>())));
+    }
+
+    [Fact]
     public async Task UserMakesAWishThatIsCheckedStoredMailedAndSentThenNotedAndWithdrawn()
     {
         using var smtp = new SmtpSink();

@@ -376,4 +376,23 @@ public partial class WishlistController : ControllerBase {
         }
         return result;
     }
+
+    /// <summary>Eine Nachricht an einem Wunsch; ist er mit einer anderen Instanz verbunden, geht sie dorthin.</summary>
+    [HttpPost("{id}/Message")]
+    public ActionResult<object> Message([FromRoute] string id, [FromBody] IssueTextBody body) {
+        Caller? me = Me();
+        if (me is null) {
+            return Unauthorized();
+        }
+        string? text = Clip(body.Text, 2000);
+        if (text is null) {
+            return BadRequest("Die Nachricht ist leer.");
+        }
+        bool linked = false;
+        ActionResult<object> result = WishlistStore.Update(_paths, data => AddMessage(data, id, me, text, out linked));
+        if (linked) {
+            MultiWishService.Nudge();
+        }
+        return result;
+    }
 }
