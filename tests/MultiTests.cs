@@ -280,7 +280,7 @@ public class MultiTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await host.Anonymous().PostAsJsonAsync("/Users/AuthenticateByName", new { Username = "anna", Pw = "anna-pw" })).StatusCode);
     }
     [Fact]
-    public async Task TheWatchersMinuteChecksDuePeersAndReportsAnOutageOnce()
+    public async Task TheWatchersMinuteChecksDuePeersReportsAnOutageOnceAndRefreshesAnEndingGuide()
     {
         using var smtp = new SmtpSink();
         await using var host = await TestHost.StartAsync();
@@ -297,6 +297,12 @@ public class MultiTests
             });
             return 0;
         });
+        // The own channel's XMLTV guide ends within the reserve.
+        var tv = Directory.CreateDirectory(Path.Combine(host.DataPath, "tv")).FullName;
+        File.WriteAllText(Path.Combine(tv, "a.m3u"), $"#EXTM3U\n#EXTINF:-1 tvg-chno=\"1\",Eins\n{tv}/eins.ts\n");
+        File.WriteAllText(Path.Combine(tv, "guide.xml"), $"<tv><programme start=\"{DateTime.UtcNow:yyyyMMddHHmmss} +0000\" stop=\"{DateTime.UtcNow.AddHours(1):yyyyMMddHHmmss} +0000\" channel=\"1\"><title>Nachrichten</title></programme></tv>");
+        await admin.PostJsonAsync("/LiveTv/TunerHosts", new { Type = "m3u", Url = Path.Combine(tv, "a.m3u") });
+        await admin.PostJsonAsync("/LiveTv/ListingProviders", new { Type = "xmltv", Path = Path.Combine(tv, "guide.xml") });
         var watcher = host.Services.GetServices<Microsoft.Extensions.Hosting.IHostedService>().OfType<MultiWatcher>().Single();
         var minute = typeof(MultiWatcher).GetMethod("RunAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
         await (Task)minute.Invoke(watcher, null)!;
@@ -314,6 +320,7 @@ public class MultiTests
         var audit = await admin.GetJsonAsync("/BetterJellyfin/Multi/Admin/Audit");
         Assert.Single(audit.AsArray(), e => e!["Type"]!.GetValue<string>() == "instance.alert");
         Assert.Contains(audit.AsArray(), e => e!["Type"]!.GetValue<string>() == "startup.check");
+        Assert.Single(audit.AsArray(), e => e!["Type"]!.GetValue<string>() == "livetv.guide");
         Assert.Contains("nicht erreichbar", await smtp.WaitAsync("boss@example.com"));
         await Task.Delay(500);
         Assert.Single(smtp.Mails);

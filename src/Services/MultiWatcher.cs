@@ -27,6 +27,7 @@ public sealed class MultiWatcher : IHostedService, IDisposable
     private readonly MultiSyncService _sync;
     private readonly MultiWishService _wishes;
     private readonly IUserManager _users;
+    private readonly MultiLiveTvService _live;
     private Timer? _timer;
     private int _busy;
     private int _startChecked;
@@ -56,8 +57,10 @@ public sealed class MultiWatcher : IHostedService, IDisposable
         MultiSyncService sync,
         MultiWishService wishes,
         IUserManager users,
-        ILogger<MultiWatcher> logger)
+        ILogger<MultiWatcher> logger,
+        MultiLiveTvService live)
     {
+        _live = live;
         _users = users;
         _wishes = wishes;
         _sync = sync;
@@ -219,6 +222,8 @@ public sealed class MultiWatcher : IHostedService, IDisposable
             await _catalog.RefreshIfDueAsync(_stop.Token).ConfigureAwait(false);
             await _sync.TickAsync(_stop.Token).ConfigureAwait(false);
             await _wishes.TickAsync(_stop.Token).ConfigureAwait(false);
+            /* Fernsehprogramm der eigenen Sender; prüft selbst nur alle 15 Minuten. */
+            _live.KeepGuideFresh();
         }
         catch (OperationCanceledException) { return; }
         catch (Exception e)
