@@ -5,7 +5,7 @@ using Jellyfin.Plugin.BetterJellyfin.Services;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Tests;
 
-/// <summary>Multi, part 2: B shares a library with A; A's catalog run mirrors B's titles.</summary>
+/// <summary>Multi, part 2: B shares a library with A; A's catalog run mirrors B's titles; merged libraries.</summary>
 public class MultiCatalogTests : IClassFixture<PairedHosts>
 {
     private readonly PairedHosts _hosts;
@@ -86,15 +86,31 @@ public class MultiCatalogTests : IClassFixture<PairedHosts>
     [Fact]
     public async Task MergedLibrariesAreOfferedJoinedAndLeftAndStatsComeWhenShared()
     {
+        // B makes a merged library of its film library, A joins it with its own.
+        AdminTests.Video(_hosts.B.DataPath, "fremd/Fremd (2022) [imdbid-tt0000077]/Fremd.mkv");
+        AdminTests.Video(_hosts.A.DataPath, "eigen/Eigen (2021) [imdbid-tt0000078]/Eigen.mkv");
+        var theirs = await LibraryAsync(_hosts.AdminB, "Fremde", Path.Combine(_hosts.B.DataPath, "fremd"));
+        var mine = await LibraryAsync(_hosts.AdminA, "Meine", Path.Combine(_hosts.A.DataPath, "eigen"));
         var created = await _hosts.AdminB.PostJsonAsync("/BetterJellyfin/Multi/Admin/Merged", new { Name = "Gemeinsam", Type = "movies" });
         Assert.True(created["ok"]!.GetValue<bool>());
         var offer = (await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/Merged"))["offers"]!.AsArray().Single()!;
         Assert.Equal("Gemeinsam", offer["name"]!.GetValue<string>());
-        var joined = await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Multi/Admin/Merged/Join", new { Id = offer["id"]!.GetValue<string>(), Name = "Gemeinsam", Type = "movies", Owner = _hosts.IdB });
+        var id = offer["id"]!.GetValue<string>();
+        Assert.True((await _hosts.AdminB.PostJsonAsync("/BetterJellyfin/Multi/Admin/Merged/Join", new { Id = id, Name = "Gemeinsam", Type = "movies", Libraries = new[] { theirs } }))["ok"]!.GetValue<bool>());
+        var joined = await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Multi/Admin/Merged/Join", new { Id = id, Name = "Gemeinsam", Type = "movies", Owner = _hosts.IdB, Libraries = new[] { mine } });
         Assert.True(joined["ok"]!.GetValue<bool>(), joined.ToJsonString());
         Assert.Single((await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/Merged"))["joined"]!.AsArray());
-        Assert.True((await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Multi/Admin/Merged/Leave/" + offer["id"]!.GetValue<string>()))["ok"]!.GetValue<bool>());
-        Assert.Empty((await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/Merged"))["joined"]!.AsArray());
+
+        // A's library for it holds A's folder and B's mirrored film; leaving removes it.
+        Assert.True((await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Media/Settings", new { enabled = true }))["ok"]!.GetValue<bool>());
+        var library = (await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Media/Multi"))["self"]!["libraries"]!.AsArray().Single(l => l!["name"]!.GetValue<string>() == "Gemeinsam")!;
+        Assert.Contains(Path.Combine(_hosts.A.DataPath, "eigen"), library["locations"]!.AsArray().Select(l => l!.GetValue<string>()));
+        var titles = (await _hosts.AdminA.GetJsonAsync($"/Items?parentId={library["id"]!.GetValue<string>()}&recursive=true"))["Items"]!.AsArray();
+        Assert.Equal("Fremd", titles.Single()!["Name"]!.GetValue<string>());
+        Assert.True((await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Multi/Admin/Merged/Leave/" + id))["ok"]!.GetValue<bool>());
+        var after = await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/Merged");
+        Assert.Empty(after["joined"]!.AsArray());
+        Assert.DoesNotContain(after["local"]!.AsArray(), l => l!["name"]!.GetValue<string>() == "Gemeinsam");
 
         // B's figures reach A only while B shares its stats.
         Assert.Null((await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/Profile/" + _hosts.IdB))["profile"]);

@@ -35,10 +35,12 @@ public sealed class MultiCatalogService
     private readonly ILibraryManager _library;
     private readonly IServerApplicationHost _host;
     private readonly ILogger<MultiCatalogService> _logger;
+    private readonly MultiProfileService _profiles;
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    public MultiCatalogService(IApplicationPaths paths, ILibraryManager library, IServerApplicationHost host, ILogger<MultiCatalogService> logger)
+    public MultiCatalogService(IApplicationPaths paths, ILibraryManager library, IServerApplicationHost host, ILogger<MultiCatalogService> logger, MultiProfileService profiles)
     {
+        _profiles = profiles;
         _paths = paths;
         _library = library;
         _host = host;
@@ -346,6 +348,8 @@ public sealed class MultiCatalogService
                 Files = written,
                 BuiltAt = DateTime.UtcNow,
             });
+            // Die gemeinsamen Bibliotheken erst, wenn ihre Spiegeldateien liegen.
+            await _profiles.EnsureMergedAsync().ConfigureAwait(false);
 
             var now = DateTime.UtcNow;
             MultiStore.Update(_paths, d =>
