@@ -5,7 +5,7 @@ using Jellyfin.Plugin.BetterJellyfin.Services;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Tests;
 
-/// <summary>Multi, part 2: B shares a library with A; A's catalog run mirrors B's titles; merged libraries.</summary>
+/// <summary>Multi, part 2: B shares a library with A; A's catalog run mirrors B's titles; merged libraries; B's block list.</summary>
 public class MultiCatalogTests : IClassFixture<PairedHosts>
 {
     private readonly PairedHosts _hosts;
@@ -118,6 +118,37 @@ public class MultiCatalogTests : IClassFixture<PairedHosts>
         var logo = await _hosts.Client(_hosts.A.Address.ToString()).GetAsync("/BetterJellyfin/InstanceLogo/" + _hosts.IdB);
         Assert.Contains("#9b5de5", await logo.Content.ReadAsStringAsync());
         Assert.NotNull((await _hosts.AdminA.GetJsonAsync("/BetterJellyfin/Multi/Admin/Stats"))["Volumes"]);
+    }
+
+    [Fact]
+    public async Task BsBlockListHidesAFeatureSharesOneChannelOnlyAndOptsOutOfTheDirectory()
+    {
+        const string Admin = "/BetterJellyfin/Multi/Admin/";
+        // B has two channels and shares its live TV with A, which takes it in.
+        var tv = Directory.CreateDirectory(Path.Combine(_hosts.B.DataPath, "tv")).FullName;
+        File.WriteAllText(Path.Combine(tv, "b.m3u"), $"#EXTM3U\n#EXTINF:-1,Drei\n{tv}/drei.ts\n#EXTINF:-1,Vier\n{tv}/vier.ts\n");
+        await _hosts.AdminB.PostJsonAsync("/LiveTv/TunerHosts", new { Type = "m3u", Url = Path.Combine(tv, "b.m3u") });
+        var drei = (await _hosts.AdminB.GetJsonAsync("/Items?recursive=true&searchTerm=Drei"))["Items"]![0]!["Id"]!.GetValue<string>();
+        await _hosts.AdminB.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Share", new { ShareLiveTv = true });
+        await _hosts.AdminA.PostJsonAsync($"{Admin}Instances/{_hosts.IdB}/Share", new { ImportLiveTv = true });
+
+        // An unknown share mode counts as sharing all; then B blocks the wish list, shares Drei only and leaves the directory.
+        Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "Block", new { LiveShareMode = "manche" }))["ok"]!.GetValue<bool>());
+        Assert.Equal("all", (await _hosts.AdminB.GetJsonAsync(Admin + "State"))["LiveShareMode"]!.GetValue<string>());
+        await _hosts.AdminB.PostJsonAsync(Admin + "Block", new { Features = new[] { "wishlist", "gibt-es-nicht" }, LiveShareMode = "only", LiveShareChannels = new[] { drei }, DirectoryOptOut = true });
+        var state = await _hosts.AdminB.GetJsonAsync(Admin + "State");
+        Assert.Equal(["wishlist"], state["BlockFeatures"]!.AsArray().Select(f => f!.GetValue<string>()));
+
+        // A is no longer offered the wish list, and takes in Drei alone (deciding a request of B re-reads the TV peers).
+        var options = (await _hosts.AdminA.GetJsonAsync(Admin + "ShareRequests"))["peers"]!.AsArray().Single()!["options"]!.AsArray();
+        Assert.DoesNotContain(options, o => o!["target"]!.GetValue<string>() == "wishlist");
+        Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "ShareRequests/Send/" + _hosts.IdA, new { Kind = "stats" }))["ok"]!.GetValue<bool>());
+        var request = (await _hosts.AdminA.GetJsonAsync(Admin + "ShareRequests"))["incoming"]!.AsArray().Single()!["id"]!.GetValue<string>();
+        await _hosts.AdminA.PostJsonAsync($"{Admin}ShareRequests/Decide/{_hosts.IdB}/{request}", new { Approve = false });
+        var imported = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "TvChannel");
+        Assert.Equal(["Drei"], imported.Select(i => i!["Name"]!.GetValue<string>()));
+        var directory = await _hosts.AdminB.GetJsonAsync(Admin + "Directory");
+        Assert.Equal((true, false), (directory["optedOut"]!.GetValue<bool>(), directory["isAuthority"]!.GetValue<bool>()));
     }
 
     [Fact]

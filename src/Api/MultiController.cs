@@ -123,6 +123,14 @@ public class MultiController : ControllerBase
             // Master und Master-Share versenden als Anbieter: Schwerefall Passwort
             MailReady = MailStore.Read(_paths).Ready,
             LocalFeatures = MultiFeatures.Local(_paths),
+            // die Sperrliste
+            d.BlockFeatures,
+            d.BlockItems,
+            d.LiveShareMode,
+            d.LiveShareChannels,
+            d.DirectoryOptOut,
+            d.DirectoryExclude,
+            d.DirectoryExcludeShared,
             Source = Source(),
             Instances = d.Instances.Select(i => View(d, i)),
             // aktuell gesperrte Adressen
@@ -218,6 +226,28 @@ public class MultiController : ControllerBase
             return 0;
         });
         Log("settings.changed", "Modul " + (input.Enabled ? "an" : "aus") + ", Modus " + mode);
+        return Done();
+    }
+
+    /// <summary>Sperrliste: gesperrte Funktionen und Einträge, welche eigenen Sender geteilt werden und die
+    /// Teilnahme am Verzeichnis. Ein fehlender Wert lässt den bisherigen stehen.</summary>
+    [HttpPost("Admin/Block")]
+    [Authorize(Policy = "RequiresElevation")]
+    public ActionResult<object> Block([FromBody] MultiBlockInput input)
+    {
+        MultiStore.Update(_paths, d =>
+        {
+            d.BlockFeatures = input.Features == null ? d.BlockFeatures : MultiWishRules.Shareable.Intersect(input.Features).ToList();
+            d.BlockItems = input.Libraries == null ? d.BlockItems : MultiShareFilter.Clean(input.Libraries);
+            d.LiveShareMode = input.LiveShareMode == null ? d.LiveShareMode : MultiLiveTv.CleanShareMode(input.LiveShareMode);
+            d.LiveShareChannels = input.LiveShareChannels == null ? d.LiveShareChannels : MultiLiveTv.CleanChannelIds(input.LiveShareChannels);
+            d.DirectoryOptOut = input.DirectoryOptOut ?? d.DirectoryOptOut;
+            // Ausnehmen lassen sich nur eingetragene Instanzen.
+            d.DirectoryExclude = input.DirectoryExclude == null ? d.DirectoryExclude : input.DirectoryExclude.Where(id => d.Instances.Exists(i => i.Id == id)).Distinct().ToList();
+            d.DirectoryExcludeShared = input.DirectoryExcludeShared ?? d.DirectoryExcludeShared;
+            return 0;
+        });
+        Log("settings.changed", "Sperrliste");
         return Done();
     }
 
