@@ -67,7 +67,7 @@ public static class AdminRoutes
             }
 
             result.EndTimeUtc = DateTime.UtcNow;
-            await events.PublishAsync(new TaskCompletionEventArgs(StandIn<IScheduledTaskWorker>.Of(new TaskWorker(task)), result)).ConfigureAwait(false);
+            await events.PublishAsync(new TaskCompletionEventArgs(StandIn<IScheduledTaskWorker>.Of(new TaskManagerStandIn.Worker(task)), result)).ConfigureAwait(false);
             return Results.NoContent();
         }).RequireAuthorization("RequiresElevation");
     }

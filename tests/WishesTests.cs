@@ -152,6 +152,84 @@ public class WishesTests
     }
 
     [Fact]
+    public async Task EachUserListsHerOwnWishesAndTheAdminAllWithTheCurrentNames()
+    {
+        await using var w = await World.StartAsync(connect: false);
+        var (_, anna) = await w.Host.UserAsync("anna");
+        var (bobId, bob) = await w.Host.UserAsync("bob");
+        await Wish(anna, new { Type = "Movie", Title = "The Matrix", Tmdb = "603" });
+        await Wish(bob, new { Type = "Movie", Title = "Heat" });
+        await Wish(anna, new { Type = "Series", Title = "Thrones", Tmdb = "1399" });
+        await w.Host.Services.GetRequiredService<UserManagerStandIn>().RenameUser(bobId, "bob", "robert");
+
+        var mine = await anna.GetJsonAsync(Root + "Wishlist");
+        Assert.False(mine["canEdit"]!.GetValue<bool>());
+        Assert.Equal(["Thrones", "The Matrix"], mine["items"]!.AsArray().Select(i => i!["title"]!.GetValue<string>()));
+        var all = await w.Admin.GetJsonAsync(Root + "Wishlist");
+        Assert.True(all["canEdit"]!.GetValue<bool>());
+        Assert.Equal(["anna", "robert", "anna"], all["items"]!.AsArray().Select(i => i!["userName"]!.GetValue<string>()));
+    }
+
+    [Fact]
+    public async Task SearchFindsTitlesByNameAndYearOrByImdbIdWithTheirLibraryAndRequestState()
+    {
+        await using var w = await World.StartAsync();
+        var item = await MatrixAsync(w);
+        File.WriteAllText(Path.Combine(w.Host.DataPath, "remote-catalog.json"), System.Text.Json.JsonSerializer.Serialize(new object[]
+        {
+            new { Type = "Movie", Name = "The Matrix", Year = 1999, ProviderIds = new { Tmdb = "603", Imdb = "tt0133093" }, ImageUrl = "https://image.tmdb.org/t/p/original/m.jpg" },
+            new { Type = "Movie", Name = "The Matrix Reloaded", Year = 2003, ProviderIds = new { Tmdb = "604", Imdb = "tt0234215" } },
+            new { Type = "Series", Name = "Thrones", Year = 2011, ProviderIds = new { Tmdb = "1399", Imdb = "tt0944947", Tvdb = "121361" } },
+        }));
+        await w.Stand.PostAsJsonAsync("/available", new { mediaType = "movie", id = 603 });
+        var (_, anna) = await w.Host.UserAsync("anna");
+
+        var film = (await anna.GetJsonAsync(Root + "Wishlist/Search?term=The%20Matrix%201999&type=Movie")).AsArray().Single()!;
+        Assert.Equal(("603", "tt0133093", item, "available"), (film["tmdb"]!.GetValue<string>(), film["imdb"]!.GetValue<string>(), film["inLibrary"]!.GetValue<string>(), film["seerrState"]!.GetValue<string>()));
+        Assert.Equal("https://image.tmdb.org/t/p/w342/m.jpg", film["poster"]!.GetValue<string>());
+        var show = (await anna.GetJsonAsync(Root + "Wishlist/Search?term=tt0944947&type=Series")).AsArray().Single()!;
+        Assert.Equal(("Thrones", "1399", "121361"), (show["title"]!.GetValue<string>(), show["tmdb"]!.GetValue<string>(), show["tvdb"]!.GetValue<string>()));
+        Assert.Null(show["inLibrary"]);
+        Assert.Empty((await anna.GetJsonAsync(Root + "Wishlist/Search?term=T&type=Movie")).AsArray());
+    }
+
+    [Fact]
+    public async Task TheAdminDeclinesOneWishAndFinishesAnotherAndTheUserSeesBoth()
+    {
+        await using var w = await World.StartAsync(autoSend: true);
+        var anna = await w.MemberAsync("anna", 2, 32);
+        var matrix = (await Wish(anna, new { Type = "Movie", Title = "The Matrix", Tmdb = "603" }))["Id"]!.GetValue<string>();
+        var heat = (await Wish(anna, new { Type = "Movie", Title = "Heat" }))["Id"]!.GetValue<string>();
+        await Until(() => Task.FromResult(WishlistStore.Read(Paths(w)).Items.Single(i => i.Id == matrix)), i => i.SeerrState == "pending");
+        Assert.Equal(HttpStatusCode.Forbidden, (await anna.PostAsJsonAsync($"{Root}Wishlist/{heat}/Status", new { Status = "done" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await w.Admin.PostAsJsonAsync($"{Root}Wishlist/{heat}/Status", new { Status = "weg" })).StatusCode);
+
+        await w.Admin.PostJsonAsync($"{Root}Wishlist/{matrix}/Status", new { Status = "rejected", Reply = "Läuft bald im Kino" });
+        await w.Admin.PostJsonAsync($"{Root}Wishlist/{heat}/Status", new { Status = "done" });
+        Assert.Equal(3, (await Until(() => Requests(w), r => r[0]!["status"]!.GetValue<int>() == 3))[0]!["status"]!.GetValue<int>());
+        var items = (await anna.GetJsonAsync(Root + "Wishlist"))["items"]!.AsArray();
+        Assert.Equal([("done", null, "admin"), ("rejected", "Läuft bald im Kino", "admin")],
+            items.Select(i => (i!["status"]!.GetValue<string>(), i["reply"]?.GetValue<string>(), i["handledBy"]!.GetValue<string>())));
+    }
+
+    [Fact]
+    public async Task TheOwnerAndTheAdminWriteMessagesOnAWish()
+    {
+        await using var w = await World.StartAsync(connect: false);
+        var (_, anna) = await w.Host.UserAsync("anna");
+        var (_, bob) = await w.Host.UserAsync("bob");
+        var id = (await Wish(anna, new { Type = "Movie", Title = "Heat" }))["Id"]!.GetValue<string>();
+        await anna.PostJsonAsync($"{Root}Wishlist/{id}/Message", new { Text = "Gern in 4K" });
+        await w.Admin.PostJsonAsync($"{Root}Wishlist/{id}/Message", new { Text = "Kommt nächste Woche" });
+        Assert.Equal(HttpStatusCode.Forbidden, (await bob.PostAsJsonAsync($"{Root}Wishlist/{id}/Message", new { Text = "Ich auch" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await anna.PostAsJsonAsync($"{Root}Wishlist/{id}/Message", new { Text = " " })).StatusCode);
+
+        var messages = (await anna.GetJsonAsync(Root + "Wishlist"))["items"]![0]!["messages"]!.AsArray();
+        Assert.Equal([("anna", false, "Gern in 4K"), ("admin", true, "Kommt nächste Woche")],
+            messages.Select(m => (m!["author"]!.GetValue<string>(), m["fromAdmin"]!.GetValue<bool>(), m["text"]!.GetValue<string>())));
+    }
+
+    [Fact]
     public async Task UserMakesAWishThatIsCheckedStoredMailedAndSentThenNotedAndWithdrawn()
     {
         using var smtp = new SmtpSink();

@@ -1,5 +1,9 @@
+using System.Globalization;
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Entities.Audio;
+using MediaBrowser.Controller.Entities.Movies;
+using MediaBrowser.Controller.Entities.TV;
+using MediaBrowser.Controller.Providers;
 using MediaBrowser.Model.Providers;
 using Jellyfin.Plugin.BetterJellyfin.Services;
 using Jellyfin.Plugin.BetterJellyfin.Services.Media;
@@ -279,4 +283,116 @@ public partial class WishlistController : ControllerBase {
         overview = h.Overview,
         inLibrary = FindMusic(_library, type, h.Id, h.Title, h.Artist),
     };
+
+    /// <summary>Die eigenen Wünsche, mit Leserechten alle, neueste zuerst, mit den aktuellen Kontonamen.</summary>
+    [HttpGet]
+    public ActionResult<object> Get() {
+        Caller? me = Me();
+        if (me is null) {
+            return Unauthorized();
+        }
+        PurgeRejected();
+        WishlistData data = WishlistStore.Read(_paths);
+        (bool read, bool edit, _) = Rights(data, me);
+        // Ids and Seerr's states are filled in in the background; the answer is built from the data as read.
+        BackfillLater(data, i => i.Imdb is null || i.Tmdb is null || i.Poster is null);
+        List<(string Id, string Name)> users = UserList();
+        SeerrWorker.KickSync(_paths, users, InLibrary);
+        Dictionary<string, string> names = users.ToDictionary(u => u.Id, u => u.Name);
+        Response.Headers.CacheControl = "no-cache";
+        return new {
+            canEdit = edit,
+            options = OptionsView(WishlistStore.OptionsOf(data)),
+            items = data.Items.Where(i => VisibleTo(i, me, read)).OrderByDescending(i => i.Added).Select(i => NamedView(i, names, edit)).ToList(),
+        };
+    }
+
+    /// <summary>Suche: Filme und Serien über die Anbieter des Servers, Künstler und Alben über MusicBrainz.</summary>
+    [HttpGet("Search")]
+    public async Task<ActionResult<object>> Search([FromQuery] string? term, [FromQuery] string? type, [FromQuery] int page, CancellationToken token) {
+        term = (term ?? string.Empty).Trim();
+        // Terms outside 2 to 200 characters return an empty list without asking anyone.
+        if (term.Length is < 2 or > 200) {
+            return Array.Empty<object>();
+        }
+        bool artist = string.Equals(type, "Artist", StringComparison.OrdinalIgnoreCase);
+        if (artist || string.Equals(type, "Album", StringComparison.OrdinalIgnoreCase)) {
+            // Music results have just one page.
+            if (page > 1) {
+                return Array.Empty<object>();
+            }
+            return (await MusicBrainzSearch.SearchAsync(term, artist, token).ConfigureAwait(false)).Select(h => MusicView(h, artist ? "Artist" : "Album")).ToList();
+        }
+        bool series = string.Equals(type, "Series", StringComparison.OrdinalIgnoreCase);
+        Dictionary<string, string> ids = new(StringComparer.OrdinalIgnoreCase);
+        string name = term;
+        int? year = null;
+        var imdb = ImdbRe().Match(term);
+        // With an IMDb id the search goes by id alone; otherwise a trailing year filters ("Blade Runner 2049").
+        if (imdb.Success) {
+            ids["Imdb"] = imdb.Value.ToLowerInvariant();
+            name = string.Empty;
+        } else if (YearRe().Match(term) is { Success: true } ym) {
+            year = int.Parse(ym.Groups[1].Value, CultureInfo.InvariantCulture);
+            name = term[..ym.Index].Trim();
+        }
+        // Later pages come from Seerr's search, capped at page 50.
+        if (page > 1) {
+            return await MoreHitsAsync(name, year, series, Math.Min(page, 50), token).ConfigureAwait(false);
+        }
+        IEnumerable<RemoteSearchResult> results;
+        try {
+            results = series
+                ? await _providers.GetRemoteSearchResults<Series, SeriesInfo>(new RemoteSearchQuery<SeriesInfo> {
+                    SearchInfo = new SeriesInfo { Name = name, Year = year, ProviderIds = ids }, IncludeDisabledProviders = true }, token).ConfigureAwait(false)
+                : await _providers.GetRemoteSearchResults<Movie, MovieInfo>(new RemoteSearchQuery<MovieInfo> {
+                    SearchInfo = new MovieInfo { Name = name, Year = year, ProviderIds = ids }, IncludeDisabledProviders = true }, token).ConfigureAwait(false);
+        } catch (HttpRequestException) {
+            // Only unreachable providers map to 502; other exceptions propagate.
+            return StatusCode(502, "Metadaten-Anbieter nicht erreichbar");
+        }
+        // At most 20 hits, each completed once, while Seerr is asked for the states of the term.
+        List<RemoteSearchResult> list = results.Take(20).ToList();
+        Task<Dictionary<string, string>> lookup = SeerrWorker.LookupAsync(_paths, name, token);
+        Ids[] complete = await Task.WhenAll(list.Select(r => ResultIdsAsync(series, r, token))).ConfigureAwait(false);
+        Dictionary<string, string> states = await lookup.ConfigureAwait(false);
+        return list.Select((r, k) => SearchView(series, r, complete[k], states)).ToList();
+    }
+
+    /// <summary>Setzt den Status eines Wunsches; eine abgelehnte offene Anfrage lehnt Seerr danach ab.</summary>
+    [HttpPost("{id}/Status")]
+    public ActionResult<object> Status([FromRoute] string id, [FromBody] WishItem body) {
+        Caller? me = Me();
+        if (me is null) {
+            return Unauthorized();
+        }
+        if (!WishlistStore.Statuses.Contains(body.Status)) {
+            return BadRequest();
+        }
+        int? decline = null;
+        ActionResult<object> result = WishlistStore.Update(_paths, data => SetStatus(data, me, id, body, out decline));
+        if (decline is int request) {
+            SeerrWorker.DeclineLater(_paths, request, me.Name);
+        }
+        return result;
+    }
+
+    /// <summary>Eine Nachricht an einem Wunsch; ist er mit einer anderen Instanz verbunden, geht sie dorthin.</summary>
+    [HttpPost("{id}/Message")]
+    public ActionResult<object> Message([FromRoute] string id, [FromBody] IssueTextBody body) {
+        Caller? me = Me();
+        if (me is null) {
+            return Unauthorized();
+        }
+        string? text = Clip(body.Text, 2000);
+        if (text is null) {
+            return BadRequest("Die Nachricht ist leer.");
+        }
+        bool linked = false;
+        ActionResult<object> result = WishlistStore.Update(_paths, data => AddMessage(data, id, me, text, out linked));
+        if (linked) {
+            MultiWishService.Nudge();
+        }
+        return result;
+    }
 }
