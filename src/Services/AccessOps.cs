@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -215,9 +213,7 @@ public partial class AccessGuard
                 .SelectMany(q => context.Request.Query[q].SelectMany(v => (v ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries))));
         if (ids.Any(raw => Guid.TryParse(raw, out var id) && !IsAllowed(id)))
         {
-            context.Response.StatusCode = StatusCodes.Status403Forbidden;
-            context.Response.ContentType = "text/plain; charset=utf-8";
-            await context.Response.WriteAsync("Dieser Titel ist nicht freigegeben.").ConfigureAwait(false);
+            await TempGuard.Deny(context, "Dieser Titel ist nicht freigegeben.").ConfigureAwait(false);
             return;
         }
 
@@ -227,42 +223,7 @@ public partial class AccessGuard
             return;
         }
 
-        context.Request.Headers.Remove("Accept-Encoding");
-        var original = context.Response.Body;
-        using var buffer = new MemoryStream();
-        context.Response.Body = buffer;
-        try
-        {
-            await _next(context).ConfigureAwait(false);
-        }
-        finally
-        {
-            context.Response.Body = original;
-        }
-
-        buffer.Position = 0;
-        if (context.Response.StatusCode != StatusCodes.Status200OK || !(context.Response.ContentType ?? string.Empty).Contains("json", StringComparison.OrdinalIgnoreCase))
-        {
-            await buffer.CopyToAsync(original, context.RequestAborted).ConfigureAwait(false);
-            return;
-        }
-
-        byte[] bytes;
-        try
-        {
-            var node = await JsonNode.ParseAsync(buffer, cancellationToken: context.RequestAborted).ConfigureAwait(false);
-            TempFilter.Apply(node, id => !Guid.TryParse(id, out var g) || IsAllowed(g));
-            bytes = JsonSerializer.SerializeToUtf8Bytes(node);
-        }
-        catch (JsonException)
-        {
-            buffer.Position = 0;
-            await buffer.CopyToAsync(original, context.RequestAborted).ConfigureAwait(false);
-            return;
-        }
-
-        context.Response.ContentLength = bytes.Length;
-        await original.WriteAsync(bytes, context.RequestAborted).ConfigureAwait(false);
+        await TempGuard.FilterResponse(context, _next, IsAllowed).ConfigureAwait(false);
     }
 
     // Die Oberfläche, der Socket, die öffentlichen Abfragen und der eigene Zweig bleiben ungeprüft.

@@ -327,7 +327,7 @@ public partial class TempGuard
             NarrowList(context, profile);
         }
 
-        await FilterResponse(context, IsAllowed).ConfigureAwait(false);
+        await FilterResponse(context, _next, IsAllowed).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -349,7 +349,7 @@ public partial class TempGuard
         context.Request.QueryString = QueryString.Create(replaced);
     }
 
-    private async Task FilterResponse(HttpContext context, Func<Guid, bool> check)
+    internal static async Task FilterResponse(HttpContext context, RequestDelegate next, Func<Guid, bool> check)
     {
         // Ohne Kompression lässt sich die Antwort lesen und filtern.
         context.Request.Headers.Remove("Accept-Encoding");
@@ -358,7 +358,7 @@ public partial class TempGuard
         context.Response.Body = buffer;
         try
         {
-            await _next(context).ConfigureAwait(false);
+            await next(context).ConfigureAwait(false);
         }
         finally
         {
@@ -392,7 +392,7 @@ public partial class TempGuard
         await original.WriteAsync(bytes, context.RequestAborted).ConfigureAwait(false);
     }
 
-    private static async Task Deny(HttpContext context, string text)
+    internal static async Task Deny(HttpContext context, string text)
     {
         context.Response.StatusCode = StatusCodes.Status403Forbidden;
         context.Response.ContentType = "text/plain; charset=utf-8";
