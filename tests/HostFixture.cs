@@ -161,6 +161,22 @@ public sealed class HostProcess : IDisposable
 
 public static class JsonExtensions
 {
+    /// <summary>Waits for something the plugin does in the background: reads until done, at most 200 times 50 ms,
+    /// and returns the last value read.</summary>
+    public static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done)
+    {
+        for (var i = 0; ; i++)
+        {
+            var value = await read();
+            if (done(value) || i == 200)
+            {
+                return value;
+            }
+
+            await Task.Delay(50);
+        }
+    }
+
     /// <summary>Reads a response as JSON, failing with the body when the status is not a success.</summary>
     public static async Task<JsonNode> JsonAsync(this HttpResponseMessage response)
     {

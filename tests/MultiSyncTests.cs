@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Jellyfin.Plugin.BetterJellyfin.Host;
 using Jellyfin.Plugin.BetterJellyfin.Services;
+using static Jellyfin.Plugin.BetterJellyfin.Tests.JsonExtensions;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Tests;
 
@@ -13,20 +14,6 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
     private readonly PairedHosts _hosts;
 
     public MultiSyncTests(PairedHosts hosts) => _hosts = hosts;
-
-    private static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done)
-    {
-        for (var i = 0; ; i++)
-        {
-            var value = await read();
-            if (done(value) || i == 100)
-            {
-                return value;
-            }
-
-            await Task.Delay(100);
-        }
-    }
 
     /// <summary>A asks B for a share; B's admin decides; the request's state as A sees it.</summary>
     private async Task<string> AskAsync(string kind, string target, bool approve)

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Jellyfin.Plugin.BetterJellyfin.Host;
 using Jellyfin.Plugin.BetterJellyfin.Services;
+using static Jellyfin.Plugin.BetterJellyfin.Tests.JsonExtensions;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Tests;
 
@@ -73,21 +74,6 @@ public class WishesTests
         var request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/request?take=100");
         request.Headers.Add("X-Api-Key", "seerr-key");
         return (await (await w.Stand.SendAsync(request)).JsonAsync())["results"]!.AsArray();
-    }
-
-    /// <summary>Waits for something the plugin does in the background.</summary>
-    private static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done)
-    {
-        for (var i = 0; ; i++)
-        {
-            var value = await read();
-            if (done(value) || i == 100)
-            {
-                return value;
-            }
-
-            await Task.Delay(50);
-        }
     }
 
     private static async Task<JsonNode> Wish(HttpClient client, object wish)
