@@ -80,8 +80,17 @@ public sealed class TestHost : IAsyncDisposable
         return (user.Id, await SignInAsync(name, password, "device-" + name));
     }
 
+    private bool _stopped;
+
+    /// <summary>Stops the host (once, so that a test may restart it before its end).</summary>
     public async ValueTask DisposeAsync()
     {
+        if (_stopped)
+        {
+            return;
+        }
+
+        _stopped = true;
         await App.StopAsync();
         await App.DisposeAsync();
         if (!KeepData)
@@ -163,12 +172,12 @@ public static class JsonExtensions
 {
     /// <summary>Waits for something the plugin does in the background: reads until done, at most 200 times 50 ms,
     /// and returns the last value read.</summary>
-    public static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done)
+    public static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done, int tries = 200)
     {
         for (var i = 0; ; i++)
         {
             var value = await read();
-            if (done(value) || i == 200)
+            if (done(value) || i == tries)
             {
                 return value;
             }

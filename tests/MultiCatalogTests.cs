@@ -124,13 +124,12 @@ public class MultiCatalogTests : IClassFixture<PairedHosts>
     public async Task BsBlockListHidesAFeatureSharesOneChannelOnlyAndOptsOutOfTheDirectory()
     {
         const string Admin = "/BetterJellyfin/Multi/Admin/";
-        // B has two channels and shares its live TV with A, which takes it in.
+        // B has two channels and shares its live TV with A.
         var tv = Directory.CreateDirectory(Path.Combine(_hosts.B.DataPath, "tv")).FullName;
         File.WriteAllText(Path.Combine(tv, "b.m3u"), $"#EXTM3U\n#EXTINF:-1,Drei\n{tv}/drei.ts\n#EXTINF:-1,Vier\n{tv}/vier.ts\n");
         await _hosts.AdminB.PostJsonAsync("/LiveTv/TunerHosts", new { Type = "m3u", Url = Path.Combine(tv, "b.m3u") });
         var drei = (await _hosts.AdminB.GetJsonAsync("/Items?recursive=true&searchTerm=Drei"))["Items"]![0]!["Id"]!.GetValue<string>();
         await _hosts.AdminB.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Share", new { ShareLiveTv = true });
-        await _hosts.AdminA.PostJsonAsync($"{Admin}Instances/{_hosts.IdB}/Share", new { ImportLiveTv = true });
 
         // An unknown share mode counts as sharing all; then B blocks the wish list, shares Drei only and leaves the directory.
         Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "Block", new { LiveShareMode = "manche" }))["ok"]!.GetValue<bool>());
@@ -139,12 +138,11 @@ public class MultiCatalogTests : IClassFixture<PairedHosts>
         var state = await _hosts.AdminB.GetJsonAsync(Admin + "State");
         Assert.Equal(["wishlist"], state["BlockFeatures"]!.AsArray().Select(f => f!.GetValue<string>()));
 
-        // A is no longer offered the wish list, and takes in Drei alone (deciding a request of B re-reads the TV peers).
+        // A is no longer offered the wish list, and takes in Drei alone at its next catalog run.
         var options = (await _hosts.AdminA.GetJsonAsync(Admin + "ShareRequests"))["peers"]!.AsArray().Single()!["options"]!.AsArray();
         Assert.DoesNotContain(options, o => o!["target"]!.GetValue<string>() == "wishlist");
-        Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "ShareRequests/Send/" + _hosts.IdA, new { Kind = "stats" }))["ok"]!.GetValue<bool>());
-        var request = (await _hosts.AdminA.GetJsonAsync(Admin + "ShareRequests"))["incoming"]!.AsArray().Single()!["id"]!.GetValue<string>();
-        await _hosts.AdminA.PostJsonAsync($"{Admin}ShareRequests/Decide/{_hosts.IdB}/{request}", new { Approve = false });
+        await _hosts.AdminA.PostJsonAsync($"{Admin}Instances/{_hosts.IdB}/Share", new { ImportLiveTv = true });
+        await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Media/Multi/Sync");
         var imported = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "TvChannel");
         Assert.Equal(["Drei"], imported.Select(i => i!["Name"]!.GetValue<string>()));
         var directory = await _hosts.AdminB.GetJsonAsync(Admin + "Directory");

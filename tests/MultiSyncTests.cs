@@ -162,15 +162,16 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
     [Fact]
     public async Task APeersSharedChannelsAreImportedAsTunerAndGuideAndPlayThroughItsStream()
     {
-        // B has an M3U tuner with two channels, their logos and their guide; it shares its live TV with A, channel "Zwei" excepted.
+        // B has an M3U tuner with three channels, their logos and their guide; it shares its live TV with A, channel "Zwei" excepted.
         var tv = Directory.CreateDirectory(Path.Combine(_hosts.B.DataPath, "tv")).FullName;
         var eins = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
         File.WriteAllBytes(Path.Combine(tv, "eins.ts"), eins);
         File.WriteAllBytes(Path.Combine(tv, "zwei.ts"), new byte[100]);
-        byte[] logo = [0x89, 0x50, 0x4E, 0x47, 1], news = [0x89, 0x50, 0x4E, 0x47, 2];
+        byte[] logo = [0x89, 0x50, 0x4E, 0x47, 1], news = [0x89, 0x50, 0x4E, 0x47, 2], drei = [0x89, 0x50, 0x4E, 0x47, 3];
         File.WriteAllBytes(Path.Combine(tv, "logo.png"), logo);
         File.WriteAllBytes(Path.Combine(tv, "news.png"), news);
-        File.WriteAllText(Path.Combine(tv, "b.m3u"), $"#EXTM3U\n#EXTINF:-1 tvg-chno=\"1\" tvg-logo=\"{tv}/logo.png\",Eins\n{tv}/eins.ts\n#EXTINF:-1 tvg-chno=\"2\" tvg-logo=\"{tv}/logo.png\",Zwei\n{tv}/zwei.ts\n");
+        File.WriteAllBytes(Path.Combine(tv, "drei.png"), drei);
+        File.WriteAllText(Path.Combine(tv, "b.m3u"), $"#EXTM3U\n#EXTINF:-1 tvg-chno=\"1\" tvg-logo=\"{tv}/logo.png\",Eins\n{tv}/eins.ts\n#EXTINF:-1 tvg-chno=\"2\" tvg-logo=\"{tv}/logo.png\",Zwei\n{tv}/zwei.ts\n#EXTINF:-1 tvg-chno=\"3\" tvg-logo=\"{tv}/drei.png\",Drei\n{tv}/drei.ts\n");
         await _hosts.AdminB.PostJsonAsync("/LiveTv/TunerHosts", new { Type = "m3u", Url = Path.Combine(tv, "b.m3u") });
         var now = DateTime.UtcNow;
         string At(int hours) => now.AddHours(hours).ToString("yyyyMMddHHmmss +0000", System.Globalization.CultureInfo.InvariantCulture);
@@ -180,24 +181,29 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         Assert.True((await _hosts.AdminB.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Share", new { ShareLiveTv = true }))["ok"]!.GetValue<bool>());
         await _hosts.AdminB.PostJsonAsync($"{Admin}Instances/{_hosts.IdA}/Exclude", new { Side = "out", Tokens = new[] { MultiLiveTv.Token(channels["Zwei"]) } });
 
-        // A imports B's live TV; deciding a request of B re-reads the TV peers.
+        // A imports B's live TV: the watcher's next minute runs the catalog and with it the import.
+        async Task<List<JsonNode?>> ItemsOfA(string type) => (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == type).ToList();
         Assert.True((await _hosts.AdminA.PostJsonAsync($"{Admin}Instances/{_hosts.IdB}/Share", new { ImportLiveTv = true }))["ok"]!.GetValue<bool>());
-        Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "ShareRequests/Send/" + _hosts.IdA, new { Kind = "stats" }))["ok"]!.GetValue<bool>());
-        var request = (await _hosts.AdminA.GetJsonAsync(Admin + "ShareRequests"))["incoming"]!.AsArray().Single()!["id"]!.GetValue<string>();
-        await _hosts.AdminA.PostJsonAsync($"{Admin}ShareRequests/Decide/{_hosts.IdB}/{request}", new { Approve = false });
-        var multi = MultiStore.Read(new ServerPaths(_hosts.A.DataPath)).Instances.Single(i => i.Id == _hosts.IdB);
-        Assert.Equal((1, 2, string.Empty, true, true), (multi.LiveCount, multi.LiveGuideCount, multi.LiveError, multi.LiveTunerId.Length > 0, multi.LiveGuideId.Length > 0));
-        var imported = (await _hosts.AdminA.GetJsonAsync("/Items?recursive=true"))["Items"]!.AsArray().Where(i => i!["Type"]!.GetValue<string>() == "TvChannel").ToList();
-        Assert.Equal(["Eins"], imported.Select(i => i!["Name"]!.GetValue<string>()));
+        var multi = await Until(() => Task.FromResult(MultiStore.Read(new ServerPaths(_hosts.A.DataPath)).Instances.Single(i => i.Id == _hosts.IdB)), m => m.LiveGuideCount > 0, 1800);
+        var imported = await ItemsOfA("TvChannel");
+        Assert.Equal(["Drei", "Eins"], imported.Select(i => i!["Name"]!.GetValue<string>()).Order());
+        Assert.Equal((2, 2, string.Empty, true, true), (multi.LiveCount, multi.LiveGuideCount, multi.LiveError, multi.LiveTunerId.Length > 0, multi.LiveGuideId.Length > 0));
+        // B's programmes on the shared channel become programmes of A's imported channel.
+        Assert.Equal(["Nachrichten", "Wetter"], (await ItemsOfA("Program")).Select(i => i!["Name"]!.GetValue<string>()).Order());
 
         // A's guide names the channel's logo and the programme's image, fetched from B's Peer/LiveImage; B refuses the unshared channel's logo.
         var guide = File.ReadAllText(Directory.GetFiles(Path.Combine(_hosts.A.DataPath, "plugins", "configurations", "BetterJellyfin"), "livetv-*.xml").Single());
-        Assert.Equal([logo, news], System.Text.RegularExpressions.Regex.Matches(guide, "<icon src=\"([^\"]+)\"").Select(m => File.ReadAllBytes(m.Groups[1].Value)));
+        Assert.Equal([logo, news, drei], System.Text.RegularExpressions.Regex.Matches(guide, "<icon src=\"([^\"]+)\"").Select(m => File.ReadAllBytes(m.Groups[1].Value)).OrderBy(b => b[^1]));
         Assert.Equal(HttpStatusCode.NotFound, (await _hosts.AsAAsync("/BetterJellyfin/Multi/Peer/LiveImage/" + channels["Zwei"])).StatusCode);
 
-        // The imported channel plays from B through A's live stream address.
+        // Each logo address in A's playlist answers on A with B's bytes.
         var playlist = Directory.GetFiles(Path.Combine(_hosts.A.DataPath, "plugins", "configurations", "BetterJellyfin"), "livetv-*.m3u").Single();
-        var url = new Uri(File.ReadAllLines(playlist).Single(l => l.StartsWith("http", StringComparison.Ordinal)));
+        var logos = System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(playlist), "tvg-logo=\"([^\"]+)\"").Select(m => new Uri(m.Groups[1].Value).PathAndQuery);
+        Assert.Equal([logo, drei], (await Task.WhenAll(logos.Select(l => _hosts.AdminA.GetByteArrayAsync(l)))).OrderBy(b => b[^1]));
+
+        // The imported channel plays from B through A's live stream address.
+        var lines = File.ReadAllLines(playlist);
+        var url = new Uri(lines[Array.FindIndex(lines, l => l.EndsWith(",Eins", StringComparison.Ordinal)) + 1]);
         var head = await _hosts.AdminA.SendAsync(new HttpRequestMessage(HttpMethod.Head, url.PathAndQuery));
         Assert.Equal((HttpStatusCode.OK, "video/mp2t"), (head.StatusCode, head.Content.Headers.ContentType?.MediaType));
 
@@ -215,6 +221,11 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         Assert.True((await _hosts.AdminB.PostJsonAsync(Admin + "AllUsers/Block", new { InstanceId = _hosts.IdA, UserId = dora, Name = "dora", Blocked = true, LiveAll = true }))["delivered"]!.GetValue<bool>());
         Assert.Equal(HttpStatusCode.Forbidden, (await doraA.PostAsync(info, null)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await _hosts.AdminA.PostAsync(info, null)).StatusCode);
+
+        // Import turned off: the next catalog run removes B's channels from A.
+        Assert.True((await _hosts.AdminA.PostJsonAsync($"{Admin}Instances/{_hosts.IdB}/Share", new { ImportLiveTv = false }))["ok"]!.GetValue<bool>());
+        await _hosts.AdminA.PostJsonAsync("/BetterJellyfin/Media/Multi/Sync");
+        Assert.Empty(await ItemsOfA("TvChannel"));
     }
 
     [Fact]

@@ -159,7 +159,7 @@ public class WishesTests
     [Fact]
     public async Task SearchFindsTitlesByNameAndYearOrByImdbIdWithTheirLibraryAndRequestState()
     {
-        await using var w = await World.StartAsync();
+        await using var w = await World.StartAsync(autoSend: true);
         var item = await MatrixAsync(w);
         File.WriteAllText(Path.Combine(w.Host.DataPath, "remote-catalog.json"), System.Text.Json.JsonSerializer.Serialize(new object[]
         {
@@ -168,7 +168,7 @@ public class WishesTests
             new { Type = "Series", Name = "Thrones", Year = 2011, ProviderIds = new { Tmdb = "1399", Imdb = "tt0944947", Tvdb = "121361" } },
         }));
         await w.Stand.PostAsJsonAsync("/available", new { mediaType = "movie", id = 603 });
-        var (_, anna) = await w.Host.UserAsync("anna");
+        var anna = await w.MemberAsync("anna", 2, 32);
 
         var film = (await anna.GetJsonAsync(Root + "Wishlist/Search?term=The%20Matrix%201999&type=Movie")).AsArray().Single()!;
         Assert.Equal(("603", "tt0133093", item, "available"), (film["tmdb"]!.GetValue<string>(), film["imdb"]!.GetValue<string>(), film["inLibrary"]!.GetValue<string>(), film["seerrState"]!.GetValue<string>()));
@@ -177,6 +177,11 @@ public class WishesTests
         Assert.Equal(("Thrones", "1399", "121361"), (show["title"]!.GetValue<string>(), show["tmdb"]!.GetValue<string>(), show["tvdb"]!.GetValue<string>()));
         Assert.Null(show["inLibrary"]);
         Assert.Empty((await anna.GetJsonAsync(Root + "Wishlist/Search?term=T&type=Movie")).AsArray());
+
+        // A wish sent to the request server makes its title pending there.
+        var thrones = (await Wish(anna, new { Type = "Series", Title = "Thrones", Tmdb = "1399" }))["Id"]!.GetValue<string>();
+        await Until(() => Task.FromResult(WishlistStore.Read(Paths(w)).Items.Single(i => i.Id == thrones)), i => i.SeerrState == "pending");
+        Assert.Equal("pending", (await anna.GetJsonAsync(Root + "Wishlist/Search?term=Thrones&type=Series")).AsArray().Single()!["seerrState"]!.GetValue<string>());
     }
 
     [Fact]

@@ -36,11 +36,13 @@ public sealed class MultiCatalogService
     private readonly IServerApplicationHost _host;
     private readonly ILogger<MultiCatalogService> _logger;
     private readonly MultiProfileService _profiles;
+    private readonly MultiLiveTvService _live;
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    public MultiCatalogService(IApplicationPaths paths, ILibraryManager library, IServerApplicationHost host, ILogger<MultiCatalogService> logger, MultiProfileService profiles)
+    public MultiCatalogService(IApplicationPaths paths, ILibraryManager library, IServerApplicationHost host, ILogger<MultiCatalogService> logger, MultiProfileService profiles, MultiLiveTvService live)
     {
         _profiles = profiles;
+        _live = live;
         _paths = paths;
         _library = library;
         _host = host;
@@ -375,6 +377,8 @@ public sealed class MultiCatalogService
 
                 return 0;
             });
+            // Das Fernsehen der Gegenstellen läuft mit jedem Abgleich, nach dem Schlüssel des Laufs.
+            await _live.SyncAsync(token).ConfigureAwait(false);
             _logger.LogInformation(
                 "Better-Jellyfin: Katalogabgleich mit {Count} Instanzen, {Files} Dateien",
                 catalogs.Count.ToString(CultureInfo.InvariantCulture),

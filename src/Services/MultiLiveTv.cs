@@ -463,8 +463,10 @@ public static class MultiLiveTv
         string group,
         string baseUrl,
         string instance,
-        string secret)
+        string streamKey)
     {
+        // Streams are signed with the stream secret, logos with the image secret of the same key.
+        var secret = Secret(streamKey, instance);
         var output = new StringBuilder("#EXTM3U\n");
         foreach (var channel in channels)
         {
@@ -472,7 +474,7 @@ public static class MultiLiveTv
             // title.
             var name = Plain(channel.Name, 120).Replace(',', ' ');
             var logo = channel.Logo
-                ? " tvg-logo=\"" + ImageUrl(baseUrl, instance, ImageSecret(secret, instance), channel.Id) + "\""
+                ? " tvg-logo=\"" + ImageUrl(baseUrl, instance, ImageSecret(streamKey, instance), channel.Id) + "\""
                 : string.Empty;
             output.Append(CultureInfo.InvariantCulture,
                 $"#EXTINF:-1 tvg-id=\"{channel.Id}\" tvg-chno=\"{Plain(channel.Number, 20)}\" tvg-name=\"{name}\"{logo} group-title=\"{Plain(group, 60).Replace(',', ' ')}\",{name}\n");

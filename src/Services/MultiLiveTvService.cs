@@ -767,7 +767,7 @@ public sealed partial class MultiLiveTvService
         var baseUrl = MultiMapping.LocalBase(network.InternalHttpPort, network.BaseUrl);
         Directory.CreateDirectory(Path.GetDirectoryName(FileOf(inst.Id, ".json"))!);
         await File.WriteAllTextAsync(FileOf(inst.Id, ".json"), JsonSerializer.Serialize(channels, Json), token).ConfigureAwait(false);
-        await File.WriteAllTextAsync(FileOf(inst.Id, ".m3u"), MultiLiveTv.Playlist(channels, name, baseUrl, inst.Id, MultiLiveTv.Secret(key, inst.Id)), new UTF8Encoding(false), token).ConfigureAwait(false);
+        await File.WriteAllTextAsync(FileOf(inst.Id, ".m3u"), MultiLiveTv.Playlist(channels, name, baseUrl, inst.Id, key), new UTF8Encoding(false), token).ConfigureAwait(false);
 
         var tuner = inst.LiveTunerId;
         if (tuner.Length == 0 || !_config.GetConfiguration<LiveTvOptions>("livetv").TunerHosts.Any(t => t.Id == tuner))

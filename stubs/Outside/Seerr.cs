@@ -160,11 +160,10 @@ public sealed class Seerr : IStandIn
                     // The acting account's rights decide: admin, manage or auto-approve approve at once.
                     var perms = _users.FirstOrDefault(u => Int(u, "id") == actor) is { } who ? Int(who, "permissions") : actor == 1 ? 2 : 0;
                     var approved = (perms & (2 | 16 | 128 | (kind == "tv" ? 512 : 256))) != 0;
-                    if (approved)
-                    {
-                        var m = Media(kind, Int(body, "mediaId"));
-                        _media[kind + ":" + Int(body, "mediaId")] = is4k ? (m.Status, 3) : (3, m.Status4k);
-                    }
+                    // As Seerr: a pending request makes its title pending (2), an approved one processing (3).
+                    var was = Media(kind, Int(body, "mediaId"));
+                    var state = approved ? 3 : 2;
+                    _media[kind + ":" + Int(body, "mediaId")] = is4k ? (was.Status, state) : (state, was.Status4k);
                     var made = new JsonObject
                     {
                         ["id"] = _next++, ["status"] = approved ? 2 : 1, ["type"] = kind, ["tmdbId"] = Int(body, "mediaId"), ["is4k"] = is4k,

@@ -1,11 +1,12 @@
 // Stand-in of the server's IListingsManager for the example host: listing providers kept in the "livetv"
-// configuration; an XMLTV provider's programmes become programme items of the channels whose number (or id) the
-// programme names (its <icon src> as the primary image), as the server's guide refresh makes them. Only the members
+// configuration; an XMLTV provider's programmes become programme items of the channels whose tvg-id, number (or id)
+// the programme names (its <icon src> as the primary image), as the server's guide refresh makes them. Only the members
 // the plugin calls; any other member throws NotSupportedException through StandIn<T>.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
+using MediaBrowser.Model.Entities;
 using MediaBrowser.Controller.LiveTv;
 using MediaBrowser.Model.LiveTv;
 
@@ -23,7 +24,7 @@ public class ListingsManagerStandIn(ServerConfigurationManagerStandIn config, Li
             foreach (var programme in XDocument.Load(info.Path).Root!.Elements("programme"))
             {
                 var on = (string?)programme.Attribute("channel");
-                if (channels.Find(c => c.Number == on || c.Id.ToString("N") == on) is { } channel)
+                if (channels.Find(c => c.Number == on || c.Id.ToString("N") == on || c.GetProviderId("tvg-id") == on) is { } channel)
                 {
                     var start = Time((string)programme.Attribute("start")!);
                     library.CreateItem(

@@ -1,6 +1,7 @@
 // Stand-in of the server's ITunerHostManager for the example host: tuners kept in the "livetv" configuration; an
 // M3U tuner's channels become channel items in the library, as the server's guide refresh makes them (name and
-// number from #EXTINF, its tvg-logo as the channel's primary image, the stream address as the channel's path). Only
+// number from #EXTINF, its tvg-logo as the channel's primary image, its tvg-id kept as the "tvg-id" provider id for
+// the guide, the stream address as the channel's path). Only
 // the members the plugin calls; any other member throws NotSupportedException through StandIn<T>.
 using System.Security.Cryptography;
 using System.Text;
@@ -37,6 +38,7 @@ public partial class TunerHostManagerStandIn(ServerConfigurationManagerStandIn c
                     ExternalId = prefix + "_" + i,
                     Path = url,
                     ChannelType = MediaBrowser.Model.LiveTv.ChannelType.TV,
+                    ProviderIds = TvgId().Match(lines[i]) is { Success: true } tvg ? new() { ["tvg-id"] = tvg.Groups[1].Value } : new(),
                     ImageInfos = Logo().Match(lines[i]) is { Success: true } logo ? [new ItemImageInfo { Path = logo.Groups[1].Value, Type = ImageType.Primary }] : [],
                 };
                 library.CreateItem(channel, null);
@@ -67,4 +69,7 @@ public partial class TunerHostManagerStandIn(ServerConfigurationManagerStandIn c
 
     [GeneratedRegex(@"tvg-logo=""([^""]+)""")]
     private static partial Regex Logo();
+
+    [GeneratedRegex(@"tvg-id=""([^""]+)""")]
+    private static partial Regex TvgId();
 }

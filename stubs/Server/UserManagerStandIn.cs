@@ -1,5 +1,5 @@
 // Stand-in of the server's IUserManager: accounts with their password and policy, kept in the data folder
-// (users.json) so that a restart of the example host finds them again. Only the members the plugin calls.
+// (users.json, with the profile image's path) so that a restart of the example host finds them again. Only the members the plugin calls.
 using System.Text.Json;
 using Jellyfin.Data;
 using Jellyfin.Data.Enums;
@@ -33,6 +33,7 @@ public class UserManagerStandIn
             {
                 var user = NewUser(saved.Name);
                 user.Id = saved.Id;
+                user.ProfileImage = saved.Image is null ? null : new Jellyfin.Database.Implementations.Entities.ImageInfo(saved.Image);
                 _accounts.Add(new Account(user, saved.Password, saved.Policy));
                 Sync(_accounts[^1]);
             }
@@ -48,7 +49,7 @@ public class UserManagerStandIn
         public UserPolicy Policy { get; set; } = Policy;
     }
 
-    private sealed record Saved(Guid Id, string Name, string Password, UserPolicy Policy);
+    private sealed record Saved(Guid Id, string Name, string Password, UserPolicy Policy, string? Image = null);
 
     private static User NewUser(string name)
     {
@@ -71,7 +72,7 @@ public class UserManagerStandIn
     private void Save()
     {
         var tmp = _file + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(_accounts.Select(a => new Saved(a.User.Id, a.User.Username, a.Password, a.Policy))));
+        File.WriteAllText(tmp, JsonSerializer.Serialize(_accounts.Select(a => new Saved(a.User.Id, a.User.Username, a.Password, a.Policy, a.User.ProfileImage?.Path))));
         File.Move(tmp, _file, true);
     }
 
@@ -204,6 +205,7 @@ public class UserManagerStandIn
             Configuration = new UserConfiguration(),
             LastLoginDate = user.LastLoginDate,
             LastActivityDate = user.LastActivityDate,
+            PrimaryImageTag = user.ProfileImage is { } image ? (image.Path + image.LastModified.Ticks).GetMD5().ToString("N") : null,
         };
     }
 
