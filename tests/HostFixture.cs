@@ -170,8 +170,8 @@ public sealed class HostProcess : IDisposable
 
 public static class JsonExtensions
 {
-    /// <summary>Waits for something the plugin does in the background: reads until done, at most 200 times 50 ms,
-    /// and returns the last value read.</summary>
+    /// <summary>Waits for something the plugin does in the background: reads until done, at most tries (200) times
+    /// 50 ms, and returns the last value read.</summary>
     public static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done, int tries = 200)
     {
         for (var i = 0; ; i++)

@@ -6,8 +6,8 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
-using MediaBrowser.Model.Entities;
 using MediaBrowser.Controller.LiveTv;
+using MediaBrowser.Model.Entities;
 using MediaBrowser.Model.LiveTv;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Host;
@@ -36,7 +36,7 @@ public class ListingsManagerStandIn(ServerConfigurationManagerStandIn config, Li
                             StartDate = start,
                             EndDate = Time((string)programme.Attribute("stop")!),
                             ImageInfos = programme.Elements("icon").Select(i => (string?)i.Attribute("src")).OfType<string>().Take(1)
-                                .Select(src => new MediaBrowser.Controller.Entities.ItemImageInfo { Path = src, Type = MediaBrowser.Model.Entities.ImageType.Primary }).ToArray(),
+                                .Select(src => new MediaBrowser.Controller.Entities.ItemImageInfo { Path = src, Type = ImageType.Primary }).ToArray(),
                         },
                         null);
                 }

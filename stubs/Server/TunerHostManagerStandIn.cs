@@ -1,8 +1,8 @@
 // Stand-in of the server's ITunerHostManager for the example host: tuners kept in the "livetv" configuration; an
 // M3U tuner's channels become channel items in the library, as the server's guide refresh makes them (name and
 // number from #EXTINF, its tvg-logo as the channel's primary image, its tvg-id kept as the "tvg-id" provider id for
-// the guide, the stream address as the channel's path). Only
-// the members the plugin calls; any other member throws NotSupportedException through StandIn<T>.
+// the guide, the stream address as the channel's path). Only the members the plugin calls; any other member throws
+// NotSupportedException through StandIn<T>.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;

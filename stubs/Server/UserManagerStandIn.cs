@@ -1,5 +1,6 @@
 // Stand-in of the server's IUserManager: accounts with their password and policy, kept in the data folder
-// (users.json, with the profile image's path) so that a restart of the example host finds them again. Only the members the plugin calls.
+// (users.json, with the profile image's path) so that a restart of the example host finds them again. Only the
+// members the plugin calls.
 using System.Text.Json;
 using Jellyfin.Data;
 using Jellyfin.Data.Enums;
