@@ -76,6 +76,12 @@ public class FoundationTests
         Assert.True((await admin.PostJsonAsync($"{root}/{id}/Rename", new { Name = "Nacht" }))["ok"]!.GetValue<bool>());
         var copy = await admin.PostJsonAsync($"{root}/{id}/Duplicate", new { Name = "" });
         Assert.Contains(copy["data"]!["profiles"]!.AsArray(), p => p!["name"]!.GetValue<string>() == "Nacht (Kopie)");
+        // A name at the length limit keeps its suffix on the copy.
+        var longName = new string('L', 40);
+        var longCreated = await admin.PostJsonAsync(root, new { Name = longName });
+        var longId = longCreated["data"]!["profiles"]!.AsArray().Single(p => p!["name"]!.GetValue<string>() == longName)!["id"]!.GetValue<string>();
+        var longCopy = await admin.PostJsonAsync($"{root}/{longId}/Duplicate", new { Name = "" });
+        Assert.Contains(longCopy["data"]!["profiles"]!.AsArray(), p => p!["name"]!.GetValue<string>() == new string('L', 30) + " (Kopie 2)");
         Assert.True((await admin.PostJsonAsync($"{root}/{id}/Default"))["ok"]!.GetValue<bool>());
         Assert.False((await admin.PostJsonAsync($"{root}/normal/Delete"))["ok"]!.GetValue<bool>());
         var deleted = await admin.PostJsonAsync($"{root}/{id}/Delete");

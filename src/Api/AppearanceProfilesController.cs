@@ -232,11 +232,20 @@ public class AppearanceProfilesController : ControllerBase
                 name = AppearanceProfiles.CleanName(profile.Name + " (Kopie)");
                 var number = 2;
                 // The suffix counts up from 2 until the name is free. For example, if "Abend
-                // (Kopie)" is already taken, the next try is "Abend (Kopie 2)". Because CleanName
-                // runs again on each try, the suffix can be cut off when the name is too long, and
-                // the loop only ends when NameProblem returns null.
+                // (Kopie)" is already taken, the next try is "Abend (Kopie 2)". When CleanName would
+                // cut off the suffix, the original name is shortened so the suffix stays, and the
+                // loop only ends when NameProblem returns null.
                 while (AppearanceProfiles.NameProblem(d, name) is not null)
-                    name = AppearanceProfiles.CleanName(profile.Name + " (Kopie " + (number++) + ")");
+                {
+                    var suffix = " (Kopie " + (number++) + ")";
+                    var stem = profile.Name;
+                    name = AppearanceProfiles.CleanName(stem + suffix);
+                    while (!name.EndsWith(suffix, System.StringComparison.Ordinal) && stem.Length > 0)
+                    {
+                        stem = stem[..^1];
+                        name = AppearanceProfiles.CleanName(stem + suffix);
+                    }
+                }
             }
             else
             {
