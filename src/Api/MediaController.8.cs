@@ -50,9 +50,9 @@ public partial class MediaController : ControllerBase
             {
                 if (item.QueueId == null || item.ArrId == null) return new { ok = false, message = "Für diesen Titel läuft kein Download." };
                 // Removal comes before the new search. If it throws, no search starts. The artist
-                // flag is always false here, unlike the search action.
+                // flag is set as in the search action.
                 await api.RemoveAsync(item.QueueId.Value, token).ConfigureAwait(false);
-                await api.SearchAsync(item.ArrId.Value, false, token).ConfigureAwait(false);
+                await api.SearchAsync(item.ArrId.Value, item.Kind == "lidarr" && item.Type == "Artist", token).ConfigureAwait(false);
                 msg = $"Release gesperrt, {Cap(item.Kind)} sucht ein anderes";
             }
             // Invalidation happens only after success; the failure path leaves cached downloads as
