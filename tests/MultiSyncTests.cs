@@ -95,6 +95,7 @@ public class MultiSyncTests : IClassFixture<PairedHosts>
         var addressB = "https://127.0.0.1:" + _hosts.PortB;
         Assert.True((await _hosts.AdminA.PostJsonAsync(Admin + "AllUsers/Action", new { InstanceId = _hosts.IdB, UserId = bobId, Action = "lock" }))["ok"]!.GetValue<bool>());
         Assert.Equal(HttpStatusCode.Unauthorized, (await _hosts.Client(addressB).PostAsJsonAsync("/Users/AuthenticateByName", new { Username = "bob", Pw = "bob-pw" })).StatusCode);
+        Assert.True((await _hosts.AdminA.GetJsonAsync(Admin + "AllUsers"))["central"]!.AsArray().Single(u => u!["name"]!.GetValue<string>() == "bob")!["Disabled"]!.GetValue<bool>());
         Assert.False((await _hosts.AdminA.PostJsonAsync(Admin + "AllUsers/Action", new { InstanceId = _hosts.IdB, UserId = (await _hosts.AdminB.GetJsonAsync("/Users/Me"))["Id"]!.GetValue<string>(), Action = "lock" }))["ok"]!.GetValue<bool>());
         Assert.True((await _hosts.AdminA.PostJsonAsync(Admin + "AllUsers/Action", new { InstanceId = _hosts.IdB, UserId = bobId, Action = "unlock" }))["ok"]!.GetValue<bool>());
         await _hosts.SignInAsync(addressB, "bob", "bob-pw");

@@ -252,7 +252,7 @@ public class MultiUsersController(MediaBrowser.Common.Configuration.IApplication
                     user = u.Id,
                     name = u.Name,
                     kind = MultiUserRules.Kind(inst.RemoteMode),
-                    Admin = false, Disabled = false, actions,
+                    Admin = u.Admin, Disabled = u.Disabled, actions,
                     image = u.Image,
                 });
             }
