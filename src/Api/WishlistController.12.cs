@@ -273,7 +273,7 @@ public partial class WishlistController : ControllerBase
             .Take(MaxPerUser)
             .ToList();
         Response.Headers.CacheControl = "no-cache";
-        var (canManage, _) = Rights(store, me);
+        var (_, canManage) = Rights(store, me);
         var issues = WishIssueStore.Read(_paths)
             .Where(i => i.Status != "done" || i.Updated > DateTime.UtcNow.AddDays(-14))
             .OrderBy(i => StateOrder.IndexOf(i.Status) is var s && s < 0 ? 99 : StateOrder.IndexOf(i.Status))
