@@ -253,7 +253,7 @@ public partial class WishlistController : ControllerBase
                 return Ok(new { size = (string?)null });
             }
             var gb = item.Type == "Series"
-                ? detail.Seasons?.Sum(s => s.EpisodeCount) * 25 / 60.0 * GbPerHour(item.Quality)
+                ? detail.Seasons?.Sum(s => s.EpisodeCount) * minutes / 60.0 * GbPerHour(item.Quality)
                 : minutes / 60.0 * GbPerHour(item.Quality);
             return Ok(new { size = gb == null ? null : SizeText(gb.Value) });
         }
