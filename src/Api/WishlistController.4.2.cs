@@ -186,7 +186,8 @@ public partial class WishlistController : ControllerBase
             (a.Mbid != null && a.Mbid == b.Mbid) ||
             (a.Imdb != null && a.Imdb == b.Imdb) ||
             (a.Tmdb != null && a.Tmdb == b.Tmdb) ||
-            (a.Imdb == null && a.Tmdb == null && string.Equals(a.Title, b.Title, StringComparison.OrdinalIgnoreCase) && a.Year == b.Year));
+            (a.Imdb == null && a.Tmdb == null && (a.Mbid == null || b.Mbid == null)
+             && string.Equals(a.Title, b.Title, StringComparison.OrdinalIgnoreCase) && a.Year == b.Year));
 
     // Series/movie entries picked from Seerr have no Tvdb: Seerr then files it to any item
     // sharing the title. Complete the IDs through the Jellyfin
