@@ -55,7 +55,7 @@ public partial class WishlistController : ControllerBase
         }
 
         if (item.SeerrRequestId is int id
-            && !data.Items.Any(x => x.SeerrRequestId == id))
+            && !data.Items.Any(x => !ReferenceEquals(x, item) && x.SeerrRequestId == id))
         {
             // No other wish points at this request any more, so it is ignored from
             // now on; the list keeps only the most recent entries.
