@@ -97,7 +97,7 @@ public partial class WishlistController : ControllerBase
         var queue = sabResult
             .SelectMany(status => status.Items)
             .Where(item => item.QueueId.Length != 0)
-            .GroupBy(item => item.QueueId)
+            .GroupBy(item => item.QueueId, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
         var speeds = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
         // Each status credits its whole speed to its first unfinished download. Any other
