@@ -129,7 +129,7 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
                 var path = inLibrary is null ? null : LibraryItem(inLibrary)?.Path;
                 // The caller's newest wish for this film, whatever its status.
                 var mine = data.Items
-                    .Where(w => w.UserId == me.Id && w.Type == "Movie" && w.Tmdb == p.Tmdb)
+                    .Where(w => w.UserId == me?.Id && w.Type == "Movie" && w.Tmdb == p.Tmdb)
                     .OrderByDescending(w => w.Added)
                     .FirstOrDefault();
                 // Any user's open or in-progress wish counts here, not just the caller's.
@@ -158,7 +158,7 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
             // example, a cap of 5 with 7 open wishes gives 0, not -2.
             if (isCollection && data.CollectionMax > 0)
                 left = Math.Max(0, data.CollectionMax - data.Items.Count(w =>
-                    w.UserId == me.Id && w.Collection == set.Id && w.Status is "open" or "progress"));
+                    w.UserId == me?.Id && w.Collection == set.Id && w.Status is "open" or "progress"));
 
             return new
             {
@@ -172,8 +172,8 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
                 backdrop = string.IsNullOrEmpty(set.BackdropPath) ? null : "https://image.tmdb.org/t/p/w780" + set.BackdropPath,
                 have = parts.Count(p => p.inLibrary is not null),
                 total = parts.Count,
-                canWish = data.MayWishCollections(me.Id, me.Admin),
-                canFetch = me.Admin && Services.ArrStore.Read(_paths).Radarr.Any(s => s.Ready),
+                canWish = me is not null && data.MayWishCollections(me.Id, me.Admin),
+                canFetch = me?.Admin == true && Services.ArrStore.Read(_paths).Radarr.Any(s => s.Ready),
                 upcoming = data.CollectionUpcoming,
                 left,
                 parts
