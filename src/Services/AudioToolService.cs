@@ -148,15 +148,16 @@ public static partial class AudioRules
 
     /// <summary>
     /// Whether <paramref name="file"/> is one of ours to overwrite: it sits in the video's
-    /// folder, its name starts with the video's own name and a dot, and it has an audio
-    /// extension.
+    /// folder, its name starts with the video's own name and a dot, or a space and a counter,
+    /// and it has an audio extension.
     /// </summary>
     public static bool Owned(string video, string file)
     {
         var folder = Path.GetDirectoryName(video);
         return folder != null
             && string.Equals(Path.GetDirectoryName(Path.GetFullPath(file)), Path.GetFullPath(folder), StringComparison.Ordinal)
-            && Path.GetFileName(file).StartsWith(Path.GetFileNameWithoutExtension(video) + ".", StringComparison.Ordinal)
+            && (Path.GetFileName(file).StartsWith(Path.GetFileNameWithoutExtension(video) + ".", StringComparison.Ordinal)
+                || Regex.IsMatch(Path.GetFileName(file), "^" + Regex.Escape(Path.GetFileNameWithoutExtension(video)) + @" [0-9]+\."))
             && AudioExtensions.Contains(Path.GetExtension(file).ToLowerInvariant());
     }
 
