@@ -334,7 +334,7 @@ public class WebTests
 
     [Theory]
     [InlineData("127.0.0.1", "203.0.113.7, 10.0.0.5", "203.0.113.7", "x-forwarded-for")]
-    [InlineData("127.0.0.1", "10.0.0.5", "127.0.0.1", "x-forwarded-for")]
+    [InlineData("127.0.0.1", "10.0.0.5", "10.0.0.5", "x-forwarded-for")]
     [InlineData("127.0.0.1", "nonsense", null, "invalid")]
     [InlineData("192.0.2.1", "203.0.113.7", "192.0.2.1", "direct")]
     public void ClientAddressWalksTheChainFromTheRightPastTrustedProxies(string peer, string forwardedFor, string? ip, string source)

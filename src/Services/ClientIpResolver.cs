@@ -84,8 +84,8 @@ public static class ClientIpResolver
             }
         }
 
-        // Every hop was a trusted proxy.
-        return new ClientIpResult(chain.Count == 0 ? null : peer, chain.Count > 0, chain.Count == 0 ? "invalid" : source, peer);
+        // Every hop was a trusted proxy, so the leftmost hop is the client.
+        return new ClientIpResult(chain.Count == 0 ? null : ParseHop(chain[0]), chain.Count > 0, chain.Count == 0 ? "invalid" : source, peer);
     }
 
     private static List<string> ForwardedHops(string header)
