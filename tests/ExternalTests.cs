@@ -87,6 +87,13 @@ public class ExternalTests
         Assert.Equal("bob", listed["user"]!.GetValue<string>());
         Assert.True((await (await admin.DeleteAsync(Root + "Admin/Links/" + listed["id"])).JsonAsync())["ok"]!.GetValue<bool>());
         Assert.Empty((await admin.GetJsonAsync(Root + "Admin/Settings"))["links"]!.AsArray());
+
+        // A damaged settings file is not replaced by a save.
+        var file = Path.Combine(host.DataPath, "plugins", "configurations", "BetterJellyfin", "externalauth.json");
+        File.WriteAllText(file, File.ReadAllText(file)[..^2]);
+        var damaged = File.ReadAllText(file);
+        Assert.False((await admin.PostAsJsonAsync(Root + "Admin/Links", link)).IsSuccessStatusCode);
+        Assert.Equal(damaged, File.ReadAllText(file));
     }
 
     [Fact]

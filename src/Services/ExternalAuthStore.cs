@@ -151,11 +151,13 @@ public static class ExternalAuthStore
         lock (Gate)
         {
             // The read, the change and the write all run under one lock, so two updates never
-            // overwrite each other's edits. Read takes the same lock again, which is allowed
-            // because Monitor locks are re-entrant.
-            var data = Read(paths);
-            var result = change(data);
+            // overwrite each other's edits. A file that cannot be read or parsed throws here
+            // rather than being replaced with defaults.
             var file = FileOf(paths);
+            var data = File.Exists(file)
+                ? JsonSerializer.Deserialize<ExternalAuthData>(File.ReadAllText(file)) ?? new()
+                : new();
+            var result = change(data);
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             var temp = file + ".tmp";
             File.WriteAllText(temp, JsonSerializer.Serialize(data, Json));
