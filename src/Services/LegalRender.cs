@@ -172,7 +172,16 @@ public static partial class LegalRender
         clean = EventRe().Replace(clean, string.Empty);
         // A script-capable URL is swapped for "#" instead of removing the attribute, keeping the
         // element's shape.
-        return BadUrlRe().Replace(clean, "$1=\"#\"");
+        return BadUrlRe().Replace(clean, m => IsScriptUrl(m.Groups[2].Value) ? m.Groups[1].Value + "=\"#\"" : m.Value);
+    }
+
+    private static bool IsScriptUrl(string value)
+    {
+        var withSemicolons = NumericRefRe().Replace(value.Trim('"', '\''), "$1;");
+        var decoded = WebUtility.HtmlDecode(withSemicolons
+            .Replace("&Tab;", "\t").Replace("&NewLine;", "\n").Replace("&colon;", ":"));
+        var compact = new string(decoded.Where(c => c > ' ').ToArray());
+        return ScriptSchemeRe().IsMatch(compact);
     }
 
     [GeneratedRegex(@"\{\{\s*(\w+)\s*\}\}")] private static partial Regex Placeholder();
@@ -192,8 +201,12 @@ public static partial class LegalRender
     private static partial Regex BlockRe();
     [GeneratedRegex(@"<(/?)(link|meta|base|input|button|textarea|select)\b[^>]*>", RegexOptions.IgnoreCase)]
     private static partial Regex SingleRe();
-    [GeneratedRegex(@"\s+on\w+\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+)", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"[\s/]+on\w+\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+)", RegexOptions.IgnoreCase)]
     private static partial Regex EventRe();
-    [GeneratedRegex(@"\b(href|src|xlink:href|action|formaction)\s*=\s*[""']?\s*(?:javascript|data|vbscript)\s*:[^""'\s>]*[""']?", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\b(href|src|xlink:href|action|formaction)\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+)", RegexOptions.IgnoreCase)]
     private static partial Regex BadUrlRe();
+    [GeneratedRegex(@"(&#(?>[xX][0-9a-fA-F]+|[0-9]+))(?!;)")]
+    private static partial Regex NumericRefRe();
+    [GeneratedRegex(@"^(?:javascript|data|vbscript):", RegexOptions.IgnoreCase)]
+    private static partial Regex ScriptSchemeRe();
 }
