@@ -93,7 +93,7 @@ public static class MediaDownloads
         // one wins, compared case-insensitively.
         var sabItems = live.SelectMany(s => s.Status!.Items)
             .Where(i => i.Id.Length > 0)
-            .GroupBy(i => i.Id)
+            .GroupBy(i => i.Id, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         // Counts as paused only if every reachable server is paused. With no reachable server this
         // is false.
