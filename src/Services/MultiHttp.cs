@@ -254,8 +254,8 @@ public static class MultiClient
         var started = System.Diagnostics.Stopwatch.GetTimestamp();
         try
         {
-            using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
-            // Latency counts only up to the response headers.
+            using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseContentRead, token).ConfigureAwait(false);
+            // Latency counts up to the fully buffered response.
             MultiLatency.Record(inst.Id, System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds);
             var status = (int)response.StatusCode;
             if (status is >= 300 and < 400)
