@@ -173,7 +173,7 @@ public static partial class MultiMapping
             }
 
             entry.Sources.ForEach(s => show.Instances.Add(s.Instance));
-            var baseName = from + ShowFolder(item.SeriesTitle, item.SeriesYear, seriesId);
+            var baseName = show.Base + ShowFolder(show.Title, show.Year, show.Key);
             // Two-digit padding gives S01E02, and larger numbers keep all their digits.
             var episode = baseName + "/Season " + item.Season!.Value.ToString("00", System.Globalization.CultureInfo.InvariantCulture)
                 + "/" + SafeName(item.SeriesTitle) + " S" + item.Season.Value.ToString("00", System.Globalization.CultureInfo.InvariantCulture)
