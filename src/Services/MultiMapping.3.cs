@@ -328,7 +328,7 @@ namespace Jellyfin.Plugin.BetterJellyfin.Services
                         seriesGroups[groupFolder + showKey] = group;
                     }
                     group.instances.Add(instance);
-                    var show = groupFolder + ShowFolder(item.SeriesTitle, item.SeriesYear, showKey);
+                    var show = groupFolder + ShowFolder(group.title, group.year, showKey);
                     // Season and episode are padded to at least two digits. Season 7, episode 3
                     // becomes "Season 07/… S07E03", while values of 100 or more simply print with
                     // three digits.
