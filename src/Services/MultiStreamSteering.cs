@@ -133,7 +133,18 @@ public sealed class MultiStreamTickets
 
         // Cancel runs outside the lock so callbacks registered on the tokens cannot re-enter this
         // class while _gate is held.
-        kill.ForEach(c => c.Cancel());
+        // A play closed after the lock was released has already disposed its source; it needs no
+        // cancelling.
+        kill.ForEach(c =>
+        {
+            try
+            {
+                c.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        });
     }
 
     /// <summary>
