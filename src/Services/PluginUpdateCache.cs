@@ -69,7 +69,7 @@ public static class PluginUpdateCache
                 _updates = (await installs.GetAvailablePluginUpdates(token).ConfigureAwait(false)).ToList();
                 _error = null;
             }
-            catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException or JsonException or InvalidOperationException)
+            catch (Exception e) when (!token.IsCancellationRequested && (e is HttpRequestException or TaskCanceledException or IOException or JsonException or InvalidOperationException))
             {
                 // On failure the previous list is kept and returned along with the error.
                 _error = "Die Plugin-Repositorys konnten nicht abgefragt werden.";
