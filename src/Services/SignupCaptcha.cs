@@ -124,7 +124,8 @@ public static class SignupCaptcha
         // The tick range is checked before constructing the DateTime, so a forged value cannot
         // throw. The expiry is read as UTC, so now must be UTC too.
         if (parts.Length != 3 || !long.TryParse(parts[1], out var expires) || expires < 0 || expires > DateTime.MaxValue.Ticks ||
-            new DateTime(expires, DateTimeKind.Utc) <= now || !int.TryParse((answer ?? string.Empty).Trim(), out var guess)) return false;
+            new DateTime(expires, DateTimeKind.Utc) <= now || new DateTime(expires, DateTimeKind.Utc) > now.Add(Lifetime) ||
+            !int.TryParse((answer ?? string.Empty).Trim(), out var guess)) return false;
         // Expired nonces are pruned on every call, so Used holds only tokens issued within the
         // last 15 minutes.
         foreach (var old in Used.Where(u => u.Value <= now).ToList()) Used.TryRemove(old.Key, out _);
