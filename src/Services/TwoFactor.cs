@@ -101,16 +101,16 @@ public static class TwoFactorStore
         {
             try
             {
-                // A missing file or a "null" document gives empty defaults; broken JSON also does,
-                // so its users lose their 2FA until the file is written again.
+                // A missing file or a "null" document gives empty defaults; broken JSON throws, so
+                // neither a login check nor a write goes ahead on a damaged file.
                 return !System.IO.File.Exists(File(paths))
                     ? new TwoFactorData()
                     : JsonSerializer.Deserialize<TwoFactorData>(System.IO.File.ReadAllText(File(paths)))
                     ?? new TwoFactorData();
             }
-            catch (JsonException)
+            catch (JsonException e)
             {
-                return new TwoFactorData();
+                throw new InvalidDataException("The 2FA file could not be parsed.", e);
             }
         }
     }
