@@ -48,7 +48,10 @@ public static class WishIssueStore
     {
         lock (Gate)
         {
-            var issues = Load(paths);
+            var path = File(paths);
+            var issues = System.IO.File.Exists(path)
+                ? JsonSerializer.Deserialize<List<WishIssue>>(System.IO.File.ReadAllText(path), Json) ?? []
+                : [];
             var result = change(issues);
             // While Uninstaller.Running is set, the change runs only on the loaded copy, and the
             // result is returned without creating the folder or writing the file.
