@@ -251,9 +251,9 @@ public partial class WishlistController : ControllerBase
         if (a.Mbid is not null && a.Mbid == b.Mbid) return true;
         if (a.Imdb is not null && a.Imdb == b.Imdb) return true;
         if (a.Tmdb is not null && a.Tmdb == b.Tmdb) return true;
-        // Title and year decide only when a has neither IMDb nor TMDb id. The year must match
-        // exactly, including both being null.
-        return a.Imdb is null && a.Tmdb is null
+        // Title and year decide only when a has neither IMDb nor TMDb id and the two do not carry
+        // different MusicBrainz ids. The year must match exactly, including both being null.
+        return a.Imdb is null && a.Tmdb is null && (a.Mbid is null || b.Mbid is null)
             && string.Equals(a.Title, b.Title, StringComparison.OrdinalIgnoreCase)
             && a.Year == b.Year;
     }
