@@ -59,9 +59,10 @@ public static class PluginUpdateCache
                 _updates = available.ToList();
                 _error = null;
             }
-            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
+            catch (Exception ex) when (!token.IsCancellationRequested
+                                       && (ex is HttpRequestException or TaskCanceledException
                                             or IOException or System.Text.Json.JsonException
-                                            or InvalidOperationException)
+                                            or InvalidOperationException))
             {
                 // On failure the previous list is kept and returned, and only the error text
                 // changes.
