@@ -138,7 +138,12 @@ public static class WishIssueStore
     {
         lock (Gate)
         {
-            var issues = Load(paths);
+            // Unlike Read, a file that cannot be read or parsed throws here rather than being
+            // replaced with an empty list.
+            var file = File(paths);
+            var issues = System.IO.File.Exists(file)
+                ? JsonSerializer.Deserialize<List<WishIssue>>(System.IO.File.ReadAllText(file), Json) ?? []
+                : [];
             var result = change(issues);
             // The change still runs and its result is returned, but nothing is written to disk.
             if (Uninstaller.Running)
