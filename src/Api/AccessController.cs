@@ -279,7 +279,7 @@ public class AccessController : ControllerBase
         });
 
         // Einzelne Musiktitel kommen als kleinere zweite Suche dazu.
-        var byId = _library.GetItemList(new InternalItemsQuery
+        var tracks = _library.GetItemList(new InternalItemsQuery
         {
             SearchTerm = term,
             IncludeItemTypes = new[] { BaseItemKind.Audio },
@@ -288,7 +288,7 @@ public class AccessController : ControllerBase
         });
 
         // Name matches come first, followed by track matches, for at most 40 + 12 = 52 cards.
-        return byName.Concat(byId).Select(i => (object)Card(Key(i.Id))).ToList();
+        return byName.Concat(tracks).Select(i => (object)Card(Key(i.Id))).ToList();
     }
 
     // Auswahl vom Server seiten: ein Artikel aufgeklappt (Serie → Staffeln,

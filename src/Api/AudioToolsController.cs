@@ -130,7 +130,7 @@ public class AudioToolsController : ControllerBase
             return new { Success = false, Error = "Höchstens 30 Sekunden verschieben." };
         }
 
-        string? uploadToken = null;
+        string? uploadPath = null;
         // A given upload wins over Index. An upload needs no shift or preset, because attaching it
         // is the work.
         if (!string.IsNullOrEmpty(input.Upload))
@@ -141,7 +141,7 @@ public class AudioToolsController : ControllerBase
                 return new { Success = false, Error = "Die hochgeladene Datei fehlt." };
             }
 
-            uploadToken = Path.Combine(_tools.UploadFolder(), input.Upload + ".upload");
+            uploadPath = Path.Combine(_tools.UploadFolder(), input.Upload + ".upload");
         }
         else if (!input.Index.HasValue)
         {
@@ -157,7 +157,7 @@ public class AudioToolsController : ControllerBase
         // Only derived tracks get a default name. For example, a preset with ShiftMs 250 gives the
         // preset title plus "+250 ms", and -250 gives "-250 ms" because the sign comes from the
         // number.
-        if (title.Length == 0 && uploadToken == null)
+        if (title.Length == 0 && uploadPath == null)
         {
             title = Services.AudioRules.Title(string.Join(" ", new[]
             {
@@ -166,7 +166,7 @@ public class AudioToolsController : ControllerBase
             }.Where(t => t.Length > 0)));
         }
 
-        var message = _tools.Start(video, uploadToken, input.Index, Services.AudioRules.Language(input.Language), title, input.ShiftMs, preset);
+        var message = _tools.Start(video, uploadPath, input.Index, Services.AudioRules.Language(input.Language), title, input.ShiftMs, preset);
         if (message != null)
         {
             return new { Success = false, Error = message };

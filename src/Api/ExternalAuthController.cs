@@ -529,14 +529,14 @@ public class ExternalAuthController : ControllerBase
         {
             return "Für dieses Konto ist keine E-Mail-Adresse hinterlegt. Nutze einen Wiederherstellungscode.";
         }
-        var no = TwoFactorRuntime.IssueMail(id.ToString("N"), DateTime.UtcNow);
+        var code = TwoFactorRuntime.IssueMail(id.ToString("N"), DateTime.UtcNow);
         // A null code means one was issued a short time ago, so no second mail is sent.
-        if (no is null)
+        if (code is null)
         {
             return "Wir haben dir gerade einen Code geschickt. Schau in dein Postfach.";
         }
         var msg = new OutgoingMail(address, "Dein Anmeldecode",
-            $"Hallo {name},\n\ndein Anmeldecode lautet: {no}\n\nEr gilt 10 Minuten. Wenn du dich gerade nicht anmeldest, ändere bitte dein Passwort.",
+            $"Hallo {name},\n\ndein Anmeldecode lautet: {code}\n\nEr gilt 10 Minuten. Wenn du dich gerade nicht anmeldest, ändere bitte dein Passwort.",
             null);
         var sent = await MailCenter.SendPlainAsync(_paths, "twofactor", msg, _logger, token).ConfigureAwait(false);
         // SendPlainAsync returns null on success; any other value counts as failure.
@@ -571,12 +571,12 @@ public class ExternalAuthController : ControllerBase
         // CompleteAsync reports failure with a null token and a message for the user; a null token
         // always means refusal, and the message is then shown on the web page through the error
         // fragment.
-        var (token2, message) = await CompleteAsync(d, identity, binder).ConfigureAwait(false);
-        if (token2 is null)
+        var (signInCode, message) = await CompleteAsync(d, identity, binder).ConfigureAwait(false);
+        if (signInCode is null)
         {
             return WebError(d, message);
         }
-        return ToWeb(d, "bjsso=" + token2);
+        return ToWeb(d, "bjsso=" + signInCode);
     }
 
     /// <summary>

@@ -21,7 +21,7 @@ public partial class MediaController
         if (Instance(app, body.Instance, settings) is not (ArrApi client, ArrServer server))
             return new { ok = false, message = $"{Cap(app)} ist nicht eingerichtet oder im Center ausgeschaltet." };
 
-        var member = body.Type == "artist";
+        var isArtist = body.Type == "artist";
         var titleName = (body.Title ?? "").Trim();
         // Empty titles are logged as "?" and long ones cut to their first 200 characters; a
         // 250-character title is logged as its first 200.
@@ -55,7 +55,7 @@ public partial class MediaController
                 if (app == "lidarr")
                 {
                     if (string.IsNullOrEmpty(body.Mbid)) return new { ok = false, message = "Ohne MusicBrainz-Nummer kann Lidarr das nicht aufnehmen." };
-                    await client.AddMusicAsync(body.Mbid!, member, token, body.Search);
+                    await client.AddMusicAsync(body.Mbid!, isArtist, token, body.Search);
                 }
                 else
                     await client.AddNewAsync(body.Tmdb, body.Tvdb, body.ProfileId, body.Root, body.Search, token);
@@ -66,8 +66,8 @@ public partial class MediaController
                 // Search and monitor act on an entry the manager already has, so they need its
                 // positive Id.
                 if (body.Id is not > 0) return new { ok = false, message = $"Dieser Titel ist noch nicht in {Cap(app)}." };
-                if (body.Action == "search") { await client.SearchAsync(body.Id!.Value, member, token); message = $"{Cap(app)} sucht automatisch"; }
-                else { var on = body.Action == "monitor"; await client.SetMonitoredAsync(body.Id!.Value, member, on, token); message = on ? "Wird überwacht" : "Wird nicht mehr überwacht"; }
+                if (body.Action == "search") { await client.SearchAsync(body.Id!.Value, isArtist, token); message = $"{Cap(app)} sucht automatisch"; }
+                else { var on = body.Action == "monitor"; await client.SetMonitoredAsync(body.Id!.Value, isArtist, on, token); message = on ? "Wird überwacht" : "Wird nicht mehr überwacht"; }
             }
             MediaDownloads.Invalidate(); // the board wants what has just landed, not what it cached a moment ago
             // Only ArrException becomes a logged failure; any other exception leaves unlogged.
@@ -130,7 +130,7 @@ public partial class MediaController
         lock (Testing) { if (!Testing.Add(key)) return new { ok = false, message = "Der Test läuft schon." }; }
         try
         {
-            var (ok, version, message, paths) = await ServiceHealthAsync(id, service, token);
+            var (ok, version, message, lines) = await ServiceHealthAsync(id, service, token);
             // A null result means no such service entry, and nothing is stored.
             if (ok is null) return NotFound();
             // One timestamp is taken so the stored and returned times match.
@@ -140,7 +140,7 @@ public partial class MediaController
                 s.Tests[key] = new MediaTest(ok == true, version, message, now);
                 return 0;
             });
-            return new { ok = ok.Value, message, version, details = paths, lastOk = ok.Value ? now : (DateTime?)null };
+            return new { ok = ok.Value, message, version, details = lines, lastOk = ok.Value ? now : (DateTime?)null };
         }
         finally { lock (Testing) Testing.Remove(key); }
     }

@@ -41,7 +41,7 @@ public class MultiLabelsController : ControllerBase
         }
 
         // 维护中的服务器名称。
-        var scheduling = data.Instances.Where(i => i.ShowLabel && MultiAlerts.InMaintenance(i, DateTime.UtcNow)).Select(i => i.Label.Length > 0 ? i.Label : i.Name).ToList();
+        var inMaintenance = data.Instances.Where(i => i.ShowLabel && MultiAlerts.InMaintenance(i, DateTime.UtcNow)).Select(i => i.Label.Length > 0 ? i.Label : i.Name).ToList();
 
         // 有 Logo 的服务器：名称 → Id（同名取第一个）。
         var origins = data.Instances.Where(i => i.ShowLabel && _profiles.HasLogo(i.Id)).GroupBy(i => i.Label.Length > 0 ? i.Label : i.Name).ToDictionary(g => g.Key, g => g.First().Id);
@@ -50,7 +50,7 @@ public class MultiLabelsController : ControllerBase
             enabled = true,
             items = _catalog.OriginLabels(),
             also = _catalog.OriginAlso(),
-            down = scheduling,
+            down = inMaintenance,
             logos = origins,
         };
     }

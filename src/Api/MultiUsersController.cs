@@ -367,7 +367,7 @@ public class MultiUsersController(MediaBrowser.Common.Configuration.IApplication
         // With LiveAll every channel is covered, so the per-channel list is stored empty.
         var channels = input.LiveAll ? new List<MultiBlockedChannel>() : MultiUserRules.CleanChannels(input.Channels);
 
-        Jellyfin.Plugin.BetterJellyfin.Services.MultiBlockList? local = MultiStore.Update(paths, d =>
+        Jellyfin.Plugin.BetterJellyfin.Services.MultiBlockList? blockList = MultiStore.Update(paths, d =>
         {
             var inst = d.Instances.Find(i => i.Id == input.InstanceId && i.Paired);
             if (inst == null)
@@ -394,7 +394,7 @@ public class MultiUsersController(MediaBrowser.Common.Configuration.IApplication
             // stored.
             return MultiBlockList.Of(inst);
         });
-        if (local == null)
+        if (blockList == null)
         {
             return new { ok = false, error = "Diese Instanz gibt es nicht oder sie ist nicht gekoppelt." };
         }
@@ -407,10 +407,10 @@ public class MultiUsersController(MediaBrowser.Common.Configuration.IApplication
         // block stays stored even if delivery fails, and delivered reports only whether the peer
         // accepted it. Disabled or revoked peers are not contacted.
         var d = MultiStore.Read(paths);
-        var inst2 = d.Instances.Find(i => i.Id == input.InstanceId);
-        var sent = inst2 is { } && inst2.Enabled && !inst2.Revoked
-            ? await MultiClient.SendAsync(paths, d, inst2, HttpMethod.Post, PeerBlocksPath,
-                JsonSerializer.Serialize(local, Json), token).ConfigureAwait(false)
+        var peer = d.Instances.Find(i => i.Id == input.InstanceId);
+        var sent = peer is { } && peer.Enabled && !peer.Revoked
+            ? await MultiClient.SendAsync(paths, d, peer, HttpMethod.Post, PeerBlocksPath,
+                JsonSerializer.Serialize(blockList, Json), token).ConfigureAwait(false)
             : null;
         return new { ok = true, delivered = sent is { Ok: true } };
     }

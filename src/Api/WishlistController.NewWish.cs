@@ -74,10 +74,10 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
             // Und erst jetzt gegen die gesperrten Genres prüfen: davor kennt der Wunsch TMDB oft noch nicht,
             // und eine Serie ohne TMDB-ID fand keine Genres und rutschte am Riegel vorbei.
             var stored = WishlistStore.Read(_paths);
-            var (_, instance, _) = Rights(stored, me);
+            var (_, canWrite, _) = Rights(stored, me);
             // The genre block needs a TMDB id, which is why it runs only after the ids have been
-            // completed. Users with instance rights are never blocked.
-            if (!instance && stored.BlockedGenres.Count > 0 && SeerrWorker.IsVideo(item) && item.Tmdb != null && SeerrStore.Read(_paths) is { Ready: true } seerr)
+            // completed. Users with write rights are never blocked.
+            if (!canWrite && stored.BlockedGenres.Count > 0 && SeerrWorker.IsVideo(item) && item.Tmdb != null && SeerrStore.Read(_paths) is { Ready: true } seerr)
             {
                 try
                 {
@@ -133,12 +133,12 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
                         // turns out to be complete in the library, the wish is refused. A wish for
                         // the whole series, with an empty list, is refused only when no season has
                         // aired yet.
-                        var wouldHave = item.Seasons.Count > 0;
+                        var askedForSeasons = item.Seasons.Count > 0;
                         // Complete seasons are removed only for add-season wishes. Otherwise the
                         // season list stays as it was sent.
-                        var wanted = wish.AddSeasons ? WishDone.CompleteSeasons(_library, item.Tmdb, title.Seasons) : new HashSet<int>();
-                        item.Seasons = item.Seasons.Where(number => !wanted.Contains(number)).ToList();
-                        if (!title.Seasons.Any(season => season.Aired) || (wouldHave && item.Seasons.Count == 0))
+                        var complete = wish.AddSeasons ? WishDone.CompleteSeasons(_library, item.Tmdb, title.Seasons) : new HashSet<int>();
+                        item.Seasons = item.Seasons.Where(number => !complete.Contains(number)).ToList();
+                        if (!title.Seasons.Any(season => season.Aired) || (askedForSeasons && item.Seasons.Count == 0))
                         {
                             return BadRequest("Diese Staffeln sind noch nicht erschienen oder schon vorhanden");
                         }
@@ -218,9 +218,9 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
                     return Ok(new { added, wish = duplicate });
                 }
 
-                // The list, the quota and the per-collection cap decide; users with instance
+                // The list, the quota and the per-collection cap decide; users with write
                 // rights have no quota.
-                var made = AddWish(data, me, item, instance, out added);
+                var made = AddWish(data, me, item, canWrite, out added);
                 if (!added)
                 {
                     return made;

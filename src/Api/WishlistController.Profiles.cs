@@ -18,7 +18,7 @@ public partial class WishlistController : ControllerBase
     private static List<WishProfile> OwnProfiles(WishlistData data, Caller me) =>
         CanCreateProfiles(data, me) && data.UserProfiles.TryGetValue(me.Id, out var own) ? own : [];
 
-    private static (string Mode, List<WishProfile> Pickable, WishProfile? Own) ProfileRights(WishlistData data, Caller me)
+    private static (string Mode, List<WishProfile> Pickable, WishProfile? Default) ProfileRights(WishlistData data, Caller me)
     {
         var standard = data.Profiles.FirstOrDefault(p => p.Id == "standard");
         var own = OwnProfiles(data, me);
@@ -72,14 +72,14 @@ public partial class WishlistController : ControllerBase
     // Die eigenen und die freigegebenen Profile fuer den Editor.
     private static object MyProfilesView(WishlistData data, Caller me)
     {
-        var (mode, pickable, own) = ProfileRights(data, me);
+        var (mode, pickable, defaultProfile) = ProfileRights(data, me);
         var mine = OwnProfiles(data, me);
         return new
         {
             canCreate = CanCreateProfiles(data, me),
             own = mine.Select(ProfileView).ToList(),
             shared = pickable.Except(mine).Select(ProfileView).ToList(),
-            defaultId = own?.Id,
+            defaultId = defaultProfile?.Id,
             mode,
             options = OptionsView(WishlistStore.OptionsOf(data)),
         };
@@ -171,7 +171,7 @@ public partial class WishlistController : ControllerBase
     /// </summary>
     private static string SizeText(double gb) => "ca. " + (gb >= 100 ? Math.Round(gb).ToString("0", CultureInfo.GetCultureInfo("de-DE")) : gb.ToString("0.#", CultureInfo.GetCultureInfo("de-DE"))) + " GB";
 
-    private static void ApplyProfile(WishItem item, (string Mode, List<WishProfile> Pickable, WishProfile? Own) rights, string? wanted)
+    private static void ApplyProfile(WishItem item, (string Mode, List<WishProfile> Pickable, WishProfile? Default) rights, string? wanted)
     {
         if (!SeerrWorker.IsVideo(item)) return;
         if (rights.Mode == "free")
@@ -183,7 +183,7 @@ public partial class WishlistController : ControllerBase
         }
         // An unknown or missing choice falls back to the caller's default. The lists are copied,
         // so later edits to the profile do not change the item.
-        var p = rights.Pickable.FirstOrDefault(x => x.Id == wanted) ?? rights.Own;
+        var p = rights.Pickable.FirstOrDefault(x => x.Id == wanted) ?? rights.Default;
         item.ProfileId = p?.Id;
         item.Quality = p?.Quality;
         item.Languages = p?.Languages.ToList() ?? [];
@@ -278,10 +278,10 @@ public partial class WishlistController : ControllerBase
         }
         var settings = SeerrStore.Read(_paths);
         // Every case without an estimate returns this same known=false object.
-        var match = new { known = false };
+        var unknown = new { known = false };
         if (!settings.Ready || !SeerrWorker.IsVideo(item) || item.Tmdb is null)
         {
-            return match;
+            return unknown;
         }
         try
         {
@@ -290,7 +290,7 @@ public partial class WishlistController : ControllerBase
             var info = await api.DetailsAsync(item.Type, item.Tmdb, token).ConfigureAwait(false);
             if (info is null)
             {
-                return match;
+                return unknown;
             }
             // Schätzung: Laufzeit × Datenrate der Qualität
             var rate = GbPerHour(item.Quality);
@@ -302,7 +302,7 @@ public partial class WishlistController : ControllerBase
                 // there is no fallback runtime.
                 if (movieMinutes is null or <= 0)
                 {
-                    return match;
+                    return unknown;
                 }
                 // For example, a 120-minute film is estimated at 2 × the hourly rate.
                 return new { known = true, total = SizeText(rate * movieMinutes.Value / 60.0), parts = Array.Empty<object>(), basis };
@@ -311,14 +311,14 @@ public partial class WishlistController : ControllerBase
             var title = await api.TitleAsync("Series", item.Tmdb, false, null, token).ConfigureAwait(false);
             if (title is null)
             {
-                return match;
+                return unknown;
             }
             // Season number 0 and below are left out, so specials never count towards the
             // total or the parts list.
             var seasons = title.Seasons.Where(s => s.Number > 0).ToList();
             if (seasons.Count == 0)
             {
-                return match;
+                return unknown;
             }
             // Per-episode size is rate × minutes / 60, so a 30-minute episode costs half the
             // hourly rate. Without a runtime, 45 minutes is assumed: 0.75 × rate.
@@ -335,7 +335,7 @@ public partial class WishlistController : ControllerBase
         catch (SeerrException)
         {
             // Seerr failures are reported as "no estimate" rather than as an error.
-            return match;
+            return unknown;
         }
     }
 }

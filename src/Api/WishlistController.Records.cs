@@ -9,7 +9,7 @@ public partial class WishlistController : ControllerBase
     object FlattenSet(SeerrCollection set)
     {
         // Yearless parts are skipped; from and to are null if none remain.
-        var parts = set.Parts.Where(p => p.Year != null).Select(p => p.Year!.Value).ToList();
+        var years = set.Parts.Where(p => p.Year != null).Select(p => p.Year!.Value).ToList();
         return new
         {
             id = set.Id, name = set.Name,
@@ -19,8 +19,8 @@ public partial class WishlistController : ControllerBase
                 : "https://image.tmdb.org/t/p/w780" + set.BackdropPath,
             total = set.Parts.Count,
             have = set.Parts.Count(p => FindInLibrary("Movie", null, p.Tmdb) != null),
-            from = parts.Count > 0 ? parts.Min() : (int?)null,
-            to = parts.Count > 0 ? parts.Max() : (int?)null,
+            from = years.Count > 0 ? years.Min() : (int?)null,
+            to = years.Count > 0 ? years.Max() : (int?)null,
         };
     }
 

@@ -62,15 +62,15 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
             if (me is null && credentials is null)
                 return Unauthorized();
 
-            Jellyfin.Plugin.BetterJellyfin.Api.Seerr.Film name = null;
+            Jellyfin.Plugin.BetterJellyfin.Api.Seerr.Film film = null;
             if (isFilm)
             {
-                name = await Catalogue($"../api/v1/movie/{tmdb}", me, false, token);
-                if (name is null)
+                film = await Catalogue($"../api/v1/movie/{tmdb}", me, false, token);
+                if (film is null)
                     return NotFound("Der Film steht bei Seerr nicht (mehr) in der Übersicht.");
                 // For a film, any collection id from the query is replaced by the film's own
                 // collection.
-                collection = name.BelongsToCollection?.Id;
+                collection = film.BelongsToCollection?.Id;
             }
             // Also reached for a film that belongs to no collection.
             if (collection is null or <= 0)
@@ -87,7 +87,7 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
                 Services.WishlistStore.Read(_paths),
                 isFilm ? tmdb : null,
                 isFilm ? "movie" : "collection",
-                isFilm && name?.Crew is not null && name.Crew.Any(c => c.Job == "Director" && c.Id == set.PersonId)));
+                isFilm && film?.Crew is not null && film.Crew.Any(c => c.Job == "Director" && c.Id == set.PersonId)));
         }
 
         /// <summary>Collections by name.</summary>
@@ -277,8 +277,8 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
             {
                 // Only an open or in-progress report by the same user on the same item absorbs a
                 // new one; once it is fixed or declined, the next report starts a fresh entry.
-                var fresh = issues.FirstOrDefault(i => i.UserId == me.Id && i.ItemId == itemKey && i.Status is "open" or "progress");
-                if (fresh is null)
+                var existing = issues.FirstOrDefault(i => i.UserId == me.Id && i.ItemId == itemKey && i.Status is "open" or "progress");
+                if (existing is null)
                 {
                     issues.Add(new Services.WishIssue
                     {
@@ -299,14 +299,14 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
                 // A repeat report with no text changes nothing, not even Updated.
                 if (text.Length > 0)
                 {
-                    fresh.Messages.Add(new Services.WishMessage
+                    existing.Messages.Add(new Services.WishMessage
                     {
                         At = DateTime.UtcNow,
                         Author = me.Name,
                         FromAdmin = false,
                         Text = text
                     });
-                    fresh.Updated = DateTime.UtcNow;
+                    existing.Updated = DateTime.UtcNow;
                 }
                 return false;
             });
@@ -445,11 +445,11 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api
             if (me is null)
                 return Unauthorized();
             var manage = Rights(Services.WishlistStore.Read(_paths), me).Item2;
-            var body = Services.WishIssueStore.Read(_paths)
+            var issue = Services.WishIssueStore.Read(_paths)
                 .FirstOrDefault(i => i.Id == id && (manage || i.UserId == me.Id));
-            if (body is null)
+            if (issue is null)
                 return NotFound();
-            var item = LibraryItem(body.ItemId);
+            var item = LibraryItem(issue.ItemId);
             if (item is null)
                 return NotFound();
             return Ok(await ReleasesOf(item, null, season, token));
