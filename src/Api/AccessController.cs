@@ -288,7 +288,7 @@ public class AccessController : ControllerBase
         });
 
         // Name matches come first, followed by track matches, for at most 40 + 12 = 52 cards.
-        return byName.Concat(tracks).Select(i => (object)Card(Key(i.Id))).ToList();
+        return byName.Concat(tracks).Select(i => Card(Key(i.Id))).ToList();
     }
 
     // Auswahl vom Server seiten: ein Artikel aufgeklappt (Serie → Staffeln,
@@ -327,6 +327,6 @@ public class AccessController : ControllerBase
 
         // The result is capped at 300 cards. An unknown id or another item type yields an empty
         // list.
-        return rows.Take(300).Select(i => (object)Card(Key(i.Id))).ToList();
+        return rows.Take(300).Select(i => Card(Key(i.Id))).ToList();
     }
 }

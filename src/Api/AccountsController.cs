@@ -572,7 +572,7 @@ public class AccountsController : ControllerBase
             Recursive = true,
             Limit = 20
         })
-            .Select(i => (object)TempCard(TempOps.Key(i.Id)))
+            .Select(i => TempCard(TempOps.Key(i.Id)))
             .ToList();
     }
 
@@ -593,7 +593,7 @@ public class AccountsController : ControllerBase
             IsVirtualItem = false
         })
             .OrderBy(s => s.IndexNumber ?? int.MaxValue)
-            .Select(s => (object)TempCard(TempOps.Key(s.Id)))
+            .Select(s => TempCard(TempOps.Key(s.Id)))
             .ToList();
     }
 

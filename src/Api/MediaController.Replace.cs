@@ -120,8 +120,7 @@ public partial class MediaController
 
         try
         {
-            object releases = await MediaReleases.ListAsync(target, token).ConfigureAwait(false);
-            return releases;
+            return await MediaReleases.ListAsync(target, token).ConfigureAwait(false);
         }
         catch (ArrException ex)
         {

@@ -656,7 +656,7 @@ public class MultiController : ControllerBase
         if (MultiIpNet.Parse(value) == null) return Fail("Bitte gib eine IPv4- oder IPv6-Adresse oder ein CIDR-Netz an.");
         // Only a date in the past is refused; no date means the rule never expires. The stored
         // value is converted to UTC.
-        if (input.Expires is var e && e is { } expiry && expiry <= DateTime.UtcNow) return Fail("Das Ablaufdatum liegt in der Vergangenheit.");
+        if (input.Expires is { } expiry && expiry <= DateTime.UtcNow) return Fail("Das Ablaufdatum liegt in der Vergangenheit.");
         var note = (input.Note ?? string.Empty).Trim();
 
         var ok = MultiStore.Update(_paths, d =>

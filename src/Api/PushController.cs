@@ -48,7 +48,7 @@ public class PushController : ControllerBase
     {
         // The kind must match an entry in Kinds exactly, including case.
         var kind = Array.Exists(Services.PushCenter.Kinds, k => k == body.Kind) ? body.Kind : null;
-        if (kind == null) return (ActionResult)BadRequest("Unbekannter Dienst");
+        if (kind == null) return BadRequest("Unbekannter Dienst");
 
         var urlIn = (body.Url ?? string.Empty).Trim();
         // Masked values from View come back unchanged from the form, either ending in "/…" or
@@ -57,14 +57,14 @@ public class PushController : ControllerBase
         if (urlIn.Length > 0 && !keep
             && (!Uri.TryCreate(urlIn, UriKind.Absolute, out var check)
                 || (check.Scheme != Uri.UriSchemeHttps && check.Scheme != Uri.UriSchemeHttp)))
-            return (ActionResult)BadRequest("Die Adresse muss mit https:// oder http:// beginnen");
+            return BadRequest("Die Adresse muss mit https:// oder http:// beginnen");
 
         var list = Services.PushStore.Read(_paths);
         // An empty or unknown id creates a new target. The limit of 20 applies only to new ones.
         var channel = body.Id is { Length: > 0 } ? list.Find(x => x.Id == body.Id) : null;
         if (channel == null)
         {
-            if (list.Count >= 20) return (ActionResult)BadRequest("Höchstens 20 Ziele");
+            if (list.Count >= 20) return BadRequest("Höchstens 20 Ziele");
             channel = new Services.PushChannel();
             list.Add(channel);
         }
@@ -92,7 +92,7 @@ public class PushController : ControllerBase
                 var why = kind == "telegram" ? "Telegram braucht Bot-Token und Chat-Id"
                         : kind == "gotify"   ? "Gotify braucht die Server-Adresse und ein App-Token"
                         : "Bitte die Adresse angeben";
-                return (ActionResult)BadRequest(why);
+                return BadRequest(why);
             }
         }
 
