@@ -101,7 +101,7 @@ public class AppearanceProfilesController : ControllerBase
             if (problem is not null) return problem;
             // The limit of 50 is checked inside the change, against the data that is actually
             // being modified, and not against a value read earlier.
-            if (d.Profiles.Count >= 50)
+            if (d.Profiles.Count >= AppearanceProfiles.MaxProfiles)
                 return "Es gibt schon " + 50 + " Profile.";
 
             AppearancePresets.Preset? preset = null;
@@ -221,7 +221,7 @@ public class AppearanceProfilesController : ControllerBase
             var profile = d.Profiles.Find(p => p.Id == id);
             if (profile is null)
                 return "Dieses Profil gibt es nicht mehr.";
-            if (d.Profiles.Count >= 50)
+            if (d.Profiles.Count >= AppearanceProfiles.MaxProfiles)
                 return "Es gibt schon " + 50 + " Profile.";
 
             var name = AppearanceProfiles.CleanName(input.Name);

@@ -97,7 +97,7 @@ public class AudioToolsController : ControllerBase
             await Request.Body.CopyToAsync(stream, cancel).ConfigureAwait(false);
             // The 8 GiB cap on the whole file is checked only after the chunk is written. Going
             // over it deletes the entire upload, not just the last chunk.
-            if (stream.Length > 8L * 1024 * 1024 * 1024)
+            if (stream.Length > Services.AudioRules.MaxUploadBytes)
             {
                 stream.Close();
                 System.IO.File.Delete(path);
@@ -125,7 +125,7 @@ public class AudioToolsController : ControllerBase
         }
 
         // Both directions are limited, from -30000 to +30000 ms.
-        if (Math.Abs(input.ShiftMs) > 30000)
+        if (Math.Abs(input.ShiftMs) > Services.AudioRules.MaxShiftMs)
         {
             return new { Success = false, Error = "Höchstens 30 Sekunden verschieben." };
         }

@@ -148,7 +148,7 @@ public partial class MailController : ControllerBase
         var alert = data.LoginAlert;
         // The stored remember period is clamped to 1–365 days for display, even if the file holds
         // a value outside that range. Only addresses seen inside that period are counted.
-        var days = Math.Clamp(alert.RememberDays, 1, 365);
+        var days = Math.Clamp(alert.RememberDays, LoginAlertSettings.MinDays, LoginAlertSettings.MaxDays);
         var cut = DateTime.UtcNow.AddDays(-days);
         var remembered = data.KnownIps.Values.Sum(v => v.Count(x => x.Value >= cut));
         return new
@@ -158,8 +158,8 @@ public partial class MailController : ControllerBase
             alert.AlsoNewDevice,
             RememberedAddresses = remembered,
             TrackedAccounts = data.KnownIps.Count,
-            Min = 1,
-            Max = 365
+            Min = LoginAlertSettings.MinDays,
+            Max = LoginAlertSettings.MaxDays
         };
     }
 
@@ -167,7 +167,7 @@ public partial class MailController : ControllerBase
     [Authorize(Policy = "RequiresElevation")]
     public ActionResult<object> SaveLoginAlert([FromBody] MailLoginAlertInput input)
     {
-        if (input.RememberDays is < 1 or > 365)
+        if (input.RememberDays is < LoginAlertSettings.MinDays or > LoginAlertSettings.MaxDays)
         {
             return Fail("Die Merkdauer muss zwischen " + 1 + " und " + 365 + " Tagen liegen.");
         }
@@ -635,7 +635,7 @@ public partial class MailController : ControllerBase
 
         // Base64 is about a third larger than the data it holds, so 5 MB of image fits under the 8
         // MB request limit. An empty file is also refused.
-        if (bytes.Length == 0 || bytes.Length > 5000000)
+        if (bytes.Length == 0 || bytes.Length > MailImages.MaxBytes)
         {
             return Fail("Bilder dürfen höchstens 5 MB groß sein.");
         }
@@ -647,7 +647,7 @@ public partial class MailController : ControllerBase
             return Fail("Erlaubt sind PNG, JPEG, GIF und WebP.");
         }
 
-        if (MailImages.List(_paths).Count >= 200)
+        if (MailImages.List(_paths).Count >= MailImages.MaxCount)
         {
             return Fail("Es sind schon " + 200 + " Bilder gespeichert. Bitte lösche zuerst alte.");
         }

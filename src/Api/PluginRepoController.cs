@@ -131,7 +131,7 @@ public class PluginRepoController : ControllerBase
                 Installed = installed.TryGetValue(p.Id, out var version) ? version.ToString() : string.Empty,
                 Versions = p.Versions
                     .OrderByDescending(v => v.VersionNumber)
-                    .Take(15)
+                    .Take(PluginRepoBrowser.MaxVersions)
                     .Select(v => new
                     {
                         Version = v.Version,
