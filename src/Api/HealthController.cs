@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 namespace Jellyfin.Plugin.BetterJellyfin.Api;
 
 /// <summary>
-/// Bibliotheks-Prüfung (§96): Stand abfragen, Prüfung anstoßen, Einstellungen speichern,
+/// Bibliotheks-Prüfung: Stand abfragen, Prüfung anstoßen, Einstellungen speichern,
 /// Befunde ausblenden, Bilder neu laden oder Befunde als Meldung übernehmen.
 /// Daten: <see cref="Services.HealthStore"/>.
 /// </summary>
@@ -92,7 +92,7 @@ public class HealthController : ControllerBase
         });
     }
 
-    /// <summary>Prüfung anstoßen. Läuft schon eine: „läuft schon“, nicht noch einmal (§57/§67).</summary>
+    /// <summary>Prüfung anstoßen. Läuft schon eine: „läuft schon“, nicht noch einmal.</summary>
     [HttpPost("Scan")]
     public ActionResult<object> Scan()
     {
@@ -103,7 +103,7 @@ public class HealthController : ControllerBase
         return Ok(new { ok = true, message = already ? "Die Prüfung läuft schon." : "Die Prüfung läuft. Bei großen Bibliotheken dauert das ein paar Minuten." });
     }
 
-    /// <summary>Schalter und Unterdrückungen speichern (§96).</summary>
+    /// <summary>Schalter und Unterdrückungen speichern.</summary>
     [HttpPost("Settings")]
     public ActionResult<object> SaveSettings([FromBody] HealthSettingsBody body)
     {
@@ -123,7 +123,7 @@ public class HealthController : ControllerBase
         return Ok(new { ok = true, message = "Gespeichert. Gilt ab der nächsten Prüfung." });
     }
 
-    /// <summary>Einen Befund ausblenden (<c>undo</c> nimmt die Unterdrückung wieder zurück — §96).</summary>
+    /// <summary>Einen Befund ausblenden (<c>undo</c> nimmt die Unterdrückung wieder zurück).</summary>
     [HttpPost("Ignore")]
     public ActionResult<object> Ignore([FromBody] HealthItemBody body)
     {
@@ -142,7 +142,7 @@ public class HealthController : ControllerBase
         return Ok(new { ok = true });
     }
 
-    /// <summary>Metadaten und Bilder eines Titels neu laden (§96) — ob es hilft, zeigt erst die nächste Prüfung.</summary>
+    /// <summary>Metadaten und Bilder eines Titels neu laden — ob es hilft, zeigt erst die nächste Prüfung.</summary>
     [HttpPost("Refresh")]
     public ActionResult<object> Refresh([FromBody] HealthItemBody body)
     {
@@ -163,7 +163,7 @@ public class HealthController : ControllerBase
     }
 
     /// <summary>Befund als Meldung in die Wunschliste übernehmen. Liegt schon eine offene Meldung
-    /// zum Titel: nichts doppelt (§71).</summary>
+    /// zum Titel: nichts doppelt.</summary>
     [HttpPost("Issue")]
     public ActionResult<object> Issue([FromBody] HealthItemBody body)
     {

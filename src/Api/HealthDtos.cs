@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Jellyfin.Plugin.BetterJellyfin.Api;
 
-/// <summary>Ein Befund der Bibliotheks-Prüfung, auf den sich eine Aktion bezieht (§96).</summary>
+/// <summary>Ein Befund der Bibliotheks-Prüfung, auf den sich eine Aktion bezieht.</summary>
 public class HealthItemBody
 {
     /// <summary>
@@ -13,7 +13,7 @@ public class HealthItemBody
     public bool Undo { get; set; }
 }
 
-/// <summary>Speichern der Bibliotheks-Prüfung (§96): Schalter, Sprache, Turnus.</summary>
+/// <summary>Speichern der Bibliotheks-Prüfung: Schalter, Sprache, Turnus.</summary>
 public class HealthSettingsBody
 {
     public string? Language { get; set; }

@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace Jellyfin.Plugin.BetterJellyfin.Api;
 
 /// <summary>
-/// Mediathek-Verwaltung aus dem Web-UI (§46): Quelle und Ziel einer Zusammenführung.
+/// Mediathek-Verwaltung aus dem Web-UI: Quelle und Ziel einer Zusammenführung.
 /// </summary>
 public class LibraryMergeInput
 {

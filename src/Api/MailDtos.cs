@@ -9,7 +9,7 @@ public class MailLinksInput
     public string? Admin { get; set; }
 }
 
-/// <summary>Speichern der Mail-Platzhalter (§74 Schritt 4).</summary>
+/// <summary>Speichern der Mail-Platzhalter.</summary>
 public class MailPlaceholdersInput
 {
     /// <summary>
@@ -18,7 +18,7 @@ public class MailPlaceholdersInput
     public Dictionary<string, string>? Values { get; set; }
 }
 
-/// <summary>Speichern der SMTP-Einstellungen (§74).</summary>
+/// <summary>Speichern der SMTP-Einstellungen.</summary>
 public class MailSettingsInput
 {
     public string? Host { get; set; }
@@ -43,7 +43,7 @@ public class MailSettingsInput
     public bool AllowInvalidCertificate { get; set; }
 }
 
-/// <summary>Speichern einer Mail-Vorlage (§74 Schritt 3).</summary>
+/// <summary>Speichern einer Mail-Vorlage.</summary>
 public class MailTemplateInput
 {
     public bool Enabled { get; set; }
@@ -52,7 +52,7 @@ public class MailTemplateInput
     public bool Html { get; set; }
 }
 
-/// <summary>Logo der Mails wählen (§74): Dateiname im Mail-Ordner oder leer.</summary>
+/// <summary>Logo der Mails wählen: Dateiname im Mail-Ordner oder leer.</summary>
 public class MailLogoInput
 {
     public string? Name { get; set; }
@@ -85,9 +85,9 @@ public class MailInviteInput
 
     public string? Note { get; set; }
 
-    /// <summary>Einen konkreten, von Hand geschriebenen Key eintragen statt einen Zufälligen erzeugen (§68).</summary>
+    /// <summary>Einen konkreten, von Hand geschriebenen Key eintragen statt einen Zufälligen erzeugen.</summary>
     public string? Key { get; set; }
-    /// <summary>once = einmal verbraucht; account = bleibt für das ganze Konto (§68 Einladungslink).</summary>
+    /// <summary>once = einmal verbraucht; account = bleibt für das ganze Konto (Einladungslink).</summary>
     public string? Mode { get; set; }
     /// <summary>
     /// 0 when the body omits Hours.
@@ -104,7 +104,7 @@ public class MailInviteInput
     public bool NewKey { get; set; }
 }
 
-/// <summary>„Neuer Anmelde-Ort“-Warnung (§84).</summary>
+/// <summary>„Neuer Anmelde-Ort“-Warnung.</summary>
 public class MailLoginAlertInput
 {
     /// <summary>

@@ -17,7 +17,7 @@ namespace Jellyfin.Plugin.BetterJellyfin.Api;
 /// <summary>
 /// Media Management: the download services that sit behind Seerr, and the Prowlarr indexer
 /// manager. The tabs read and change them, and the dashboard indicator and the client tooltips
-/// read it back — so the owner sees once, honestly (CEO order, 2026-06-27).
+/// read it back — so the owner sees once, honestly.
 /// </summary>
 [ApiController]
 [Route("BetterJellyfin/Media")]
@@ -129,8 +129,7 @@ public partial class MediaController : ControllerBase
     }
 
     /// <summary>
-    /// The one inventory the dashboard and the indexer tab both read — the same "read it twice"
-    /// mistake the bell had to be paid for before, not a third time.
+    /// The one inventory the dashboard and the indexer tab both read.
     /// </summary>
     [HttpGet("Services")]
     public ActionResult<object> Services()
@@ -175,7 +174,7 @@ public partial class MediaController : ControllerBase
                 kind,
                 label = MediaConfig.Label(kind),
                 name,
-                // The card's own marker beats the tab's number (CEO, 2026-06-28): the list is the
+                // The card's own marker beats the tab's number: the list is the
                 // single place every service is told apart, and the dashboard has no other idea.
                 color = MediaConfig.Recolour(key, MediaConfig.For(kind).Color),
                 configured = url.Length > 0 && keyed,

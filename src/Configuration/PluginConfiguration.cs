@@ -82,7 +82,7 @@ namespace Jellyfin.Plugin.BetterJellyfin.Configuration
         /// <summary>Hintergrundfarbe der Navigationsleiste.</summary>
         public string DrawerColor { get; set; } = "#1e2836";
 
-        // Section 3: elemente & componentes
+        // Elements and components
         public string SurfaceColor { get; set; } = "#384252";
         /// <summary>
         /// The border and text colours use the same hex form as the surface colour above.
