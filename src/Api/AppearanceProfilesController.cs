@@ -102,7 +102,7 @@ public class AppearanceProfilesController : ControllerBase
             // The limit of 50 is checked inside the change, against the data that is actually
             // being modified, and not against a value read earlier.
             if (d.Profiles.Count >= AppearanceProfiles.MaxProfiles)
-                return "Es gibt schon " + 50 + " Profile.";
+                return "Es gibt schon " + AppearanceProfiles.MaxProfiles + " Profile.";
 
             AppearancePresets.Preset? preset = null;
             if (input.From?.StartsWith("preset:", System.StringComparison.Ordinal) == true)
@@ -222,7 +222,7 @@ public class AppearanceProfilesController : ControllerBase
             if (profile is null)
                 return "Dieses Profil gibt es nicht mehr.";
             if (d.Profiles.Count >= AppearanceProfiles.MaxProfiles)
-                return "Es gibt schon " + 50 + " Profile.";
+                return "Es gibt schon " + AppearanceProfiles.MaxProfiles + " Profile.";
 
             var name = AppearanceProfiles.CleanName(input.Name);
             // An empty name after cleaning means an automatic copy name is chosen. A name the
