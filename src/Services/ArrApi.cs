@@ -446,8 +446,8 @@ public sealed class ArrApi
                 }
             var overview = Text(x, "overview");
             // films and music have no seasons
-            var excluded = this.Movies || this.Music ? [] : ReadSeries(x).Seasons.Select(s => s.Number).Where(n => n > 0).ToList();
-            var album = this.Music && !artist && x.TryGetProperty("artist", out var by) && by.ValueKind == JsonValueKind.Object ? Text(by, "artistName") : null;
+            var seasons = this.Movies || this.Music ? [] : ReadSeries(x).Seasons.Select(s => s.Number).Where(n => n > 0).ToList();
+            var albumArtist = this.Music && !artist && x.TryGetProperty("artist", out var by) && by.ValueKind == JsonValueKind.Object ? Text(by, "artistName") : null;
             JsonElement stats;
             // For films the hasFile flag decides. For series and music, one file is enough.
             var hasFile = this.Movies ? Flag(x, "hasFile")
@@ -469,8 +469,8 @@ public sealed class ArrApi
                 Monitored: Flag(x, "monitored"),
                 HasFile: hasFile,
                 Status: Text(x, "status"),
-                Seasons: excluded,
-                Artist: album);
+                Seasons: seasons,
+                Artist: albumArtist);
         }).Where(h => h.Title.Length > 0).ToList();
     }
 

@@ -99,17 +99,17 @@ public static class HealthScanner
                     s.Type.ToString(), s.Language, s.Codec,
                     s.Type == MediaStreamType.Subtitle && !s.IsTextSubtitleStream)).ToList();
                 var kindStr = item is MediaBrowser.Controller.Entities.TV.Episode ? "Episode" : "Movie";
-                var year = item is MediaBrowser.Controller.Entities.Movies.Movie ? HealthRules.YearOf(item.Path) : null;
+                var folderYear = item is MediaBrowser.Controller.Entities.Movies.Movie ? HealthRules.YearOf(item.Path) : null;
                 // Episodes also count a Thumb image as a poster.
                 var hasPoster = item.HasImage(ImageType.Primary)
                     || (item is MediaBrowser.Controller.Entities.TV.Episode && item.HasImage(ImageType.Thumb));
                 var hasOverview = !string.IsNullOrWhiteSpace(item.Overview);
-                var hasAge = item.ProviderIds.Any(p => !string.IsNullOrWhiteSpace(p.Value));
+                var hasProviderIds = item.ProviderIds.Any(p => !string.IsNullOrWhiteSpace(p.Value));
                 // There are 600,000,000 ticks per minute, so 27,000,000,000 ticks is 45 minutes.
                 // Missing runtime stays null here, but the season median counts it as 0.
                 var minutes = item.RunTimeTicks is { } t ? t / 600000000.0 : (double?)null;
                 // The median includes the episode itself. It is null for movies.
-                double? siblings = item is MediaBrowser.Controller.Entities.TV.Episode ep
+                double? expectedMinutes = item is MediaBrowser.Controller.Entities.TV.Episode ep
                     && seasonMedian.TryGetValue(ep.SeasonId, out var m) ? m : null;
                 // Matches a genre that contains "Kurzfilm" or equals "Short" exactly, ignoring
                 // case.
@@ -117,8 +117,8 @@ public static class HealthScanner
                     || g.Equals("Short", StringComparison.OrdinalIgnoreCase));
 
                 foreach (var (code, level, text) in HealthRules.Inspect(
-                    new HealthInput(kindStr, item.ProductionYear, year, hasPoster, hasOverview, hasAge,
-                        minutes, siblings, short_, streams), cfg))
+                    new HealthInput(kindStr, item.ProductionYear, folderYear, hasPoster, hasOverview, hasProviderIds,
+                        minutes, expectedMinutes, short_, streams), cfg))
                     findings.Add(Make(item, code, level, text));
             }
 

@@ -419,16 +419,16 @@ public static class LdapLogin
         if (string.IsNullOrWhiteSpace(probeUser))
             return "Verbindung und Anmeldung des Dienstkontos klappen.";
 
-        // TryEncode returns an error text, or null on success; ber is only read when the error is
+        // TryEncode returns an error text, or null on success; filter is only read when the error is
         // null.
-        var filter = LdapFilter.TryEncode(
+        var filterError = LdapFilter.TryEncode(
             s.UserFilter.Replace("{username}", LdapFilter.Escape(probeUser.Trim()), StringComparison.Ordinal),
-            out var ber);
-        if (filter is not null)
-            return "Der Filter ist ungültig: " + filter;
+            out var filter);
+        if (filterError is not null)
+            return "Der Filter ist ungültig: " + filterError;
 
         var found = await conn.SearchAsync(
-            s.SearchBase.Trim(), ber!, [s.UsernameClaim, s.EmailClaim, s.GroupsClaim], 2, cts.Token).ConfigureAwait(false);
+            s.SearchBase.Trim(), filter!, [s.UsernameClaim, s.EmailClaim, s.GroupsClaim], 2, cts.Token).ConfigureAwait(false);
 
         return found.Count switch
         {

@@ -220,14 +220,14 @@ public static partial class MultiAccess
 
             // Without media.view the entry carries no visible libraries even if grants allow some,
             // but denied libraries are still sent.
-            var status = a.Permissions.Contains(MediaView);
+            var canView = a.Permissions.Contains(MediaView);
             list.Add(new MultiDirectoryEntry
             {
                 CentralId = user.Id,
                 Name = user.Name,
                 Permissions = a.Permissions.Order(StringComparer.Ordinal).ToList(),
-                AllLibraries = status && a.AllLibraries,
-                Libraries = status ? a.Libraries.Order(StringComparer.Ordinal).ToList() : [],
+                AllLibraries = canView && a.AllLibraries,
+                Libraries = canView ? a.Libraries.Order(StringComparer.Ordinal).ToList() : [],
                 DeniedLibraries = a.DeniedLibraries.Order(StringComparer.Ordinal).ToList(),
                 Email = user.Email,
                 DeniedLibraryNames = a.DeniedLibraryNames.Order(StringComparer.OrdinalIgnoreCase).ToList(),

@@ -400,20 +400,20 @@ public class MultiGuard
         var root = MultiCatalogStore.MirrorRoot(paths);
         var subject = user.Id.ToString("N");
         var targets = System.Linq.Enumerable.ToList(System.Linq.Enumerable.DistinctBy(candidates, c => c.Id));
-        var own = 0;
+        var mirrored = 0;
         var blocked = 0;
         MultiMirrorState? state = null;
         foreach (var target in targets)
         {
             var file = target.Path;
-            // Only visible .strm files inside the mirror folder count; own counts them, whether or
+            // Only visible .strm files inside the mirror folder count; mirrored counts them, whether or
             // not a key can be read.
             if (file is null || !file.EndsWith(".strm", StringComparison.OrdinalIgnoreCase) || !MultiMapping.IsMirrored(file, root) || !target.IsVisible(user, false))
             {
                 continue;
             }
 
-            own++;
+            mirrored++;
 
             try
             {
@@ -444,7 +444,7 @@ public class MultiGuard
 
         // True only when every version is a counted mirror and all of them are blocked; one local
         // or playable version lets playback through.
-        return blocked > 0 && blocked == own && own == targets.Count;
+        return blocked > 0 && blocked == mirrored && mirrored == targets.Count;
     }
 
     /// <summary>

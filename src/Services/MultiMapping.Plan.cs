@@ -239,7 +239,7 @@ public static partial class MultiMapping
             var add = show.Instances.Count == 1 ? new[] { new System.Xml.Linq.XElement("tag", OriginTag(show.Instances.First())) } : [];
             var fields = new[] { new System.Xml.Linq.XElement("title", show.Title) };
             IEnumerable<System.Xml.Linq.XElement> content = [.. fields,
-                .. (show.Year is { } age ? new[] { new System.Xml.Linq.XElement("year", age) } : Array.Empty<System.Xml.Linq.XElement>()),
+                .. (show.Year is { } year ? new[] { new System.Xml.Linq.XElement("year", year) } : Array.Empty<System.Xml.Linq.XElement>()),
                 .. UniqueIds(show.Keys),
                 .. add];
             plan.Files[show.Base + ShowFolder(show.Title, show.Year, show.Key) + "/tvshow.nfo"] = Xml("tvshow", content);

@@ -46,7 +46,7 @@ namespace Jellyfin.Plugin.BetterJellyfin.Services
         /// <summary>
         /// Null and empty ids both become null, so they never serve as a group or parent key.
         /// </summary>
-        internal static string? File(Guid? g) => g is { } v && v != Guid.Empty ? v.ToString("N") : null;
+        internal static string? IdOf(Guid? g) => g is { } v && v != Guid.Empty ? v.ToString("N") : null;
 
         // Элементы всех недоступных узлов → текст плашки. Полная отметка — все версии
         // элемента недоступны; иначе имена узлов идут в частичную.
@@ -55,11 +55,11 @@ namespace Jellyfin.Plugin.BetterJellyfin.Services
             IEnumerable<MultiOfflineItem> items,
             IReadOnlyDictionary<string, string> downNames)
         {
-            var Carrier = new Dictionary<string, string>(StringComparer.Ordinal);
-            var Mark = new Dictionary<string, SortedSet<string>>(StringComparer.Ordinal);
+            var offline = new Dictionary<string, string>(StringComparer.Ordinal);
+            var partialNames = new Dictionary<string, SortedSet<string>>(StringComparer.Ordinal);
             void Name(string id, string name)
             {
-                if (!Mark.TryGetValue(id, out var s)) Mark[id] = s = new(StringComparer.CurrentCultureIgnoreCase);
+                if (!partialNames.TryGetValue(id, out var s)) partialNames[id] = s = new(StringComparer.CurrentCultureIgnoreCase);
                 s.Add(name);
             }
             string? Down(MultiOfflineItem i)
@@ -76,12 +76,12 @@ namespace Jellyfin.Plugin.BetterJellyfin.Services
                 var names = e.Select(i => Down(i)).OfType<string>().Distinct(StringComparer.Ordinal).ToList();
                 // Each unreachable alternate version is marked on its own id as well, whatever the
                 // group result; the primary's id is the group's key and gets the group result.
-                foreach (var i in e) if (Down(i) is { } n && i.Id != g.Key) Carrier[i.Id] = n;
+                foreach (var i in e) if (Down(i) is { } n && i.Id != g.Key) offline[i.Id] = n;
                 var all = e.All(m => Down(m) is not null);
                 downBy[g.Key] = (all, names);
                 // Full mark only when every version is down. Versions from nodes "A" and "B" give
                 // "A + B". Otherwise the names go to the partial set.
-                if (all && names.Count > 0) Carrier[g.Key] = string.Join(" + ", names);
+                if (all && names.Count > 0) offline[g.Key] = string.Join(" + ", names);
                 else names.ForEach(n => Name(g.Key, n));
             }
 
@@ -100,7 +100,7 @@ namespace Jellyfin.Plugin.BetterJellyfin.Services
                     if (down.Count == 0) continue;
                     // The parent gets a full mark only if every counted episode is fully down. Any
                     // reachable episode leaves only a partial mark.
-                    if (marks.All(s => s.All)) Carrier[parent.Key] = string.Join(" + ", down);
+                    if (marks.All(s => s.All)) offline[parent.Key] = string.Join(" + ", down);
                     else down.ForEach(n => Name(parent.Key, n));
                 }
             }
@@ -108,12 +108,12 @@ namespace Jellyfin.Plugin.BetterJellyfin.Services
             Rollup(i => i.Series);
 
             // An id that already has a full mark never appears in the partial set.
-            var partial = Mark.Where(p => !Carrier.ContainsKey(p.Key))
+            var partial = partialNames.Where(p => !offline.ContainsKey(p.Key))
                 .ToDictionary(p => p.Key, p => string.Join(" + ", p.Value), StringComparer.Ordinal);
             // Distinct labels of all unreachable nodes, sorted case-insensitively.
             var downs = downNames.Values.Distinct(StringComparer.Ordinal)
                 .Order(StringComparer.CurrentCultureIgnoreCase).ToList();
-            return new MultiOfflineState(Carrier, partial, downs);
+            return new MultiOfflineState(offline, partial, downs);
         }
 
         // Результат кешируется на две минуты для одного и того же набора недоступных узлов.
@@ -150,9 +150,9 @@ namespace Jellyfin.Plugin.BetterJellyfin.Services
                     MultiMapping.IsMirrored(i.Path, Root) == true
                         ? i.Tags?.FirstOrDefault(t => t.StartsWith("bj-origin-", StringComparison.Ordinal))
                         : null,
-                    i is Video v ? File(v.PrimaryVersionId) : null,
-                    i is Episode ep ? File(ep.SeasonId) : null,
-                    i is Episode ep2 ? File(ep2.SeriesId) : null)), downs);
+                    i is Video v ? IdOf(v.PrimaryVersionId) : null,
+                    i is Episode ep ? IdOf(ep.SeasonId) : null,
+                    i is Episode ep2 ? IdOf(ep2.SeriesId) : null)), downs);
             // Two concurrent callers may both compute, and the last one stored wins.
             lock (Gate) _cache = (Set, DateTime.UtcNow, computed);
             return computed;

@@ -167,8 +167,8 @@ public sealed class MultiProfileService
         {
             Name = data.DisplayName,
             Logo = logo is null ? string.Empty : Convert.ToBase64String(logo),
-            LogoColors = logo == null && Plugin.Instance?.Configuration is { UseDefaultLogo: true } color
-                ? [color.AccentColor, color.AccentLightColor, color.ButtonColor]
+            LogoColors = logo == null && Plugin.Instance?.Configuration is { UseDefaultLogo: true } config
+                ? [config.AccentColor, config.AccentLightColor, config.ButtonColor]
                 : [],
             Stats = peer.ShareStats ? Stats(false) : null,
             Images = shared

@@ -84,9 +84,9 @@ public static class MultiService
         // Ausgeschaltete, widerrufene oder ungepaarte Instanzen werden nicht angefragt, nur ihr Status wird gesetzt.
         if (!data.Enabled || !current2.Enabled || !current2.Paired || current2.Revoked)
         {
-            MultiStore.Update<int>(paths, gone =>
+            MultiStore.Update<int>(paths, d =>
             {
-                var node = gone.Instances.Find(i => i.Id == id);
+                var node = d.Instances.Find(i => i.Id == id);
                 if (node is not null)
                 {
                     // The "disabled" status takes precedence over "revoked", which takes
@@ -100,9 +100,9 @@ public static class MultiService
         }
         if (MultiAlerts.InMaintenance(current2, DateTime.UtcNow))
         {
-            MultiStore.Update<int>(paths, node =>
+            MultiStore.Update<int>(paths, d =>
             {
-                var instance = node.Instances.Find(i => i.Id == id);
+                var instance = d.Instances.Find(i => i.Id == id);
                 if (instance is not null)
                 {
                     instance.Status = "maintenance";

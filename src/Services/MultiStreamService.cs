@@ -167,17 +167,17 @@ public sealed partial class MultiStreamService
         var usable = instance is not null && instance.ImportLiveTv && instance.Paired
             && instance.Enabled && !instance.Revoked;
         var secret = usable ? MultiSecrets.Unprotect(_paths, data.StreamKey) : null;
-        var holder = instance is null || secret is null
+        var imageId = instance is null || secret is null
             ? null
             : MultiStreamToken.Check(MultiLiveTv.ImageSecret(secret, instance.Id), parts[1]);
-        if (instance is null || !usable || holder is null)
+        if (instance is null || !usable || imageId is null)
         {
             await Reply(context, 404).ConfigureAwait(false);
             return;
         }
 
         using var upstream = await MultiClient.OpenStreamAsync(
-            _paths, data, instance, HttpMethod.Get, "/BetterJellyfin/Multi/Peer/LiveImage/" + holder,
+            _paths, data, instance, HttpMethod.Get, "/BetterJellyfin/Multi/Peer/LiveImage/" + imageId,
             string.Empty, context.RequestAborted).ConfigureAwait(false);
         var mimeType = upstream?.Content.Headers.ContentType?.MediaType ?? string.Empty;
         if (upstream is null || !upstream.IsSuccessStatusCode
@@ -279,7 +279,7 @@ public sealed partial class MultiStreamService
         MultiData data,
         MultiMirrorEntry entry,
         string mediaKey,
-        string key,
+        string ipKey,
         HttpMethod method,
         string range,
         CancellationToken token)
@@ -337,7 +337,7 @@ public sealed partial class MultiStreamService
             // Nur der Anlauf zählt.
             if (range.Length == 0 || range.StartsWith("bytes=0-", StringComparison.Ordinal))
             {
-                MultiAudit.Add("stream.start", key, "Stream", "ok", entry.Title);
+                MultiAudit.Add("stream.start", ipKey, "Stream", "ok", entry.Title);
             }
 
             await Forward(context, upstream, instance, token).ConfigureAwait(false);
@@ -349,7 +349,7 @@ public sealed partial class MultiStreamService
             }
         }
 
-        MultiAudit.Add(busy ? "stream.limit" : "stream.failed", key, "Stream", "fehler", entry.Title);
+        MultiAudit.Add(busy ? "stream.limit" : "stream.failed", ipKey, "Stream", "fehler", entry.Title);
         await Reply(context, busy ? 503 : 502).ConfigureAwait(false);
     }
 

@@ -465,16 +465,16 @@ public sealed partial class MultiSyncService
     {
         var data = MultiStore.Read(_paths);
         if (data.Unreadable || !data.Enabled || data.Mode == "backbone") return;
-        List<MultiSyncRecord> drop;
+        List<MultiSyncRecord> pending;
         lock (_gate)
         {
-            drop = _engine.Data.Records.Where(r => r.Pending).ToList();
+            pending = _engine.Data.Records.Where(r => r.Pending).ToList();
         }
-        if (drop.Count > 0)
+        if (pending.Count > 0)
         {
             // The dirty flag is set even when every record is still pending; ApplyLocally changes
             // the Pending flags.
-            drop.ForEach(r => ApplyLocally(r, data));
+            pending.ForEach(r => ApplyLocally(r, data));
             lock (_gate)
             {
                 _dirty = true;

@@ -157,7 +157,7 @@ public static class SeerrCollections
             .Where(p => IsMovie(p) && !SelfRe.IsMatch(Text(p, "character") ?? string.Empty)).ToList();
         // Counts distinct ids. Three directed against five acted gives 6 >= 5, so the directed
         // list is used; two against five gives 4 < 5.
-        var embroidered = directs.Select(p => Number(p, "id")).Distinct().Count() >= 2
+        var asDirector = directs.Select(p => Number(p, "id")).Distinct().Count() >= 2
                           && directs.Select(p => Number(p, "id")).Distinct().Count()
                           * 2 >= acted.Select(p => Number(p, "id")).Distinct().Count();
 
@@ -170,7 +170,7 @@ public static class SeerrCollections
                     : 1;
 
         // titles with fewer than five votes stay only when they are still to come out.
-        IEnumerable<JsonElement> by = (embroidered ? directs : acted)
+        IEnumerable<JsonElement> by = (asDirector ? directs : acted)
             .Where(p => !(p.TryGetProperty("voteCount", out var v) && v.ValueKind == JsonValueKind.Number && v.GetDouble() < 5)
                         || Text(p, "releaseDate") is { } rt
                         && string.CompareOrdinal(rt, today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)) > 0)
@@ -190,7 +190,7 @@ public static class SeerrCollections
             + ",\"parts\":[" + string.Join(",", list.Select(p => p.GetRawText())) + "]}");
         try
         {
-            return Parse(part.RootElement, today) is { } v ? (v with { PersonId = personId }, embroidered) : null;
+            return Parse(part.RootElement, today) is { } v ? (v with { PersonId = personId }, asDirector) : null;
         }
         finally
         {

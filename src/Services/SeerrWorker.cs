@@ -474,12 +474,12 @@ public static partial class SeerrWorker
         IReadOnlyList<(string Id, string Name)> users, CancellationToken token)
     {
         var api = new SeerrApi(settings);
-        var done = await api.OpenRequestsAsync(token).ConfigureAwait(false);
+        var open = await api.OpenRequestsAsync(token).ConfigureAwait(false);
         var before = WishlistStore.Read(paths);
         // The network work happens outside the store lock, and everything is checked again inside
         // Update. Another run or a user may have linked, ignored or added the same request in
         // between. Ordering by Id makes the budget pick the oldest requests first.
-        var todo = done.Where(q => !before.SeerrIgnored.Contains(q.Id)
+        var todo = open.Where(q => !before.SeerrIgnored.Contains(q.Id)
                 && !before.Items.Any(i => i.SeerrRequestId == q.Id))
             .OrderBy(q => q.Id).ToList();
         var made = new Dictionary<int, WishItem>();

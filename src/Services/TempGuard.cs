@@ -295,11 +295,11 @@ public partial class TempGuard
         }
 
         // Auch die Kennungen in den Abfrageparametern werden geprüft, ausgenommen "ids".
-        foreach (var id in new[] { "parentId", "itemId", "seriesId", "seasonId", "mediaSourceId", "startItemId", "itemIds", "ids" })
+        foreach (var parameter in new[] { "parentId", "itemId", "seriesId", "seasonId", "mediaSourceId", "startItemId", "itemIds", "ids" })
         {
-            foreach (var raw in context.Request.Query[id].SelectMany(v => (v ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries)))
+            foreach (var raw in context.Request.Query[parameter].SelectMany(v => (v ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries)))
             {
-                if (id != "ids" && Guid.TryParse(raw, out var item) && !IsAllowed(item))
+                if (parameter != "ids" && Guid.TryParse(raw, out var id) && !IsAllowed(id))
                 {
                     await Deny(context, "Dieser Titel ist nicht freigegeben.").ConfigureAwait(false);
                     return;

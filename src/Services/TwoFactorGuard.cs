@@ -202,8 +202,8 @@ public partial class TwoFactorGuard
             // A body that is not a JSON object counts as empty, so Username and Pw read as empty.
             try { body = JsonNode.Parse(buffer.ToArray()) as JsonObject; } catch (JsonException) { body = null; }
 
-            var name = Dry(body, "Username");
-            var pw = Dry(body, "Pw");
+            var name = Field(body, "Username");
+            var pw = Field(body, "Pw");
             User? user = string.IsNullOrEmpty(name) ? null : users.GetUserByName(name);
             var account = user is null ? null : TwoFactorStore.Read(paths).Users.GetValueOrDefault(user.Id.ToString("N"));
             // Only accounts with a configured method are stopped here; everything else passes
@@ -220,7 +220,7 @@ public partial class TwoFactorGuard
                     return;
                 }
                 // A non-empty "Code" in the body wins; otherwise the header is used.
-                var code = Dry(body, "Code") is { Length: > 0 } given ? given : context.Request.Headers[CodeHeader].FirstOrDefault();
+                var code = Field(body, "Code") is { Length: > 0 } given ? given : context.Request.Headers[CodeHeader].FirstOrDefault();
                 // Der Code kommt im Rumpf oder im Kopf X-BetterJellyfin-Code.
                 var ok = !string.IsNullOrEmpty(code) && TwoFactorCheck.Accept(paths, user.Id, code, now);
                 if (!ok)
@@ -303,7 +303,7 @@ public partial class TwoFactorGuard
     /// The property name is matched case-insensitively. A missing property or a non-string value
     /// gives an empty string, not null.
     /// </summary>
-    private static string? Dry(JsonObject? body, string name)
+    private static string? Field(JsonObject? body, string name)
         => body?.FirstOrDefault(p => p.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value is JsonValue v
            && v.TryGetValue(out string? t) ? t : string.Empty;
 }

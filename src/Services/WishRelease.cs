@@ -48,8 +48,8 @@ public static class WishRelease
 
     private static bool Pending(WishItem w)
     {
-        bool notified = SeerrWorker.IsVideo(w) && w.Tmdb != null && w.SeerrSent == null && !w.Upgrade && !w.AddSeasons;
-        return notified && w.Status is "open" or "progress" && w.ReleaseState != "available";
+        bool eligible = SeerrWorker.IsVideo(w) && w.Tmdb != null && w.SeerrSent == null && !w.Upgrade && !w.AddSeasons;
+        return eligible && w.Status is "open" or "progress" && w.ReleaseState != "available";
     }
 
     // Holt die Daten frisch bei Radarr bzw. Sonarr. Netzwerkfehler bleiben unbekannt.

@@ -99,10 +99,10 @@ public static class MediaDownloads
         // is false.
         var paused = live.Count > 0 && live.All(s => s.Status!.Paused);
 
-        var (items, claimed, extra) = await ArrBoard.GatherAsync(arr, wishes, sabItems, paused,
+        var (items, claimed, errors) = await ArrBoard.GatherAsync(arr, wishes, sabItems, paused,
             (w, t) => InJellyfin(library, w, t), token, (w, t) => EpisodeNumbers(library, w, t)).ConfigureAwait(false);
 
-        return new BoardLoad(seerr, seerrError, arr, sabResults, sabItems, items, claimed, extra);
+        return new BoardLoad(seerr, seerrError, arr, sabResults, sabItems, items, claimed, errors);
     }
 
     static BaseItem? FindSeries(ILibraryManager library, BoardWish wish, ArrTitle? title)
