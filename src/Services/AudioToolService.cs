@@ -224,7 +224,6 @@ public sealed class AudioToolService
     public Video? Item(string id, out string problem)
     {
         problem = string.Empty;
-        Video? video;
         // A malformed id, an unknown id, a non-video item and a virtual item all end here with the
         // same message.
         if (!Guid.TryParse(id, out var guid) || (_library.GetItemById(guid) as Video) is not { IsVirtualItem: false } found)
@@ -241,8 +240,7 @@ public sealed class AudioToolService
             return null;
         }
 
-        video = found;
-        return video;
+        return found;
     }
 
     /// <summary>

@@ -157,7 +157,7 @@ public static class HealthScanner
             // Local function, so it can read lib for the library name.
             HealthFinding Make(MediaBrowser.Controller.Entities.BaseItem item, string code, string level, string text)
             {
-                var f = new HealthFinding
+                return new HealthFinding
                 {
                     ItemId = Key(item.Id), Code = code, Level = level, Text = text, Title = TitleOf(item),
                     Type = item is MediaBrowser.Controller.Entities.TV.Episode ? "Episode" : "Movie",
@@ -165,7 +165,6 @@ public static class HealthScanner
                     PosterId = Key(item is MediaBrowser.Controller.Entities.TV.Episode te && te.SeriesId != Guid.Empty ? te.SeriesId : item.Id),
                     Size = item.Size ?? 0
                 };
-                return f;
             }
         }
 

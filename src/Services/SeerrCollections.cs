@@ -52,12 +52,11 @@ public static class SeerrCollections
     /// <summary>Order, dedup, and state for one collection document.</summary>
     public static SeerrCollection? Parse(JsonElement c, DateTime today)
     {
-        if (c.ValueKind != JsonValueKind.Object || Number(c, "id") is not int rawId)
+        if (c.ValueKind != JsonValueKind.Object || Number(c, "id") is not int id)
         {
             return null;
         }
 
-        var id = (int)rawId;
         if (Text(c, "name") is not { Length: > 0 } name)
         {
             return null;

@@ -293,9 +293,8 @@ public static class MediaDownloads
     public static async Task<(bool Ok, string? Error, List<(int Id, string Name)> Profiles)> ProfilesAsync(
         IApplicationPaths paths, string key, CancellationToken token, bool any = false)
     {
-        (ArrApi Api, BoardItem Item) target;
         // An item that is gone, no longer qualifies, or whose server isn't ready gives SwitchGone.
-        if (SwitchTarget(paths, key, any) is { } found) target = found; else return (false, SwitchGone, new());
+        if (SwitchTarget(paths, key, any) is not { } target) return (false, SwitchGone, new());
 
         try
         {
@@ -309,8 +308,7 @@ public static class MediaDownloads
     public static async Task<(bool Ok, string Text)> SetProfileAsync(IApplicationPaths paths, string key, int profileId,
         CancellationToken token, bool any = false)
     {
-        (ArrApi Api, BoardItem Item) target;
-        if (SwitchTarget(paths, key, any) is { } found) target = found; else return (false, SwitchGone);
+        if (SwitchTarget(paths, key, any) is not { } target) return (false, SwitchGone);
 
         try
         {
