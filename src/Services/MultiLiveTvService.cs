@@ -233,7 +233,7 @@ public sealed partial class MultiLiveTvService
         }
         var file = LocalImage(item);
         // Files over 6 MiB are never served. This is the same limit the receiving side enforces.
-        return file is not null && new FileInfo(file).Length <= 6 * 1024 * 1024 ? file : null;
+        return file is not null && new FileInfo(file).Length <= MultiLiveTv.MaxImageBytes ? file : null;
     }
 
     public string GuideFor(MultiInstance peer)
@@ -252,8 +252,8 @@ public sealed partial class MultiLiveTvService
                 IncludeItemTypes = [BaseItemKind.LiveTvProgram],
                 ChannelIds = owned,
                 MinEndDate = now,
-                MaxStartDate = now.AddDays(4),
-                Limit = 80000,
+                MaxStartDate = now.AddDays(MultiLiveTv.GuideDays),
+                Limit = MultiLiveTv.MaxGuidePrograms,
                 DtoOptions = new DtoOptions(false),
             };
             var posters = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -406,7 +406,7 @@ public sealed partial class MultiLiveTvService
         using var upstream = await MultiClient.OpenStreamAsync(_paths, data, inst, HttpMethod.Get,
             "/BetterJellyfin/Multi/Peer/LiveImage/" + id, string.Empty, token, null).ConfigureAwait(false);
         if (upstream is null || !upstream.IsSuccessStatusCode
-            || upstream.Content.Headers.ContentLength > 6 * 1024 * 1024
+            || upstream.Content.Headers.ContentLength > MultiLiveTv.MaxImageBytes
             || MultiLiveTv.ImageExtension(upstream.Content.Headers.ContentType?.MediaType) is not { } extension)
             return null;
         var file = Path.Combine(dir, id + extension);
@@ -420,14 +420,14 @@ public sealed partial class MultiLiveTvService
             while ((read = await from.ReadAsync(chunk, token).ConfigureAwait(false)) > 0)
             {
                 total += read;
-                if (total > 6 * 1024 * 1024)
+                if (total > MultiLiveTv.MaxImageBytes)
                     break;
                 await to.WriteAsync(chunk.AsMemory(0, read), token).ConfigureAwait(false);
             }
         }
         // An empty body and an oversized body both leave no file. The logo then falls back to any
         // older copy the caller holds.
-        if (total == 0 || total > 6 * 1024 * 1024)
+        if (total == 0 || total > MultiLiveTv.MaxImageBytes)
         {
             File.Delete(temp);
             return null;
@@ -496,7 +496,7 @@ public sealed partial class MultiLiveTvService
             using var upstream = await MultiClient.OpenStreamAsync(_paths, data, inst, HttpMethod.Get,
                 "/BetterJellyfin/Multi/Peer/LiveGuide", string.Empty, token, null).ConfigureAwait(false);
             if (upstream is null || !upstream.IsSuccessStatusCode
-                || upstream.Content.Headers.ContentLength > 64 * 1024 * 1024)
+                || upstream.Content.Headers.ContentLength > MultiLiveTv.MaxGuideBytes)
                 return null;
             long total = 0;
             await using (var from = await upstream.Content.ReadAsStreamAsync(token).ConfigureAwait(false))
@@ -509,7 +509,7 @@ public sealed partial class MultiLiveTvService
                     total += read;
                     // Leaving the loop early still removes the temp file, through the finally
                     // block.
-                    if (total > 64 * 1024 * 1024)
+                    if (total > MultiLiveTv.MaxGuideBytes)
                         return null;
                     await to.WriteAsync(chunk.AsMemory(0, read), token).ConfigureAwait(false);
                 }

@@ -183,7 +183,7 @@ public sealed partial class MultiStreamService
         if (upstream is null || !upstream.IsSuccessStatusCode
             || !mimeType.StartsWith("image/", StringComparison.OrdinalIgnoreCase)
             || mimeType.Contains("svg", StringComparison.OrdinalIgnoreCase)
-            || (upstream.Content.Headers.ContentLength ?? 0) > 6_291_456)
+            || (upstream.Content.Headers.ContentLength ?? 0) > MultiLiveTv.MaxImageBytes)
         {
             await Reply(context, 404).ConfigureAwait(false);
             return;
@@ -199,7 +199,7 @@ public sealed partial class MultiStreamService
             while ((read = await from.ReadAsync(chunk, context.RequestAborted).ConfigureAwait(false)) > 0)
             {
                 buffer.Write(chunk, 0, read);
-                if (buffer.Length > 6_291_456)
+                if (buffer.Length > MultiLiveTv.MaxImageBytes)
                 {
                     await Reply(context, 404).ConfigureAwait(false);
                     return;
