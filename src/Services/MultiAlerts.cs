@@ -3,18 +3,18 @@ using System;
 namespace Jellyfin.Plugin.BetterJellyfin.Services;
 
 /// <summary>
-/// Entscheidung, ob der Erreichbarkeitsprüfer eine Benachrichtigung senden soll (REQUIREMENTS §25.13). Eigene Klasse, weil
+/// Entscheidung, ob der Erreichbarkeitsprüfer eine Benachrichtigung senden soll. Eigene Klasse, weil
 /// sie ohne Server und ohne Datei geprüft wird.
 /// </summary>
 public static class MultiAlerts
 {
     /// <summary>
-    /// Ab wann eine Zertifikatswarnung kommt (REQUIREMENTS §25.13).
+    /// Ab wann eine Zertifikatswarnung kommt.
     /// </summary>
     public static readonly TimeSpan CertificateWarning = TimeSpan.FromDays(14);
 
     /// <summary>
-    /// Liegt die Instanz in einer Wartung (REQUIREMENTS §25.14)?
+    /// Liegt die Instanz in einer Wartung?
     /// </summary>
     /// <param name="inst">Die Instanz.</param>
     /// <param name="now">Jetzt, kommt nicht vom Rechner.</param>

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 namespace Jellyfin.Plugin.BetterJellyfin.Services;
 
 /// <summary>
-/// Reiht die Firewall am Anfang der Pipeline des Servers ein (REQUIREMENTS §25.7).
+/// Reiht die Firewall am Anfang der Pipeline des Servers ein.
 /// </summary>
 public class MultiStartupFilter : IStartupFilter
 {
@@ -30,7 +30,7 @@ public class MultiStartupFilter : IStartupFilter
 }
 
 /// <summary>
-/// Die Firewall für den Multi-Bereich (REQUIREMENTS §25.7). Sie prüft die Signatur im Rumpf, deshalb merkt sie ihn sich,
+/// Die Firewall für den Multi-Bereich. Sie prüft die Signatur im Rumpf, deshalb merkt sie ihn sich,
 /// reicht den Strom weiter und liest ihn danach wieder frei.
 /// </summary>
 public class MultiGuard
@@ -230,7 +230,7 @@ public class MultiGuard
 
     /// <summary>
     /// Der verwaltende Bereich: eigene Firewall, eigenes Limit, IP-Binding wenn eine Liste steht, sonst nur die
-    /// Authentifizierung des Servers (REQUIREMENTS §25.7).
+    /// Authentifizierung des Servers.
     /// </summary>
     private async System.Threading.Tasks.Task GuardAdmin(HttpContext context, MultiData data, string path, System.Net.IPAddress? ip, bool reliable)
     {
@@ -335,7 +335,7 @@ public class MultiGuard
         {
             if (decision.Status != 404)
             {
-                // Ein unbekannter Weg ist Teil des Normalen, der verrät keinen Angriff (REQUIREMENTS §25.7).
+                // Ein unbekannter Weg ist Teil des Normalen, der verrät keinen Angriff.
                 MultiAudit.Add(decision.Status == 429 ? "ratelimit" : "api.blocked", key, path, "blockiert", decision.Reason);
                 logger.LogInformation("Better-Jellyfin: Instanz-Anfrage abgelehnt: {Reason}", decision.Reason);
             }
@@ -385,8 +385,7 @@ public class MultiGuard
     }
 
     /// <summary>
-    /// Stellt für die gespiegelten Fassungen eines Titels Tickets aus, sofern für den Benutzer keine Sperre greift
-    /// (REQUIREMENTS §25.11).
+    /// Stellt für die gespiegelten Fassungen eines Titels Tickets aus, sofern für den Benutzer keine Sperre greift.
     /// </summary>
     /// <returns>{true}, wenn alle Fassungen gespiegelt und gesperrt sind.</returns>
     private static bool IssueTicket(HttpContext context, MediaBrowser.Common.Configuration.IApplicationPaths paths, MultiData data, MediaBrowser.Controller.Entities.BaseItem item, Jellyfin.Database.Implementations.Entities.User user)
@@ -448,7 +447,7 @@ public class MultiGuard
     }
 
     /// <summary>
-    /// Reicht die Antwort weiter und ersetzt in JSON-Antworten die Pfade durch die öffentliche Adresse (§25.11).
+    /// Reicht die Antwort weiter und ersetzt in JSON-Antworten die Pfade durch die öffentliche Adresse.
     /// </summary>
     private async System.Threading.Tasks.Task WithPublicPaths(HttpContext context, string own)
     {

@@ -1,6 +1,6 @@
 namespace Jellyfin.Plugin.BetterJellyfin.Services;
 
-/// <summary>Festlegung einer gemeinsamen Ansicht (ADR-0056).</summary>
+/// <summary>Festlegung einer gemeinsamen Ansicht.</summary>
 public class MultiMergedLibrary
 {
     /// <summary>Kennung der gemeinsamen Ansicht.</summary>
@@ -21,7 +21,7 @@ public class MultiJoinedLibrary : MultiMergedLibrary
     public List<string> Libraries { get; set; } = new();
 }
 
-/// <summary>Offene Anfrage auf der Seite, die Bilder hört (ADR-0056).</summary>
+/// <summary>Offene Anfrage auf der Seite, die Bilder hört.</summary>
 public class MultiMergedOffer : MultiMergedLibrary
 {
     /// <summary>Herkunftsbibliothek der Bilder.</summary>
@@ -129,7 +129,7 @@ public static class MultiMerged
     }
 }
 
-/// <summary>Serverwerte für die Profilseite (ADR-0056).</summary>
+/// <summary>Serverwerte für die Profilseite.</summary>
 public class MultiServerStats
 {
     /// <summary>Kataloggrößen und Nutzerzahlen.</summary>
@@ -162,7 +162,7 @@ public class MultiProfileImage
     public string Type { get; set; } = string.Empty;
 }
 
-/// <summary>Profilseite (ADR-0056).</summary>
+/// <summary>Profilseite.</summary>
 public class MultiProfileData
 {
     public string Name { get; set; } = string.Empty;

@@ -192,7 +192,7 @@ public partial class TwoFactorGuard
     {
         if (HttpMethods.IsPost(context.Request.Method) && LoginPath().IsMatch(context.Request.Path.Value ?? string.Empty))
         {
-            // Buffering lets the body be read here and rewound at 166, so Jellyfin can still read
+            // Buffering lets the body be read here and rewound below, so Jellyfin can still read
             // the full login body afterwards.
             context.Request.EnableBuffering();
             using var buffer = new MemoryStream();
