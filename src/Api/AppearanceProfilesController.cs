@@ -238,13 +238,8 @@ public class AppearanceProfilesController : ControllerBase
                 while (AppearanceProfiles.NameProblem(d, name) is not null)
                 {
                     var suffix = " (Kopie " + (number++) + ")";
-                    var stem = profile.Name;
+                    var stem = profile.Name[..Math.Min(profile.Name.Length, AppearanceProfiles.MaxName - suffix.Length)];
                     name = AppearanceProfiles.CleanName(stem + suffix);
-                    while (!name.EndsWith(suffix, System.StringComparison.Ordinal) && stem.Length > 0)
-                    {
-                        stem = stem[..^1];
-                        name = AppearanceProfiles.CleanName(stem + suffix);
-                    }
                 }
             }
             else

@@ -132,12 +132,9 @@ public static class ExternalAuthStore
         {
             try
             {
-                var file = FileOf(paths);
                 // A missing, empty-null or corrupt file all give default settings, with every
                 // provider disabled.
-                return File.Exists(file)
-                    ? JsonSerializer.Deserialize<ExternalAuthData>(File.ReadAllText(file)) ?? new()
-                    : new();
+                return Load(FileOf(paths));
             }
             catch (Exception ex) when (ex is JsonException or IOException)
             {
@@ -145,6 +142,13 @@ public static class ExternalAuthStore
             }
         }
     }
+
+    // A missing file or a "null" document gives defaults; a file that cannot be read or parsed
+    // throws.
+    private static ExternalAuthData Load(string file) =>
+        File.Exists(file)
+            ? JsonSerializer.Deserialize<ExternalAuthData>(File.ReadAllText(file)) ?? new()
+            : new();
 
     public static T Update<T>(IApplicationPaths paths, Func<ExternalAuthData, T> change)
     {
@@ -154,9 +158,7 @@ public static class ExternalAuthStore
             // overwrite each other's edits. A file that cannot be read or parsed throws here
             // rather than being replaced with defaults.
             var file = FileOf(paths);
-            var data = File.Exists(file)
-                ? JsonSerializer.Deserialize<ExternalAuthData>(File.ReadAllText(file)) ?? new()
-                : new();
+            var data = Load(file);
             var result = change(data);
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             var temp = file + ".tmp";

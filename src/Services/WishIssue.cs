@@ -140,10 +140,7 @@ public static class WishIssueStore
         {
             // Unlike Read, a file that cannot be read or parsed throws here rather than being
             // replaced with an empty list.
-            var file = File(paths);
-            var issues = System.IO.File.Exists(file)
-                ? JsonSerializer.Deserialize<List<WishIssue>>(System.IO.File.ReadAllText(file), Json) ?? []
-                : [];
+            var issues = Parse(paths);
             var result = change(issues);
             // The change still runs and its result is returned, but nothing is written to disk.
             if (Uninstaller.Running)
@@ -184,15 +181,20 @@ public static class WishIssueStore
     {
         try
         {
-            var file = File(paths);
-            // A file holding the JSON literal null yields an empty list rather than null.
-            return System.IO.File.Exists(file)
-                ? JsonSerializer.Deserialize<List<WishIssue>>(System.IO.File.ReadAllText(file), Json) ?? []
-                : [];
+            return Parse(paths);
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
             return [];
         }
+    }
+
+    private static List<WishIssue> Parse(IApplicationPaths paths)
+    {
+        var file = File(paths);
+        // A file holding the JSON literal null yields an empty list rather than null.
+        return System.IO.File.Exists(file)
+            ? JsonSerializer.Deserialize<List<WishIssue>>(System.IO.File.ReadAllText(file), Json) ?? []
+            : [];
     }
 }
