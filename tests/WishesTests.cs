@@ -201,6 +201,14 @@ public class WishesTests
         var items = (await anna.GetJsonAsync(Root + "Wishlist"))["items"]!.AsArray();
         Assert.Equal([("done", null, "admin"), ("rejected", "Läuft bald im Kino", "admin")],
             items.Select(i => (i!["status"]!.GetValue<string>(), i["reply"]?.GetValue<string>(), i["handledBy"]!.GetValue<string>())));
+
+        // A wish rejected longer ago than the keep period is deleted, and its request still waiting goes with it.
+        var revolutions = (await Wish(anna, new { Type = "Movie", Title = "The Matrix Revolutions", Tmdb = "605" }))["Id"]!.GetValue<string>();
+        await Until(() => Task.FromResult(WishlistStore.Read(Paths(w)).Items.Single(i => i.Id == revolutions)), i => i.SeerrState == "pending");
+        WishlistStore.Update(Paths(w), d => { var i = d.Items.Single(i => i.Id == revolutions); i.Status = "rejected"; i.Updated = DateTime.UtcNow.AddDays(-2); return 0; });
+        Assert.Equal(HttpStatusCode.NoContent, (await w.Admin.PostAsJsonAsync(Root + "Wishlist/Access", new { RejectedKeepDays = 1 })).StatusCode);
+        Assert.Equal(3, (await Until(() => Requests(w), r => r.Count == 1)).Single()!["status"]!.GetValue<int>());
+        Assert.DoesNotContain(WishlistStore.Read(Paths(w)).Items, i => i.Id == revolutions);
     }
 
     [Fact]

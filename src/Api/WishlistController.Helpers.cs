@@ -94,9 +94,9 @@ public partial class WishlistController : ControllerBase
         }
 
         var unwatch = new List<(int, string, string)>();
+        var unask = new List<int>();
         WishlistStore.Update(_paths, fresh =>
         {
-            var unask = new List<int>();
             fresh.Items.RemoveAll(x =>
             {
                 // Checked again on the fresh data because the store may have changed since the
@@ -117,6 +117,10 @@ public partial class WishlistController : ControllerBase
         foreach (var (service, kind, tmdb) in unwatch)
         {
             SeerrWorker.Unwatch(_paths, service, kind, tmdb);
+        }
+        foreach (var request in unask)
+        {
+            SeerrWorker.Withdraw(_paths, request);
         }
     }
 
